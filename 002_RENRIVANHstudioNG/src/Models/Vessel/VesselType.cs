@@ -1,0 +1,12 @@
+namespace RENRIVAN.HstudioNG.Models.Vessel {
+
+	/// <summary>
+	/// None is 0, the default for an unset vessel.
+	/// </summary>
+	public enum VesselType {
+		None,
+		Plate,
+		Slide,
+		Dish
+	}
+}

@@ -1,0 +1,13 @@
+namespace RENRIVAN.HstudioNG.Services {
+	using System.Collections.ObjectModel;
+
+	using RENRIVAN.HstudioNG.Models.Instrument;
+	using RENRIVAN.Common;
+
+	public interface IInstrumentList {
+		/// <summary>
+		/// This is a read-only view, so callers observe instruments but cannot add them here.
+		/// </summary>
+		ReadOnlyObservableCollection<IHoloMonitor> Instruments { get; }
+	}
+}

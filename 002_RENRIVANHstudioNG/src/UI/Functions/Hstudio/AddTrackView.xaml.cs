@@ -1,0 +1,16 @@
+using MahApps.Metro.Controls;
+using RENRIVAN.HstudioNG.UI.Framework.Controls;
+
+namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
+{
+    public partial class AddTrackView : MetroWindow
+    {
+        /// <summary>
+        /// Add-track window; layout and bindings are defined in XAML.
+        /// </summary>
+        public AddTrackView()
+        {
+            InitializeComponent();
+        }
+    }
+}

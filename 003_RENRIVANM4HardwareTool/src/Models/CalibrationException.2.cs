@@ -1,0 +1,14 @@
+using System;
+
+namespace RENRIVAN.M4HardwareTool.Models
+{
+    /// <summary>
+    /// Error raised by calibration routines, carrying only a message.
+    /// </summary>
+    internal class CalibrationException : Exception
+    {
+        public CalibrationException(string errorMessage) : base(errorMessage)
+        {
+        }
+    }
+}

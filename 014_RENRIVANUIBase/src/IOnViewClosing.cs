@@ -1,0 +1,10 @@
+namespace RENRIVAN.UIBase
+{
+    /// <summary>
+    /// Return true to cancel closing the window.
+    /// </summary>
+    public interface IOnViewClosing
+    {
+        bool OnViewClosing();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace RENRIVAN.WPFElements
+{
+	/// <summary>
+	/// A simple class to wrap a PlotValueScale, and to indicate that this scale will
+	/// be used on a scatter plot
+	/// </summary>
+	public class ScatterPlotValueScale : PlotValueScale
+	{
+	}
+}

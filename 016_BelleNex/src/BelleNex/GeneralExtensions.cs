@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Principal;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+
+
+namespace BelleNex
+{
+    public static class GeneralExtensions
+    {
+        /// <summary>
+        /// Wraps a single item in a new one-element list so it can be passed where a list is
+        /// expected.
+        /// </summary>
+        public static List<T> InList<T>(this T item)
+        {
+            return new List<T>() { item };
+        }
+
+        public static Point Scale(this Point p, double scale)
+        {
+            return new Point(p.X * scale, p.Y * scale);
+        }
+
+        // http://stackoverflow.com/questions/1749966/c-sharp-how-to-determine-whether-a-type-is-a-number-when-the-type-is-only-kno
+        public static bool IsNumber(this object value)
+        {
+            return value is sbyte
+                    || value is byte
+                    || value is short
+                    || value is ushort
+                    || value is int
+                    || value is uint
+                    || value is long
+                    || value is ulong
+                    || value is float
+                    || value is double
+                    || value is decimal;
+        }
+
+        public static string RemoveIllegalChars(this string s, string illegal, string replacement)
+        {
+            if (!String.IsNullOrEmpty(illegal) && (replacement != null))
+            {
+                var regPat = @"[";
+                foreach (char c in illegal)
+                {
+                    regPat += string.Format(@"\u{0:x4}", (int)c);
+                }
+                regPat += @"]";
+                return Regex.Replace(s, regPat, replacement);
+            }
+            else
+                return s;
+        }
+
+    }
+}

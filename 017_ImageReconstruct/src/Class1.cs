@@ -1,0 +1,14 @@
+using System.Windows.Forms;
+
+namespace ImageReconstruct
+{
+    /// <summary>
+    /// Holds no state and does nothing beyond construction.
+    /// </summary>
+    public class Class1
+    {
+        public Class1()
+        {
+        }
+    }
+}
