@@ -259,7 +259,7 @@ namespace RENRIVAN.DbMigration.Application
                 {
                     mLogger.Log($"LocalDB instance '{instanceName}' is ready for database operations.");
                 }
-                respons.IsReady = true;
+                respons.IsReady = result;
             }
             catch (Exception ex)
             {
