@@ -49,6 +49,7 @@ namespace RENRIVAN.Common
                 // "...A return value of true indicates that the current thread acquired the mutex..."
                 // While the claim of successful acquisition might be formally false, it's practically
                 // true since we now have a valid mutex for the current process.
+                _appMutex = mutex;
             }
             catch
             {

@@ -53,7 +53,8 @@ namespace RENRIVAN.Common
 			Gif,
 			Jpeg,
 			Png,
-			Tiff
+			Tiff,
+			BMP = Bmp
 		}
 
 		public struct ImageFormat

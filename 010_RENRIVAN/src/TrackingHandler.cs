@@ -105,7 +105,7 @@ public class TrackingSettings
 /// Owns native result buffers for cell tracks, mitoses and apoptoses. These are freed by
 /// DeleteTrackingOutput, Dispose or the finalizer.
 /// </summary>
-public class TrackingHandler : IDisposable
+public partial class TrackingHandler : IDisposable
 {
     int mNFrames;
     unsafe double* mCellTracks;

@@ -32,6 +32,12 @@ namespace RENRIVAN
           // The text is followed directly by TimeString(t) with no separator.
           Debug.WriteLine(text + TimeString(t));
         }
+
+        // Formats a Stopwatch tick count as milliseconds, e.g. " 12.345 ms".
+        public static string TimeString(long t)
+        {
+          return " " + (t * 1000.0 / Stopwatch.Frequency).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) + " ms";
+        }
       }
     }
   }

@@ -29,5 +29,9 @@ namespace RENRIVAN.Reconstruction
         public int ReconstructionHeight { get; set; }
         public double ReconstructionRelativeCutSize { get; set; }
         public string BackgroundHologramPath { get; set; }
+        /// <summary>
+        /// Stored with the hologram as its wavelength matching.
+        /// </summary>
+        public double WavelengthScaleFactor { get; set; }
     }
 }

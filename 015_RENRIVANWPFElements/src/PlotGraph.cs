@@ -469,8 +469,10 @@ namespace RENRIVAN.WPFElements
                         if (i < index)
                         {
                             // PointSize is a diameter, so each radius is half of it.
-                            var ellipse = new EllipseGeometry(mPoints[i], PointSize / 2, PointSize / 2);
-                            d.DrawGeometry(ellipse);
+                            var radius = new Size(PointSize / 2, PointSize / 2);
+                            d.BeginFigure(new Point(mPoints[i].X + radius.Width, mPoints[i].Y), true, true);
+                            d.ArcTo(new Point(mPoints[i].X - radius.Width, mPoints[i].Y), radius, 0, false, SweepDirection.Clockwise, true, false);
+                            d.ArcTo(new Point(mPoints[i].X + radius.Width, mPoints[i].Y), radius, 0, false, SweepDirection.Clockwise, true, false);
                         }
                     }
                 }

@@ -149,7 +149,13 @@ namespace RENRIVAN.WPFElements
         /// Caches the last size seen. Because it starts at 0 by 0, the first layout with a nonzero
         /// size counts as a change.
         /// </summary>
-        protected Rect dim = new Rect(0, 0, 0, 0);
+        protected Rect mDrawArea = new Rect(0, 0, 0, 0);
+
+        /// <summary>
+        /// Set when the range changes; the derived scale recalculates on its next render or
+        /// position request and clears it.
+        /// </summary>
+        protected bool mShouldRecalculate;
 
         protected bool hover;
 
@@ -165,11 +171,11 @@ namespace RENRIVAN.WPFElements
         /// </summary>
         protected bool SetDimensions()
         {
-            if (ActualWidth != dim.Width || ActualHeight != dim.Height)
+            if (ActualWidth != mDrawArea.Width || ActualHeight != mDrawArea.Height)
             {
                 // The origin is always 0,0 because the rectangle is in the element's own
                 // coordinates; only the width and height are tracked.
-                dim = new Rect(0, 0, ActualWidth, ActualHeight);
+                mDrawArea = new Rect(0, 0, ActualWidth, ActualHeight);
                 return true;
             }
 

@@ -104,7 +104,7 @@ namespace RENRIVAN.WPFElements
         /// <param name="header">The header.</param>
         /// <param name="icon">The icon.</param>
         /// <param name="tooltip">The tooltip.</param>
-        public RelayCommand(Action<object> execute, Predicate<object> canExecute, string header, FrameworkElement icon, object tooltip)
+        public RelayCommand(Action<object> execute, Predicate<object> canExecute, string header, FrameworkElement icon, object tooltip = null)
         {
             ExecuteFunc = execute;
             CanExecuteFunc = canExecute;
@@ -173,6 +173,23 @@ namespace RENRIVAN.WPFElements
             ForegroundHint = foregroundHint;
             ToolTip = tooltip;
             AvailableFunc = available;
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="RelayCommand"/> class that can always execute,
+        /// with an icon given either as an element or as an image.
+        /// </summary>
+        /// <param name="execute">The execute.</param>
+        /// <param name="header">The header.</param>
+        /// <param name="icon">The icon.</param>
+        /// <param name="image">The icon image, used when no icon is given.</param>
+        /// <param name="tooltip">The tooltip.</param>
+        public RelayCommand(Action<object> execute, string header, FrameworkElement icon = null, ImageSource image = null, object tooltip = null)
+        {
+            ExecuteFunc = execute;
+            Header = header;
+            Icon = icon ?? ((image != null) ? GetIconFromImageSource(image) : null);
+            ToolTip = tooltip;
         }
 
         /// <summary>

@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using RENRIVAN.ImageApplications;
-
 namespace RENRIVAN.WPFElements
 {
     public partial class SimpleStringInputWindow : Window, INotifyPropertyChanged

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-namespace ImageReconstruct
+namespace RENRIVAN.ImageReconstruct
 {
     /// <summary>
     /// Holds no state and does nothing beyond construction.

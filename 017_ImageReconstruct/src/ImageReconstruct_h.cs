@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-namespace ImageReconstruct {
+namespace RENRIVAN.ImageReconstruct {
 	/// <summary>
 	/// Values are fixed integers passed to native code, so they must not be renumbered.
 	/// </summary>
@@ -14,6 +14,12 @@ namespace ImageReconstruct {
 		AFUNCUT = 0x00000005,
 		FFT2 = 0x00000006,
 		PSF = 0x00000007,
+		HOLOGRAM = 0x00000008,
+		SPECTRAL = 0x00000009,
+		PREPARED = 0x0000000A,
+		PARAMETERFINDER = 0x0000000B,
+		RECONSTRUCTIONRESULT = 0x0000000C,
+		USERDEFINED = 0x0000000D,
 	}
 	/// <summary>
 	/// LIN and LOG choose a linear or logarithmic output scale.
@@ -32,6 +38,11 @@ namespace ImageReconstruct {
 		Gamma = 0x00000005,
 		Delta = 0x00000006,
 		ROUGHNESS = 0x00000007,
+		INTENSTIY = 0x00000008,
+		REALPART = 0x00000009,
+		IMAGINARYPART = 0x0000000A,
+		NONE = 0x0000000B,
+		MASONBRINKUPDATED = 0x0000000C,
 	}
 
 	/// <summary>
@@ -41,6 +52,10 @@ namespace ImageReconstruct {
 	public enum AutoFocusTypes : int {
 		AF1 = 0x00000001,
 		AF2 = 0x00000002,
+		ASM = 0x00000003,
+		TENEMBAUM = 0x00000004,
+		MINENTROPYLOW = 0x00000005,
+		MBTMINENTROPYLOW = 0x00000006,
 	}
 }
 

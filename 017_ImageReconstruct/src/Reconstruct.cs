@@ -5,9 +5,9 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 
-namespace ImageReconstruct
+namespace RENRIVAN.ImageReconstruct
 {
-    public class Reconstruct
+    public partial class Reconstruct
     {
         #region Messages Handling
 

@@ -16,7 +16,13 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			Idle=0,
 			Homing=1,
 			Position=2,
-			Freerun=3
+			Freerun=3,
+			// The state names of the earlier driver library, which 004 still compares against.
+			Standstill=Idle,
+			STOP=Idle,
+			TARGET_REACHED=Idle,
+			TMC_5031_DRV_HOLD=Homing,
+			RAMP=Freerun
 		}
 
 		private enum InternalState {

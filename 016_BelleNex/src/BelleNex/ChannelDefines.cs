@@ -1,4 +1,4 @@
-namespace BelleNex
+namespace RENRIVAN.Common
 {
     /// <summary>
     /// The values follow declaration order, starting at 0. Inserting a member renumbers every
@@ -14,7 +14,27 @@ namespace BelleNex
         TESTB,
         TESTC,
         TESTD,
-        Roughness
+        Roughness,
+        Average,
+        IntegratedImage,
+        Normal,
+        Single,
+        PhaseMagnitude,
+        AmplitudeMagnitude,
+        DICMagnitude,
+        TestAMagnitude,
+        Hologram_Intensity,
+        Undefined,
+        RAW,
+        UNSIGNED,
+        RED,
+        GREEN,
+        BLUE,
+        CYAN,
+        MAGENTA,
+        YELLOW,
+        GRAY,
+        NONE = None
     }
 
      public enum ProductCodes
@@ -25,7 +45,13 @@ namespace BelleNex
         M3, 
         TREX, 
         M4, 
-        M3_2
+        M3_2,
+        Universal,
+        SpectroLive,
+        SpectroGo,
+        C11866,
+        ImagingSourceRolling,
+        HoloMonitorM4 = M4
     }
 
     public enum Channels
@@ -37,7 +63,28 @@ namespace BelleNex
         HologramRaw,
         HologramFFT2,
         HologramPSF,
-        PhaseContrast
+        PhaseContrast,
+        Holographic,
+        HolographicUncut,
+        Camera,
+        Axial,
+        Fluorescence,
+        Fluorescence2,
+        Pattern,
+        RED,
+        GRAY,
+        SUM,
+        SPECTRAL,
+        PREPARED,
+        RECONSTRUCTED,
+        PARAMETERFINDER,
+        USERDEFINED,
+        // The same channels under the names other parts use.
+        Holography = Holographic,
+        Hologram = Holographic,
+        FLS_A = Fluorescence,
+        FLS_B = Fluorescence2,
+        Red = RED
     }
 
     public enum ImagingMethods

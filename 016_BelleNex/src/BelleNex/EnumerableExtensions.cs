@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 
 
-namespace BelleNex
+namespace RENRIVAN.Common
 {
     /// <summary>
     /// Provides additional foreach method, which invokes action on each element in IEnumerable
@@ -64,6 +65,87 @@ namespace BelleNex
             {
                 if (hashSet.Add(keySelector(item)))
                     yield return item;
+            }
+        }
+
+        /// <summary>
+        /// The first item with the smallest key. An empty source throws, as Enumerable.Min does.
+        /// </summary>
+        public static TSource MinBy<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector)
+        {
+            return SelectBy(source, keySelector, 1);
+        }
+
+        /// <summary>
+        /// The first item with the largest key. An empty source throws, as Enumerable.Max does.
+        /// </summary>
+        public static TSource MaxBy<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector)
+        {
+            return SelectBy(source, keySelector, -1);
+        }
+
+        private static TSource SelectBy<TSource, TKey>(IEnumerable<TSource> source, Func<TSource, TKey> keySelector, int replaceWhen)
+        {
+            var comparer = Comparer<TKey>.Default;
+            using (var en = source.GetEnumerator())
+            {
+                if (!en.MoveNext())
+                    throw new InvalidOperationException("Sequence contains no elements");
+                TSource best = en.Current;
+                TKey bestKey = keySelector(best);
+                while (en.MoveNext())
+                {
+                    TKey key = keySelector(en.Current);
+                    if (Math.Sign(comparer.Compare(bestKey, key)) == replaceWhen)
+                    {
+                        best = en.Current;
+                        bestKey = key;
+                    }
+                }
+                return best;
+            }
+        }
+
+        /// <summary>
+        /// Makes target hold one item for each source item: target items that match no source item
+        /// are taken out and handed to removed, and source items that no target item matches get
+        /// an item from create, added at the end.
+        /// </summary>
+        public static void SynchronizeWith<TTarget, TSource>(this IList<TTarget> target, IEnumerable<TSource> source,
+            Func<TTarget, TSource, bool> matches, Func<TSource, TTarget> create, Action<TTarget> removed)
+        {
+            var sourceItems = source.ToList();
+            foreach (var item in target.Where(t => !sourceItems.Any(s => matches(t, s))).ToList())
+            {
+                target.Remove(item);
+                removed?.Invoke(item);
+            }
+            foreach (var sourceItem in sourceItems)
+            {
+                if (!target.Any(t => matches(t, sourceItem)))
+                    target.Add(create(sourceItem));
+            }
+        }
+
+        /// <summary>
+        /// Moves the items into the order of their keys in order. Items whose key is not in order
+        /// stay behind the ordered ones.
+        /// </summary>
+        public static void OrderAs<T, TKey>(this ObservableCollection<T> items, Func<T, TKey> keySelector, IEnumerable<TKey> order)
+        {
+            int position = 0;
+            foreach (TKey key in order)
+            {
+                for (int i = position; i < items.Count; i++)
+                {
+                    if (EqualityComparer<TKey>.Default.Equals(keySelector(items[i]), key))
+                    {
+                        if (i != position)
+                            items.Move(i, position);
+                        position++;
+                        break;
+                    }
+                }
             }
         }
     }

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using RENRIVAN.Common;
 
 namespace BelleNex
 {
@@ -107,7 +108,7 @@ namespace BelleNex
         /// <param name="destDirPath">path of destination folder</param>
         /// <param name="names"></param>
         public static void MoveFilesAndFolders(string sourceDirPath, string destDirPath, List<string> names, 
-                                               bool rollBack, CancellationToken cancel, IProgress<int> progress)
+                                               bool rollBack, CancellationToken cancel, System.IProgress<int> progress)
         {
             bool destIsNew = false;
             cancel.ThrowIfCancellationRequested();
@@ -222,7 +223,7 @@ namespace BelleNex
             }
         }
 
-        public static void CopyFilesAndFolders(string sourceDirPath, string destDirPath, List<string> names, CancellationToken cancel, IProgress<int> progress)
+        public static void CopyFilesAndFolders(string sourceDirPath, string destDirPath, List<string> names, CancellationToken cancel, System.IProgress<int> progress)
         {
             cancel.ThrowIfCancellationRequested();
             if (Path.GetFullPath(sourceDirPath).TrimEnd(Path.DirectorySeparatorChar).TrimEnd(Path.AltDirectorySeparatorChar)
@@ -324,7 +325,7 @@ namespace BelleNex
             CopyFiles(fileCopyOps, cancel, progress);
         }
 
-        public static void DeleteFilesAndFolders(string dirPath, List<string> names, bool stopOnError, CancellationToken cancel, IProgress<int> progress)
+        public static void DeleteFilesAndFolders(string dirPath, List<string> names, bool stopOnError, CancellationToken cancel, System.IProgress<int> progress)
         {
             cancel.ThrowIfCancellationRequested();
             // cehck for invalid name
@@ -475,7 +476,7 @@ namespace BelleNex
         /// Copy list of files to destined location
         /// </summary>
         /// <param name="files">First item is full file path, second item is the full dest path</param>
-        public static void CopyFiles(List<Tuple<string, string>> files, CancellationToken cancel, IProgress<int> progress)
+        public static void CopyFiles(List<Tuple<string, string>> files, CancellationToken cancel, System.IProgress<int> progress)
         {
             cancel.ThrowIfCancellationRequested();
 
@@ -527,7 +528,7 @@ namespace BelleNex
             }
         }
 
-        public static void DeleteFiles(List<string> files, bool stopOnError, CancellationToken cancel, IProgress<int> progress)
+        public static void DeleteFiles(List<string> files, bool stopOnError, CancellationToken cancel, System.IProgress<int> progress)
         {
             if (files.Count == 0) return;
             int filesCount = files.Count;

@@ -2,11 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 
 
-namespace BelleNex
+namespace RENRIVAN.Common
 {
     public static class GeneralExtensions
     {
@@ -54,6 +55,22 @@ namespace BelleNex
             }
             else
                 return s;
+        }
+
+        /// <summary>
+        /// Queues the action on the context without waiting for it.
+        /// </summary>
+        public static void Post(this SynchronizationContext context, Action action)
+        {
+            context.Post(_ => action(), null);
+        }
+
+        /// <summary>
+        /// Queues the action with its typed state on the context without waiting for it.
+        /// </summary>
+        public static void Post<T>(this SynchronizationContext context, Action<T> action, T state)
+        {
+            context.Post(s => action((T)s), state);
         }
 
     }

@@ -13,7 +13,10 @@ namespace BelleNex
     {
         void Report(T value);
     }
+}
 
+namespace RENRIVAN.Common
+{
     /// <summary>
     /// Progress has no range check here.
     /// </summary>

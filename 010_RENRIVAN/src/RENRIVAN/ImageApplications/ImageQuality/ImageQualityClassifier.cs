@@ -8,7 +8,7 @@ namespace RENRIVAN.ImageApplications.ImageQuality
     /// <summary>
     /// Owns mTreeModel and releases it on Dispose.
     /// </summary>
-    public class ImageQualityClassifier : IDisposable
+    public partial class ImageQualityClassifier : IDisposable
     {
         RandomTreeModel mTreeModel = null;
 

@@ -663,7 +663,10 @@ namespace RENRIVAN.ImageApplications.Segmentation
         {
             Full = 0,
             Threshold = 1,
-            Markers = 2
+            Markers = 2,
+            None = Full,
+            Marker = Markers,
+            Mode2Partial = Markers
         }
     }
 }

@@ -10,7 +10,7 @@ namespace RENRIVAN.ImageApplications.Stitching
     /// Wraps a native builder. Input images are registered by the handle that the native side
     /// returns.
     /// </summary>
-    public class PanoramaBuilder : IDisposable
+    public partial class PanoramaBuilder : IDisposable
     {
         bool big = false;
         public bool DoPrepareWorkOnAdd

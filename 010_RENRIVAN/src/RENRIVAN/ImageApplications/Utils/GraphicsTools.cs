@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 
 namespace RENRIVAN.ImageApplications.Utils
 {
-    public class GraphicsTools
+    public partial class GraphicsTools
     {
         /// <summary>
         /// Builds a 256-entry palette by linear interpolation between consecutive stops; stop

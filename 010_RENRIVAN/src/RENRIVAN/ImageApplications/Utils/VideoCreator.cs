@@ -9,14 +9,21 @@ namespace RENRIVAN.ImageApplications.Utils
         public enum Formats
         {
             H264 = 0,
-            WMV
+            WMV,
+            AVI,
+            H264_MPEG4_AVC = H264,
+            MPEG4 = H264,
+            WMV9 = WMV
         };
 
 
         public enum RateControlModes
         {
             UnconstrainedVBR = 0,     
-            Quality
+            Quality,
+            CBR,
+            QualityBasedVBR = Quality,
+            Cbr = CBR
         };
 
         Formats format;
