@@ -1,10 +1,10 @@
 namespace RENRIVAN.UIBase
 {
     /// <summary>
-    /// Creates a dialog control for a job. ownerVM selects the owning window.
+    /// Creates a dialog control for a job. owner, a view model, selects the owning window.
     /// </summary>
     public interface IJobDialogService
     {
-        IJobDialogControl DialogFor(object job, object ownerVM = null);
+        IJobDialogControl DialogFor(object job, object owner = null);
     }
 }

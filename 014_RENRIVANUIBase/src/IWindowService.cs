@@ -48,6 +48,10 @@ namespace RENRIVAN.UIBase
         /// All windows are locked until this window is closed. The exception is windows of a higher modal level that still have Owner modality at the same level.
         /// </summary>
         All,
+        /// <summary>
+        /// Modal to every window of the main (UI) thread, that is the same as All.
+        /// </summary>
+        ModalWindowOnMainThread = All,
     }
 
     /// <summary>

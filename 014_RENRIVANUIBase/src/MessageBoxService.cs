@@ -33,6 +33,10 @@ namespace RENRIVAN.UIBase
         /// Returned if "Close" is the selected option.
         /// </summary>
         Close,
+        /// <summary>
+        /// The same as OK.
+        /// </summary>
+        Ok = OK,
     }
 
     /// <summary>
@@ -64,6 +68,10 @@ namespace RENRIVAN.UIBase
         /// Display "Continue" and "Close".
         /// </summary>
         ContinueClose,
+        /// <summary>
+        /// The same as OkCancel.
+        /// </summary>
+        OKCancel = OkCancel,
     }
 
     /// <summary>
@@ -95,5 +103,25 @@ namespace RENRIVAN.UIBase
         /// Display an error icon.
         /// </summary>
         Error = 5,
+        /// <summary>
+        /// Display the icon of an error the application cannot continue after.
+        /// </summary>
+        FatalError = 6,
+        /// <summary>
+        /// Display the icon of a successful operation.
+        /// </summary>
+        Ok = 7,
+        /// <summary>
+        /// Display the icon of an unknown condition.
+        /// </summary>
+        Unknown = 8,
+        /// <summary>
+        /// The same as Information.
+        /// </summary>
+        Info = Information,
+        /// <summary>
+        /// The same as Error.
+        /// </summary>
+        Stop = Error,
     }
 }

@@ -163,7 +163,7 @@ namespace RENRIVAN.UIBase
             {
                 // Avoids opening a second window while a live one already exists for this view
                 // model.
-                if (!mWindowService.HasWindow(this, onlyALiveOne: true))
+                if (!mWindowService.HasWindow(this, activate: true))
                 {
                     mWindowService.Show(this, mViewOwner);
                 }
@@ -179,7 +179,7 @@ namespace RENRIVAN.UIBase
         {
             if (IsViewVisible && IsViewWindowed)
             {
-                mWindowService.HasWindow(this, onlyALiveOne: true);
+                mWindowService.HasWindow(this, activate: true);
             }
         }
 
