@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RENRIVAN.Common;
-using RENRIVAN.Database.ImageDB;
 using Database = PetaPoco.Database;
 
 namespace RENRIVAN.ImageDatabase

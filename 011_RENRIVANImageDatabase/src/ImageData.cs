@@ -17,7 +17,19 @@ namespace RENRIVAN.ImageDatabase
         /// The matrix is stored as raw floating point values. It is not suitable to be stored with an SQL database and
         /// its intended use is for the Physiotherapy console application.
         /// </summary>
-        Raw
+        Raw,
+        /// <summary>
+        /// The name callers use for Png8.
+        /// </summary>
+        Compact = Png8,
+        /// <summary>
+        /// The name callers use for Png16.
+        /// </summary>
+        Extended = Png16,
+        /// <summary>
+        /// The name callers use for Raw.
+        /// </summary>
+        Standard = Raw
     }
 
 
@@ -61,6 +73,10 @@ namespace RENRIVAN.ImageDatabase
         /// <summary>
         /// A backup image
         /// </summary>
-        Backup
+        Backup,
+        /// <summary>
+        /// The name callers use for Standard when creating a main database.
+        /// </summary>
+        Main = Standard
     }
 }

@@ -277,6 +277,11 @@ namespace RENRIVAN.ImageDatabase
                 dest.UmPerPixel = source.UmPerPixel;
                 dest.Quadrant = source.Quadrant;
                 dest.ReferenceHologramID = source.ReferenceHologramID;
+                dest.ExposureTimeMs = source.ExposureTimeMs;
+                dest.LaserType = source.LaserType;
+                dest.LensNA = source.LensNA;
+                dest.QuadrantRotation = source.QuadrantRotation;
+                dest.WaveLengthMatching = source.WaveLengthMatching;
             }
         }
 

@@ -76,6 +76,16 @@ namespace RENRIVAN.ImageDatabase
 		
 		private System.Nullable<int> _ReferenceHologramID;
 		
+		private System.Nullable<double> _ExposureTimeMs;
+		
+		private string _LaserType;
+		
+		private System.Nullable<double> _LensNA;
+		
+		private System.Nullable<int> _QuadrantRotation;
+		
+		private System.Nullable<double> _WaveLengthMatching;
+		
 		private EntitySet<PIPanoramaHologram> _PIPanoramaHolograms;
 		
 		private EntitySet<PIReconstruct> _PIReconstructs;
@@ -747,6 +757,96 @@ namespace RENRIVAN.ImageDatabase
 					this._ReferenceHologramID = value;
 					this.SendPropertyChanged("ReferenceHologramID");
 					this.OnReferenceHologramIDChanged();
+				}
+			}
+		}
+		
+		[global::System.Data.Linq.Mapping.ColumnAttribute(Storage="_ExposureTimeMs", DbType="Float")]
+		public System.Nullable<double> ExposureTimeMs
+		{
+			get
+			{
+				return this._ExposureTimeMs;
+			}
+			set
+			{
+				if ((this._ExposureTimeMs != value))
+				{
+					this.SendPropertyChanging();
+					this._ExposureTimeMs = value;
+					this.SendPropertyChanged("ExposureTimeMs");
+				}
+			}
+		}
+		
+		[global::System.Data.Linq.Mapping.ColumnAttribute(Storage="_LaserType", DbType="NVarChar(50)")]
+		public string LaserType
+		{
+			get
+			{
+				return this._LaserType;
+			}
+			set
+			{
+				if ((this._LaserType != value))
+				{
+					this.SendPropertyChanging();
+					this._LaserType = value;
+					this.SendPropertyChanged("LaserType");
+				}
+			}
+		}
+		
+		[global::System.Data.Linq.Mapping.ColumnAttribute(Storage="_LensNA", DbType="Float")]
+		public System.Nullable<double> LensNA
+		{
+			get
+			{
+				return this._LensNA;
+			}
+			set
+			{
+				if ((this._LensNA != value))
+				{
+					this.SendPropertyChanging();
+					this._LensNA = value;
+					this.SendPropertyChanged("LensNA");
+				}
+			}
+		}
+		
+		[global::System.Data.Linq.Mapping.ColumnAttribute(Storage="_QuadrantRotation", DbType="Int")]
+		public System.Nullable<int> QuadrantRotation
+		{
+			get
+			{
+				return this._QuadrantRotation;
+			}
+			set
+			{
+				if ((this._QuadrantRotation != value))
+				{
+					this.SendPropertyChanging();
+					this._QuadrantRotation = value;
+					this.SendPropertyChanged("QuadrantRotation");
+				}
+			}
+		}
+		
+		[global::System.Data.Linq.Mapping.ColumnAttribute(Storage="_WaveLengthMatching", DbType="Float")]
+		public System.Nullable<double> WaveLengthMatching
+		{
+			get
+			{
+				return this._WaveLengthMatching;
+			}
+			set
+			{
+				if ((this._WaveLengthMatching != value))
+				{
+					this.SendPropertyChanging();
+					this._WaveLengthMatching = value;
+					this.SendPropertyChanged("WaveLengthMatching");
 				}
 			}
 		}
