@@ -174,7 +174,7 @@ namespace RENRIVAN.Capture.Feed
             }
 
             // Call high speed camera frame grab and return result
-            if (bufferSize >= size && Camera.TakeSnapshot(buffer))
+            if (bufferSize >= size && Camera.TakeSnapshot(buffer, false))
             {
                 Status = CaptureStatus.OK;
 

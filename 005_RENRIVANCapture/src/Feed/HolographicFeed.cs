@@ -295,7 +295,8 @@ namespace RENRIVAN.Capture.Feed
                     // without publishing or throttling.
                     if (Paused)
                     {
-                        frame.Result.Dispose();
+                        frame.Result.ImageData.Dispose();
+                        frame.Result.SourceHologram?.Dispose();
                         continue;
                     }
 

@@ -5,6 +5,7 @@ namespace RENRIVAN.Capture.Feed
     using System.Reactive.Linq;
     using System.Threading.Tasks;
     using RENRIVAN.Capture.Instrument;
+    using RENRIVAN.Capture.UI.ImageViewers;
     using RENRIVAN.Common;
     using RENRIVAN.HAL;
     using RENRIVAN.Reconstruction;

@@ -137,7 +137,7 @@ namespace RENRIVAN.Capture.Instrument
         private Task mCloseTask;
         private HolographicChannelInternal mHolographicChannel;
         private FluorescenceImagingChannelInternal mFLSChannel;
-        private InstrumentLogs mLogging;
+        private IInstrumentLogs mLogging;
         private Reconstruction.IReconstructionFactory mReconstructionFactory;
         private Logging2.ILogWriter mDiagnosticsLog;
 
@@ -149,7 +149,7 @@ namespace RENRIVAN.Capture.Instrument
 
         #region constructor / destructor
 
-        public HoloMonitorM4(IHardwareM4 hardware, InstrumentLogs logs, Reconstruction.IReconstructionFactory reconstruction)
+        public HoloMonitorM4(IHardwareM4 hardware, IInstrumentLogs logs, Reconstruction.IReconstructionFactory reconstruction)
         {
             mHardware = hardware;
             mLogging = logs;

@@ -14,7 +14,6 @@ using uEye.Defines.IO;
 using System.Windows.Media;
 using RENRIVAN.ImageProcessing;
 using System.Drawing;
-using RENRIVAN.Common.Image;
 using uEye;
 
 namespace RENRIVAN.HAL.M4

@@ -351,7 +351,7 @@ namespace RENRIVAN.HAL.M4
 
             // The events are hooked before the initial values are pushed, so the change handlers
             // see the hardware's reported exposure and gain.
-            mHW.SetGPIOConfig(maskHigh: 1, disableMask: true);
+            mHW.SetGPIOConfig(1, true);
             mHW.ExposureTimeChanged += HandleHWExposureTimeChanged;
             mHW.GainFactorChanged += HandleHWGainFactorChanged;
             mHW.CommunicationFailed += HandleHWCommunicationFailed;

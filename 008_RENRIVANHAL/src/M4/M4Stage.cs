@@ -131,7 +131,11 @@ namespace RENRIVAN.HAL.M4
       Manufacturer = 0,
       ManufacturerID = 1,
       Serial = 2,
-      Description = 3
+      Description = 3,
+      // The names the hardware tool's storage pages use.
+      ManufacturerName = Manufacturer,
+      SerialNumber = Serial,
+      StageSerialNumber = Serial
     }
 
     private StagePosition mTravelToDestination;

@@ -12,7 +12,7 @@ namespace RENRIVAN.HAL.M4
         /// <summary>
         /// Gets the M4Settings that are currently in effect on the specified M4.
         /// </summary>
-        public static M4Settings GetSettings(M4 m4)
+        public static M4Settings GetSettings(this M4 m4)
         {
             // The settings are copied into a new M4Settings, so changing the returned object does
             // not change what the M4 holds until ApplySettingsAsync is called.
@@ -22,7 +22,7 @@ namespace RENRIVAN.HAL.M4
         /// <summary>
         /// Asynchronously gets the M4's settings and cal files and saves them to the specified directories.
         /// </summary>
-        public static async Task SaveSettingsAsync(M4 m4, M4Settings settings, string backupDirectory)
+        public static async Task SaveSettingsAsync(this M4 m4, M4Settings settings, string backupDirectory)
         {
             var settingsFiles = new M4SettingsFiles(m4.DeviceInfo.StorageDirectory, backupDirectory);
             // The file writes run on a pool thread so the caller's thread is not blocked by disk
@@ -38,7 +38,7 @@ namespace RENRIVAN.HAL.M4
         /// write the new settings to disk.
         /// </summary>
         /// <param name="settings">The settings to apply.</param>
-        public static async Task<bool> ApplySettingsAsync(M4 m4, M4Settings settings, CancellationToken cancel)
+        public static async Task<bool> ApplySettingsAsync(this M4 m4, M4Settings settings, CancellationToken cancel)
         {
             var wasOpen = m4.IsOpen;
             var wasInitialized = m4.IsInitialized;

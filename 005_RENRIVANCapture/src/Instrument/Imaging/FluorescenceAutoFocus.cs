@@ -7,7 +7,6 @@ using RENRIVAN.Capture.Vessel;
 using RENRIVAN.Common;
 using RENRIVAN.HAL;
 using RENRIVAN.HAL.M4;
-using RENRIVAN.HAL.Motion;
 using RENRIVAN.ImageProcessing;
 using RENRIVAN.ImageProcessing.Utils;
 

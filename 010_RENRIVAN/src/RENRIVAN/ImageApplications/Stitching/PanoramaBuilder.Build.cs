@@ -21,8 +21,8 @@ namespace RENRIVAN.ImageApplications.Stitching
         }
 
         /// <summary>
-        /// Places the input images: each overlapping pair's offset is measured (phase correlation,
-        /// checked by the correlation of the overlap), and the images joined by the best matches
+        /// Places the input images: each pair's offset is measured (normalised correlation of the
+        /// overlap, coarse to fine), and the images joined by the best matches
         /// get positions in one panorama. Images that match none are not used. Returns whether
         /// any image was placed; a cancel throws OperationCanceledException.
         /// </summary>
