@@ -1,4 +1,5 @@
 using RENRIVAN.WPFElements;
+using RENRIVAN.UIBase;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -819,7 +820,7 @@ namespace MotorizedStageControlApp
 				mOriginalSettings = data.Clone() as ModelMain.ConfigSettings;
 				// Raises the all-properties notification, so every changed flag is recomputed
 				// against the new snapshot.
-				NotifyAllPropretiesChanged();
+				NotifyAllPropertiesChanged();
 				FileValid = true;
 			}
 
@@ -845,7 +846,7 @@ namespace MotorizedStageControlApp
 				FileValid = false;
 				// Cloned again so that later edits leave the snapshot intact.
 				mSettings = mOriginalSettings.Clone() as ModelMain.ConfigSettings;
-				NotifyAllPropretiesChanged();
+				NotifyAllPropertiesChanged();
 				FileValid = true;
 			}
 		}

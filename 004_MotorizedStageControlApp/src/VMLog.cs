@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Text;
 using RENRIVAN.WPFElements;
+using RENRIVAN.UIBase;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;

@@ -4,9 +4,11 @@ using System.Linq;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using RENRIVAN.WPFElements;
+using RENRIVAN.UIBase;
 using System.Threading.Tasks;
 using System.Collections.Specialized;
-using RENRIVAN.Hardware.M4.M4MotorizedTable;
+using RENRIVAN.Hardware.M4;
+using static RENRIVAN.Hardware.M4.M4MotorizedTable;
 
 namespace MotorizedStageControlApp
 {
@@ -46,6 +48,8 @@ namespace MotorizedStageControlApp
             {
                 if (mSelectedStage != value)
                 {
+                    if (mSelectedStage != null)
+                        mSelectedStage.IsSelected = false;
                     mSelectedStage = value;
                     if (mSelectedStage != null)
                     {

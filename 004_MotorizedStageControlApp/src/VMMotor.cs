@@ -6,6 +6,7 @@ using System.Windows.Media.Imaging;
 
 using RENRIVAN.Hardware.Trinamic5031;
 using RENRIVAN.WPFElements;
+using RENRIVAN.UIBase;
 
 namespace MotorizedStageControlApp
 {

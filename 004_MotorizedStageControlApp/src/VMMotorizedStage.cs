@@ -6,6 +6,7 @@ using System.Windows.Threading;
 using System.Windows.Interop;
 
 using RENRIVAN.WPFElements;
+using RENRIVAN.UIBase;
 using RENRIVAN.Hardware.M4;
 
 namespace MotorizedStageControlApp

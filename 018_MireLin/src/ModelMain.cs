@@ -18,6 +18,7 @@ namespace MireLin {
 	/// </summary>
 	public class ModelMain : INotifyPropertyChanged {
 		public int[] HistogramBuffer { get => mHistogramBuffer; }
+		public WriteableBitmap BufferBMP { get => mBufferBMP; }
 		public float ExposureTime { get => exposureTime; private set { exposureTime = value; NotifyPropertyChanged("ExposureTime"); } }
 		public int FrameTime { get => frameTime; private set { frameTime = value; NotifyPropertyChanged("FrameTime"); } }
 		public string ImageStorageFolder { get => mImageStorageFolder; set { mImageStorageFolder = value; NotifyPropertyChanged("ImageStorageFolder"); } }

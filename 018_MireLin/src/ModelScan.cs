@@ -541,7 +541,7 @@ namespace MireLin
                 return false;
             }
 
-	        model.Contrast = Utils.CalculateContrastValue(mImageBuffer, CR.Camera.width, CR.Camera.height);
+	        model.Contrast = RENRIVAN.Capture.Instrument.Laser.OldM4LaserCalibrator.CalculateContrastValue(mImageBuffer, CR.Camera.width, CR.Camera.height);
 
             return true;
         }

@@ -1,4 +1,4 @@
-using PHIHWUtils;
+using RENRIVAN.Hardware.USB;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,7 +51,7 @@ namespace MireLin
 
         private void ConnectTimer_Tick(object sender, EventArgs e)
         {
-            var devices = p.EnumerateHIDDevices();
+            var devices = USBRawHID.EnumerateHIDDevices();
 
             if (devices.Count(c => c.Product == productString) > 0)
             {
@@ -64,7 +64,7 @@ namespace MireLin
                     // we have duplicates
                     foreach (var item in items)
                     {
-                        r = p.Open(item.DevicePath, 0xFFAC, 512);
+                        r = p.Open(item.DevicePath, 0xFFAC, 512) ? 1 : 0;
                         if (r > 0)
                         {
                             break;
@@ -94,7 +94,7 @@ namespace MireLin
             // The buffer is pinned only for the duration of the native read.
             fixed (byte* p1 = &serialBuffer[0])
             {
-                r = p.Read(0, p1, 64, 0);
+                r = p.ReadPacket(serialBuffer, 0);
             }
             if (r == -1) // disconnected
             {
@@ -130,7 +130,7 @@ namespace MireLin
                         fixed (byte* p1 = &report[0])
                         {
 
-                            p.Write(0, p1, 64, 100);
+                            p.SendPacket(report, 100);
                         }
                     }
                 }
