@@ -56,7 +56,7 @@ namespace RENRIVAN.Common
 
         public int Height { get; private set; }
 
-        public IntPtr Data { get; private set; }
+        public IntPtr Data { get; set; }
 
         public int DataRowStridePixels { get; private set; }
 

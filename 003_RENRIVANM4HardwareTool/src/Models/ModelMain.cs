@@ -1,8 +1,6 @@
 using RENRIVAN.Common;
 using RENRIVAN.HAL;
-using RENRIVAN.HAL.DX4;
 using RENRIVAN.HAL.M4;
-using RENRIVAN.HAL.Serial;
 using RENRIVAN.M4HardwareTool.UI;
 using System;
 using System.Collections.Concurrent;

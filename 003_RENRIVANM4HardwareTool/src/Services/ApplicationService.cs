@@ -8,7 +8,7 @@ namespace RENRIVAN.M4HardwareTool.Services
     /// <summary>
     /// This is the concrete implementation of the IApplicationService which provides application level operations
     /// </summary>
-    public sealed class ApplicationService : IApplicationService
+    public sealed partial class ApplicationService : IApplicationService
     {
         private IUIServices mUIServices;
 

@@ -2,7 +2,6 @@ using RENRIVAN.Hardware;
 using RENRIVAN.Hardware.M4;
 using RENRIVAN.Hardware.Trinamic5031;
 using RENRIVAN.HAL;
-using RENRIVAN.Patterns.UI.Base;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -8,7 +8,6 @@ using RENRIVAN.M4HardwareTool.UI.AutomaticCalibration;
 using RENRIVAN.UIBase;
 using RENRIVAN.WPFElements;
 using MahApps.Metro.IconPacks;
-using RENRIVAN.Patterns.UI.Base;
 using RENRIVAN.Hardware;
 using RENRIVAN.Hardware.M4;
 using RENRIVAN.HAL.M4;

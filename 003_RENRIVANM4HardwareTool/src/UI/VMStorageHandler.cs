@@ -1,6 +1,4 @@
-using RENRIVAN.HAL.Cameras;
 using RENRIVAN.HAL.M4;
-using RENRIVAN.Patterns.UI.Base;
 using RENRIVAN.UIBase;
 using RENRIVAN.WPFElements;
 using System;

@@ -1,5 +1,3 @@
-using RENRIVAN.AutoFocusLib;
-using RENRIVAN.ImageApplications.M4Applications;
 using RENRIVAN.ImageProcessing;
 using RENRIVAN.M4HardwareTool.Models;
 using RENRIVAN.WPFElements;

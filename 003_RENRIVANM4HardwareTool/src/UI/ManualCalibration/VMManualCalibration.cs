@@ -1,6 +1,4 @@
-using RENRIVAN.Common.Manager.Log;
 using RENRIVAN.HAL.M4;
-using RENRIVAN.ImageProcessing.FileSaver;
 using RENRIVAN.UIBase;
 using RENRIVAN.WPFElements;
 using System;

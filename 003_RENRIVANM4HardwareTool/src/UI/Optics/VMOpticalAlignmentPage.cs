@@ -3,7 +3,6 @@ using System.ComponentModel;
 
 using RENRIVAN.Common;
 using RENRIVAN.Capture.UI.ImageViewers;
-using RENRIVAN.UIBase.ViewModel.Async;
 using RENRIVAN.Capture.Instrument;
 using RENRIVAN.Capture.Feed;
 

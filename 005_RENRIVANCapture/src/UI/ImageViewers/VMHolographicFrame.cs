@@ -1,4 +1,5 @@
 using System;
+using RENRIVAN.Common;
 
 namespace RENRIVAN.Capture.UI.ImageViewers
 {
@@ -8,7 +9,7 @@ namespace RENRIVAN.Capture.UI.ImageViewers
     /// </summary>
     public class VMHolographicFrame
     {
-        public ImageDataWrapImage Image { get; set; }
+        public IImageSource Image { get; set; }
 
         public DateTime Timestamp { get; set; }
 

@@ -1,4 +1,5 @@
 using System;
+using RENRIVAN.Common;
 using RENRIVAN.UIBase;
 
 namespace RENRIVAN.Capture.UI.ImageViewers
@@ -30,7 +31,7 @@ namespace RENRIVAN.Capture.UI.ImageViewers
             }
         }
 
-        public ImageDataWrapImage Image
+        public IImageSource Image
         {
             get { return mFrame?.Image; }
         }
