@@ -32,5 +32,29 @@ namespace MahApps.Metro.Controls
             get { return (bool)GetValue(IsWindowDraggableProperty); }
             set { SetValue(IsWindowDraggableProperty, value); }
         }
+
+        /// <summary>
+        /// True hides the title bar and its buttons, as ShowTitleBar false does.
+        /// </summary>
+        public static readonly DependencyProperty UseNoneWindowStyleProperty
+            = DependencyProperty.Register(nameof(UseNoneWindowStyle), typeof(bool), typeof(MetroWindow),
+                new PropertyMetadata(false, (d, e) => ((MetroWindow)d).ShowTitleBar = !(bool)e.NewValue));
+        public bool UseNoneWindowStyle
+        {
+            get { return (bool)GetValue(UseNoneWindowStyleProperty); }
+            set { SetValue(UseNoneWindowStyleProperty, value); }
+        }
+
+        /// <summary>
+        /// Kept for the XAML that sets it; the stand-in shows windows without transitions.
+        /// </summary>
+        public static readonly DependencyProperty WindowTransitionsEnabledProperty
+            = DependencyProperty.Register(nameof(WindowTransitionsEnabled), typeof(bool), typeof(MetroWindow),
+                new PropertyMetadata(true));
+        public bool WindowTransitionsEnabled
+        {
+            get { return (bool)GetValue(WindowTransitionsEnabledProperty); }
+            set { SetValue(WindowTransitionsEnabledProperty, value); }
+        }
     }
 }

@@ -69,7 +69,7 @@ namespace RENRIVAN.HstudioNG.Main
 
       // Only flags the change. Databases are added or removed from tracking on the next Refresh,
       // not here.
-      mDatabases.Databases.CollectionChanged += (s, e) => { NeedRefresh = true; };
+      databases.Databases.CollectionChanged += (s, e) => { NeedRefresh = true; };
     }
 
     public List<Experiment> Refresh(CancellationToken cancel)

@@ -9,16 +9,13 @@ using System.Threading.Tasks;
 using RENRIVAN.Common;
 using RENRIVAN.HAL;
 using RENRIVAN.HAL.M4;
-using RENRIVAN.HAL.M4.Data;
-using RENRIVAN.HAL.M4.M4;
+using static RENRIVAN.HAL.M4.M4;
 using RENRIVAN.HstudioNG.Models.Instrument;
+using RENRIVAN.Capture.Instrument;
 using System.IO;
-using RENRIVAN.HstudioNG.Models.Reconstruction;
+using RENRIVAN.Capture.Reconstruction;
 using RENRIVAN.HstudioNG.Services;
 
-using RENRIVAN.HAL.DC;
-using RENRIVAN.HstudioNG.Models.Instrument_Control;
-using System.Reactive.Windows.Threading;
 
 namespace RENRIVAN.HstudioNG.Main
 {
@@ -231,6 +228,30 @@ namespace RENRIVAN.HstudioNG.Main
             }
 
             return res;
+        }
+
+        /// <summary>
+        /// Copies the emulator's settings files from the installation, then its images. An existing
+        /// target file is never overwritten.
+        /// </summary>
+        private void CopyEmulationFiles(M4DeviceInfo deviceInfo)
+        {
+            var sourceSettingsDir = Path.Combine(App.Paths.InstallEmulator, "Settings", "NG");
+            var targetSettingsDir = Path.Combine(deviceInfo.StorageDirectory, "NG");
+
+            if (Directory.Exists(sourceSettingsDir))
+            {
+                Directory.CreateDirectory(targetSettingsDir);
+                foreach (var fileName in new[] { M4SettingsFiles.CameraFileName, M4SettingsFiles.StageFileName, M4SettingsFiles.StageToBodyFileName, M4SettingsFiles.FluorescenceFileName })
+                {
+                    if (File.Exists(Path.Combine(sourceSettingsDir, fileName)) && !File.Exists(Path.Combine(targetSettingsDir, fileName)))
+                    {
+                        File.Copy(Path.Combine(sourceSettingsDir, fileName), Path.Combine(targetSettingsDir, fileName));
+                    }
+                }
+            }
+
+            CopyEmulationImages(deviceInfo);
         }
 
         private void CopyEmulationImages(M4DeviceInfo deviceInfo)

@@ -1,6 +1,5 @@
 using com.softwarekey.Client.Licensing;
 using RENRIVAN.Common;
-using com.softwarekey.Client.Utils;
 using RENRIVAN.HstudioNG.Models.Applications;
 using RENRIVAN.HstudioNG.Models.Licensing;
 using RENRIVAN.HstudioNG.Services;
@@ -560,13 +559,13 @@ namespace RENRIVAN.HstudioNG.Main
                     break;
 
                 case LicenseStatuses.Expired:
-                    // After expiry, apps the licence did cover become NotLicensed, and the rest
-                    // become Unlicensed.
-                    mAppRegistry.Applications.ForEach(a => a.LicenseStatus = mLicensedApps.Contains(a) ? AppLicenceStatus.NotLicensed : AppLicenceStatus.Unlicensed);
+                    // After expiry, apps the licence did cover become LicenceExpired, and the rest
+                    // become NotLicensed.
+                    mAppRegistry.Applications.ForEach(a => a.LicenseStatus = mLicensedApps.Contains(a) ? AppLicenceStatus.LicenceExpired : AppLicenceStatus.NotLicensed);
                     break;
 
                 case LicenseStatuses.Activated:
-                    mAppRegistry.Applications.ForEach(a => a.LicenseStatus = mLicensedApps.Contains(a) ? AppLicenceStatus.Licensed : AppLicenceStatus.Unlicensed);
+                    mAppRegistry.Applications.ForEach(a => a.LicenseStatus = mLicensedApps.Contains(a) ? AppLicenceStatus.Licensed : AppLicenceStatus.NotLicensed);
                     break;
             }
             if (LicenseStatus == LicenseStatuses.Activated) {

@@ -7,6 +7,7 @@ namespace RENRIVAN.HstudioNG.Main {
 	using RENRIVAN.Common.Log;
 	using RENRIVAN.HstudioNG.Models;
 	using RENRIVAN.HstudioNG.Models.Instrument;
+	using RENRIVAN.Capture.Instrument;
 	using RENRIVAN.HstudioNG.Utilities;
 
 	//

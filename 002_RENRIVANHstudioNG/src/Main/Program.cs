@@ -7,8 +7,7 @@ using RENRIVAN.HstudioNG.Services;
 using RENRIVAN.Common;
 using RENRIVAN.HAL;
 using RENRIVAN.HAL.M4;
-using RENRIVAN.HAL.M4.M4;
-using RENRIVAN.HAL.M4.Data;
+using static RENRIVAN.HAL.M4.M4;
 using System.Reactive.Linq;
 using System.Reflection;
 

@@ -11,7 +11,8 @@ namespace RENRIVAN.HstudioNG.Services {
 	using RENRIVAN.HstudioNG.Models.ExperimentRuntime;
 	using RENRIVAN.HstudioNG.Models.Experiments;
 	using RENRIVAN.HstudioNG.Models.Instrument;
-	using RENRIVAN.HstudioNG.Models.Reconstruction;
+	using RENRIVAN.Capture.Instrument;
+	using RENRIVAN.Capture.Reconstruction;
 	using RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement;
 
 	/// <summary>

@@ -1,6 +1,7 @@
 namespace RENRIVAN.HstudioNG.Services {
 	using RENRIVAN.HstudioNG.Models.Instrument;
-	using RENRIVAN.HstudioNG.Models.StoredSettings.Settings;
+	using RENRIVAN.Capture.Instrument;
+	using static RENRIVAN.HstudioNG.Models.StoredSettings.Settings;
 
 	public interface IStoredSettings {
 		General General { get; }

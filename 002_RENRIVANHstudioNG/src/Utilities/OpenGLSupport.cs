@@ -1,5 +1,6 @@
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
+using RENRIVAN.HstudioNG.UI.Functions.Hstudio;
 using System;
 
 namespace RENRIVAN.HstudioNG.Utilities

@@ -1,10 +1,9 @@
-using RENRIVAN.HstudioNG.Util;
 using System;
 using System.Collections.Generic;
 using System.Xml;
 using RENRIVAN.Common;
 using RENRIVAN.Common.Xml;
-using RENRIVAN.ImageDatabase.ImageDB;
+using static RENRIVAN.ImageDatabase.ImageDB;
 
 namespace RENRIVAN.HstudioNG.Models.Analysis
 {

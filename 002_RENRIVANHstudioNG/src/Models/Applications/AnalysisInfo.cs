@@ -5,14 +5,9 @@ using OpenTK.Graphics.OpenGL;
 using System.Windows;
 using System.Windows.Controls;
 
-using RENRIVAN.Analysis;
 using RENRIVAN.Common;
-using RENRIVAN.Graphics;
-using RENRIVAN.Graphics.UI;
 using RENRIVAN.HstudioNG.Models.Analysis;
 
-using RENRIVAN.Patterns;
-using RENRIVAN.Patterns.UI;
 using RENRIVAN.ImageDatabase;
 
 using RENRIVAN.HstudioNG.Models.Applications.Info;

@@ -9,7 +9,7 @@ using System.Reactive.Linq;
 using RENRIVAN.HstudioNG.Models.Analysis;
 using RENRIVAN.HstudioNG.Models.ExperimentRuntime;
 using RENRIVAN.HstudioNG.Models.Instrument;
-using RENRIVAN.HstudioNG.Models.Report;
+using RENRIVAN.Capture.Instrument;
 using RENRIVAN.HstudioNG.Services;
 using RENRIVAN.HstudioNG.Models.Legacy;
 using RENRIVAN.ImageDatabase;
@@ -36,7 +36,7 @@ namespace RENRIVAN.HstudioNG.Models.Assay
         /// Read back from the experiment after the constructor assigns it, so both always hold the
         /// same assay type.
         /// </summary>
-        private AssayType mAssayType = null;
+        private AssayType mAssayType = AssayType.Unknown;
         private Experiments.Experiment mExperiment = null;
         private IAnalysisStore mAnalysisStore = null;
         private IAnalysisFactory mAnalysisFactory = null;

@@ -1,6 +1,8 @@
 using RENRIVAN.Common;
 using RENRIVAN.HAL;
 using RENRIVAN.HstudioNG.Models.Vessel;
+using RENRIVAN.Capture.Instrument;
+using RENRIVAN.Capture.Vessel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

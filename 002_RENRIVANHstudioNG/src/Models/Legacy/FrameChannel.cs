@@ -21,7 +21,12 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
 
         public Channels ChannelType => mDBChannel.ChannelType;
 
-        public ChannelOptions ChannelOption => mDBChannel.ChannelOption;
+        /// <summary>
+        /// The database stores one option for single and panorama holograms and none for the other
+        /// channels; frames look a single hologram up as Single and the other channels as Normal.
+        /// </summary>
+        public ChannelOptions ChannelOption => ChannelType != Channels.Holographic ? ChannelOptions.Normal
+            : mDBChannel.IsPanorama ? mDBChannel.ChannelOption : ChannelOptions.Single;
 
         public short LensMagnification => mDBChannel.LensMagnification;
 

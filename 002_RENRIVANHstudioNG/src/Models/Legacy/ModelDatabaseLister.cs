@@ -1,9 +1,5 @@
 using RENRIVAN.Common;
-using RENRIVAN.Graphics;
-using RENRIVAN.Graphics.Input;
 using RENRIVAN.ImageDatabase;
-using RENRIVAN.IO;
-using RENRIVAN.IO.Devices;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -792,7 +788,7 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
 
                         // copy all data to target storage
                         FileUtils.CopyFilesAndFolders(srcAnaStaStorage.Path, targetAnaStaStorage.Path, null, cancel,
-                                                        pg.ObserveAmount(5).NewIntProgress());
+                                                        pg.ObserveAmount(5).NewTokenProgress());
 
 
                         // update the description
@@ -1419,7 +1415,7 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
             {
                 if (!mImageDB.IsOnline) return Errors.Unspecified;
 
-                return mImageDB.CheckNewProjectName(name);
+                return (Errors)mImageDB.CheckNewProjectName(name);
             }
         }
 
@@ -1606,7 +1602,7 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
             {
                 if (!mImageDB.IsOnline) return Errors.Unspecified;
 
-                return mImageDB.CheckNewGroupName(name, projectID);
+                return (Errors)mImageDB.CheckNewGroupName(name, projectID);
             }
         }
 
@@ -2243,6 +2239,7 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
         public enum Errors
         {
             Success = 0,
+            None = Success,
 
             NotFound = 1,
             NameExists = 2,

@@ -1,4 +1,5 @@
 using RENRIVAN.Common;
+using RENRIVAN.Capture.Vessel;
 using RENRIVAN.WPFElements;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,5 @@
 using RENRIVAN.Common;
+using RENRIVAN.Capture.Vessel;
 using RENRIVAN.Common.Xml;
 using RENRIVAN.HstudioNG.Main;
 using System;

@@ -46,7 +46,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework
 					p => !mExperiment.IsOngoing && !mExperiment.IsUnhandledExperimentType,
 					"Rename",
 					Icons.Icon(PackIconMaterialKind.Pencil),
-					toolTip: "Rename the experiment");
+					tooltip: "Rename the experiment");
 			}
 		}
 
@@ -79,7 +79,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework
 					p => !mExperiment.IsOngoing && !mExperiment.IsUnhandledExperimentType,
 					"Refresh storage size",
 					Icons.Icon(PackIconMaterialKind.Calculator),
-					toolTip: "Updates the storage size calculation for the experiment");
+					tooltip: "Updates the storage size calculation for the experiment");
 			}
 		}
 
@@ -95,7 +95,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework
 					p => !mExperiment.IsOngoing && !mExperiment.IsUnhandledExperimentType,
 					"Reduce size",
 					Icons.Icon(PackIconFontAwesomeKind.ArrowCircleDownSolid),
-					toolTip: "Attempts to rewrite images to new format");
+					tooltip: "Attempts to rewrite images to new format");
 			}
 		}
 
@@ -111,7 +111,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework
 					p => !mExperiment.IsOngoing && !mExperiment.IsUnhandledExperimentType,
 					"Copy",
 					Icons.Icon(PackIconMaterialKind.ContentDuplicate),
-					toolTip: "Create a copy of the experiment along with its results in the same database");
+					tooltip: "Create a copy of the experiment along with its results in the same database");
 			}
 		}
 
@@ -127,7 +127,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework
 					p => !mExperiment.IsOngoing && !mExperiment.IsUnhandledExperimentType,
 					"Export",
 					Icons.Icon(PackIconMaterialKind.Export),
-					toolTip: "Export the experiment along with its results so that it can be analyzed on another computer");
+					tooltip: "Export the experiment along with its results so that it can be analyzed on another computer");
 			}
 		}
 

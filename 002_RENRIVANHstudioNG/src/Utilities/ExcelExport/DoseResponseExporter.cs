@@ -369,7 +369,7 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
                 var polynomChart = ExcelExport.GetDoseResponseLineChart(sheet, polynomTitle, polynomXTitle, polynomYTitle, 340,340,dstemp);
 
                 // Add the series
-                var polynomSeries = polynomChart.Series.Add(ExcelCellBase.GetAddress(tempRow, colFirstData, tempRow, colLastData), ExcelCellBase.GetAddress(row - 1, colFirstData, row - 1, colLastData));
+                var polynomSeries = (ExcelLineChartSerie)polynomChart.Series.Add(ExcelCellBase.GetAddress(tempRow, colFirstData, tempRow, colLastData), ExcelCellBase.GetAddress(row - 1, colFirstData, row - 1, colLastData));
                 polynomSeries.Border.Width = 2;
                 polynomSeries.Border.Fill.Style = eFillStyle.SolidFill;
 
@@ -460,9 +460,9 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
 
                 // The control series reads the block's first column. Its categories are the time
                 // labels in column A over the same rows.
-                var seriesLine = polynomChart.Series.Add(ExcelCellBase.GetAddress(row, colFirstData, row + mAnalysisTimepoints.Count - 1, colFirstData), ExcelCellBase.GetAddress(row, 1, row + mAnalysisTimepoints.Count - 1, 1));
+                var seriesLine = (ExcelLineChartSerie)polynomChart.Series.Add(ExcelCellBase.GetAddress(row, colFirstData, row + mAnalysisTimepoints.Count - 1, colFirstData), ExcelCellBase.GetAddress(row, 1, row + mAnalysisTimepoints.Count - 1, 1));
                 seriesLine.Border.Width = 2;
-                seriesLine.Marker.Style = eMarkerStyle.Circle;
+                seriesLine.Marker = eMarkerStyle.Circle;
                 seriesLine.Border.Fill.Style = eFillStyle.SolidFill;
                 // Colors
                 ExcelExport.ColorSeries(seriesLine, dsCondition.Control.Color);
@@ -485,7 +485,7 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
                     // Set colors
                     ExcelExport.FillCell(sheet, row - 1, currColDoseValue, dose.Color);
 
-                    var colorSeries = polynomChart.Series.Add(ExcelCellBase.GetAddress(row, currColDoseValue, row + mAnalysisTimepoints.Count - 1, currColDoseValue), ExcelCellBase.GetAddress(row + mAnalysisTimepoints.Count - 1, 1, row + mAnalysisTimepoints.Count - 1, 1));
+                    var colorSeries = (ExcelLineChartSerie)polynomChart.Series.Add(ExcelCellBase.GetAddress(row, currColDoseValue, row + mAnalysisTimepoints.Count - 1, currColDoseValue), ExcelCellBase.GetAddress(row + mAnalysisTimepoints.Count - 1, 1, row + mAnalysisTimepoints.Count - 1, 1));
                     colorSeries.Border.Width = 2;
 
                     // Colors
@@ -710,7 +710,7 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
                         // distinguishable.
                         ExcelExport.FillCell(sheet, tempRow, tempColWell2, tempRow + mAnalysisTimepoints.Count - 1, tempColWell2, tempColWell2 % 2 == 0 ? Color.WhiteSmoke : Color.Transparent);
 
-                        var colorLine = timepointChart.Series.Add(ExcelCellBase.GetAddress(tempRow, tempColWell2, tempRow + mAnalysisTimepoints.Count - 1, tempColWell2), ExcelCellBase.GetAddress(tempRow, 1, tempRow + mAnalysisTimepoints.Count - 1, 1));
+                        var colorLine = (ExcelLineChartSerie)timepointChart.Series.Add(ExcelCellBase.GetAddress(tempRow, tempColWell2, tempRow + mAnalysisTimepoints.Count - 1, tempColWell2), ExcelCellBase.GetAddress(tempRow, 1, tempRow + mAnalysisTimepoints.Count - 1, 1));
                         colorLine.Border.Width = 2;
 
                         // Color series
@@ -719,7 +719,7 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
                         colorLine.HeaderAddress = sheet.Cells[tempRow - 1, tempColWell2];
 
                         // Marker and line style
-                        colorLine.Marker.Style = eMarkerStyle.Circle;
+                        colorLine.Marker = eMarkerStyle.Circle;
                         colorLine.Border.Fill.Style = eFillStyle.SolidFill;
 
                         tempColWell2 += 1;

@@ -3,7 +3,7 @@ using OfficeOpenXml.Drawing.Chart;
 using OfficeOpenXml.Style;
 using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.Models.Analysis;
-using RENRIVAN.HstudioNG.Models.Vessel.VesselConfiguration;
+using static RENRIVAN.Capture.Vessel.VesselConfiguration;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,9 +25,6 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
 
         public static OfficeOpenXml.ExcelPackage GetExcelPackage()
         {
-            // EPPlus needs a license context before a package is created. The setting is static,
-            // so it applies to every package made in the process.
-            OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.NonCommercial;
             return new OfficeOpenXml.ExcelPackage();
         }
 
@@ -549,34 +546,43 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
         public static void ColorSeries(ExcelLineChartSerie series, System.Windows.Media.Color color)
         {
             var seriesColor = System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
-            series.Marker.Style = eMarkerStyle.Circle;
-            series.Marker.Fill.Color = seriesColor;
+            series.Marker = eMarkerStyle.Circle;
+            series.MarkerLineColor = seriesColor;
             // Series with more than 50 points get smaller markers so dense lines stay readable.
-            series.Marker.Size = series.NumberOfItems > 50 ? 3 : 5;
+            series.MarkerSize = NumberOfItems(series) > 50 ? 3 : 5;
             // only for the border
-            series.Border.Fill.Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
+            series.Border.Fill.Style = eFillStyle.SolidFill;
             series.Border.Fill.Color = seriesColor;
+        }
+
+        /// <summary>
+        /// The number of values of the series: the cells of its address.
+        /// </summary>
+        private static int NumberOfItems(ExcelChartSerie series)
+        {
+            var address = new ExcelAddressBase(series.Series);
+            return address.Rows * address.Columns;
         }
 
         public static void ColorSeries(ExcelBarChartSerie series, System.Windows.Media.Color color)
         {
             var seriesColor = System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
 
-            series.Border.Fill.Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
+            series.Border.Fill.Style = eFillStyle.SolidFill;
             // Bars always get a black outline whatever the series colour.
             series.Border.Fill.Color = System.Drawing.Color.Black;
-            (series.Fill).Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
+            (series.Fill).Style = eFillStyle.SolidFill;
             (series.Fill).Color = seriesColor;
         }
 
         public static void ColorSeries(ExcelScatterChartSerie series, System.Windows.Media.Color color)
         {
             var seriesColor = System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
-            series.Marker.Style = eMarkerStyle.Circle;
-            series.Marker.Fill.Color = seriesColor;
-            series.Marker.Size = series.NumberOfItems > 50 ? 3 : 5;
+            series.Marker = eMarkerStyle.Circle;
+            series.MarkerColor = seriesColor;
+            series.MarkerSize = NumberOfItems(series) > 50 ? 3 : 5;
             // only for the border
-            series.Border.Fill.Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
+            series.Border.Fill.Style = eFillStyle.SolidFill;
             series.Border.Fill.Color = seriesColor;
         }
 

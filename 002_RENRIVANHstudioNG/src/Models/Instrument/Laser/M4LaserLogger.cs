@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using RENRIVAN.Common;
 using RENRIVAN.HAL;
 using RENRIVAN.HAL.M4Laser;
+using RENRIVAN.Capture.Instrument;
+using RENRIVAN.Capture.Instrument.Laser;
 using RENRIVAN.UIBase;
 
 

@@ -356,7 +356,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Controls
 
             foreach (PaletteItem paletteItem in mPaletteItemList)
             {
-                mColorPins.Add(new VMColorPin(drawingCanvasObjects, mPaletteItemList, mPaletteItemList.IndexOf(paletteItem), PalettePosToRangePos(paletteItem.Position))
+                mColorPins.Add(new VMColorPin(drawingCanvasObjects, mPaletteItemList, mPaletteItemList.IndexOf(paletteItem), PalettePosToRangePos((byte)paletteItem.Position))
                 {
                     RangeLimitLow = ColorRangeLimitLow,
                     RangeLimitHigh = ColorRangeLimitHigh

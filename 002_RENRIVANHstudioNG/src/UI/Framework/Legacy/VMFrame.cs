@@ -127,8 +127,9 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy
 
 		private void mModel_FrameChanged(ModelFrame frame, ModelFrame.FrameChange change, object arg)
 		{
-			// Only Modified refreshes the bindings. Other change kinds are ignored here.
-			if (change == ModelFrame.FrameChange.Modified)
+			// Only BasicData (comment, mark, date) refreshes the bindings. Other change kinds are
+			// ignored here.
+			if (change == ModelFrame.FrameChange.BasicData)
 				NotifyAllPropertiesChanged();
 		}
 

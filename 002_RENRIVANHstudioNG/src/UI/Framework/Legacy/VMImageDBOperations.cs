@@ -182,7 +182,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy
 				return;
 			}
 
-			Job job = new Job("Deleting", indeterminate: true);
+			Job job = new Job("Deleting");
 			try
 			{
 				IsBusy = true;

@@ -4,7 +4,6 @@ using OpenTK.Graphics.OpenGL;
 using RENRIVAN.Common;
 using RENRIVAN.ImageApplications.Utils;
 using RENRIVAN.ImageProcessing.OpenGL;
-using RENRIVAN.UIBase.Base;
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;

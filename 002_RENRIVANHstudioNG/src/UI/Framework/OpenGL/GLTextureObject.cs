@@ -2,7 +2,6 @@ using OpenTK;
 using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL;
 using RENRIVAN.ImageApplications.Utils;
-using RENRIVAN.UIBase.Base;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Media;

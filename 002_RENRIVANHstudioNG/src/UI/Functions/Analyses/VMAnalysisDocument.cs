@@ -156,7 +156,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Analyses
         /// <param name="cancel"></param>
         /// <param name="progress"></param>
         /// <returns></returns>
-        public async Task LoadAsync(CancellationToken cancel, IProgress<ProgressToken> progress)
+        public async Task LoadAsync(CancellationToken cancel, IProgress<ProgressToken> progress = null)
         {
             // A second call does nothing, even while the first is still loading, because the
             // handle is set before the first await.

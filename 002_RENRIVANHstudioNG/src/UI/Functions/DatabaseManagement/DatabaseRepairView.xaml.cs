@@ -2,7 +2,6 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.Models.Experiments;
-using RENRIVAN.HstudioNG.UI.Common.Wizards;
 using System.Windows;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement

@@ -1,18 +1,13 @@
 using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.UI.Framework;
 using RENRIVAN.HstudioNG.UI.Framework.Legacy;
-using RENRIVAN.HstudioNG.UI.Framework.Metro;
 using RENRIVAN.WPFElements;
 using MahApps.Metro.Controls;
 using System.Windows;
 using System.Windows.Controls;
-using RENRIVAN.HstudioNG.UI.Functions.Utilities.HardwareConfigurationManager;
 using RENRIVAN.HstudioNG.Models.Experiments;
-using RENRIVAN.HstudioNG.Models.Drumschlager;
 using RENRIVAN.UIBase;
 using RENRIVAN.UIBase.Metro;
-using RENRIVAN.HstudioNG.Models.Humantome;
-using RENRIVAN.HstudioNG.Models.Hills;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
 {

@@ -111,7 +111,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
             
             // Subscribed only after the first fill. Later additions select the first new entry,
             // and Dispose removes this handler.
-            mDatabaseService.Databases.CollectionChanged += HandleDatabasesListChanged;
+            ((INotifyCollectionChanged)mDatabaseService.Databases).CollectionChanged += HandleDatabasesListChanged;
         }
 
         #endregion
@@ -120,7 +120,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
 
         public void Dispose()
         {
-            mDatabaseService.Databases.CollectionChanged -= HandleDatabasesListChanged;
+            ((INotifyCollectionChanged)mDatabaseService.Databases).CollectionChanged -= HandleDatabasesListChanged;
             foreach (var db in Browser.Databases)
             {
                 db.Close();

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.Main;
 using RENRIVAN.HstudioNG.Models.Legacy;
+using RENRIVAN.HstudioNG.UI.Framework.Legacy;
 using RENRIVAN.ImageDatabase;
 using RENRIVAN.UIBase;
 using RENRIVAN.WPFElements;

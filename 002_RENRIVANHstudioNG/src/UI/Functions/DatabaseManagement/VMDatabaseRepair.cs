@@ -1,6 +1,5 @@
 using RENRIVAN.HstudioNG.UI.Framework;
 using RENRIVAN.HstudioNG.UI.Framework.Legacy;
-using RENRIVAN.HstudioNG.UI.Functions.Utilities.FilePickerWindowCommands;
 using RENRIVAN.UIBase;
 using RENRIVAN.WPFElements;
 using System;

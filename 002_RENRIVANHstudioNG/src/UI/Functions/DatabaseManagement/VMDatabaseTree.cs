@@ -6,6 +6,7 @@ using RENRIVAN.HstudioNG.UI.Framework;
 using RENRIVAN.HstudioNG.UI.Framework.Legacy;
 using RENRIVAN.UIBase;
 using RENRIVAN.UIBase.Metro;
+using Metro = RENRIVAN.UIBase.Metro;
 using RENRIVAN.WPFElements;
 using System;
 using System.Collections.ObjectModel;
@@ -411,7 +412,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
                 }
             }
 
-            var job = new Job(isCopy ? "Copying" : "Moving", canCancel: true);
+            var job = new Job(isCopy ? "Copying" : "Moving", cancellable: true);
             try
             {
                 IsBusy = true;

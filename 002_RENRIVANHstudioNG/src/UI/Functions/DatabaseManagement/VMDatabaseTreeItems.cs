@@ -10,6 +10,7 @@ using RENRIVAN.HstudioNG.UI.Framework.Legacy;
 using RENRIVAN.HstudioNG.UI.Framework;
 using System.Windows.Data;
 using RENRIVAN.ImageDatabase;
+using static RENRIVAN.HstudioNG.UI.Functions.Hstudio.VMRegularWorkspace;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
 {

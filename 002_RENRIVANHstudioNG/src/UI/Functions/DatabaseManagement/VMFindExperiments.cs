@@ -130,7 +130,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
         /// </summary>
         private async Task ImportAsync()
         {
-            var job = new Job("Importing", canCancel: true);
+            var job = new Job("Importing", cancellable: true);
             mUIServices.JobDialogs.DialogFor(job, this).Show();
             try
             {
@@ -147,7 +147,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
                     MessageIcon.Error,
                     this);
             }
-            finally { CloseView(dialogResult: false); }
+            finally { CloseView(false); }
         }
         private void DoImport(CancellationToken cancel)
         {

@@ -65,7 +65,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView
             AnalysesView.SortDescriptions.Add(new SortDescription("Document.CreateTime", ListSortDirection.Descending));
             // Unsubscribed in Dispose. Without that, the source list keeps this page reachable and
             // keeps calling it.
-            ExperimentView.AnalysesList.Analyses.CollectionChanged += HandleAnalysesListChanged;
+            ((System.Collections.Specialized.INotifyCollectionChanged)ExperimentView.AnalysesList.Analyses).CollectionChanged += HandleAnalysesListChanged;
             // The analyses list can be empty, so the page must allow having no selected child.
             Page.MustHaveSelectedChild = false;
             // Builds hosts for analyses already present, since only later changes raise events.
@@ -74,7 +74,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView
 
         public void Dispose()
         {
-            ExperimentView.AnalysesList.Analyses.CollectionChanged -= HandleAnalysesListChanged;
+            ((System.Collections.Specialized.INotifyCollectionChanged)ExperimentView.AnalysesList.Analyses).CollectionChanged -= HandleAnalysesListChanged;
         }
 
         /// <summary>

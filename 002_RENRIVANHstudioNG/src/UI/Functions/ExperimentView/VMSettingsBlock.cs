@@ -8,6 +8,7 @@ using RENRIVAN.HstudioNG.Main;
 using RENRIVAN.HstudioNG.UI.Framework;
 using RENRIVAN.UIBase;
 using RENRIVAN.WPFElements;
+using Metro = RENRIVAN.UIBase.Metro;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView {
 	/// <summary>
@@ -88,7 +89,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView {
 				if (OnCancel()) {
 					if (HasChanges()) {
 						this.ActivateView();
-						if (mUIServices.MessageBoxes.Show("Cancel edit", "OK to discard changes?", options: MessageOptions.YesNo, defaultButton: MessageResult.No) != MessageResult.Yes) {
+						if (mUIServices.MessageBoxes.Show("Cancel edit", "OK to discard changes?", options: MessageOptions.YesNo, defaultResult: MessageResult.No) != MessageResult.Yes) {
 							return;
 						}
 					}
@@ -116,7 +117,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView {
 		protected override bool OnViewClosingInternal() {
 			if (IsEditing && HasChanges()) {
 				this.ActivateView();
-				if (mUIServices.MessageBoxes.Show("Close", "You are editing the experiment setup. OK to close and discard changes?", options: MessageOptions.YesNo, defaultButton: MessageResult.No) != MessageResult.Yes) {
+				if (mUIServices.MessageBoxes.Show("Close", "You are editing the experiment setup. OK to close and discard changes?", options: MessageOptions.YesNo, defaultResult: MessageResult.No) != MessageResult.Yes) {
 					return true;
 				}
 			}

@@ -1,6 +1,4 @@
-using RENRIVAN.HstudioNG.Commands;
 using RENRIVAN.HstudioNG.UI.Functions.Analyses;
-using RENRIVAN.HstudioNG.UI.Functions.Common;
 using RENRIVAN.UIBase;
 using RENRIVAN.UIBase.Metro;
 using RENRIVAN.WPFElements;

@@ -1,6 +1,5 @@
-using RENRIVAN.HstudioNG.Commands;
+using RENRIVAN.HstudioNG.UI.Framework;
 using RENRIVAN.HstudioNG.UI.Functions.Analyses;
-using RENRIVAN.HstudioNG.UI.Functions.Common;
 using RENRIVAN.HstudioNG.UI.Functions.Experiments;
 using RENRIVAN.UIBase;
 using RENRIVAN.UIBase.Metro;
@@ -117,7 +116,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView
 
         private void HandleExperimentPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{
-			if (e.PropertyName != nameof(VMExperimentOverview.TreatmentList)) return;
+			if (e.PropertyName != nameof(VMExperiment.TreatmentList)) return;
 
 			CreateTreatmentSetup();
 		}

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 
 using RENRIVAN.Common;
-using RENRIVAN.Common.CommonUtils;
+using static RENRIVAN.Common.CommonUtils;
 using RENRIVAN.HstudioNG.Main;
 using RENRIVAN.HstudioNG.Models.Experiments;
 using RENRIVAN.HstudioNG.UI.Framework;
@@ -91,12 +91,12 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView {
 					"You are about to remove " + mAllFramePositions.Count(c => c.IsSelected).ToString() + " positions(s) from the experiment. This will delete all images captured at those positions. " +
 						(removedAssays > 0 ? "Also, " + removedAssays.ToString() + " assay result(s) will be deleted, with any saved image analysis settings." : "") +
 					Environment.NewLine + Environment.NewLine + "This operation cannot be undone. OK to proceed?",
-					options: MessageOptions.YesNo, defaultButton: MessageResult.No, icon: MessageIcon.Stop, source: this) != MessageResult.Yes) {
+					options: MessageOptions.YesNo, defaultResult: MessageResult.No, icon: MessageIcon.Stop, owner: this) != MessageResult.Yes) {
 					return false;
 				}
 				// This is a second confirmation. Declining either prompt returns false, which
 				// keeps the block in edit mode.
-				if (mUIServices.MessageBoxes.Show("Remove positions", "The experiment will now close during the operation. Once finished it will be opened again.", icon: MessageIcon.Information, options: MessageOptions.YesNo, defaultButton: MessageResult.Yes) != MessageResult.Yes) {
+				if (mUIServices.MessageBoxes.Show("Remove positions", "The experiment will now close during the operation. Once finished it will be opened again.", icon: MessageIcon.Information, options: MessageOptions.YesNo, defaultResult: MessageResult.Yes) != MessageResult.Yes) {
 					return false;
 				}
 			}

@@ -1,4 +1,3 @@
-using RENRIVAN.HstudioNG.Commands;
 using RENRIVAN.HstudioNG.Models.Analysis;
 using RENRIVAN.HstudioNG.Models.Experiments;
 using RENRIVAN.HstudioNG.UI.Functions.Analyses;

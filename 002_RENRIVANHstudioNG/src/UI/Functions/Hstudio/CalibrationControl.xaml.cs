@@ -1,8 +1,6 @@
-using RENRIVAN.ImageApplications.HStudio;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using UtilCore;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

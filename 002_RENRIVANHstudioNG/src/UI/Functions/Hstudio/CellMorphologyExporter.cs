@@ -4,7 +4,6 @@ using OfficeOpenXml.Drawing.Chart.ChartEx;
 using OfficeOpenXml.Style;
 using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.Models.RiskAnalysis;
 using RENRIVAN.HstudioNG.Utilities.ExcelExport;
 using System;
 using System.Collections.Generic;

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using RENRIVAN.Common;
-using RENRIVAN.Graphics;
 using RENRIVAN.HstudioNG.Models.Legacy;
 using System.Reflection;
 using RENRIVAN.HstudioNG.Models;
-using RENRIVAN.HstudioNG.Models.Segmentation;
-using RENRIVAN.Tracking;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

@@ -1,14 +1,13 @@
 using System;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.Models.Legacy.ModelHelpers;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {
     /// <summary>
-    /// A correction marking a cell as dying. Only Clone and the XML output are overridden here;
-    /// everything else comes from TrackCorrection.
+    /// A correction marking a cell as dying: its track ends there, as with Disappear. Only Clone
+    /// and the XML output are overridden here; everything else comes from Disappear.
     /// </summary>
-    public class Die : TrackCorrection
+    public class Die : Disappear
     {
         public Die(ModelFrame frame, ModelCell cell, DateTime dateTime) : base(frame, cell, dateTime)
         {

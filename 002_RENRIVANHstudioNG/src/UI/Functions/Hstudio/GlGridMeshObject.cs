@@ -8,6 +8,7 @@ using RENRIVAN.Common;
 using RENRIVAN.ImageProcessing.OpenGL;
 using RENRIVAN.HstudioNG.Models.Legacy;
 using Point2i = RENRIVAN.ImageProcessing.OpenGL.Point2i;
+using static RENRIVAN.HstudioNG.UI.Functions.Hstudio.GlUtils;
 using System.Diagnostics;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio

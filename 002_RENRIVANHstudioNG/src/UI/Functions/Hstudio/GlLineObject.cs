@@ -79,7 +79,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         {
             // Fragments with alpha at or below 0.1 are discarded. The rest blend by their alpha.
             GL.Enable(EnableCap.Blend);
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
 
             GL.Enable(EnableCap.AlphaTest);
             GL.AlphaFunc(AlphaFunction.Greater, 0.1f);          // tweak alpha value cutoff.

@@ -4,6 +4,7 @@ using System.Windows.Media.Imaging;
 using OpenTK.Graphics.OpenGL;
 using RENRIVAN.ImageProcessing.OpenGL;
 using RENRIVAN.HstudioNG.Models.Legacy;
+using static RENRIVAN.HstudioNG.UI.Functions.Hstudio.GlUtils;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

@@ -164,7 +164,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         {
 
             GL.Enable(EnableCap.Blend);
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
             GL.Enable(EnableCap.AlphaTest);
             // Texels with alpha below 0.1 are discarded. Replace mode takes the texel colour and
             // ignores the current GL colour.

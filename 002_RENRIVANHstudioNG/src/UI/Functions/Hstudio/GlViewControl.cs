@@ -86,7 +86,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 			// limits clears, and Lequal lets later draws at equal depth pass.
 			MakeCurrent();
             BackgroundColor = new Color() { A = 255, R = 0, G = 0, B = 0 };
-            GL.Hint((HintTarget)(HintTargetArb.PerspectiveCorrectionHint), HintMode.Nicest);
+            GL.Hint(HintTarget.PerspectiveCorrectionHint, HintMode.Nicest);
 			GL.ShadeModel(ShadingModel.Smooth);
 			GL.PolygonMode(MaterialFace.FrontAndBack, PolygonMode.Fill);
 			GL.Enable(EnableCap.ScissorTest);
@@ -127,7 +127,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 			this.MakeCurrent();
 
 			//Background Color
-			GL.ClearColor(new Color4(BackgroundColor.R, BackgroundColor.G, BackgroundColor.B, BackgroundColor.A));
+			GL.ClearColor(new OpenTK.Graphics.Color4(BackgroundColor.R, BackgroundColor.G, BackgroundColor.B, BackgroundColor.A));
 			GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
 
 			//Set up perspective
@@ -138,7 +138,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
 			//This enables the alpha channel
 			GL.Enable(EnableCap.Blend);
-			GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+			GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
 
 			//3D scene
 			foreach (GlObject obj in glObjects.Where(o => o.Display))

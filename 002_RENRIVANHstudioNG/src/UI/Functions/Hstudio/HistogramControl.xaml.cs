@@ -384,7 +384,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     upperThumb.color = ToColor(mPaletteItems.Last());
                     for (int i = 1; i < mPaletteItems.Count - 1; i++)
                     {
-                        var thumbItem = new ColorThumbItem(new DrawingVisual(), new DrawingVisual(), mPaletteItems[i].Position, ToColor(mPaletteItems[i]));
+                        var thumbItem = new ColorThumbItem(new DrawingVisual(), new DrawingVisual(), (byte)mPaletteItems[i].Position, ToColor(mPaletteItems[i]));
                         thumbItem.paletteItemIndex = i;
                         histogramSurface.AddVisual(thumbItem.line);
                         colorBarSurface.AddVisual(thumbItem.visual);

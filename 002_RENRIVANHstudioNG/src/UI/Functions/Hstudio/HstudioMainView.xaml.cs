@@ -1,4 +1,3 @@
-using RENRIVAN.UIBase.Macros;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -33,13 +33,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
 	}
 
 	/// <summary>
-	/// NotDetermined is 0, the default before any user or automatic decision.
-	/// </summary>
-	public enum IntTrackedCellStatus {
-		NotDetermined, UserSet, UserUnset, AutoSet, AutoUnset
-	}
-
-	/// <summary>
 	/// Uses float, while System.Windows.Point uses double.
 	/// </summary>
 	public struct Point3D {
@@ -55,7 +48,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
 	}
 
 	public enum TrackedCellBeginning {
-		NORMAL, CUT_BEGINNING
+		NORMAL, CUT_BEGINNING, BEGINNING_AFTER_DIVISION
 	}
 
 	/// <summary>

@@ -92,7 +92,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         // interactive add. Only the frames it returns are inserted.
                         InsertOrMoveFrames(
                                 await (DataContext as VMImageExportMain).AddFramesInteractiveAsync(
-                                    frames.Where((f) => currentFrames.FirstOrDefault((g) => g.ID == f.ID) == null), index), index);
+                                    frames.Where((f) => currentFrames.FirstOrDefault((g) => g.ID == f.ID) == null)), index);
                     }
                     else if (args.Data.GetDataPresent("VMImageExportFrames"))
                     {

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using RENRIVAN.Common;
 using System.Drawing.Imaging;
 using System.Linq;
-using RENRIVAN.HstudioNG.UI.Includes;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

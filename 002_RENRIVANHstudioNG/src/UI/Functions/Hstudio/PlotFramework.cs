@@ -1,7 +1,5 @@
 using RENRIVAN.HstudioNG.Models.Legacy;
 using RENRIVAN.HstudioNG.UI.Framework.Legacy;
-using RENRIVAN.HstudioNG.UI.Functions.AppFramework;
-using RENRIVAN.HstudioNG.UI.Functions.Hstudio.Panels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +7,6 @@ using System.Windows;
 using System.Windows.Media;
 using RENRIVAN.Common;
 using System.Windows.Input;
-using RENRIVAN.HstudioNG.Models.Legacy.Operations;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

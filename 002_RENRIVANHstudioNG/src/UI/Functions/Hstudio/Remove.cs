@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.UI.Functions.Acapella;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

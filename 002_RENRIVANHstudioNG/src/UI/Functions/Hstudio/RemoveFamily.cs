@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.UI.Functions.Acapella;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {
@@ -38,6 +37,32 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 cellTrack = cellTracks.SingleOrDefault(t => t.Key == cellTrackIds.First()).Value;
             }
             return cellTrack;
+        }
+
+        /// <summary>
+        /// Deletes the whole family of the cell's track: its first ancestor and every track that
+        /// descends from it. A cell that is no longer tracked is skipped and counts as success.
+        /// </summary>
+        public override bool ExecutePostTracking(Dictionary<ModelCell, List<int>> modelCellTrackIds, Dictionary<int, CellTrack> cellTracks, bool trackingUpdated, List<TrackedCell> trackedCells)
+        {
+            var root = GetCellTrack(modelCellTrackIds, cellTracks, Frame, Cell);
+            if (root == null)
+            {
+                Console.WriteLine("Tracking - RemoveFamily: source cell no longer tracked during post-track");
+                return true;
+            }
+
+            CellTrack mother;
+            while ((mother = cellTracks.Values.FirstOrDefault(t => t.ChildrenTrackIds.Contains(root.TrackId))) != null)
+            {
+                root = mother;
+            }
+
+            // The cells are read from the tracks, so their ids go before the tracks themselves.
+            RemoveDescendantModelCellTrackIds(modelCellTrackIds, cellTracks, root.TrackId);
+            RemoveDescendantTracks(cellTracks, root.TrackId);
+            OnCellTracksListChanged(true);
+            return true;
         }
         
         public override TrackDependence IsDependentOnTrack(ModelCell cell, CellTrack track, Dictionary<int, CellTrack> cellTracks)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.UI.Functions.Acapella;
 using RENRIVAN.HstudioNG.UI.Functions.Hstudio;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using RENRIVAN.Common;
 using RENRIVAN.HAL;
-using RENRIVAN.HAL.Motion;
-using RENRIVAN.HAL.Imaging;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

@@ -7,9 +7,7 @@ using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.Models;
 using RENRIVAN.HstudioNG.Models.Analysis;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.Models.Legacy.ModelFrames;
-using RENRIVAN.HstudioNG.Models.Legacy.ModelImages;
-using RENRIVAN.HstudioNG.Tracking;
+using static RENRIVAN.HstudioNG.Models.Legacy.ModelFrames;
 using RENRIVAN.HstudioNG.UI.Functions.Hstudio;
 using System.Windows.Media;
 
@@ -270,6 +268,31 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                 this.RemoveTrackedCell(t);
             }
             HasChanges = true;
+        }
+
+        /// <summary>
+        /// Sets the tracked cell's point in the frame back to not determined.
+        /// </summary>
+        public void ClearTrackedCellInFrame(TrackedCell tracked, ModelFrame frame) {
+            var cellData = GetCellData(tracked);
+            if (cellData != null && HasFrame(frame)) {
+                cellData.NotDetermined(frame);
+                HasChanges = true;
+            }
+        }
+
+        /// <summary>
+        /// Sets every point of the tracked cell back to not determined; with keepFirst, the point
+        /// in its initial frame stays.
+        /// </summary>
+        public void ClearTrackedCell(TrackedCell tracked, bool keepFirst) {
+            var cellData = GetCellData(tracked);
+            if (cellData != null) {
+                foreach (var frame in Frames.Where(f => !keepFirst || f != tracked.InitialFrame)) {
+                    cellData.NotDetermined(frame);
+                }
+                HasChanges = true;
+            }
         }
 
         #endregion

@@ -1185,11 +1185,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 Guid frameGuid = Guid.Empty;
 
                 DateTime dateTime = DateTime.MinValue;
-                // Unlike LoadRemove, the position is read from SourceCellPosX/Y rather than
-                // CellPosX/Y.
+                // Unlike LoadRemove, the position and frame are read from SourceCellPosX/Y and
+                // SourceFrame, the names RemoveFamily writes.
                 if ((removeNode.Attributes.GetNamedItem("SourceCellPosX") == null || double.TryParse(removeNode.Attributes.GetNamedItem("SourceCellPosX").Value, out cellPosX)) &&
                     (removeNode.Attributes.GetNamedItem("SourceCellPosY") == null || double.TryParse(removeNode.Attributes.GetNamedItem("SourceCellPosY").Value, out cellPosY)) &&
-                    (removeNode.Attributes.GetNamedItem("Frame") == null || Guid.TryParse(removeNode.Attributes.GetNamedItem("Frame").Value, out frameGuid)) &&
+                    (removeNode.Attributes.GetNamedItem("SourceFrame") == null || Guid.TryParse(removeNode.Attributes.GetNamedItem("SourceFrame").Value, out frameGuid)) &&
                     (removeNode.Attributes.GetNamedItem("DateTime") == null || DateTime.TryParse(removeNode.Attributes.GetNamedItem("DateTime").Value, out dateTime)))
                 {
                     if (cellPosX != double.NaN && cellPosY != double.NaN && frameGuid != Guid.Empty && dateTime != DateTime.MinValue)
@@ -1718,6 +1718,17 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         {
             // Does not request an update.
             mTrackingAlgorithm.SetIssueIgnoreStatus(tracked, frame, issue, ignored);
+        }
+        #endregion
+
+        #region chemotaxis
+
+        /// <summary>
+        /// The migration of the whole cell population over the tracked frames, per frame.
+        /// </summary>
+        public List<Chemotaxis.ChemotaxisData> GetChemotaxisData()
+        {
+            return new Chemotaxis.ChemotaxisCalculator().GetChemotaxisData(TrackedFrames, mSegmentationStore);
         }
         #endregion
 

@@ -490,7 +490,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         // Generate chart for start/end and X-values
                         ExcelScatterChartSerie cellTreeSerie = (ExcelScatterChartSerie)cellTreeChart.Series.Add(ws.Cells[3, 2, 3, treeTimes.Count() + 1].Address, ws.Cells[currentRow, 2, currentRow, treeTimes.Count() + 1].Address);
                         cellTreeSerie.HeaderAddress = ws.Cells[currentRow, 1];
-                        cellTreeSerie.Border.Fill.Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
+                        cellTreeSerie.Border.Fill.Style = eFillStyle.SolidFill;
                         cellTreeSerie.Border.Fill.Color = System.Drawing.Color.FromArgb(c.TrackedCell.Color.A, c.TrackedCell.Color.R, c.TrackedCell.Color.G, c.TrackedCell.Color.B);
 
                         // A single time column gives only one point and no line, so a marker is
@@ -498,20 +498,20 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         if (startTimepointColumn == endTimepointColumn)
                         {
                             // Mark for cells that doesn't have any parent and last for only one frame
-                            cellTreeSerie.Marker.Style = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
-                            cellTreeSerie.Marker.Fill.Color = System.Drawing.Color.FromArgb(c.TrackedCell.Color.A, c.TrackedCell.Color.R, c.TrackedCell.Color.G, c.TrackedCell.Color.B);
-                            cellTreeSerie.Marker.Border.Fill.Color = System.Drawing.Color.FromArgb(c.TrackedCell.Color.A, c.TrackedCell.Color.R, c.TrackedCell.Color.G, c.TrackedCell.Color.B);
+                            cellTreeSerie.Marker = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
+                            cellTreeSerie.MarkerColor = System.Drawing.Color.FromArgb(c.TrackedCell.Color.A, c.TrackedCell.Color.R, c.TrackedCell.Color.G, c.TrackedCell.Color.B);
+                            cellTreeSerie.MarkerLineColor = System.Drawing.Color.FromArgb(c.TrackedCell.Color.A, c.TrackedCell.Color.R, c.TrackedCell.Color.G, c.TrackedCell.Color.B);
                             // Markers and lines get thinner as the whole tree grows: above 400
                             // cells they are 2 / 0.75, above 150 they are 3 / 1.5, otherwise 4 /
-                            // 2.
-                            cellTreeSerie.Marker.Size = treeCellList.Count() > 400 ? 2 : ((treeCellList.Count() > 150) ? 3 : 4);
+                            // 2; the line width is written in whole points (1, 2 and 2).
+                            cellTreeSerie.MarkerSize = treeCellList.Count() > 400 ? 2 : ((treeCellList.Count() > 150) ? 3 : 4);
                         }
                         else
                         {
-                            cellTreeSerie.Marker.Style = OfficeOpenXml.Drawing.Chart.eMarkerStyle.None;
+                            cellTreeSerie.Marker = OfficeOpenXml.Drawing.Chart.eMarkerStyle.None;
                         }
 
-                        cellTreeSerie.Border.Width = treeCellList.Count() > 400 ? 0.75 : ((treeCellList.Count() > 150) ? 1.5 : 2);
+                        cellTreeSerie.Border.Width = (int)Math.Round(treeCellList.Count() > 400 ? 0.75 : ((treeCellList.Count() > 150) ? 1.5 : 2), MidpointRounding.AwayFromZero);
                         cellTreeSerie.Header = c.TrackedCell.Name;
                         currentChartChunkSize++;
                         currentRow++;
@@ -724,11 +724,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                             var s = (ExcelScatterChartSerie)chart.Series.Add(ws.Cells[currentRow, r2 + 2, r - 1, r2 + 2], ws.Cells[currentRow, 2, r - 1, 2]);
                             s.HeaderAddress = ws.Cells[currentRow, 1];
                             s.Border.Fill.Color = lineColor;
-                            s.Border.Fill.Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
-                            s.Marker.Style = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
-                            s.Marker.Fill.Color = lineColor;
-                            s.Marker.Border.Fill.Color = lineColor;
-                            s.Marker.Size = 3;
+                            s.Border.Fill.Style = eFillStyle.SolidFill;
+                            s.Marker = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
+                            s.MarkerColor = lineColor;
+                            s.MarkerLineColor = lineColor;
+                            s.MarkerSize = 3;
 
                             r2++;
                         }
@@ -743,18 +743,18 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     var s = (ExcelScatterChartSerie)cellMovementChart.Series.Add(ws.Cells[currentRow, locachChartsIndex2, r - 1, locachChartsIndex2], ws.Cells[currentRow, localChartsIndex, r - 1, localChartsIndex]);
                     s.HeaderAddress = ws.Cells[currentRow, 1];
                     s.Border.Fill.Color = lineColor;
-                    s.Marker.Style = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
-                    s.Marker.Fill.Color = lineColor;
-                    s.Marker.Border.Fill.Color = lineColor;
-                    s.Marker.Size = 3;
+                    s.Marker = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
+                    s.MarkerColor = lineColor;
+                    s.MarkerLineColor = lineColor;
+                    s.MarkerSize = 3;
 
                     var s2 = (ExcelScatterChartSerie)cellMovementChart2.Series.Add(ws.Cells[currentRow, locachChartsIndex2, r - 1, locachChartsIndex2], ws.Cells[currentRow, localChartsIndex, r - 1, localChartsIndex]);
                     s2.HeaderAddress = ws.Cells[currentRow, 1];
                     s2.Border.Fill.Color = lineColor;
-                    s2.Marker.Style = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
-                    s2.Marker.Fill.Color = lineColor;
-                    s2.Marker.Border.Fill.Color = lineColor;
-                    s2.Marker.Size = 3;
+                    s2.Marker = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
+                    s2.MarkerColor = lineColor;
+                    s2.MarkerLineColor = lineColor;
+                    s2.MarkerSize = 3;
 
                     r2++;
                 }
@@ -802,10 +802,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 System.Drawing.Color color = System.Drawing.Color.FromArgb(255, c.R, c.G, c.B);
                 s.Border.Fill.Color = color;
 
-                s.Marker.Style = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
-                s.Marker.Fill.Color = color;
-                s.Marker.Border.Fill.Color = color;
-                s.Marker.Size = serie.Marker.Size;
+                s.Marker = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
+                s.MarkerColor = color;
+                s.MarkerLineColor = color;
+                s.MarkerSize = serie.MarkerSize;
             }
         }
 

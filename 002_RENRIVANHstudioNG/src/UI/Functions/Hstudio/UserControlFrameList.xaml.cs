@@ -49,7 +49,7 @@ using System.Windows.Threading;
                     // draggable there.
                     if (DesignerProperties.GetIsInDesignMode(this)) { return; }
 
-                    lvFrames.Items.CollectionChanged += lvFrames_CollectionChanged;
+                    ((INotifyCollectionChanged)lvFrames.Items).CollectionChanged += lvFrames_CollectionChanged;
 
                     lvFrames.SelectionChanged += lvFrames_SelectionChanged;
                     
@@ -100,6 +100,8 @@ using System.Windows.Threading;
                 private void lvFrames_SelectionChanged(object sender, SelectionChangedEventArgs e)
                 {
                     VMRegularWorkspace workspace = DataContext as VMRegularWorkspace;
+                    // The list's selection becomes the workspace's frame selection.
+                    workspace?.FrameSelectionChangedItemsAction(lvFrames.SelectedItems);
 
                     // Scrolls only for a single selection, so extending a multi-selection does not
                     // make the view jump.

@@ -272,7 +272,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             mAnalysis = analysis;
             // Frames are sorted by CreateDateTime, so neighbouring indices are neighbouring points
             // in time. The forward, backward and completeness logic all rely on this.
-            mTrackFrames = trackFrames.OrderBy(f => f.CreateDateTime).ToList();
+            mTrackFrames = trackFrames.OrderBy(f => f.Model.CreateDateTime).ToList();
             mTrackedCells = trackedCells;
             // The dictionary and PreviousFrameCells must exist before PreviousSelectedCell is set.
             // That setter redraws the previous frame, which reads both.

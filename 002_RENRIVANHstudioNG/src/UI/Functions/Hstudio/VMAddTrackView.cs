@@ -295,7 +295,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             mAnalysis = analysis;
             // Frames are sorted by CreateDateTime into a new list. The navigation and gap checks
             // work on these indices, not on the caller's collection order.
-            mTrackFrames = trackFrames.OrderBy(f => f.CreateDateTime).ToList();
+            mTrackFrames = trackFrames.OrderBy(f => f.Model.CreateDateTime).ToList();
             mTrackedCells = trackedCells;
             // Must be assigned before SelectedCell is set, because its setter redraws the current
             // frame and reads this dictionary and the tracked cells.

@@ -8,7 +8,6 @@ using RENRIVAN.Common;
 using RENRIVAN.WPFElements;
 using RENRIVAN.ImageApplications;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.UI.Views;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

@@ -14,8 +14,6 @@ using System.Windows.Forms;
 using WinForms = System.Windows.Forms;
 using System.IO;
 using RENRIVAN.WPFElements;
-using RENRIVAN.HM.Segmentation;
-using RENRIVAN.ImageProcessing.Segmentation;
 using RENRIVAN.HstudioNG.UI.Framework.Legacy;
 
 

@@ -226,7 +226,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             int xOffset = 0;
             int yOffset = 0;
             float* dataPointer = null;
-            if (mChannelImage.Format == RENRIVAN.ImageDatabase.PixelFormat.Grayscale32f &&
+            if (mChannelImage.Format == ChannelImage.Formats.Float &&
                 X0 >= 0 && X0 < mChannelImage.Width && Y0 >= 0 && Y0 < mChannelImage.Height &&
                 X1 >= 0 && X1 < mChannelImage.Width && Y1 >= 0 && Y1 < mChannelImage.Height)
             {

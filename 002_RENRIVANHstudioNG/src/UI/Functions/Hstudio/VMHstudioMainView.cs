@@ -6,7 +6,6 @@ using RENRIVAN.UIBase;
 
 using System.Threading.Tasks;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.UI.Framework.Assay.SegmentationOutlinesKey;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

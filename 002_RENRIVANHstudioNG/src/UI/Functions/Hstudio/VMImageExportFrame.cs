@@ -183,7 +183,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         mPaletteItems = image.PaletteItems;
                     }
 
-                    if (image.Format == ImageFormatEnum.Float)
+                    if (image.Format == ChannelImage.Formats.Float)
                     {
                         if (image.SupportsSampling)
                         {

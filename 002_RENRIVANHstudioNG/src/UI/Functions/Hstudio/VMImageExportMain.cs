@@ -1,7 +1,6 @@
 using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.Models.Legacy;
 using RENRIVAN.HstudioNG.UI.Framework.Legacy;
-using RENRIVAN.HstudioNG.UI.Helpers;
 using RENRIVAN.UIBase;
 using RENRIVAN.WPFElements;
 using System;
@@ -550,7 +549,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                             return;
                         }
 
-                        mExportImagesView.CloseView(dialogResult: false);
+                        mExportImagesView.CloseView();
 
                         StopPlaying();
 
@@ -659,7 +658,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                             return;
                         }
 
-                        mExportMovieView.CloseView(dialogResult: false);
+                        mExportMovieView.CloseView();
 
 
                         StopPlaying();

@@ -1705,7 +1705,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             // This is the fallback when nothing is remembered, the remembered experiment is no
             // longer listed, or ProjectID is -1. It takes the first project in displayed (sorted)
             // order, not insertion order.
-            project = ProjectsView.FirstOrDefault<VMProject>();
+            project = ProjectsView.Cast<VMProject>().FirstOrDefault();
             if (project != null)
             {
                 SelectProjects(project.InList());

@@ -1,22 +1,17 @@
-using RENRIVAN.Reconstruction.Animation;
-using RENRIVAN.Reconstruction.Analysis.Track;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Threading;
-using RENRIVAN.Reconstruction.Annotation;
 using RENRIVAN.UIBase;
 using RENRIVAN.Common;
 using RENRIVAN.ImageApplications.Segmentation;
 using RENRIVAN.ImageProcessing;
-using RENRIVAN.HstudioNG.Views;
 using System.Windows;
 using System.Threading;
 using RENRIVAN.WPFElements;
 using RENRIVAN.Reconstruction;
-using RENRIVAN.HstudioNG.UI.Functions.Hstudio.Views;
 using RENRIVAN.ImageDatabase;
 using System.Xml.Serialization;
 

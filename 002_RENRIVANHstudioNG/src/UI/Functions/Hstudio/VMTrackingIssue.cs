@@ -11,9 +11,6 @@ using RENRIVAN.ImageDatabase;
 using System.Threading.Tasks.Dataflow;
 using RENRIVAN.ImageApplications;
 using RENRIVAN.ImageApplications.Segmentation;
-using RENRIVAN.Reconstruction.Analysis.TFG;
-using RENRIVAN.Reconstruction.Analysis.Track;
-using RENRIVAN.Reconstruction.Optimization;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {

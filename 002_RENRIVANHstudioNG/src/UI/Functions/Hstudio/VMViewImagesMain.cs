@@ -1,4 +1,3 @@
-using Jot;
 using RENRIVAN.Common;
 using RENRIVAN.HAL;
 using RENRIVAN.HstudioNG.Main;

@@ -10,16 +10,10 @@ using System.Windows.Media.Imaging;
 using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.Main;
 using RENRIVAN.HstudioNG.Models.Analysis.FrameAnalysis;
-using RENRIVAN.HstudioNG.Models.Analysis.WoundHealing;
 using RENRIVAN.HstudioNG.Models.Legacy;
 using RENRIVAN.HstudioNG.UI.Framework.IdentifyCells;
 using RENRIVAN.HstudioNG.UI.Framework.Legacy;
 using RENRIVAN.HstudioNG.UI.Functions.Analyses;
-using RENRIVAN.HstudioNG.UI.Main.MainView;
-using RENRIVAN.HstudioNG.UI.Main.MainView.Analyses;
-using RENRIVAN.HstudioNG.UI.Main.MainView.Viewer;
-using RENRIVAN.HstudioNG.UI.Main.Workspace;
-using RENRIVAN.HstudioNG.UI.Utilities;
 using RENRIVAN.HstudioNG.Utilities;
 using RENRIVAN.ImageApplications.Segmentation;
 using RENRIVAN.UIBase;
@@ -560,7 +554,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
           if (Type.GetTypeFromProgID("Excel.Application") != null)
           {
             if (this.mUIServices.MessageBoxes.Show("Export dataseries",
-                                                   "Export finished. Do you want to open " + Path.GetFileName(fileName) + "?", icon: MessageIcon.Information, options: MessageOptions.YesNo, defaultResult: MessageResult.Yes, owner: this) == MessageResult.No)
+                                                   "Export finished. Do you want to open " + Path.GetFileName(fileName) + "?", icon: MessageIcon.Information, options: MessageOptions.YesNo, defaultResult: MessageResult.Yes, owner: this) == MessageResult.Yes)
             {
               if (File.Exists(fileName))
                 Process.Start(fileName);

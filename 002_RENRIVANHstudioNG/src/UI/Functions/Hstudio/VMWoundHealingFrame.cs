@@ -1,4 +1,3 @@
-using RENRIVAN.HstudioNG.Models.Analysis.WoundHealing;
 using RENRIVAN.HstudioNG.Models.Legacy;
 using RENRIVAN.HstudioNG.UI.Framework.Legacy;
 using RENRIVAN.HstudioNG.Utilities;

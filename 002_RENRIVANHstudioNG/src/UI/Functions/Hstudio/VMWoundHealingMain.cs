@@ -1,12 +1,6 @@
 using RENRIVAN.HstudioNG.Main;
 using RENRIVAN.HstudioNG.Models.Analysis.FrameAnalysis;
-using RENRIVAN.HstudioNG.Models.Analysis.WoundHealing;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.UI.Main;
-using RENRIVAN.HstudioNG.UI.Main.MainView;
-using RENRIVAN.HstudioNG.UI.Main.MainView.Analyses;
-using RENRIVAN.HstudioNG.UI.Main.MainView.Viewer;
-using RENRIVAN.HstudioNG.UI.Main.Workspace;
 using RENRIVAN.UIBase;
 using System.Linq;
 using System.Threading;

@@ -1,4 +1,3 @@
-using Jot;
 using MahApps.Metro;
 using MahApps.Metro.Controls;
 using MahApps.Metro.IconPacks;
@@ -9,7 +8,6 @@ using RENRIVAN.HstudioNG.UI.Framework.Legacy;
 using RENRIVAN.HstudioNG.UI.Functions.Hstudio;
 using RENRIVAN.ImageApplications.Utils;
 using RENRIVAN.ImageProcessing;
-using RENRIVAN.OpenGL;
 using RENRIVAN.UIBase.Metro;
 using RENRIVAN.WPFElements;
 using System;
@@ -517,6 +515,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 return;
 
             mInnerGrid.RenderTransform = mPanelTransform;
+            new ViewControl2DViewBehaviors().Attach(this);
 
             brdImages.DragBorderEnter += args =>
             {

@@ -1,6 +1,5 @@
 using RENRIVAN.HstudioNG.Models.Legacy;
 using RENRIVAN.ImageApplications.Segmentation;
-using RENRIVAN.Reconstruction.Analysis.TFG;
 using System;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio

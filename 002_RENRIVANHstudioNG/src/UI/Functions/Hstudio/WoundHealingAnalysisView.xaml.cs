@@ -3,6 +3,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
     using RENRIVAN.HstudioNG.UI.Framework.Controls;
     using RENRIVAN.WPFElements;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
 
@@ -41,6 +42,14 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     (this.DataContext as VMDataAnalysis).AddFrames(frames);
                 }
             };
+        }
+
+        /// <summary>
+        /// Hands the highlighted frames to the analysis, which applies settings to them.
+        /// </summary>
+        private void lvFrames_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            (this.DataContext as VMWoundHealingAnalysis)?.FrameSelectionChangedItemsAction(lvFrames.SelectedItems.Cast<object>().ToList());
         }
     }
 }

@@ -130,10 +130,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // The series runs from row 2 to row - 1, gap width (column C) against the
                 // passed-time text (column B). With 5 frames, row ends at 7, so the range is
                 // C2:C6.
-                ExcelLineChartSerie serie = chart.Series.Add(ExcelCellBase.GetAddress(2, 3, row - 1, 3), ExcelCellBase.GetAddress(2, 2, row - 1, 2));
+                ExcelLineChartSerie serie = (ExcelLineChartSerie)chart.Series.Add(ExcelCellBase.GetAddress(2, 3, row - 1, 3), ExcelCellBase.GetAddress(2, 2, row - 1, 2));
                 serie.Border.Width = 2;
-                serie.Marker.Style = eMarkerStyle.Circle;
-                serie.Border.Fill.Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
+                serie.Marker = eMarkerStyle.Circle;
+                serie.Border.Fill.Style = eFillStyle.SolidFill;
                 chart.Legend.Remove();
                 // The chart's top-left corner is row 2, column H, right of the seven data columns.
                 chart.SetPosition(1, 10, 7, 10);  // row(0-based index), rowOff, col(0-based index), colOff
@@ -141,10 +141,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
             {
                 var chart = ExcelExport.GetTimeseriesLineChart(ws, "Coverage area", "Coverage area (%)", 400, 300);    //height and width are approximate in "pixel"
-                ExcelLineChartSerie serie = chart.Series.Add(ExcelCellBase.GetAddress(2, 4, row - 1, 4), ExcelCellBase.GetAddress(2, 2, row - 1, 2));
+                ExcelLineChartSerie serie = (ExcelLineChartSerie)chart.Series.Add(ExcelCellBase.GetAddress(2, 4, row - 1, 4), ExcelCellBase.GetAddress(2, 2, row - 1, 2));
                 serie.Border.Width = 2;
-                serie.Marker.Style = eMarkerStyle.Circle;
-                serie.Border.Fill.Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
+                serie.Marker = eMarkerStyle.Circle;
+                serie.Border.Fill.Style = eFillStyle.SolidFill;
                 chart.Legend.Remove();
                 // The chart starts at row 19, column H, below the gap-width chart.
                 chart.SetPosition(18, 10, 7, 10);  // row(0-based index), rowOff, col(0-based index), colOff

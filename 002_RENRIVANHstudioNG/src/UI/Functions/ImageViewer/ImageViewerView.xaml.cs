@@ -1,10 +1,7 @@
 using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.Models;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.UI.Framework.Markup;
-using RENRIVAN.Utility.Extensions;
 using RENRIVAN.WPFElements;
-using RENRIVAN.WPFElements.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -2,7 +2,6 @@ using RENRIVAN.Common;
 using RENRIVAN.HstudioNG.Models.Analysis;
 using RENRIVAN.HstudioNG.Models.Experiments;
 using RENRIVAN.HstudioNG.UI.Framework;
-using RENRIVAN.HstudioNG.Utilities.WPF.VMCustomComparerCollection;
 using RENRIVAN.UIBase;
 using RENRIVAN.WPFElements;
 using System;
@@ -10,7 +9,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using StringComparer = RENRIVAN.HstudioNG.Utilities.WPF.VMCustomComparerCollection.StringComparer;
+using StringComparer = RENRIVAN.Common.CommonUtils.AlphanumComparer;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.ManageImages
 {

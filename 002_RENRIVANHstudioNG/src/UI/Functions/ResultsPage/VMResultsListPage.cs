@@ -168,7 +168,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ResultsPage {
             // added twice.
             ResetExperiments();
 
-            mExperimentStore.Experiments.CollectionChanged += HandleExperimentCollectionChanged;
+            ((System.Collections.Specialized.INotifyCollectionChanged)mExperimentStore.Experiments).CollectionChanged += HandleExperimentCollectionChanged;
 
             // Showing the page refreshes it; leaving the page cancels a refresh in progress.
             Page.Activated += () => RefreshListAsync();
@@ -180,7 +180,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ResultsPage {
 
         public void Dispose() {
             Page.Dispose();
-            mExperimentStore.Experiments.CollectionChanged -= HandleExperimentCollectionChanged;
+            ((System.Collections.Specialized.INotifyCollectionChanged)mExperimentStore.Experiments).CollectionChanged -= HandleExperimentCollectionChanged;
             mRefreshCancellation?.Cancel();
             mExperimentStore.PropertyChanged -= HandleExperimentStorePropertyChanged;
         }
@@ -308,7 +308,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ResultsPage {
         void RemoveExperiment(Experiment experiment) {
             if (SelectedExperiment?.Model == experiment)
                 SelectedExperiment = null;
-            Experiments.RemoveAll(e => e.GUID == experiment.GUID);
+            Experiments.Where(e => e.GUID == experiment.GUID).ToList().ForEach(e => Experiments.Remove(e));
         }
 
         /// <summary>

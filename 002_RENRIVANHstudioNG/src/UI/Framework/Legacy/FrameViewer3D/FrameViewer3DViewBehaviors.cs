@@ -1,4 +1,3 @@
-using RENRIVAN.HstudioNG.UI.ImageViewer;
 using RENRIVAN.UIBase;
 using System.Windows.Media.Imaging;
 

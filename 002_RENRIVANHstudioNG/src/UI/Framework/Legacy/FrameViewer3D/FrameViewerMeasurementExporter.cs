@@ -209,9 +209,9 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy.FrameViewer3D
                                          ROW_HEADER_INFOS_START + contentOffset + mMeasurementData.LineMeasurements.Count,
                                          1)) as ExcelScatterChartSerie;
 
-            series.Border.Width = 1.5;
-            series.Border.Fill.Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
-            series.Marker.Style = eMarkerStyle.None;
+            series.Border.Width = 2;
+            series.Border.Fill.Style = eFillStyle.SolidFill;
+            series.Marker = eMarkerStyle.None;
 
             if (fls)
             {
@@ -230,10 +230,10 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy.FrameViewer3D
                                              ROW_HEADER_INFOS_START + contentOffset + mMeasurementData.FlsLineMeasurements.Count,
                                              1)) as ExcelScatterChartSerie;
 
-                flsSeries.Border.Width = 1.5;
-                flsSeries.Border.Fill.Style = OfficeOpenXml.Drawing.eFillStyle.SolidFill;
+                flsSeries.Border.Width = 2;
+                flsSeries.Border.Fill.Style = eFillStyle.SolidFill;
                 flsSeries.Border.Fill.Color = Color.DarkGreen;
-                flsSeries.Marker.Style = eMarkerStyle.None;
+                flsSeries.Marker = eMarkerStyle.None;
             }
 
             ws.Cells.AutoFitColumns();

@@ -3,7 +3,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy.FrameViewer3D {
 	using System.ComponentModel;
 
 	using RENRIVAN.Common;
-	using RENRIVAN.HstudioNG.Models.Coloring;
+	using RENRIVAN.Capture.UI.ImageViewers;
 
 	public interface IFrameViewer3DImage : INotifyPropertyChanged {
 		IImageSource ImageSource { get; }

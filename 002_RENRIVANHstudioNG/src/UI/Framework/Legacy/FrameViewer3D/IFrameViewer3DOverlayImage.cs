@@ -2,7 +2,6 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy.FrameViewer3D {
 	using System.ComponentModel;
 
 	using RENRIVAN.Common;
-	using RENRIVAN.HstudioNG.Models.Coloring;
 
 	public interface IFrameViewer3DOverlayImage : INotifyPropertyChanged {
 		IImageSource ImageSource { get; }

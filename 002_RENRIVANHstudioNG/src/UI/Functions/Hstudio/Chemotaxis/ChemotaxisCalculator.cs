@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 
-using RENRIVAN.Common.GeometricShapes;
 using RENRIVAN.HstudioNG.Models;
 using RENRIVAN.HstudioNG.Models.Analysis;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.Models.Settings;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Chemotaxis {
     /// <summary>
@@ -87,9 +85,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Chemotaxis {
 
                     if (cData.Count > 0) {
                         noMotilityPoint.X = sumVector.X + cData.Last().CenterOfMass.X;
-                        noMotilityPoint.Y = -(sumVector.Y + cData.Last().CenterOfMass.Y);
+                        noMotilityPoint.Y = -sumVector.Y + cData.Last().CenterOfMass.Y;
                         accCellDist +=
-                        Math.Sqrt(Math.Pow(noMotilityPoint.X, 2) + Math.Pow(noMotilityPoint.Y, 2));
+                        Math.Sqrt(Math.Pow(sumVector.X, 2) + Math.Pow(sumVector.Y, 2));
                     }
                     // timePrev still holds the previous usable frame's time here, because it is
                     // updated only after the entry is added.

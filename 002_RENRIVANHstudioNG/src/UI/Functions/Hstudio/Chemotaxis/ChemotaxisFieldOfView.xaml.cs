@@ -1,12 +1,49 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using RENRIVAN.HstudioNG.UI.Functions.Hstudio.Chemotaxis;
 using LiveCharts;
+using LiveCharts.Defaults;
 using LiveCharts.Wpf;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Chemotaxis
 {
+    /// <summary>
+    /// Interaction logic for ChemotaxisFieldOfView.xaml: the path of the population's center of
+    /// mass over the frames of Data.
+    /// </summary>
+    public partial class ChemotaxisFieldOfView : UserControl
+    {
+        public static readonly DependencyProperty DataProperty =
+            DependencyProperty.Register("Data", typeof(List<ChemotaxisData>), typeof(ChemotaxisFieldOfView),
+                new PropertyMetadata(null, (d, e) => ((ChemotaxisFieldOfView)d).UpdateChart()));
+
+        public List<ChemotaxisData> Data
+        {
+            get { return (List<ChemotaxisData>)GetValue(DataProperty); }
+            set { SetValue(DataProperty, value); }
+        }
+
+        public ChemotaxisFieldOfView()
+        {
+            InitializeComponent();
+        }
+
+        private void UpdateChart()
+        {
+            var path = new ChartValues<ObservablePoint>();
+            if (Data != null)
+            {
+                foreach (var data in Data)
+                {
+                    path.Add(new ObservablePoint(data.CenterOfMass.X, data.CenterOfMass.Y));
+                }
+            }
+            chart.Series = new SeriesCollection { new LineSeries { Title = "Center of mass", Values = path, LineSmoothness = 0 } };
+        }
+    }
+
     /// <summary>
     /// Per-frame migration values of a cell population; they are fixed once constructed.
     /// </summary>

@@ -1,7 +1,4 @@
-using RENRIVAN.HstudioNG.Controller;
 using RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.DataAnalysis.Tracking;
-using RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.ImageSegmentationInformation;
-using RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.SelectImageSelection;
 using RENRIVAN.HstudioNG.Utilities;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,26 +6,31 @@ using System.Windows;
 using System.Windows.Controls;
 using LiveCharts.Wpf;
 using LiveCharts.Defaults;
-using LiveCharts.Helpers;
 using LiveCharts;
 using ListView = System.Windows.Controls.ListView;
-using Jot;
-using Jot.Storage;
-using RENRIVAN.HstudioNG.UI.Settings;
 using RENRIVAN.HstudioNG.Models.Legacy;
-using RENRIVAN.HstudioNG.LegacyConverters;
 using Point = System.Windows.Point;
 using LineSeries = LiveCharts.Wpf.LineSeries;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
-using RENRIVAN.HstudioNG.UI.Common;
 using RENRIVAN.UIBase;
 using System;
 using System.Windows.Documents;
-using RENRIVAN.HstudioNG.Utilities.Extensions;
 using System.Windows.Threading;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.DataAnalysis.Tracking
 {
+    /// <summary>
+    /// Interaction logic for PageCellFamilyTreeView.xaml: the family tree chart of a
+    /// VMCellFamilyTreeView.
+    /// </summary>
+    public partial class PageCellFamilyTreeView : UserControl
+    {
+        public PageCellFamilyTreeView()
+        {
+            InitializeComponent();
+        }
+    }
+
     /// <summary>
     /// Holds the root cells of the drawn tree; each root reaches its descendants through Children.
     /// </summary>
