@@ -97,7 +97,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // Frames whose GUID no longer resolves are skipped, so the restored frame set can
                 // be smaller than when the snapshot was committed.
                 var frames = LoadFrames(undoObject, trackingAnalysis.DatabaseLister);
-                trackingAnalysis.TrackingAlgorithm.Frames.Clear();
+                trackingAnalysis.TrackingAlgorithm.RemoveAllFrames();
                 trackingAnalysis.TrackingAlgorithm.AddFrames(frames);
 
                 // Segmentation of the restored frames takes progress up to 90; building the track
