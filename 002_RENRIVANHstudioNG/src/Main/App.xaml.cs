@@ -132,10 +132,13 @@ namespace RENRIVAN.HstudioNG.Main
             mAssayPages = new AssayPages(mUIServices.Windows);
             mAssayHost = new VMAssayHost(this, mInstrumentManager, mUIServices);
             MainWindow = new MainWindow { DataContext = mMain };
-            MainWindow.Closing += (s, args) => args.Cancel = mHstudioControl.OnClose();
+            // The pages of the main window and the open assays may hold the exit back, as Hstudio does.
+            MainWindow.Closing += (s, args) => args.Cancel = mHstudioControl.OnClose() || mMain.OnViewClosing()
+                || mAssayPages.Active.OfType<IOnViewClosing>().Any(a => a.OnViewClosing());
             MainWindow.Show();
 
-            if (mStartupOptions.StartHstudio == true)
+            // Like its home page tile, /hstudio opens Hstudio only while it is licensed.
+            if (mStartupOptions.StartHstudio == true && mHstudioControl.IsLicensed)
             {
                 _ = mHstudioControl.Show();
             }

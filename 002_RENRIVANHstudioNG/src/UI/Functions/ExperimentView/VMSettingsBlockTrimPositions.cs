@@ -72,7 +72,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView {
 			});
 
 			// Frames are grouped by position once per edit, so recounts do not rescan every frame.
-			mFramesPerPosition = new Dictionary<FramePosition, List<ExperimentFrame>>();
+			// Every position has a group, also one without frames after an aborted capture.
+			mFramesPerPosition = AllFramePositions.ToDictionary(p => p.Model, p => new List<ExperimentFrame>());
 			foreach (ExperimentFrame frame in Experiment.Model.Data.AllFrames) {
 				if (!mFramesPerPosition.TryGetValue(frame.Position, out List<ExperimentFrame> frames)) {
 					mFramesPerPosition[frame.Position] = frames = new List<ExperimentFrame>();

@@ -22,6 +22,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.HomePage
 	{
 		private IApplication mApplication;
 
+		private IInstrumentList mInstruments;
+
 		public VMHomePage Home { get; }
 
 		public VMResultsListPage Results { get; }
@@ -53,6 +55,31 @@ namespace RENRIVAN.HstudioNG.UI.Functions.HomePage
 			get { return new RelayCommand(async (p) => await mApplication.ShowDatabaseHandler(), (p) => ProductConfig.FeatureDatabaseManager); }
 		}
 
+		/// <summary>
+		/// The instrument wizards work on the first M4 of the instrument list.
+		/// </summary>
+		private IHoloMonitorM4 Instrument => mInstruments.Instruments.OfType<IHoloMonitorM4>().FirstOrDefault();
+
+		public ICommand ShowCalibrationWizardCommand
+		{
+			get { return new RelayCommand(async (p) => await mApplication.ShowCalibrationWizardAsync(Instrument), (p) => Instrument != null); }
+		}
+
+		public ICommand ShowLaserCalibrationWizardCommand
+		{
+			get { return new RelayCommand(async (p) => await mApplication.ShowLaserCalibrationWizard(Instrument), (p) => Instrument != null); }
+		}
+
+		public ICommand ShowObjectiveCleaningWizardCommand
+		{
+			get { return new RelayCommand(async (p) => await mApplication.ShowObjectiveCleaningWizard(Instrument), (p) => Instrument != null); }
+		}
+
+		public ICommand ShowSelectHolderRevisionCommand
+		{
+			get { return new RelayCommand(async (p) => await mApplication.ShowSelectHolderRevisionAsync(Instrument), (p) => Instrument != null); }
+		}
+
 		public ICommand ExitCommand
 		{
 			get { return new RelayCommand((p) => mApplication.ExitApplication()); }
@@ -64,6 +91,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.HomePage
 		public VMMain(IApplication application, IInstrumentList instruments, Func<AssayType, Task> startAssay, IUIServices uiServices)
 		{
 			mApplication = application;
+			mInstruments = instruments;
 			ViewTitle = "App Suite";
 
 			Home = new VMHomePage(application, instruments, startAssay);

@@ -114,8 +114,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.HomePage
 			{
 				// The view closes only after the assay host has finished StartAssayAsync.
 				return new RelayCommand(
-					async p => { await this.StartSetup(); this.CloseView(); },
-					_ => SelectedExperiment != null);
+					async p => { await this.StartSetup(); this.CloseView(); });
 			}
 		}
 

@@ -108,6 +108,14 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         }
 
         /// <summary>
+        /// Hands the highlighted frames to the view model, which removes or restyles them.
+        /// </summary>
+        private void lvFrames_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            (DataContext as VMImageExportMain)?.FrameSelectionChangedItemsAction(lvFrames.SelectedItems.Cast<object>().ToList());
+        }
+
+        /// <summary>
         /// rightSide is true past the item's horizontal midpoint. Coordinates are relative to the
         /// item.
         /// </summary>
