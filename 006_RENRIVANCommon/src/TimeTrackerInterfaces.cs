@@ -7,13 +7,6 @@ namespace RENRIVAN.Common
     /// </summary>
     public interface IBaseTimeTracker
     {
-        int MaxTick { get; }
-        int CurrentTick { get; }
-        void AddTick();
-        void Reset();
-        void Reset(int totalTick);
-        long GetLapTime();
-        long GetAverageTime();
     }
 
     /// <summary>
@@ -22,8 +15,6 @@ namespace RENRIVAN.Common
     public interface ITimeTracker
     {
         IEstimatedTime Report { get; }
-        void Tick();
-        void EndTransmission();
     }
 
     /// <summary>
@@ -31,12 +22,7 @@ namespace RENRIVAN.Common
     /// </summary>
     public interface IEstimatedTime
     {
-        TimeSpan AverageTime { get; }
         TimeSpan TimeLeft { get; }
-        TimeSpan TotalTime { get; }
-        int CurrentTick { get; }
-        int TotalTick { get; }
         string DefaultTimeSpanToString(TimeSpan ts);
-        string CustomTimeSpanToString(Func<TimeSpan, string> func, TimeSpan ts);
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for AviFile.AviManager and AviFile.VideoStream (the AviFile library over the Windows
-// AVIFile service). The OS video service is not rebuilt: streams take their frames and count them,
-// and no movie is written.
+// AVIFile service). The OS video service is not rebuilt: streams take their frames and no movie is
+// written.
 using System.Drawing;
 
 namespace AviFile
@@ -13,12 +13,12 @@ namespace AviFile
 
         public VideoStream AddVideoStream(bool isCompressed, double frameRate, Bitmap firstFrame)
         {
-            return new VideoStream(frameRate, firstFrame);
+            return new VideoStream();
         }
 
         public VideoStream AddVideoStream(Avi.AVICOMPRESSOPTIONS compressOptions, double frameRate, Bitmap firstFrame)
         {
-            return new VideoStream(frameRate, firstFrame);
+            return new VideoStream();
         }
 
         public void Close()
@@ -28,19 +28,12 @@ namespace AviFile
 
     public class VideoStream
     {
-        public double FrameRate { get; }
-
-        public int CountFrames { get; private set; }
-
-        internal VideoStream(double frameRate, Bitmap firstFrame)
+        internal VideoStream()
         {
-            FrameRate = frameRate;
-            CountFrames = 1;
         }
 
         public void AddFrame(Bitmap bmp)
         {
-            CountFrames++;
         }
     }
 }

@@ -1,35 +1,27 @@
 // Stand-in for OfficeOpenXml.Drawing.Chart.ChartEx (EPPlus 5 and newer): the box-and-whisker chart.
-// EPPlus 4.5.3.3 cannot write ChartEx parts, so the chart keeps its title, size, position and
-// series as given and adds nothing to the workbook; the data it would show stays in the sheets.
+// EPPlus 4.5.3.3 cannot write ChartEx parts, so the chart keeps its title and series as given and
+// adds nothing to the workbook; the data it would show stays in the sheets.
 using System.Collections.Generic;
 
 namespace OfficeOpenXml.Drawing.Chart.ChartEx
 {
     public class ExcelBoxWhiskerChart
     {
-        public ExcelBoxWhiskerChart(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public ExcelChartExTitle Title { get; } = new ExcelChartExTitle();
         public ExcelBoxWhiskerChartSerieCollection Series { get; } = new ExcelBoxWhiskerChartSerieCollection();
-        public int Width { get; private set; }
-        public int Height { get; private set; }
-        public int Top { get; private set; }
-        public int Left { get; private set; }
 
+        /// <summary>
+        /// The chart is not drawn into the workbook, so it takes no size.
+        /// </summary>
         public void SetSize(int pixelWidth, int pixelHeight)
         {
-            Width = pixelWidth;
-            Height = pixelHeight;
         }
 
+        /// <summary>
+        /// The chart is not drawn into the workbook, so it takes no place.
+        /// </summary>
         public void SetPosition(int pixelTop, int pixelLeft)
         {
-            Top = pixelTop;
-            Left = pixelLeft;
         }
     }
 
@@ -59,7 +51,7 @@ namespace OfficeOpenXml.Drawing.Chart.ChartEx
     {
         public static ExcelBoxWhiskerChart AddBoxWhiskerChart(this ExcelDrawings drawings, string name)
         {
-            return new ExcelBoxWhiskerChart(name);
+            return new ExcelBoxWhiskerChart();
         }
     }
 }

@@ -49,13 +49,9 @@ namespace PetaPoco
     }
 
     /// <summary>
-    /// A select statement split into the parts a paging query is built from.
+    /// A select statement split into the parts a paging query is built from; nothing here splits one.
     /// </summary>
     public struct SQLParts
     {
-        public string Sql;
-        public string SqlCount;
-        public string SqlSelectRemoved;
-        public string SqlOrderBy;
     }
 }

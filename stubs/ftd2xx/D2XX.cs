@@ -222,20 +222,6 @@ namespace FTD2XX
             }
         }
 
-        public static uint FT_EE_UASize(void* ftHandle, out uint size)
-        {
-            lock (sLock)
-            {
-                size = 0;
-                var handle = Get(ftHandle, out uint status);
-                if (handle == null)
-                    return status;
-
-                size = (uint)handle.Device.Board.Eeprom.UserArea.Length;
-                return FT_OK;
-            }
-        }
-
         public static uint FT_EE_UARead(void* ftHandle, byte* buffer, uint length, out uint bytesRead)
         {
             lock (sLock)

@@ -34,14 +34,6 @@ namespace uEye.Info
             }
         }
 
-        public static void Disconnect(uint deviceId)
-        {
-            lock (sDevices)
-            {
-                sDevices.RemoveAll(d => d.Info.DeviceID == deviceId);
-            }
-        }
-
         public static Status GetCameraList(out CameraInformation[] cameraList)
         {
             lock (sDevices)

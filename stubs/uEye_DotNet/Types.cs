@@ -6,7 +6,6 @@ namespace uEye.Types
         public uint CameraID;
         public uint DeviceID;
         public uint SensorID;
-        public bool InUse;
         public string SerialNumber;
         public string Model;
     }

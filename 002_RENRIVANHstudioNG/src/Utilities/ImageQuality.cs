@@ -49,8 +49,6 @@ namespace RENRIVAN.HstudioNG.Utilities
 
         private readonly Dictionary<QualityMeasure, List<float>> mMeasures = new Dictionary<QualityMeasure, List<float>>();
 
-        public IReadOnlyDictionary<QualityMeasure, List<float>> Measures => mMeasures;
-
         public void SetQualityMeasure(QualityMeasure measure, List<float> values)
         {
             mMeasures[measure] = values;

@@ -15,8 +15,6 @@ namespace RENRIVAN.Hardware.USB
         {
             public string DevicePath;
             public string Product;
-            public ushort UsagePage;
-            public ushort Usage;
 
             public override string ToString()
             {
@@ -39,9 +37,7 @@ namespace RENRIVAN.Hardware.USB
             return EnumerateInterfaces().Select(i => new HIDDevice()
             {
                 DevicePath = i.DevicePath,
-                Product = i.Product,
-                UsagePage = i.UsagePage,
-                Usage = i.Usage
+                Product = i.Product
             }).ToList();
         }
 

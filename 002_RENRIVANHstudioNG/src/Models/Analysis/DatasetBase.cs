@@ -135,18 +135,6 @@ namespace RENRIVAN.HstudioNG.Models.Analysis
         }
 
         /// <summary>
-        /// Takes the current include flags of the analysis and recalculates the data points.
-        /// </summary>
-        public void UpdateValidation()
-        {
-            foreach (var frameData in AllFrameData)
-            {
-                frameData.Included = mAnalysis.GetValidation(frameData.Frame).Included;
-            }
-            Calculate();
-        }
-
-        /// <summary>
         /// True when the frame results must carry the cells, e.g. to follow them between
         /// timepoints.
         /// </summary>

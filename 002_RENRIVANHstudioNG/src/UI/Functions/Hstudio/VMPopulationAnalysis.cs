@@ -39,8 +39,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         public List<VMCellFeature> Features { get; }
         public VMCellFeatureSelection ExportFeatures { get; }
         public VMAnalysisSelection AnalysisSelection { get; } = new VMAnalysisSelection();
-        public VMScatterPlotController ScatterPlotController { get; } = new VMScatterPlotController();
-        public VMHistogramPlotController HistogramPlotController { get; } = new VMHistogramPlotController();
 
         public List<VMCell> Cells
         {

@@ -39,8 +39,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ResultsPage
 
         public ICommand OpenCommand => new RelayCommand(p => mPage.OpenExperiment(this));
 
-        public ICommand SelectCommand => new RelayCommand(p => mPage.SelectedExperiment = this);
-
         public ICommand StartTrackingCommand => new RelayCommand(async p => await mHstudio.ShowTracking(Model), p => mHstudio.IsTrackingLicensed);
         public ICommand StartWoundHealingCommand => new RelayCommand(async p => await mHstudio.ShowWoundHealing(Model), p => mHstudio.IsWoundHealingLicensed);
         public ICommand StartMorphologyCommand => new RelayCommand(async p => await mHstudio.ShowMorphology(Model), p => mHstudio.IsMorphologyLicensed);
