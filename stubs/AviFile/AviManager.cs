@@ -1,5 +1,5 @@
 // Stand-in for AviFile.AviManager and AviFile.VideoStream (the AviFile library over the Windows
-// AVIFile service). The OS video service is not rebuilt: streams take their frames and no movie is
+// AVIFile service). The OS video service is not rebuilt: streams accept frames and drop them; no movie is
 // written.
 using System.Drawing;
 

@@ -192,6 +192,31 @@ namespace RENRIVAN.Tests.ImageDatabase
         }
 
         [Fact]
+        public void Open_OnLocalDb_MigratesTheCompactFileUpToTheMissingInstance()
+        {
+            string root = MakeDatabase("Old", Guid.NewGuid());
+            string folder = Path.Combine(root, ImageDB.DatabaseFolderName);
+            // The migration joins the folder and file with a backslash (Windows).
+            File.WriteAllBytes(folder + "\\" + DatabaseEdition.SqlCe.FileName, new byte[16]);
+            GlobalSetting.SelectedDatabase = DatabaseEdition.LocalDb;
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                var db = new ImageDB(root);
+                db.Close(db.Open(true));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.DoesNotContain("does not exist", output.ToString());
+            Assert.Contains("The database could not be migrated: RenrivanLocalDb instance is not created!", output.ToString());
+        }
+
+        [Fact]
         public void LocalDbNames_FollowTheStoreFileAndFolder()
         {
             GlobalSetting.SelectedDatabase = DatabaseEdition.LocalDb;

@@ -41,8 +41,8 @@ namespace RENRIVAN.Tests.UIBase
             Assert.Equal(100, job.Progress);
             // A report without an operation keeps the last one.
             Assert.Equal("Writing", job.Operation);
-            Assert.Contains("Task", changed);
-            Assert.Contains("Progress", changed);
+            // Property changes are raised on the context that created the job, so they may still arrive.
+            Assert.True(SpinWait.SpinUntil(() => { lock (changed) return changed.Contains("Task") && changed.Contains("Progress"); }, 5000));
         }
 
         [Fact]

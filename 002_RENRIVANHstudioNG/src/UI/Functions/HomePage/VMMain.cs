@@ -62,22 +62,22 @@ namespace RENRIVAN.HstudioNG.UI.Functions.HomePage
 
 		public ICommand ShowCalibrationWizardCommand
 		{
-			get { return new RelayCommand(async (p) => await mApplication.ShowCalibrationWizardAsync(Instrument), (p) => Instrument != null); }
+			get { return new RelayCommand(async (p) => await mApplication.ShowCalibrationWizardAsync(Instrument), (p) => Instrument != null && ProductConfig.FeatureInstrument); }
 		}
 
 		public ICommand ShowLaserCalibrationWizardCommand
 		{
-			get { return new RelayCommand(async (p) => await mApplication.ShowLaserCalibrationWizard(Instrument), (p) => Instrument != null); }
+			get { return new RelayCommand(async (p) => await mApplication.ShowLaserCalibrationWizard(Instrument), (p) => Instrument != null && ProductConfig.FeatureInstrument); }
 		}
 
 		public ICommand ShowObjectiveCleaningWizardCommand
 		{
-			get { return new RelayCommand(async (p) => await mApplication.ShowObjectiveCleaningWizard(Instrument), (p) => Instrument != null); }
+			get { return new RelayCommand(async (p) => await mApplication.ShowObjectiveCleaningWizard(Instrument), (p) => Instrument != null && ProductConfig.FeatureInstrument); }
 		}
 
 		public ICommand ShowSelectHolderRevisionCommand
 		{
-			get { return new RelayCommand(async (p) => await mApplication.ShowSelectHolderRevisionAsync(Instrument), (p) => Instrument != null); }
+			get { return new RelayCommand(async (p) => await mApplication.ShowSelectHolderRevisionAsync(Instrument), (p) => Instrument != null && ProductConfig.FeatureInstrument); }
 		}
 
 		public ICommand ExitCommand
