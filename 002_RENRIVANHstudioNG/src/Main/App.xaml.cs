@@ -16,6 +16,7 @@ using RENRIVAN.HstudioNG.Models.Analysis.FrameAnalysis;
 using RENRIVAN.HstudioNG.Models.Applications;
 using RENRIVAN.HstudioNG.Models.Assay;
 using RENRIVAN.HstudioNG.Models.Experiments;
+using RENRIVAN.HstudioNG.Models.Vessel;
 using RENRIVAN.HstudioNG.Services;
 using RENRIVAN.HstudioNG.UI.Framework.IdentifyCells;
 using RENRIVAN.HstudioNG.UI.Functions.Analyses;
@@ -104,6 +105,7 @@ namespace RENRIVAN.HstudioNG.Main
             mAnalysisFactory = new AnalysisFactory(mFrameAnalysisProvider);
             mAnalysisStores = new AnalysisStores(mAnalysisFactory);
             mReconstructionFactory = new ReconstructionFactory();
+            Vessels.Instance.Initialize(Paths.InstallVessel);
 
             DispatcherUnhandledException += (s, e) => LogException(e.Exception);
         }
