@@ -2,8 +2,11 @@
 // (usage page 0xFFAC, usage 0x0200, 64-byte reports) and a debug interface, both with the product string
 // "RENRIVAN Laser". A device: it answers the board's ASCII protocol, one line per report:
 // "$<letter>?" asks for a value, "$<letter><value>[:<value>...]" sets it, and each request is answered
-// with "$<letter><value>"; "!<letter>?" asks for the usage hour counters. $S saves and $L loads the
-// parameters. The laser temperature follows the (compensated) target temperature while the TEC runs.
+// with "$<letter><value>". $S saves and $L loads the parameters, $L? only asks; each answers with the
+// saved values. "!f?" and "!g?" ask for the usage hour counters (hours on since the board came up, hours
+// lasing), answered both as "!f"/"!g" and as "$A"/"$B"; "$A?" and "$B?" ask for them too. The laser
+// temperature follows the (compensated) target temperature while the TEC runs. Default is the board
+// that is plugged in from the start (see UsbHost).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -29,6 +32,11 @@ namespace SetupAPI
         private readonly Stopwatch mLasingTime = new Stopwatch();
 
         public UsbNode Node { get; }
+
+        /// <summary>
+        /// The laser board that is there from the start.
+        /// </summary>
+        public static LaserBoard Default { get; } = new LaserBoard("LAS001");
 
         public LaserBoard(string serial)
         {
@@ -66,30 +74,35 @@ namespace SetupAPI
 
                 if (line[0] == '!')
                 {
-                    if (command == 'f')
-                        Answer("!f" + (int)mOnTime.Elapsed.TotalHours);
-                    else if (command == 'g')
-                        Answer("!g" + (int)mLasingTime.Elapsed.TotalHours);
+                    if (command == 'f' || command == 'g')
+                    {
+                        char counter = command == 'f' ? 'A' : 'B';
+                        Answer("!" + command + mValues[counter]);
+                        Answer("$" + counter + mValues[counter]);
+                    }
                     return;
                 }
 
                 if (command == 'S' || command == 'L')
                 {
-                    foreach (char p in Parameters)
+                    if (argument != "?")
                     {
-                        if (command == 'S')
-                            mSaved[p] = mValues[p];
-                        else
-                            mValues[p] = mSaved[p];
+                        foreach (char p in Parameters)
+                        {
+                            if (command == 'S')
+                                mSaved[p] = mValues[p];
+                            else
+                                mValues[p] = mSaved[p];
+                        }
                     }
-                    Answer("$" + command + "0");
+                    Answer("$" + command + string.Join(":", Parameters.Select(p => mSaved[p])));
                     return;
                 }
 
                 if (!mValues.ContainsKey(command))
                     return;
 
-                if (argument != "?" && argument.Length > 0 && "eabfnyz".IndexOf(command) < 0)
+                if (argument != "?" && argument.Length > 0 && "eabfnyzAB".IndexOf(command) < 0)
                 {
                     var values = argument.Split(':').Select(v => int.TryParse(v, out int n) ? n : (int?)null).ToList();
                     if (values.Any(v => v == null))
@@ -123,7 +136,7 @@ namespace SetupAPI
 
         /// <summary>
         /// Moves the laser temperature halfway to the compensated target, when the TEC is enabled,
-        /// and updates what depends on it.
+        /// and updates what depends on it and the hour counters.
         /// </summary>
         private void Regulate()
         {
@@ -135,6 +148,8 @@ namespace SetupAPI
                 mValues['b'] -= error / 2;
             mValues['y'] = Math.Max(mValues['y'], mValues['b']);
             mValues['z'] = Math.Min(mValues['z'], mValues['b']);
+            mValues['A'] = (int)mOnTime.Elapsed.TotalHours;
+            mValues['B'] = (int)mLasingTime.Elapsed.TotalHours;
         }
 
         private void Answer(string line)

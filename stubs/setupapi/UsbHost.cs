@@ -1,7 +1,8 @@
 // Stand-in for the Windows USB device tree as SetupAPI and the USB hub driver report it (root hubs, the
 // device on each hub port, device paths, device descriptions and product strings), and for the HID
 // interfaces that hid.dll opens. There is no USB here: one root hub, into whose ports devices are
-// plugged (Plug) and from which they are taken out (Unplug) by whoever hosts the process. On Windows, the
+// plugged (Plug) and from which they are taken out (Unplug) by whoever hosts the process. The laser board
+// (LaserBoard.Default) is on port 2 from the start; no instrument hub is. On Windows, the
 // USB disks the system has mounted are listed on a hub of their own, so a settings drive is found.
 using System;
 using System.Collections.Generic;
@@ -65,6 +66,7 @@ namespace SetupAPI
 
         static UsbHost()
         {
+            Plug(RootHub, 2, LaserBoard.Default.Node);
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                 PlugMountedUsbDisks();
         }

@@ -34,6 +34,29 @@ namespace RENRIVAN.Tests.StageControl
         }
 
         [Fact]
+        public async Task OpenDevice_ListsTheBoardPresentAtStart_AndOpensItAsTheSelectedStage()
+        {
+            var open = new VMOpenDevice();
+            open.Refresh();
+            for (int i = 0; i < 100 && (open.IsBusy || open.Devices.Count == 0); i++)
+                await Task.Delay(50);
+
+            open.SelectedDevice = open.Devices.Single();
+            Assert.Equal(FT2232Board.Default.Eeprom.SerialNumber, open.SelectedDevice.Serial);
+            Assert.True(await VMMain.Instance.OpenStageAsync(open.SelectedDevice, ModelMain.Instance.GetLastUsedBoardConfig()));
+            var stage = VMMain.Instance.SelectedStage;
+            try
+            {
+                Assert.Equal(open.SelectedDevice.Serial, stage.Name);
+                Assert.NotNull(stage.ZMotor);
+            }
+            finally
+            {
+                VMMain.Instance.CloseStage(stage);
+            }
+        }
+
+        [Fact]
         public async Task ProgramEEPROM_WritesAPHSerialWithTheNumber_AndTheUserAreaTestPattern()
         {
             var board = new FT2232Board("FT1EEP", "Dual RS232-HS");

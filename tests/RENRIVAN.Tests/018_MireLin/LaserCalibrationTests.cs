@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -32,6 +33,40 @@ namespace RENRIVAN.Tests.LaserCalibration
             // Columns alternate 0 and 100: every 5x5 mean is 40 or 60, 40 away from its pixel.
             var striped = Enumerable.Range(0, 64 * 64).Select(i => (byte)(i % 2 * 100)).ToArray();
             Assert.Equal(40f, OldM4LaserCalibrator.CalculateContrastValue(striped, 64, 64), 3);
+        }
+
+        [Fact]
+        public void LaserLink_ReachesTheBoardPresentAtStart_LoadsWhatItSaved_AndGetsTheHourCountersAsAAndB()
+        {
+            var hid = new RawHid();
+            hid.Initialize("RENRIVAN Laser");
+            Tick(hid, "ConnectTimer_Tick");
+            Assert.True(hid.isOpen);
+
+            // The board's answers are taken here, before the link's next poll would read them.
+            var answers = new USBRawHID();
+            Assert.True(answers.Open(LaserBoard.Default.Node.HidInterfaces[0].DevicePath, 0xFFAC, 512));
+            Func<string, string[]> send = line =>
+            {
+                hid.WriteLine(line + "\r");
+                Tick(hid, "PollTimer_Tick");
+                var packet = new byte[answers.PacketSize];
+                var lines = new List<string>();
+                while (answers.ReadPacket(packet, 0) > 0)
+                    lines.Add(Encoding.ASCII.GetString(packet).TrimEnd('\0', '\n', '\r'));
+                return lines.ToArray();
+            };
+
+            send("$t2750");
+            var saved = send("$S").Single();
+            Assert.StartsWith("$S2750:", saved);
+            send("$t3000");
+            Assert.Equal("$L" + saved.Substring(2), send("$L").Single());
+            Assert.Equal("$t2750", send("$t?").Single());
+
+            // RawHid passes only '$' frames; ModelMain reads A as the hours on and B as the hours lasing.
+            Assert.Equal("$A0", send("!f?").Last());
+            Assert.Equal("$B0", send("!g?").Last());
         }
 
         [Fact]
