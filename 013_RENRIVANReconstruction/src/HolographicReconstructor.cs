@@ -294,9 +294,9 @@ namespace RENRIVAN.Reconstruction
         public static HolographicReconstructSettings GetDefaultSettings(ProductCodes product)
         {
             HolographicReconstructSettings s = new HolographicReconstructSettings();
-            if (product == ProductCodes.SpectroLive)
+            if (product == ProductCodes.SpectroLive || product == ProductCodes.HoloMonitorM4)
             {
-                s.ProductCode = ProductCodes.SpectroLive;
+                s.ProductCode = product;
                 s.HologramUmPerPixel = 0.6148;
                 s.LaserWavelengthUm = 0.635;
                 s.LensMagnification = 20;

@@ -183,6 +183,7 @@ namespace RENRIVAN.Reconstruction
                     request.filtrationBorderFactor = 0.005;
                     break;
                 case ProductCodes.ImagingSourceRolling:
+                case ProductCodes.HoloMonitorM4:
                     fFTFilterParams.filtrationFactor = 0.4;
                     request.filtrationBorderFactor = 0.005;
                     break;
@@ -254,6 +255,7 @@ namespace RENRIVAN.Reconstruction
                     reconstructionBuildParams.invertResult = true;
                     break;
                 case ProductCodes.ImagingSourceRolling:
+                case ProductCodes.HoloMonitorM4:
                     reconstructionBuildParams.autoFocusType = RENRIVAN.ImageReconstruct.AutoFocusTypes.MBTMINENTROPYLOW;
 
                     if (request.reconstructionType == ReconstructionType.ASM)
@@ -293,6 +295,9 @@ namespace RENRIVAN.Reconstruction
             switch (request.reconstructionResultSelection.channel)
             {
                 case Channels.GRAY:
+                case Channels.Pattern:
+                case Channels.RED:
+                case Channels.SUM:
                     bPreparation = true;
                     bBackgroundPreparation = true;
                     bReconstruction = true;
@@ -300,6 +305,7 @@ namespace RENRIVAN.Reconstruction
                     outputMatrixSelection.outputMatrixType = RENRIVAN.ImageReconstruct.OutputMatrixTypes.RECONSTRUCTIONRESULT;
                     break;
                 case Channels.RECONSTRUCTED:
+                case Channels.HologramRaw:
                     bPreparation = false;
                     bBackgroundPreparation = false;
                     bReconstruction = false;
@@ -408,12 +414,18 @@ namespace RENRIVAN.Reconstruction
             switch (request.reconstructionResultSelection.channelOption)
             {
                 case ChannelOptions.BLUE:
+                case ChannelOptions.RAW:
                     outputMatrixSelection.outputValueType = RENRIVAN.ImageReconstruct.OutputValueTypes.INTENSTIY;
                     break;
                 case ChannelOptions.CYAN:
+                case ChannelOptions.PhaseMagnitude:
+                case ChannelOptions.Average:
+                case ChannelOptions.Normal:
                     outputMatrixSelection.outputValueType = RENRIVAN.ImageReconstruct.OutputValueTypes.PHASE;
                     break;
                 case ChannelOptions.GREEN:
+                case ChannelOptions.AmplitudeMagnitude:
+                case ChannelOptions.UNSIGNED:
                     outputMatrixSelection.outputValueType = RENRIVAN.ImageReconstruct.OutputValueTypes.AMPLITUDE;
                     break;
                 case ChannelOptions.MAGENTA:

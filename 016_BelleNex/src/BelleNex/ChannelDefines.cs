@@ -28,13 +28,14 @@ namespace RENRIVAN.Common
         RAW,
         UNSIGNED,
         RED,
-        GREEN,
-        BLUE,
-        CYAN,
         MAGENTA,
         YELLOW,
         GRAY,
-        NONE = None
+        NONE = None,
+        // The reconstruction's value selections under the names the feed sends.
+        CYAN = Phase,
+        GREEN = Amplitude,
+        BLUE = IntegratedImage
     }
 
      public enum ProductCodes
@@ -72,14 +73,14 @@ namespace RENRIVAN.Common
         Fluorescence2,
         Pattern,
         RED,
-        GRAY,
         SUM,
-        SPECTRAL,
-        PREPARED,
-        RECONSTRUCTED,
         PARAMETERFINDER,
         USERDEFINED,
         // The same channels under the names other parts use.
+        GRAY = Holographic,
+        RECONSTRUCTED = Camera,
+        SPECTRAL = Axial,
+        PREPARED = HolographicUncut,
         Holography = Holographic,
         Hologram = Holographic,
         FLS_A = Fluorescence,

@@ -147,12 +147,12 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
         public bool IsHologramSelected
         {
-            get => mSettings.channel == Channels.Hologram;
+            get => mSettings.channel == Channels.HologramRaw;
             set
             {
                 if (value)
                 {
-                    mSettings.channel = Channels.Hologram;
+                    mSettings.channel = Channels.HologramRaw;
                     SettingChanged();
                 }
 
