@@ -221,24 +221,17 @@ namespace RENRIVAN.ImageReconstruct
             int w = plane.Width;
             int h = plane.Height;
             double c = Math.PI / (wavelength * effectiveDistance);
-            Complex[] data = new Complex[w * h];
-            for (int y = 0; y < h; y++)
-            {
-                double py = (y - h / 2) * plane.PitchY;
-                for (int x = 0; x < w; x++)
-                {
-                    double px = (x - w / 2) * plane.PitchX;
-                    data[y * w + x] = plane.Data[y * w + x] * Complex.FromPolarCoordinates(1.0, c * (px * px + py * py));
-                }
-            }
+            Complex[] data = (Complex[])plane.Data.Clone();
+            Curve(data, w, h, plane.PitchX, plane.PitchY, wavelength, effectiveDistance);
             data = Center(data, w, h, true);
             Forward(data, w, h);
             data = Center(data, w, h, false);
 
             double outPitchX = wavelength * effectiveDistance / (w * plane.PitchX);
             double outPitchY = wavelength * effectiveDistance / (h * plane.PitchY);
-            // Keeps the energy of the field: the sum of |u|^2 times the pixel area is unchanged.
-            double scale = plane.PitchX * plane.PitchY / (wavelength * Math.Abs(effectiveDistance));
+            // Keeps the energy of the field: the sum of |u|^2 times the pixel area is unchanged; the
+            // factor 1 / i of the Fresnel kernel keeps a plane wave's phase, as the angular spectrum does.
+            Complex scale = new Complex(0.0, -plane.PitchX * plane.PitchY / (wavelength * effectiveDistance));
             ComplexPlane ret = new ComplexPlane(w, h, Math.Abs(outPitchX), Math.Abs(outPitchY));
             for (int y = 0; y < h; y++)
             {
@@ -250,6 +243,24 @@ namespace RENRIVAN.ImageReconstruct
                 }
             }
             return ret;
+        }
+
+        /// <summary>
+        /// Multiplies a centred field by the spherical wave exp(i pi r^2 / (lambda radius)): takes
+        /// out the curvature of a wave converging to a point at that distance.
+        /// </summary>
+        public static void Curve(Complex[] data, int w, int h, double pitchX, double pitchY, double wavelength, double radius)
+        {
+            double c = Math.PI / (wavelength * radius);
+            for (int y = 0; y < h; y++)
+            {
+                double py = (y - h / 2) * pitchY;
+                for (int x = 0; x < w; x++)
+                {
+                    double px = (x - w / 2) * pitchX;
+                    data[y * w + x] *= Complex.FromPolarCoordinates(1.0, c * (px * px + py * py));
+                }
+            }
         }
 
         /// <summary>

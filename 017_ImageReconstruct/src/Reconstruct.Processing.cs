@@ -22,6 +22,17 @@ namespace RENRIVAN.ImageReconstruct
         private int mHologramHeight = 1;
 
         /// <summary>
+        /// Microns in a unit of the Fresnel focal distances (the min- and max-size distances, the
+        /// Fresnel focus range). The calibration's numbers give about 100: with it the max-size
+        /// formula below turns the default min-size 2551.76 into 668 for the M4's camera (645.9
+        /// calibrated, 104.6 would match), and a wave converging to 2551.76 units fits the order
+        /// filter (0.4) across the sensor from about 89 on. The squared lateral magnification
+        /// (5.3 / 0.6148)^2 = 74 would give 825 and overflow the filter, and the calibration passes
+        /// no hologramUmPerPixel, so the unit is a constant. ASM distances are in microns.
+        /// </summary>
+        private const double FresnelUnitUm = 100.0;
+
+        /// <summary>
         /// Copies size bytes from source to destination.
         /// </summary>
         public static unsafe void CopyMatrix(IntPtr destination, IntPtr source, int size)
@@ -118,6 +129,7 @@ namespace RENRIVAN.ImageReconstruct
             ComplexPlane plane = ReadPrepared(prepared, p);
             if (background != null)
             {
+                // The background's wave divides out the wave front curvature with the rest.
                 ComplexPlane b = ReadPrepared(background, p);
                 double peak = 0.0;
                 foreach (Complex c in b.Data)
@@ -131,6 +143,12 @@ namespace RENRIVAN.ImageReconstruct
                     plane.Data[i] = c.Magnitude > floor ? plane.Data[i] / c : Complex.Zero;
                 }
             }
+            else if (!asm && p.hologramImageMinSizeFocalDistance > 0.0)
+            {
+                // Without it the calibrated curvature is taken out: the wave converges to the
+                // min-size distance.
+                FourierOptics.Curve(plane.Data, plane.Width, plane.Height, plane.PitchX, plane.PitchY, p.hologramLaserWaveLength, p.hologramImageMinSizeFocalDistance * FresnelUnitUm);
+            }
 
             double wavelength = p.hologramLaserWaveLength;
             Complex[] spectrum = null;
@@ -141,7 +159,7 @@ namespace RENRIVAN.ImageReconstruct
             }
             Func<double, ComplexPlane> propagate = d => asm
                 ? FourierOptics.PropagateASM(plane, spectrum, wavelength, d)
-                : FourierOptics.PropagateFresnel(plane, wavelength, FourierOptics.EffectiveFresnelDistance(d, p.hologramImageMinSizeFocalDistance));
+                : FourierOptics.PropagateFresnel(plane, wavelength, FourierOptics.EffectiveFresnelDistance(d * FresnelUnitUm, p.hologramImageMinSizeFocalDistance * FresnelUnitUm));
 
             double distance = p.focalDistance;
             if (p.autoFocus)
@@ -382,6 +400,10 @@ namespace RENRIVAN.ImageReconstruct
         public void GetImageCenter(Matrix pInMatrix, ReconstructionBuildParams @params, ref float centerX, ref float centerY, Matrix pDebugMatrix)
         {
             ComplexPlane plane = ReadPrepared(pInMatrix, @params);
+            // A curved wave's spectrum is spread; taking out the curvature (radius the min-size
+            // distance, when known) gathers it at the order's carrier.
+            if (@params.hologramImageMinSizeFocalDistance > 0.0)
+                FourierOptics.Curve(plane.Data, plane.Width, plane.Height, plane.PitchX, plane.PitchY, @params.hologramLaserWaveLength, @params.hologramImageMinSizeFocalDistance * FresnelUnitUm);
             FourierOptics.Forward(plane.Data, plane.Width, plane.Height);
             int best = 0;
             for (int i = 1; i < plane.Data.Length; i++)
@@ -402,18 +424,18 @@ namespace RENRIVAN.ImageReconstruct
         public double FindImageMinSizeFocalDistance(Matrix pInMatrix, ReconstructionBuildParams @params, int low, int high)
         {
             ComplexPlane plane = ReadPrepared(pInMatrix, @params);
-            return FourierOptics.Minimize(d => -FourierOptics.Concentration(plane, @params.hologramLaserWaveLength, d), low, high);
+            return FourierOptics.Minimize(d => -FourierOptics.Concentration(plane, @params.hologramLaserWaveLength, d * FresnelUnitUm), low, high);
         }
 
         /// <summary>
         /// The distance where the Fresnel image of the whole sensor just fills the prepared matrix:
-        /// the image spans (1/d - 1/f) (N pitch)^2 / lambda pixels, f being the min-size distance.
-        /// Kept within [low, high].
+        /// the image spans (1/d - 1/f) (N pitch)^2 / lambda pixels, f being the min-size distance,
+        /// both in microns. Kept within [low, high].
         /// </summary>
         public double FindImageMaxSizeFocalDistance(Matrix pInMatrix, ReconstructionBuildParams @params, int low, int high)
         {
             double pitch = @params.sensorSizeXUm / pInMatrix.Width;
-            double inverse = @params.hologramLaserWaveLength / (pInMatrix.Width * pitch * pitch);
+            double inverse = FresnelUnitUm * @params.hologramLaserWaveLength / (pInMatrix.Width * pitch * pitch);
             if (@params.hologramImageMinSizeFocalDistance > 0.0)
                 inverse += 1.0 / @params.hologramImageMinSizeFocalDistance;
             return Math.Min(high, Math.Max(low, 1.0 / inverse));

@@ -42,7 +42,8 @@ namespace RENRIVAN.ImageReconstruct
     }
 
     /// <summary>
-    /// Optics and focus settings of a reconstruction. Distances and sizes are in microns.
+    /// Optics and focus settings of a reconstruction. Distances and sizes are in microns, the Fresnel
+    /// focal distances in units of 100 microns (Reconstruct.FresnelUnitUm).
     /// </summary>
     public class ReconstructionBuildParams
     {

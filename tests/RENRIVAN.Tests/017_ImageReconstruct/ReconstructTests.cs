@@ -107,7 +107,7 @@ namespace RENRIVAN.Tests.ImageReconstruct
         [Fact]
         public void FresnelFocusesASphericalWaveIntoAPointAtItsRadius()
         {
-            // A wave from a point 3000 microns away: its Fresnel transform at that distance is a spot.
+            // A wave from a point 3000 units away: its Fresnel transform at that distance is a spot.
             Complex[] wave = new Complex[N * N];
             for (int y = 0; y < N; y++)
                 for (int x = 0; x < N; x++)
@@ -118,16 +118,18 @@ namespace RENRIVAN.Tests.ImageReconstruct
             r.Prepare(hologram, prepared, Filter());
             OutputMatrixSelection amplitude = new OutputMatrixSelection { outputMatrixType = OutputMatrixTypes.RECONSTRUCTIONRESULT, outputValueType = OutputValueTypes.AMPLITUDE };
 
+            // Pixels of 10 microns: Fresnel distances count in units of 100 microns.
+            Func<double, ReconstructionBuildParams> build = d => { ReconstructionBuildParams p = Build(d); p.sensorSizeXUm = p.sensorSizeYUm = 10 * N; return p; };
             Func<double, double> peakOverMean = d =>
             {
                 Matrix output = NewMatrix(N / 2, N / 2, 4);
-                r.Reconstruction(prepared, null, output, Build(d), new ReconstructionResult(), amplitude);
+                r.Reconstruction(prepared, null, output, build(d), new ReconstructionResult(), amplitude);
                 float[] v = Floats(output);
                 return v.Max() / v.Average();
             };
 
             Assert.True(peakOverMean(3000) > 20 * peakOverMean(2000));
-            Assert.InRange(r.FindImageMinSizeFocalDistance(prepared, Build(0), 1200, 7000), 2900, 3100);
+            Assert.InRange(r.FindImageMinSizeFocalDistance(prepared, build(0), 1200, 7000), 2900, 3100);
         }
 
         [Fact]

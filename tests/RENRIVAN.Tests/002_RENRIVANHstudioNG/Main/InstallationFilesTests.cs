@@ -7,6 +7,7 @@ using RENRIVAN.HAL.M4;
 using RENRIVAN.ImageApplications.ImageQuality;
 using RENRIVAN.ImageProcessing;
 using RENRIVAN.ImageReconstruct;
+using RENRIVAN.Tests.Reconstruction;
 using Xunit;
 
 namespace RENRIVAN.Tests.HstudioNG.Main
@@ -22,7 +23,7 @@ namespace RENRIVAN.Tests.HstudioNG.Main
         private static readonly string EmulatorSettings = Path.Combine(Installation, "Emulator", "Settings");
 
         // The 8-bit pixels of a shipped emulator image, as the emulated cameras copy them.
-        private static byte[] Pixels(string name)
+        internal static byte[] Pixels(string name)
         {
             using (var bitmap = new Bitmap(Path.Combine(EmulatorSettings, "NG", name)))
             {
@@ -75,33 +76,22 @@ namespace RENRIVAN.Tests.HstudioNG.Main
             }
         }
 
-        // Reconstructs the emulator's hologram in focus (017, angular spectrum at 1500 microns, the
-        // M4's default order centre) and classifies the phase image with the hologram.
+        // Reconstructs the emulator's hologram by the M4's Fresnel path and classifies the phase
+        // image with the hologram.
         private static bool Predict(ImageQualityClassifier classifier, string hologramName)
         {
-            var reconstruct = new Reconstruct();
-            var hologram = new Matrix { Width = Size, Height = Size, pData = Marshal.AllocHGlobal(Size * Size) };
-            var prepared = new Matrix { Width = Size, Height = Size, pData = Marshal.AllocHGlobal(Size * Size * 8) };
-            var phase = new Matrix { Width = Size, Height = Size, pData = Marshal.AllocHGlobal(Size * Size * 4) };
+            Matrix phase = ReconstructionTests.ReconstructM4(hologramName, new ReconstructionResult());
+            IntPtr hologram = Marshal.AllocHGlobal(Size * Size);
             try
             {
-                Marshal.Copy(Pixels(hologramName), 0, hologram.pData, Size * Size);
-                var build = new ReconstructionBuildParams
-                {
-                    focalDistance = 1500, reconstructionMagnification = 1.0, sensorSizeXUm = 5.2968755 * Size, sensorSizeYUm = 5.2968755 * Size,
-                    hologramLaserWaveLength = 0.635, lensMagnification = 20, relativeCutSize = 0.9, horizontalFlip = true, invertResult = true
-                };
-                reconstruct.Prepare_ASM(hologram, prepared, new FFTFilterParams { filtrationFactor = 0.4, filtrationBorderFactor = 0.005, quadrant = 1, relativeImageCenterX = 0.2509738, relativeImageCenterY = 0.2021322 }, build);
-                reconstruct.Reconstruction_ASM(prepared, null, phase, build, new ReconstructionResult(),
-                    new OutputMatrixSelection { outputMatrixType = OutputMatrixTypes.RECONSTRUCTIONRESULT, outputValueType = OutputValueTypes.PHASE, outputScaleType = OutputScaleTypes.LIN });
+                Marshal.Copy(Pixels(hologramName), 0, hologram, Size * Size);
                 double min = 0, max = 0;
-                reconstruct.GetMaxMin(phase, ref min, ref max);
-                return classifier.Predict(Image(phase.pData, IPImage.DataFormat.Float32, (float)min, (float)max), Image(hologram.pData, IPImage.DataFormat.Gray8, 0, 255));
+                new Reconstruct().GetMaxMin(phase, ref min, ref max);
+                return classifier.Predict(Image(phase.pData, IPImage.DataFormat.Float32, (float)min, (float)max), Image(hologram, IPImage.DataFormat.Gray8, 0, 255));
             }
             finally
             {
-                Marshal.FreeHGlobal(hologram.pData);
-                Marshal.FreeHGlobal(prepared.pData);
+                Marshal.FreeHGlobal(hologram);
                 Marshal.FreeHGlobal(phase.pData);
             }
         }
