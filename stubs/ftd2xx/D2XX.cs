@@ -1,7 +1,8 @@
 // Stand-in for the calls of FTDI's D2XX driver (ftd2xx.dll) and of its MPSSE SPI library (libMPSSE.dll)
 // that the maker's hardware library makes. There is no USB here: the FT2232 chips are the boards plugged
 // into this process (FT2232Board.Plug); one stage board (FT2232Board.Default) is plugged from the moment
-// the driver is loaded. Each appears as two devices, channel A and channel B, as the real driver lists them. Handles are small numbers passed as pointers, as the C API passes FT_HANDLE.
+// the driver is loaded. Each appears as two devices, channel A and channel B, as the real driver lists
+// them. Handles are small numbers passed as pointers, as the C API passes FT_HANDLE.
 using System.Collections.Generic;
 using System.Linq;
 
