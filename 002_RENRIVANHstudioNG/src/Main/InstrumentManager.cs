@@ -101,7 +101,7 @@ namespace RENRIVAN.HstudioNG.Main
             {
                 await Task.WhenAll(lookupTask, mLookup.Connections.ToTask(), mLookup.Disconnections.ToTask());
             }
-            catch (AggregateException e) when (e.Flatten().InnerException is OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 Console.WriteLine("RunAsync cancelled");
             }
@@ -156,8 +156,8 @@ namespace RENRIVAN.HstudioNG.Main
                     }
                     else
                     {
-                        // Monitors added earlier in this loop stay in the list when this throws.
-                        throw new NotSupportedException("Instrument hardware not handled");
+                        // Hardware of an unhandled type gets no monitor and is skipped.
+                        Console.WriteLine("Instrument hardware not handled");
                     }
                 }
             }
