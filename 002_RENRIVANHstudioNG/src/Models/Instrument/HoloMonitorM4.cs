@@ -94,6 +94,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument
             // Hardware events are observed on the constructing thread's context, so
             // PropertyChanged raised from HandleHardwareEvent fires on that thread.
             var subscrThread = SynchronizationContext.Current ?? new SynchronizationContext();
+            mEventsContext = subscrThread;
             mHardwareEventsSubscription = mHardware.HardwareEvents.ObserveOn(subscrThread).Subscribe(HandleHardwareEvent);
             mAccessHandler = new SingleUserAccessHandler();
             // Initialization starts here and is not awaited; the task is kept so CloseAsync can
@@ -187,6 +188,10 @@ namespace RENRIVAN.HstudioNG.Models.Instrument
             {
                 // A failed reopen or reinit returns false; cancellation throws
                 // OperationCanceledException instead.
+                if (m4.mHardwareEventsSubscription == null)
+                {
+                    m4.mHardwareEventsSubscription = m4.mHardware.HardwareEvents.ObserveOn(m4.mEventsContext).Subscribe(m4.HandleHardwareEvent);
+                }
                 if (!await Task.Run(() => hardware.Open(cancel, context))) { return false; }
                 cancel.ThrowIfCancellationRequested();
 
@@ -195,13 +200,20 @@ namespace RENRIVAN.HstudioNG.Models.Instrument
                 if (wasInitialized)
                 {
                     Status = HoloMonitorStatus.Initializing;
-                    await hardware.InitializeAsync(cancel);
-                    if (hardware.IsInitialized == false) { return false; }
-                    cancel.ThrowIfCancellationRequested();
+                    try
+                    {
+                        await hardware.InitializeAsync(cancel);
+                        if (hardware.IsInitialized == false) { return false; }
+                        cancel.ThrowIfCancellationRequested();
 
-                    if (mHardware.IsOpen == false) { return false; }
-                    mHardware.Camera.AutoExposure = true;
-                    Status = HoloMonitorStatus.Ready;
+                        if (mHardware.IsOpen == false) { return false; }
+                        mHardware.Camera.AutoExposure = true;
+                        Status = HoloMonitorStatus.Ready;
+                    }
+                    finally
+                    {
+                        if (Status == HoloMonitorStatus.Initializing) { Status = HoloMonitorStatus.Error; }
+                    }
                 }
             }
 
@@ -466,6 +478,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument
 
         private readonly IHardwareM4 mHardware;
         private System.IDisposable mHardwareEventsSubscription;
+        private SynchronizationContext mEventsContext;
 
         private Task mInitTask, mCloseTask;
         private System.Threading.CancellationTokenSource mInitCancellation = new System.Threading.CancellationTokenSource();
