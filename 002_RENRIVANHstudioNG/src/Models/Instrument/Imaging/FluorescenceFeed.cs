@@ -114,7 +114,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument.Imaging
             double initialHoloFocus = mStage.CurrentPosition.Z;
 
             // Adjust to where we belieave the focus should be when we start
-            await SetStageFocusAsync(initialHoloFocus + FocusSettings.ZAxisOffsetMm - FocusSettings.ZAxisSWFocusOffsetUm);
+            await SetStageFocusAsync(initialHoloFocus + FocusSettings.ZAxisOffsetMm - (FocusSettings.ZAxisSWFocusOffsetUm / 1000.0));
             // The stage returns to the starting Z after the frame is taken.
             FluorescenceFrame frame = await CaptureFrameAsync(this.Channels);
 
@@ -149,7 +149,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument.Imaging
                 else
                 {
                     // Adjust to where we belieave the focus should be when we start
-                    await SetStageFocusAsync(initialHoloFocus + FocusSettings.ZAxisOffsetMm - FocusSettings.ZAxisSWFocusOffsetUm);
+                    await SetStageFocusAsync(initialHoloFocus + FocusSettings.ZAxisOffsetMm - (FocusSettings.ZAxisSWFocusOffsetUm / 1000.0));
 
                     FluorescenceFrame frame = await CaptureFrameAsync(this.Channels);
                     await frameReady(frame);
@@ -189,7 +189,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument.Imaging
                 await SetStageFocusAsync(offset + initialFocus);
                 if (mStage.InPosition)
                 {
-                    FluorescenceFrame frame = await CaptureFrameAsync(this.Channels);
+                    FluorescenceFrame frame = await CaptureFrameAsync(FluorescenceChannelSelection.A);
                     int score = GetFocusScore(frame.ChannelA);
                     focusScores.Add(offset + initialFocus, score);
                     offsetScores.Add(offset, score);
