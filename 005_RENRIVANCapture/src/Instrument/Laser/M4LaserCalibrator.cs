@@ -401,7 +401,7 @@ namespace RENRIVAN.Capture.Instrument.Laser
             mNumberOfContrastMeasurements = 5;
 
             // calculate how many samples to take, and prepare the storage for them
-            int numCurrentsSampled = (int)((mEndCurrent - mStartCurrent) / mCurrentStep) + 1;
+            int numCurrentsSampled = (int)((mEndCurrent + 0.001f - mStartCurrent) / mCurrentStep) + 1;
             // 24 to 29 °C in 0.5 °C steps gives (5 / 0.5) + 1 = 11 temperatures. The 10 mA example
             // gives (2 / 0.2) + 1 = 11 currents.
             int numTemperaturesSampled = (int)((mEndTemp - mStartTemp) / mTempStep) + 1;
@@ -545,7 +545,7 @@ namespace RENRIVAN.Capture.Instrument.Laser
         /// </summary>
         private Sample GetSample(float temperature, float current)
         {
-            int currentIdx = (int)((current - mStartCurrent) / mCurrentStep);
+            int currentIdx = (int)Math.Round((current - mStartCurrent) / mCurrentStep);
             int tempIdx = (int)((temperature - mStartTemp) / mTempStep);
 
             var result = mAllSamples[currentIdx, tempIdx];
