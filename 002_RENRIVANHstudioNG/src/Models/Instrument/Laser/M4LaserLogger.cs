@@ -53,7 +53,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument.Laser
         public async Task PerformLogScanAsync(CancellationToken cancel, IProgress<ProgressToken> progress)
         {
             // Initialize measurement buffers
-            int tempCount = (int)((EndTemp - StartTemp) / TempStep) + 1;
+            int tempCount = (int)((EndTemp + 0.001 * TempStep - StartTemp) / TempStep) + 1;
             // The 0.001 × step margin counts the end current even when float division falls just
             // short: 8 to 10 mA in 0.2 mA steps gives 11.
             int currentCount = (int)((EndCurrent + 0.001 * CurrentStep - StartCurrent) / CurrentStep) + 1;
@@ -80,7 +80,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument.Laser
                 StartTime = DateTime.Now;
 
                 // perform scan
-                for (float temp = StartTemp; temp <= EndTemp; temp += TempStep)
+                for (float temp = StartTemp; temp <= EndTemp + TempStep * 0.001; temp += TempStep)
                 {
                     int currentIndex = 0;
 
