@@ -56,14 +56,23 @@ namespace RENRIVAN.Capture.Instrument.Laser
                             _usedDevicePaths.Add(devicePath);
 
                             var laser = new M4Laser(devicePath);
-                            await Task.Run(() =>
+                            try
                             {
-                                laser.Open(cancel, context);
-                                if (!laser.IsOpen)
+                                await Task.Run(() =>
                                 {
-                                    laser.Close();
-                                }
-                            });
+                                    laser.Open(cancel, context);
+                                    if (!laser.IsOpen)
+                                    {
+                                        laser.Close();
+                                    }
+                                });
+                            }
+                            catch
+                            {
+                                laser.Close();
+                                _usedDevicePaths.Remove(devicePath);
+                                throw;
+                            }
 
                             if(laser.IsOpen)
                             {
@@ -129,27 +138,32 @@ namespace RENRIVAN.Capture.Instrument.Laser
             // or the caller's timeout.
             Predicate<IM4Laser> isStable = (l => l.IsLaserOn && Math.Abs(l.TargetTemperature - l.LaserTemperature) < 0.04f);
 
-            while (!isStable(Laser))
+            bool held = false;
+            while (!held)
             {
-                await AsyncUtils.WaitForPropertyChangedAsync(Laser, cancel);
-            }
+                while (!isStable(Laser))
+                {
+                    await AsyncUtils.WaitForPropertyChangedAsync(Laser, cancel);
+                }
 
-            try
-            {
-                // Holds for up to 5 s. It returns early once the reading leaves the 0.04 °C band;
-                // a timeout means it stayed stable.
-                await AsyncUtils.TimedCall(async c =>
-                    {
-                        while (isStable(Laser))
+                try
+                {
+                    // Holds for up to 5 s. It returns early once the reading leaves the 0.04 °C band;
+                    // a timeout means it stayed stable.
+                    await AsyncUtils.TimedCall(async c =>
                         {
-                            await AsyncUtils.WaitForPropertyChangedAsync(Laser, c);
-                        }
-                    },
-                    cancel,
-                    TimeSpan.FromSeconds(5));
-            }
-            catch (TimeoutException)
-            {
+                            while (isStable(Laser))
+                            {
+                                await AsyncUtils.WaitForPropertyChangedAsync(Laser, c);
+                            }
+                        },
+                        cancel,
+                        TimeSpan.FromSeconds(5));
+                }
+                catch (TimeoutException)
+                {
+                    held = true;
+                }
             }
         }
 
