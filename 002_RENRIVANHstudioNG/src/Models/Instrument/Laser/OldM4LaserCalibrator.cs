@@ -359,6 +359,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument.Laser
                             // requestedNoOfRowScanCount / 2) * 0.03. With 2 repeats the three
                             // passes sit at -0.03, 0 and +0.03 from the row temperature.
                             mCalibrator.Laser.Laser.TargetTemperature = (float)((startTemperature + (Y * 0.5f)) + (((float)(rowScanCount) - requestedNoOfRowScanCount / 2f) * 0.03));
+                            await mCalibrator.Laser.SetCurrentAsync(startCurrent, mScanCancel);
 
                             waitTempStart = DateTime.Now;
                             AutoScanState = AutoScanStates.WAITTEMP;
