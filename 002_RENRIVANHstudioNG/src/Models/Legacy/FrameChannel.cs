@@ -109,7 +109,10 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
                 if (rect.Y + rect.Height > img.Height)
                     rect.Height = img.Height - rect.Y;
 
-                if (rect.Width <= 0 || rect.Height <= 0) return null;
+                if (rect.Width <= 0 || rect.Height <= 0) {
+                    img.Dispose();
+                    return null;
+                }
             }
 
             BitmapSource imgBitmap = null;
@@ -148,6 +151,7 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
                 }
             }
 
+            img.Dispose();
             return imgBitmap;
         }
 
