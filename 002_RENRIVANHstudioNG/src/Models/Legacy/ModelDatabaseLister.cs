@@ -377,6 +377,17 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
 
             if (destination == null || destination is ImageDB)
             {
+                // paste experiments into the database
+                if (operation.ItemType == typeof(Experiment))
+                {
+                    foreach (Experiment experiment in operation.Items.Cast<Experiment>().ToList())
+                    {
+                        if (operation.Cut) operation.Source.MoveExperiment(experiment, this, cancel, progress);
+                        else operation.Source.CopyExperiment(experiment, this, cancel, progress);
+                    }
+                    return;
+                }
+
                 // paste projects into the database
                 projectIDs = operation.Items.Cast<ModelProject>().Select(p => p.ID).ToList();
             }
