@@ -239,8 +239,6 @@ namespace RENRIVAN.HstudioNG.Models.Vessel
                     }
                 }
                 context.DrawGeometry(config.HolderDescription.Frame);
-                context.DrawGeometry(
-                    config.HolderDescription.Frame);
             }
 
             var transMatrix = Matrix.Identity;
