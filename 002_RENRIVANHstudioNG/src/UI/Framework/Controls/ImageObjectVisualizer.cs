@@ -216,14 +216,15 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Controls
 			set { SetValue(PointVisibleProperty, value); }
 		}
 		public static readonly DependencyProperty PointVisibleProperty = DependencyProperty.Register("PointVisible", typeof(bool), typeof(ImageObjectVisualizer),
-			new FrameworkPropertyMetadata(false));
+			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsRender));
 
 		public Point PointPosition
 		{
 			get { return (Point)GetValue(PointPositionProperty); }
 			set { SetValue(PointPositionProperty, value); }
 		}
-		public static readonly DependencyProperty PointPositionProperty = DependencyProperty.Register("PointPosition", typeof(Point), typeof(ImageObjectVisualizer));
+		public static readonly DependencyProperty PointPositionProperty = DependencyProperty.Register("PointPosition", typeof(Point), typeof(ImageObjectVisualizer),
+			new FrameworkPropertyMetadata(new Point(), FrameworkPropertyMetadataOptions.AffectsRender));
 
 		public Brush PointBrush
 		{
@@ -231,7 +232,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Controls
 			set { SetValue(PointBrushProperty, value); }
 		}
 		public static readonly DependencyProperty PointBrushProperty = DependencyProperty.Register("PointBrush", typeof(Brush), typeof(ImageObjectVisualizer),
-			new FrameworkPropertyMetadata(Brushes.Blue));
+			new FrameworkPropertyMetadata(Brushes.Blue, FrameworkPropertyMetadataOptions.AffectsRender));
 
 		public double PointThickness
 		{
@@ -264,14 +265,15 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Controls
 			set { SetValue(PointSecondVisibleProperty, value); }
 		}
 		public static readonly DependencyProperty PointSecondVisibleProperty = DependencyProperty.Register("PointSecondVisible", typeof(bool), typeof(ImageObjectVisualizer),
-			new FrameworkPropertyMetadata(false));
+			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsRender));
 
 		public Point PointSecondPosition
 		{
 			get { return (Point)GetValue(PointSecondPositionProperty); }
 			set { SetValue(PointSecondPositionProperty, value); }
 		}
-		public static readonly DependencyProperty PointSecondPositionProperty = DependencyProperty.Register("PointSecondPosition", typeof(Point), typeof(ImageObjectVisualizer));
+		public static readonly DependencyProperty PointSecondPositionProperty = DependencyProperty.Register("PointSecondPosition", typeof(Point), typeof(ImageObjectVisualizer),
+			new FrameworkPropertyMetadata(new Point(), FrameworkPropertyMetadataOptions.AffectsRender));
 
 		public Brush PointSecondBrush
 		{
@@ -279,7 +281,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Controls
 			set { SetValue(PointSecondBrushProperty, value); }
 		}
 		public static readonly DependencyProperty PointSecondBrushProperty = DependencyProperty.Register("PointSecondBrush", typeof(Brush), typeof(ImageObjectVisualizer),
-			new FrameworkPropertyMetadata(Brushes.Blue));
+			new FrameworkPropertyMetadata(Brushes.Blue, FrameworkPropertyMetadataOptions.AffectsRender));
 
 		//*** Annotation ***
 		public bool AnnotationIconVisible
@@ -551,7 +553,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Controls
 
 			if (PointSecondVisible)
 			{
-				var pen = new Pen(PointBrush, PointThickness);
+				var pen = new Pen(PointSecondBrush, PointThickness);
 				var p = new Point(PointSecondPosition.X * mScale, PointSecondPosition.Y * mScale);
 
 				if (PointBulletStyle == BulletStyle.Cross)
