@@ -762,7 +762,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Controls
                 }
                 else
                 {
-                    mToolTipText.Text = (mDragPin.RangePos * ImageUmPerValueScale).ToString("0.00");
+                    mToolTipText.Text = mDragPin.RangePos.ToString("0.00");
                 }
                 
 
