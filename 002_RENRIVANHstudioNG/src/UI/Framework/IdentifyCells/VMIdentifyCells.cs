@@ -40,6 +40,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.IdentifyCells
         private readonly Func<ModelCell, VMCell> mCellFactory;
 
         private bool mActivationRunning;
+        private bool mFrameReloadRequested;
 
         /// <summary>
         /// mUserMode, mFrame and mIsActive hold the applied state; mSetUserMode, mSetFrame and
@@ -515,7 +516,8 @@ namespace RENRIVAN.HstudioNG.UI.Framework.IdentifyCells
                 // The order matters. The old mode is deactivated on the old frame before the frame
                 // or mode changes. Only then is the new pair activated, so a mode never runs
                 // against a handler that was swapped underneath it.
-                while ((mIsActive != mSetIsActive) || (mFrame != mSetFrame) || (mUserMode != mSetUserMode))
+                while ((mIsActive != mSetIsActive) || (mFrame != mSetFrame) || (mUserMode != mSetUserMode) ||
+                       mFrameReloadRequested)
                 {
                     if (mIsActive)
                     {
@@ -527,8 +529,9 @@ namespace RENRIVAN.HstudioNG.UI.Framework.IdentifyCells
                         mIsActive = false;
                     }
 
-                    if (mFrame != mSetFrame)
+                    if (mFrame != mSetFrame || mFrameReloadRequested)
                     {
+                        mFrameReloadRequested = false;
                         SwitchFrame(mSetFrame);
                     }
 
@@ -687,14 +690,15 @@ namespace RENRIVAN.HstudioNG.UI.Framework.IdentifyCells
         }
 
         /// <summary>
-        /// SwitchFrame clears mFrame, but the argument was read beforehand. The same frame is
-        /// therefore reloaded with a fresh handler and new masks.
+        /// Requests a reload through the activation loop, so the mode is deactivated before the
+        /// frame is reloaded with a fresh handler and new masks, and activated again afterwards.
         /// </summary>
         private void HandleFrameChanged(ModelFrame frame, ModelFrame.FrameChange change, object arg)
         {
             if (frame == mFrame?.Model && change == ModelFrame.FrameChange.Reconstruction)
             {
-                SwitchFrame(mFrame);
+                mFrameReloadRequested = true;
+                RunActivation();
             }
         }
 
