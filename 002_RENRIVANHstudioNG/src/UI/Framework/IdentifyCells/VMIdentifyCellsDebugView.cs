@@ -381,6 +381,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.IdentifyCells
         public void FrameUnset()
         {
             mHandler = null;
+            Available = false;
             SelectedDebugImage = null;
             DebugTexts = null;
             DebugImages = null;
