@@ -307,15 +307,16 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy
 
 				mIsClosing = false;
 				IsOpening = true;
-				// Passing null keeps any callback already stored instead of clearing it.
-				if ( complete != null )
-					mOpenCompleteAction = complete;
+				// Each open stores its own callback, so one left from an earlier open is not kept.
+				mOpenCompleteAction = complete;
 				// OpenAsync returns this task. While the database is already open or opening, it
 				// returns the task from the earlier open.
 				mOpenTask = DoOpenInternalAsync();
 			}
 			else if ( IsOpen && complete != null )
 				complete( this, Model.IsOnline );
+			else if ( IsOpening && complete != null )
+				mOpenCompleteAction += complete;
 		}
 
 		/// <summary>
@@ -447,6 +448,11 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy
 				// cleared. The completion callback is not called on this path.
 				if ( mIsClosing )
 				{
+					if ( mDatabaseHandle >= 0 )
+					{
+						Model.Close( mDatabaseHandle );
+						mDatabaseHandle = -1;
+					}
 					IsOpening = false;
 					return;
 				}
@@ -471,7 +477,12 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy
 			}
 			catch
 			{
-				// Failures while opening are deliberately ignored here.
+				// A failed open ends the opening state and reports false to the callback.
+				var action = mOpenCompleteAction;
+				mOpenCompleteAction = null;
+				IsOpening = false;
+				action?.Invoke( this, false );
+				CommandManager.InvalidateRequerySuggested();
 			}
 		}
 
