@@ -125,6 +125,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.OpenGL
             }
 
             imgData?.Dispose();
+            flsImgData?.Dispose();
         }
 
         private void CreateArrays()
