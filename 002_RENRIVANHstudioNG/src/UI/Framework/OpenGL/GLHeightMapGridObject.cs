@@ -142,6 +142,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.OpenGL {
         Vector4 bp = new Vector4((float)(gp.SourceX + gp.SourceWidth), 0, (float)(gp.SourceY), 1);
         Vector4 cp = new Vector4((float)(gp.SourceX + gp.SourceWidth), 0, (float)(gp.SourceY + gp.SourceHeight), 1);
         Vector4 dp = new Vector4((float)gp.SourceX, 0, (float)(gp.SourceY + gp.SourceHeight), 1);
+        gp.DestA = gp.DestB = gp.DestC = gp.DestD = null;
 
         if (PointIsInFrustum(ap.X, ap.Y, ap.Z, frustum))
           gp.DestA = ProjectNoDepth(ap, projectionModelView, mViewport);
@@ -157,8 +158,8 @@ namespace RENRIVAN.HstudioNG.UI.Framework.OpenGL {
     for (int gy = 0; gy < mGrid.GetLength(0); gy++) {
       for (int gx = 0; gx < mGrid.GetLength(1); gx++) {
         GridPart gp = mGrid[gy, gx];
-        // A tile is kept when at least one corner is inside the frustum.
-        if (!gp.DestA.HasValue && !gp.DestB.HasValue && !gp.DestC.HasValue && !gp.DestD.HasValue) {
+        // A tile is skipped only when all four corners lie outside the same frustum plane.
+        if (TileOutsideFrustum(gp, frustum)) {
           gp.Sampling = 0;
           continue;
         }
@@ -175,6 +176,18 @@ namespace RENRIVAN.HstudioNG.UI.Framework.OpenGL {
         gp.Sampling = zdist > 9000f ? 16 : zdist > 7000f ? 8 : zdist > 5000f ? 4 : zdist > 2000f ? 2 : 1;
       }
     }
+  }
+
+  private bool TileOutsideFrustum(GridPart gp, float[][] frustum) {
+    float x0 = gp.SourceX, x1 = gp.SourceX + gp.SourceWidth;
+    float z0 = gp.SourceY, z1 = gp.SourceY + gp.SourceHeight;
+    for (int p = 0; p < 6; p++) {
+      float[] f = frustum[p];
+      if (f[0] * x0 + f[2] * z0 + f[3] <= 0 && f[0] * x1 + f[2] * z0 + f[3] <= 0 &&
+          f[0] * x1 + f[2] * z1 + f[3] <= 0 && f[0] * x0 + f[2] * z1 + f[3] <= 0)
+        return true;
+    }
+    return false;
   }
 
   /// <summary>
