@@ -112,9 +112,13 @@ namespace RENRIVAN.HstudioNG.UI.Framework.OpenGL
         {
             base.PerformDispose(disposing);
             Marshal.FreeHGlobal(mVertices);
+            mVertices = System.IntPtr.Zero;
             Marshal.FreeHGlobal(mVerticeColors);
+            mVerticeColors = System.IntPtr.Zero;
             Marshal.FreeHGlobal(mNormals);
+            mNormals = System.IntPtr.Zero;
             Marshal.FreeHGlobal(mIndices);
+            mIndices = System.IntPtr.Zero;
         }
 
         /// <summary>
