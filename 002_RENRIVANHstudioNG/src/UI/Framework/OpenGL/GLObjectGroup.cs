@@ -23,7 +23,8 @@ namespace RENRIVAN.HstudioNG.UI.Framework.OpenGL
 
         protected override void PerformDispose(bool disposing)
         {
-            Objects.ForEach(o => o.Dispose());
+            if (disposing)
+                Objects.ForEach(o => o.Dispose());
         }
     }
 }
