@@ -40,20 +40,19 @@ namespace RENRIVAN.HstudioNG.UI.Framework.OpenGL {
         return;
       WriteableBitmap writeBitmap = new WriteableBitmap(bitmap);
       writeBitmap.Lock();
-      // The stride is converted from bytes to pixels. A Bgr24 stride of 3000 bytes becomes 1000
-      // pixels. Lock keeps the back buffer in place during the upload.
-      LoadFromPtr(writeBitmap.BackBuffer, writeBitmap.BackBufferStride / (writeBitmap.Format.BitsPerPixel >> 3), writeBitmap.PixelWidth, writeBitmap.PixelHeight, bitmap.Format);
-      writeBitmap.Unlock();
+      try {
+        // The stride is converted from bytes to pixels. A Bgr24 stride of 3000 bytes becomes 1000
+        // pixels. Lock keeps the back buffer in place during the upload.
+        LoadFromPtr(writeBitmap.BackBuffer, writeBitmap.BackBufferStride / (writeBitmap.Format.BitsPerPixel >> 3), writeBitmap.PixelWidth, writeBitmap.PixelHeight, bitmap.Format);
+      } finally {
+        writeBitmap.Unlock();
+      }
     }
 
     public void LoadFromPtr(IntPtr ptr, int rowStridePixels, int width, int height, System.Windows.Media.PixelFormat format) {
       if (ptr == IntPtr.Zero || width <= 0 || height <= 0 || rowStridePixels <= 0)
         return;
       CreateTexture(width, height);
-      // UnpackRowLength allows rows with padding to be uploaded. It is reset to 0 afterwards so
-      // later uploads are not affected.
-      GL.PixelStore(PixelStoreParameter.UnpackRowLength, rowStridePixels);
-      GL.BindTexture(TextureTarget.Texture2D, mTextureID);
       OpenTK.Graphics.OpenGL.PixelFormat imgPixelFormat = OpenTK.Graphics.OpenGL.PixelFormat.Rgb;
       if (format == System.Windows.Media.PixelFormats.Pbgra32 || format == System.Windows.Media.PixelFormats.Bgra32 || format == System.Windows.Media.PixelFormats.Bgr32)
         imgPixelFormat = OpenTK.Graphics.OpenGL.PixelFormat.Bgra;
@@ -65,6 +64,10 @@ namespace RENRIVAN.HstudioNG.UI.Framework.OpenGL {
         imgPixelFormat = OpenTK.Graphics.OpenGL.PixelFormat.Luminance;
       else
         throw new NotSupportedException("Pixel format not supported");
+      // UnpackRowLength allows rows with padding to be uploaded. It is reset to 0 afterwards so
+      // later uploads are not affected.
+      GL.PixelStore(PixelStoreParameter.UnpackRowLength, rowStridePixels);
+      GL.BindTexture(TextureTarget.Texture2D, mTextureID);
       // The texture is stored as RGBA, and this upload replaces level 0 in full.
       GL.TexSubImage2D(TextureTarget.Texture2D, 0, 0, 0, width, height, imgPixelFormat, PixelType.UnsignedByte, ptr);
       GL.BindTexture(TextureTarget.Texture2D, 0);
