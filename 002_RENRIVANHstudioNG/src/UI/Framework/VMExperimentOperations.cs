@@ -307,7 +307,10 @@ namespace RENRIVAN.HstudioNG.UI.Framework
 				== MessageResult.OK;
 
 			if (!confirm)
+			{
+				newVmDb.Close();
 				return null;
+			}
 
 			Experiment copiedExperiment = null;
 			var job = new Job<Experiment>("Copying", true);
@@ -337,6 +340,10 @@ namespace RENRIVAN.HstudioNG.UI.Framework
 				}
 
 				mUIServices.MessageBoxes.Show("Error", "An error was encountered during the database operation.", ex.Message, MessageIcon.Error, owner: mOwnerVM);
+			}
+			finally
+			{
+				newVmDb.Close();
 			}
 			// Null after a refused confirmation, a cancel or a failed copy, because
 			// copiedExperiment is only assigned when the job completes.
