@@ -181,7 +181,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Analyses
 
                 // CreateView throws NotSupportedException for an unmapped analysis type, and the
                 // catch then unloads.
-                mView = CreateView(Model.Analysis);
+                View = CreateView(Model.Analysis);
 
                 // With no storage, the view is created but no saved view state is restored.
                 if (Model.Storage != null)
