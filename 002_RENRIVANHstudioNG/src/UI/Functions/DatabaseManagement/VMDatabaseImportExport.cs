@@ -422,6 +422,13 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
                     return;
                 }
             }
+            else if (destinationError == ImageDB.ExportOperation.DestinationError.SameAsSource ||
+                     destinationError == ImageDB.ExportOperation.DestinationError.CannotExportToSubdirectory ||
+                     destinationError == ImageDB.ExportOperation.DestinationError.CannotExportToParentDirectory)
+            {
+                mUIServices.MessageBoxes.Show("Invalid destination", "The selected destination is part of the source image database or parent of it. Please select a different destination.", null, MessageIcon.Warning, this);
+                return;
+            }
 
             var job = new Job("Exporting", true);
             try
