@@ -49,7 +49,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
 		{
 			Database = database;
 			Database.PropertyChanged += HandleDatabasePropertyChanged;
-			CollectionViewSource.GetDefaultView(browser.Databases).Filter = o => !(o is VMImageDB && (VMImageDB)o == Database);
 			// Newest experiments come first by setup date; see GetChildrenSortDescription.
 			ChildrenSortOrder = SortOrder.DateDesc;
 
