@@ -17,6 +17,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView
         private IStoredColorsets mColorsets;
         private IUIServices mUIServices;
         private bool mIsLoading;
+        private bool mResetPending;
 
         public VMExperimentView ExperimentView { get; }
         public bool IsLoading
@@ -64,6 +65,12 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView
         /// </summary>
         public void ResetView()
         {
+            // A reset during a load is applied once that load ends.
+            if (IsLoading)
+            {
+                mResetPending = true;
+                return;
+            }
             if (Page.IsActive)
             {
                 ReloadViewAsync();
@@ -104,6 +111,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView
             {
                 // Cleared in finally, so a failed load still lets the next activation try again.
                 IsLoading = false;
+                if (mResetPending)
+                {
+                    mResetPending = false;
+                    ResetView();
+                }
             }
         }
     }
