@@ -280,6 +280,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Experiments
         /// </summary>
         private async Task NewConditionAsync()
         {
+            if (!CanCreateCondition)
+            {
+                return;
+            }
+
             if (ConfirmModifyingSetup != null)
             {
                 if (!ConfirmModifyingSetup.Invoke())
