@@ -41,7 +41,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 var cell = trackPoint.Cell;
                 EnforceMigration(daughterSourceFrame, frame, daughterSourceCell, new List<ModelCell>() { cell });
                 RemoveAppearanceScore(frame, cell);
-                RemoveDisappearanceScore(Frame, Cell);
+                RemoveDisappearanceScore(daughterSourceFrame, daughterSourceCell);
                 daughterSourceFrame = frame;
                 daughterSourceCell = cell;
             }
@@ -66,7 +66,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 int idOffset = 1;
                 CellTrack existingCellTrack = null;
                 // Only the first track id of the source cell is extended.
-                if (cellTracks.TryGetValue(sourceCellTrackIds.First(), out existingCellTrack))
+                if (sourceCellTrackIds.Any() && cellTracks.TryGetValue(sourceCellTrackIds.First(), out existingCellTrack))
                 {
                     // Nothing changes when the existing track already holds the chosen cells in
                     // order.
