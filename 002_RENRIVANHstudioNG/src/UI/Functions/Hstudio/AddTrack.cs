@@ -58,7 +58,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                 if (lastAppearanceFrame != null && lastAppearanceCell != null) {
                     EnforceMigration(lastAppearanceFrame, frame, lastAppearanceCell, new List<ModelCell> { cell });
                     RemoveAppearanceScore(frame, cell);
-                    RemoveDisappearanceScore(Frame, Cell);
+                    RemoveDisappearanceScore(lastAppearanceFrame, lastAppearanceCell);
                 }
 
                 lastAppearanceFrame = frame;
@@ -146,7 +146,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                                 // the existing track keeps points 0-1, and the copy keeps points
                                 // 3-5 after RemoveRange(0, 3).
                                 var newExistingCellTrack = new CellTrack(existingCellTrack) {
-                                    TrackId = !cellTracks.Any() ? idOffset : cellTracks.Keys.Max() + 1 + idOffset
+                                    TrackId = Math.Max(!cellTracks.Any() ? 0 : cellTracks.Keys.Max() + 1, newTrack.TrackId) + idOffset
                                 };
                                 idOffset++;
 
