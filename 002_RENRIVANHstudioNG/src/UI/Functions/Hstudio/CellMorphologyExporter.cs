@@ -549,8 +549,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 foreach (CellFeature cellFeature in mCellFeatures)
                 {
                     var value = cell.Features[cellFeature];
-                    if (CellFeatures.PxlFeatures.Contains(cellFeature))
-                        value *= (float)frame.Model.Holographic.UmPerPixel;
+                    if (CellFeatures.PxlFeatures.Contains(cellFeature) && (frame != null || mFrames.Count() > 0))
+                        value *= (float)(frame ?? mFrames.First()).Model.Holographic.UmPerPixel;
                     ExcelExport.WriteCellValueDecimals(dataWorksheet, r, i++, value);
                 }
                 r++;
