@@ -90,7 +90,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 if (mSourceFrames.Count > 0)
                 {
                     columnColection.Header.AddRange(GetCurrentStaticHeader());
-                    columnColection.RowCount = mSourceFrames.Count;
+                    columnColection.RowCount = mSourceFrames.Count(f => f.Included);
                     bool isTitleAddedToHeader = false;
                     bool isLablesEnabled = false;
                     // isSecondStep turns true after the first included frame with an enabled

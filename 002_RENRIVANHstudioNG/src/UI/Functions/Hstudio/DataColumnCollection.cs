@@ -48,8 +48,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         }
 
         /// <summary>
-        /// RowCount stays null until a builder sets it. The builder sets it to the count of all
-        /// source frames, including frames left out of Data.
+        /// RowCount stays null until a builder sets it. The builder sets it to the count of the
+        /// included source frames, which is the number of rows in Data.
         /// </summary>
         private int? mRowCount;
         public int? RowCount { 
