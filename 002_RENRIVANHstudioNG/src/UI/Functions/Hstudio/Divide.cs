@@ -346,7 +346,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                             if (mother.Track.Last().Frame.GUID == this.Frame.GUID && mother.Track.Last().Cell.Label == this.Cell.Label)
                             {
                                 List<CellTrack> daughterTracks = cellTracks
-                                  .Where(t => track.ChildrenTrackIds.Contains(t.Key))
+                                  .Where(t => mother.ChildrenTrackIds.Contains(t.Key))
                                   .Select(t => t.Value)
                                   .ToList();
 
