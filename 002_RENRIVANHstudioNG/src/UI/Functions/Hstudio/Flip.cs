@@ -171,9 +171,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                             }
 
                             // Here A's target already follows SourceCell2 and B's target follows
-                            // Cell, so tracking already produced the flipped result. Only labels
-                            // are compared here, not frames.
-                            if (SourceCell2 != null && Cell != null && trackACellPrevSource.Label == SourceCell2.Label && trackBCellPrevSource.Label == Cell.Label)
+                            // Cell (for each source cell that is set), so tracking already produced
+                            // the flipped result. Only labels are compared here, not frames.
+                            if ((SourceCell2 != null || Cell != null)
+                                && (SourceCell2 == null || (trackACellPrevSource != null && trackACellPrevSource.Label == SourceCell2.Label))
+                                && (Cell == null || (trackBCellPrevSource != null && trackBCellPrevSource.Label == Cell.Label)))
                             {
                                 Console.WriteLine("Tracking - Flip: No post-flip because it is already correct");
                                 return true;
