@@ -272,7 +272,14 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 BmpBitmapEncoder encoder = new BmpBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(source));
                 encoder.Save(stream);
-                bitmap = new System.Drawing.Bitmap(stream);
+                using (Bitmap loaded = new System.Drawing.Bitmap(stream))
+                {
+                    bitmap = new Bitmap(loaded.Width, loaded.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                    using (Graphics g = Graphics.FromImage(bitmap))
+                    {
+                        g.DrawImage(loaded, 0, 0, loaded.Width, loaded.Height);
+                    }
+                }
 
                 if (bitmap.Width != destWidth || bitmap.Height != destHeight)
                 {
