@@ -376,9 +376,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.DataAnalysis.Trackin
                 {
                     try
                     {
-                        // Single throws when the parent has no tree cell or has more than one; the
-                        // message is logged and the exception passed on.
-                        cell.Parent = cellFamilyTreeCells.Single(c => c.TrackedCell == trackedCell.Parent);
+                        // A parent without a tree cell leaves Parent null, so the cell becomes a root.
+                        // SingleOrDefault throws when the parent has more than one; the message is
+                        // logged and the exception passed on.
+                        cell.Parent = cellFamilyTreeCells.SingleOrDefault(c => c.TrackedCell == trackedCell.Parent);
                     }
                     catch (Exception ex)
                     {
