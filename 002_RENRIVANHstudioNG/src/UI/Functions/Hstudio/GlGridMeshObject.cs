@@ -320,6 +320,20 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             };
         }
 
+        private bool TileOutsideFrustum(GridPart part)
+        {
+            float x0 = part.SourceX, x1 = part.SourceX + part.SourceWidth;
+            float z0 = part.SourceY, z1 = part.SourceY + part.SourceHeight;
+            for (int p = 0; p < 6; p++)
+            {
+                float[] f = frustum[p];
+                if (f[0] * x0 + f[2] * z0 + f[3] <= 0 && f[0] * x1 + f[2] * z0 + f[3] <= 0 &&
+                    f[0] * x1 + f[2] * z1 + f[3] <= 0 && f[0] * x0 + f[2] * z1 + f[3] <= 0)
+                    return true;
+            }
+            return false;
+        }
+
         Vector4 ToEye(Vector4 scene, Matrix4 modelview)
         {
             modelview.Transpose();
@@ -428,9 +442,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 {
                     GridPart part = mGrid[r, c];
 
-                    // Only tiles with at least one corner inside the frustum are drawn. All others
-                    // get sampling 0, which Render skips.
-                    if (!part.DestA.HasValue && !part.DestB.HasValue && !part.DestC.HasValue && !part.DestD.HasValue)
+                    // Tiles whose four corners all lie outside one frustum plane are not drawn.
+                    // They get sampling 0, which Render skips.
+                    if (TileOutsideFrustum(part))
                     {
                         part.sampling = 0;
                     }
