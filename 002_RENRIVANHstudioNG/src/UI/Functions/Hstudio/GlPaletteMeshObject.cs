@@ -117,6 +117,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
                 if ((imageData == null) || (imageData.Data == IntPtr.Zero) || (imageData.Format != System.Windows.Media.PixelFormats.Gray32Float))
                 {
+                    if (imageData != null)
+                    {
+                        imageData.Dispose();
+                    }
                     return;
                 }
             }
