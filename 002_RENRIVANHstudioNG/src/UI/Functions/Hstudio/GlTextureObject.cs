@@ -61,7 +61,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             }
             else if (format == PixelFormats.Gray8)
             {
-                pixelFormat = PixelFormat.Green;
+                pixelFormat = PixelFormat.Luminance;
             }
             else
             {
