@@ -767,7 +767,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 return;
 
             KillWinPalette();
-            mWinPalette = new ColorPicker(mouseDownThumbItem.color);
+            var thumb = mouseDownThumbItem;
+            mWinPalette = new ColorPicker(thumb.color);
             mWinPalette.Closed += (s, ee) =>
                 {
                     if (mWinPalette == null)
@@ -775,18 +776,20 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
                     // Color is null when the picker closes without a choice; the stop then stays
                     // as it was.
-                    if (mWinPalette.Color != null) 
+                    if (mWinPalette.Color != null && mPaletteItems != null
+                        && (thumb == lowerThumb || thumb == upperThumb || additionalThumbs.Contains(thumb))
+                        && thumb.paletteItemIndex < mPaletteItems.Count) 
                     {
                         var colorValue = (Color) mWinPalette.Color;
-                        mouseDownThumbItem.color = colorValue;
+                        thumb.color = colorValue;
 
                         // The changed item is written back into the list, which holds whether
                         // PaletteItem is a value or a reference type.
-                        var item = mPaletteItems[mouseDownThumbItem.paletteItemIndex];
+                        var item = mPaletteItems[thumb.paletteItemIndex];
                         item.R = colorValue.R;
                         item.G = colorValue.G;
                         item.B = colorValue.B;
-                        mPaletteItems[mouseDownThumbItem.paletteItemIndex] = item;
+                        mPaletteItems[thumb.paletteItemIndex] = item;
                         // A new list is assigned because setting the same instance raises no
                         // property change, and Update would not run.
                         PaletteItems = new List<PaletteItem>(mPaletteItems);
