@@ -3,6 +3,7 @@ using RENRIVAN.HstudioNG.Models.Legacy;
 using RENRIVAN.HstudioNG.UI.Functions.Hstudio;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Xml;
@@ -155,9 +156,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 Guid.TryParse(node.Attributes.GetNamedItem("Frame").Value, out framGuid);
             // A failed Double.TryParse sets the out value to 0, so malformed position text becomes
             // 0 rather than staying NaN.
-            if (node.Attributes.GetNamedItem("CellPosX") != null)
+            if (node.Attributes.GetNamedItem("CellPosX") != null && !Double.TryParse(node.Attributes.GetNamedItem("CellPosX").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out cellPositionX))
                 Double.TryParse(node.Attributes.GetNamedItem("CellPosX").Value, out cellPositionX);
-            if (node.Attributes.GetNamedItem("CellPosY") != null)
+            if (node.Attributes.GetNamedItem("CellPosY") != null && !Double.TryParse(node.Attributes.GetNamedItem("CellPosY").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out cellPositionY))
                 Double.TryParse(node.Attributes.GetNamedItem("CellPosY").Value, out cellPositionY);
 
             if (framGuid != Guid.Empty && cellPositionX != Double.NaN && cellPositionY != Double.NaN)
@@ -184,8 +185,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             writer.WriteStartElement("IgnoredIssue");
             writer.WriteAttributeString("Frame", Frame.GUID.ToString());
             writer.WriteAttributeString("Cell", Cell.Label.ToString());
-            // ToString and Double.TryParse both use the current culture. A value written as "12,5"
-            // under a comma-decimal culture reads back as 125 under en-US.
+            // ToString uses the current culture. The loader tries the invariant culture first and
+            // then the current one, so a value written as "12,5" under a comma-decimal culture
+            // still reads back as 125 under en-US.
             writer.WriteAttributeString("CellPosX", Cell.PositionPxl().X.ToString());
             writer.WriteAttributeString("CellPosY", Cell.PositionPxl().Y.ToString());
             writer.WriteAttributeString("Type", Type.ToString());
@@ -365,15 +367,15 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             double cellPosX = Double.NaN, cellPosY = Double.NaN, prevCellPosX = Double.NaN, prevCellPosY = Double.NaN;
             if (node.Attributes.GetNamedItem("Frame") != null)
                 Guid.TryParse(node.Attributes.GetNamedItem("Frame").Value, out frameGuid);
-            if (node.Attributes.GetNamedItem("CellPosX") != null)
+            if (node.Attributes.GetNamedItem("CellPosX") != null && !Double.TryParse(node.Attributes.GetNamedItem("CellPosX").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out cellPosX))
                 Double.TryParse(node.Attributes.GetNamedItem("CellPosX").Value, out cellPosX);
-            if (node.Attributes.GetNamedItem("CellPosY") != null)
+            if (node.Attributes.GetNamedItem("CellPosY") != null && !Double.TryParse(node.Attributes.GetNamedItem("CellPosY").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out cellPosY))
                 Double.TryParse(node.Attributes.GetNamedItem("CellPosY").Value, out cellPosY);
             if (node.Attributes.GetNamedItem("PreviousFrame") != null)
                 Guid.TryParse(node.Attributes.GetNamedItem("PreviousFrame").Value, out prevFrameGuid);
-            if (node.Attributes.GetNamedItem("PreviousCellPosX") != null)
+            if (node.Attributes.GetNamedItem("PreviousCellPosX") != null && !Double.TryParse(node.Attributes.GetNamedItem("PreviousCellPosX").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out prevCellPosX))
                 Double.TryParse(node.Attributes.GetNamedItem("PreviousCellPosX").Value, out prevCellPosX);
-            if (node.Attributes.GetNamedItem("PreviousCellPosY") != null)
+            if (node.Attributes.GetNamedItem("PreviousCellPosY") != null && !Double.TryParse(node.Attributes.GetNamedItem("PreviousCellPosY").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out prevCellPosY))
                 Double.TryParse(node.Attributes.GetNamedItem("PreviousCellPosY").Value, out prevCellPosY);
 
             // A failed Guid.TryParse leaves Guid.Empty, so a missing or malformed frame GUID fails
