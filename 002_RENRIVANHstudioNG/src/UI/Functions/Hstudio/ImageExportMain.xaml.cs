@@ -308,7 +308,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
         /// <summary>
         /// An index equal to Items.Count leaves the current gap unchanged. The end-of-list case is
-        /// cleared in HandleDragOver through MouseAfter.
+        /// cleared in HandleDragOver.
         /// </summary>
         private void SwitchDragOver(int newIndex)
         {
@@ -338,7 +338,15 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 int index = lvFrames.ItemContainerGenerator.IndexFromContainer(item);
                 if (rightSide)
                 {
-                    SwitchDragOver(index + 1);
+                    if (index + 1 < lvFrames.Items.Count)
+                    {
+                        SwitchDragOver(index + 1);
+                    }
+                    else
+                    {
+                        StopDragOverAnimation();
+                        mDragOverItem = null;
+                    }
                 }
                 else
                 {
