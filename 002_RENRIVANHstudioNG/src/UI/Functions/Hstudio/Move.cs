@@ -172,8 +172,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                                     else if (FirstCellMove)
                                     {
                                         // Remove the first cell in target cell track and replace it with the sourcecell
-                                        targetCellTrack.Track.RemoveAt(0);
                                         RemoveModelCellTrackIdRange(modelCellTrackIds, targetCellTrack, 0, 1);
+                                        targetCellTrack.Track.RemoveAt(0);
                                         // The source track keeps only its first point, which now
                                         // opens the target track. The whole source track is then
                                         // dropped.
@@ -199,6 +199,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                                         AddModelCellTrackIdRange(modelCellTrackIds, targetCellTrack.Track.GetRange(targetCellIndex, targetCellTrack.Track.Count - targetCellIndex), sourceCellTrack.TrackId);
                                         sourceCellTrack.Track.AddRange(targetCellTrack.Track.GetRange(targetCellIndex, targetCellTrack.Track.Count - targetCellIndex));
 
+                                        RemoveModelCellTrackIdRange(modelCellTrackIds, targetCellTrack, targetCellIndex, targetCellTrack.Track.Count - targetCellIndex);
                                         targetCellTrack.Track.RemoveRange(targetCellIndex, targetCellTrack.Track.Count - targetCellIndex);
 
                                         // Assign missing variables to source cell track object
@@ -312,9 +313,16 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                                     // Assign the PreviousCell to its new track trackpoints and remove from the source cell in model cell trackids
                                     ModelCell oldPreviousCell = targetCellTrack.Track[targetCellIndex].Cell;
                                     // The old cell's key is dropped with all of its track ids, and
-                                    // PreviousCell gets only this track's id.
+                                    // this track's id is added to PreviousCell's ids.
                                     modelCellTrackIds.Remove(oldPreviousCell);
-                                    modelCellTrackIds.Add(PreviousCell, new List<int>() { targetCellTrackId });
+                                    if (modelCellTrackIds.ContainsKey(PreviousCell))
+                                    {
+                                        modelCellTrackIds[PreviousCell].Add(targetCellTrackId);
+                                    }
+                                    else
+                                    {
+                                        modelCellTrackIds.Add(PreviousCell, new List<int>() { targetCellTrackId });
+                                    }
                                     TrackPoint newTrackPoint = new TrackPoint(PreviousFrame, PreviousCell);
                                     targetCellTrack.Track[targetCellIndex] = newTrackPoint;
 
