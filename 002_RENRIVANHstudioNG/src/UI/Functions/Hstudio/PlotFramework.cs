@@ -218,7 +218,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     mBounds.X = realPoint.X;
                 }
                 else
-                    mBounds.Width = realPoint.X - startPoint.X; ;
+                {
+                    mBounds.Width = realPoint.X - startPoint.X;
+                    mBounds.X = startPoint.X;
+                }
             }
         }
     }
@@ -252,7 +255,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     mBounds.Y = realPoint.Y;
                 }
                 else
-                    mBounds.Height = realPoint.Y - startPoint.Y; ;
+                {
+                    mBounds.Height = realPoint.Y - startPoint.Y;
+                    mBounds.Y = startPoint.Y;
+                }
             }
         }
     }
