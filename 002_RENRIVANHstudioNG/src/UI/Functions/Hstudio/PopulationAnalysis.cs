@@ -136,6 +136,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 			{
 				foreach (var label in labels)
 				{
+					if (mLabels.Contains(label)) continue;
 					label.PropertyChanged += HandleLabelPropertyChanged;
 					label.BelongingTo = this;
 					mLabels.Add(label);
@@ -386,17 +387,17 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 			if (e.PropertyName == "Enabled")
 			{
 				UpdateRequired = true;
-				HasUnsavedChanges = label.CopyOf == null;
+				HasUnsavedChanges |= label.CopyOf == null;
 			}
 			else if (e.PropertyName == "Color")
 			{
 				UpdateRequired = true;
-				HasUnsavedChanges = label.CopyOf == null;
+				HasUnsavedChanges |= label.CopyOf == null;
 			}
 			else if (e.PropertyName == "Name")
 			{
 				// A name change marks the file as changed but does not request an update.
-				HasUnsavedChanges = label.CopyOf == null;
+				HasUnsavedChanges |= label.CopyOf == null;
 			}
 		}
 
