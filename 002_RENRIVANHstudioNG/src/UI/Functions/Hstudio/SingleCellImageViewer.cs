@@ -245,8 +245,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         }
 
         /// <summary>
-        /// The visualizer exists only while Frame, Cell and a style are all set. Its DataContext is
-        /// set once, at creation; the style and scale are reapplied on every call.
+        /// The visualizer exists only while Frame, Cell and a style are all set. Its DataContext,
+        /// style and scale are reapplied on every call.
         /// </summary>
         private void AddRemoveVisualizer()
         {
@@ -268,6 +268,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     Children.Add(mCellVisualizer);
                 }
 
+                mCellVisualizer.DataContext = Cell;
                 mCellVisualizer.Style = CellObjectVisualizerStyle;
                 mCellVisualizer.HandleScaleChanged(mImageScale);
             }
