@@ -502,9 +502,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     baseTrack.Track.AddRange(appendTrack.Track.GetRange(lastBaseIdx + 1, appendTrack.Track.Count - lastBaseIdx - 1));
                     baseTrack.Disappears = appendTrack.Disappears;
                     baseTrack.SetDivision(appendTrack.ChildrenTrackIds);
+                    var baseEndCut = baseTrack.Adjustment.IsEndCut;
                     baseTrack.Adjustment.IsEndCut = appendTrack.Adjustment.IsEndCut;
-                    appendTrack.Adjustment.IsEndCut = baseTrack.Adjustment.IsEndCut;
-                    baseTrack.Adjustment.IsEndCut = false;
+                    appendTrack.Adjustment.IsEndCut = baseEndCut;
                     // Must run before the RemoveRange below, which deletes the points whose cell
                     // ids are being reassigned.
                     ReplaceModelCellTrackIds(modelCellTrackIds, appendTrack, lastBaseIdx + 1, appendTrack.Track.Count - lastBaseIdx - 1, baseTrack.TrackId);
