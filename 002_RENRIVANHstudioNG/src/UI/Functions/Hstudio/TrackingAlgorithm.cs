@@ -781,9 +781,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                 AddTrackedCell(trackedCell, cellTrack, trackedCellTrackDictionary);
                 ok = true;
             }
-            // The flag holds only this call's result, so it ends false when no new track was
-            // added.
-            HasTrackedCellListChanges = ok;
+            // The flag is only raised here, so changes signalled earlier are kept when no new
+            // track was added.
+            HasTrackedCellListChanges |= ok;
             return ok;
         }
 
