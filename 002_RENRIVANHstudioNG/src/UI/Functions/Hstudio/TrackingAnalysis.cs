@@ -224,11 +224,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     IncludeEdgeCells = includeEdgeCells;
 
                     double issueSensitivity = 0.5;
-                    // A missing attribute keeps 0.5; an unparsable one becomes 0. The setter also
-                    // marks the algorithm as changed when the value differs, which is why callers
-                    // clear HasChanges after loading.
+                    // A missing attribute keeps 0.5; an unparsable one becomes 0. Loading can mark
+                    // the algorithm as changed, which is why callers clear HasChanges after
+                    // loading.
                     if (analysisNode.Attributes.GetNamedItem("IssueSensitivity") != null) double.TryParse(analysisNode.Attributes.GetNamedItem("IssueSensitivity").Value, out issueSensitivity);
-                    IssueSensitivity = issueSensitivity;
+                    algorithm.IssueSensitivity = issueSensitivity;
 
                     bool canRetrack = false;
                     if (analysisNode.Attributes.GetNamedItem("CanRetrack") != null) bool.TryParse(analysisNode.Attributes.GetNamedItem("CanRetrack").Value, out canRetrack);
@@ -260,8 +260,17 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
                     // Corrections name their cells by frame GUID and position. They are resolved
                     // only after the frames have segmentation results.
-                    LoadCorrections(analysisNode);
-                    LoadIgnoredIssues(analysisNode);
+                    TrackingAlgorithm previousAlgorithm = mTrackingAlgorithm;
+                    mTrackingAlgorithm = algorithm;
+                    try
+                    {
+                        LoadCorrections(analysisNode);
+                        LoadIgnoredIssues(analysisNode);
+                    }
+                    finally
+                    {
+                        mTrackingAlgorithm = previousAlgorithm;
+                    }
                     // Must precede LoadTracks. Stored tracks use cell ids, and the frames need
                     // their cell id to detection id mapping in place first.
                     algorithm.UpdateFrameCellIdMappings();
@@ -359,9 +368,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         {
                             if (Guid.TryParse(frameNode.Attributes.GetNamedItem("GUID").Value, out Guid guid))
                             {
-                                // Each saved GUID must match exactly one entry in frames. Single
-                                // throws when there is none or more than one.
-                                ModelFrame frame = frames.Single(f => f.GUID == guid);
+                                // Each saved GUID should match one entry in frames. A GUID with
+                                // none (a frame LoadFrames skipped) counts as a mismatch: the
+                                // stored tracks number the frames in order, so they no longer fit.
+                                ModelFrame frame = frames.SingleOrDefault(f => f.GUID == guid);
+                                if (frame == null) return false;
                                 var settingsSnapshot = new SegmentationUserSettings();
                                 SegmentationXMLHelper.ReadSegmentationUserSettingsAsXml(frameNode, settingsSnapshot);
 
