@@ -91,6 +91,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
                 UndoObject undoObject = mUndoObjects.Last();
                 mUndoObjects.Remove(undoObject);
+                try
+                {
 
                 trackingAnalysis.Name = undoObject.AnalysisName;
                 trackingAnalysis.IncludeEdgeCells = undoObject.IncludeEdgeCells;
@@ -128,6 +130,17 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 trackingAnalysis.HasUnsavedChanges = trackingAnalysis.TrackingAlgorithm.HasChanges = undoObject.HasUnsavedChanges;
                 UndoOngoing = false;
                 progGen.Report(100);
+                }
+                catch
+                {
+                    mUndoObjects.Add(undoObject);
+                    throw;
+                }
+                finally
+                {
+                    UndoOngoing = false;
+                    NotifyPropertyChanged("CanUndo");
+                }
             }
         }
 
