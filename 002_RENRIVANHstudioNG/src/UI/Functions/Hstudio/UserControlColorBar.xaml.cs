@@ -90,7 +90,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             set
             {
                 paletteItems = value;
-                var apa = paletteItems.OrderBy(c => c.Position);
+                paletteItems = paletteItems.OrderBy(c => c.Position).ToList();
                 // update property changed
                 foreach (var item in paletteItems)
                 {
