@@ -141,7 +141,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         public bool CanMoveForward
         {
             // A new command object is built on every read of these command properties.
-            get { return TrackFrames.IndexOf(CurrentFrame) < TrackFrames.Count() - 1; }
+            get { return CurrentFrame != null && TrackFrames.IndexOf(CurrentFrame) < TrackFrames.Count() - 1; }
         }
 
         public bool CanMoveBackward
@@ -328,7 +328,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         {
             get {
                 var hasTrack = true;
-                if (TrackToAdd.Count > 1)
+                if (TrackToAdd.Count > 0)
                 {
                     // With two or more cells, every frame between the earliest and latest chosen
                     // frame must have a cell. Example: entries at frame indices 5, 6 and 8 leave
