@@ -132,7 +132,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         {
             // Example with 5 frames: index 3 gives 3 < 4, so moving forward is allowed; index 4
             // does not.
-            get => TrackFrames.IndexOf(CurrentFrame) < TrackFrames.Count() - 1;
+            get => CurrentFrame != null && TrackFrames.IndexOf(CurrentFrame) < TrackFrames.Count() - 1;
         }
 
         public bool CanMoveBackward
