@@ -37,9 +37,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         winPalette.Closed += (s, e) =>
                         {
                             // Without a value, the current frame colour is kept.
-                            if (winPalette.Color.HasValue)
+                            var analysis = SelectedAnalysis as VMPopulationAnalysis;
+                            if (winPalette.Color.HasValue && analysis != null)
                             {
-                                (SelectedAnalysis as VMPopulationAnalysis).DefaultFrameColor = winPalette.Color.Value;
+                                analysis.DefaultFrameColor = winPalette.Color.Value;
                             }
                         };
                         winPalette.Show();
