@@ -101,7 +101,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             mAnalysis.AppendTrack(BaseFrame.Model, AppendFrame.Model, SelectedBaseTrackedCell.Model, SelectedAppendCell.Model);
             Log();
             CloseView(false);
-        }, _ => HasSelectedAppendCell);
+        }, _ => HasSelectedAppendCell && SelectedBaseTrackedCell != null);
         #endregion
 
         #region Construction
