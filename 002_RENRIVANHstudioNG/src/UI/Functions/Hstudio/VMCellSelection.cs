@@ -261,7 +261,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
         VMCellSelectionTreeNode FindNodeForCell(VMTrackedCell cell)
         {
-            if (cell != null)
+            if (cell != null && Tree != null)
             {
                 return Tree.AllChildren().FirstOrDefault(c => c.Cell == cell);
             }
