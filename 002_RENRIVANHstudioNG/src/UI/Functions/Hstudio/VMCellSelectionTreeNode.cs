@@ -33,6 +33,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 {
                     // IsNodeIncluded is derived from IsIncluded, so it must be raised here too.
                     NotifyPropertyChanged("IsNodeIncluded");
+                    NotifyPropertyChanged("IsFullyIncluded");
+                    NotifyPropertyChanged("IsPartiallyIncluded");
+                    NotifyPropertyChanged("IsNotIncluded");
                 }
             }
         }
