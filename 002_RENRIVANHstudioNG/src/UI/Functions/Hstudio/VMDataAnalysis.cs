@@ -312,14 +312,17 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     sfd.FileName = safeName;
                 }
                 sfd.ValidateNames = true;
-                // When the path was cleared above, cancelling leaves it null, so nothing is
-                // written and false is returned.
+                // Cancelling clears the path, so nothing is written and false is returned.
                 if (sfd.ShowDialog() == DialogResult.OK)
                 {
                     filePath = sfd.FileName;
                     // Taking the name from the chosen file sets mNameChanged again when it
                     // differs; that flag is reset only when the model reports no unsaved changes.
                     Name = System.IO.Path.GetFileNameWithoutExtension(filePath);
+                }
+                else
+                {
+                    filePath = null;
                 }
             }
             if (filePath != null && filePath.Length > 0)
