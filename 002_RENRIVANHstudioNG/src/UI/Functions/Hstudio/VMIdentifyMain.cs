@@ -588,9 +588,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 }
                 else
                 {
-                    // Discarding reloads the stored settings, so the interactive result no longer
-                    // matches and stops counting as pending.
-                    this.IdentifyCells.Settings.Load(this.IdentifyCells.Frame.Model.SegmentationSettings);
+                    // Discarding reloads the stored settings (or the defaults when none are stored),
+                    // so the interactive result no longer matches and stops counting as pending.
+                    this.IdentifyCells.Settings.Load(this.IdentifyCells.Frame.Model.SegmentationSettings ?? SegmentationUserSettings.Defaults());
                     this.RestoreFrameListData();
                 }
             }
