@@ -360,8 +360,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                             }
                             else
                             {
-                                mSelectedFrame.Dispose();
-                                mAddedFrames.Remove(mSelectedFrame);
+                                VMImageExportFrame highlighted = mSelectedFrames[0];
+                                if (mSelectedFrame == highlighted)
+                                    SelectedFrame = null;
+                                highlighted.Dispose();
+                                mAddedFrames.Remove(highlighted);
                             }
                             while (selectedTimeIndex > 0 && selectedTimeIndex >= mAddedFrames.Count) selectedTimeIndex--;
                             if (selectedTimeIndex < mAddedFrames.Count)
@@ -380,6 +383,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     delegate (object p)
                     {
                         StopPlaying();
+                        SelectedFrame = null;
                         VMFrames.DisposeAll(mAddedFrames);
                         mAddedFrames.Clear();
                     },
