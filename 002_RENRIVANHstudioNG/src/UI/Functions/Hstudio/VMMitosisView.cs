@@ -212,9 +212,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     SelectedChildren.Add(found);
                 } else
                 {
-                    // Keeps one entry per tracked child, even when its cell is not among
-                    // ChildFrameCells.
-                    SelectedChildren.Add(null);
+                    // A tracked child whose cell is not among ChildFrameCells gets no entry.
+                    continue;
                 }
             }
             // An existing division with three or more daughters turns on AllowManyChildren, so the
