@@ -1546,9 +1546,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             }
             if (shiftSelect != null) 
             {
-                // Only the field is set here, so no selection-changed notification is raised by
-                // this line.
-                mSelectedFrame = shiftSelect;
+                // The setter is used so that listeners are notified of the selection change.
+                SelectedFrame = shiftSelect;
             }
             Job job = new Job("Delete frames");
             try
