@@ -307,14 +307,23 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             }
 
             // Check if we have any elements to remove from the root collection
+            bool removedCurrent = false;
             for (int i = Databases.Count - 1; i >= 0; i--)
             {
                 if (!mDatabaseService.Databases.Contains(Databases[i].Model))
                 {
+                    if (Databases[i] == mDatabase)
+                    {
+                        SwitchDatabase(null);
+                        removedCurrent = true;
+                    }
                     Databases[i].Dispose();
                     Databases.RemoveAt(i);
                 }
             }
+
+            if (removedCurrent)
+                SwitchDatabase(Databases.FirstOrDefault(d => d.Model == mDatabaseService.Default) ?? Databases.FirstOrDefault());
 
             NotifyPropertyChanged(nameof(DatabasesCollectionView));
             NotifyPropertyChanged(nameof(HasDatabases));
