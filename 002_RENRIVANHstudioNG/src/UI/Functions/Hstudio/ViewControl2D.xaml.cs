@@ -501,6 +501,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         private FadingCrossAnimation mHighlightCellAnimation;
         private ImageObjectVisualizer mImageObjectVisualizer;
         private bool mDeferredSetCellList;
+        private bool mDeferredSetFrame;
         private MatrixTransform mPanelTransform = new MatrixTransform();
         private List<ImageObjectVisualizer> mCellVisualizers = new List<ImageObjectVisualizer>();
         private Dictionary<ModelFrame, List<ImageObjectVisualizer>> mCachedVisualizers = new Dictionary<ModelFrame, List<ImageObjectVisualizer>>();
@@ -613,6 +614,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // when the control is shown.
                 if (IsVisible)
                     SetFrame(Frame);
+                else
+                    mDeferredSetFrame = true;
             }
             else if (e.Property == PanelOffsetProperty)
             {
@@ -634,9 +637,12 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             {
                 if (IsVisible)
                 {
-                    // Only redraw if the frame changed while the control was hidden.
-                    if (mFrame != Frame)
+                    // Only redraw if the frame or its display settings changed while the control was hidden.
+                    if (mFrame != Frame || mDeferredSetFrame)
+                    {
                         SetFrame(Frame);
+                        mDeferredSetFrame = false;
+                    }
                     if (mDeferredSetCellList)
                     {
                         SetCellList(Cells);
@@ -680,10 +686,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 if (frame.Model.HasHolographic)
                 {
                     ChannelImage channelImage = frame.Model.Holographic.GetChannelImage();
-                    if (channelImage == null)
-                        return;
-
-                    ImageData image = channelImage.GetData();
+                    ImageData image = channelImage != null ? channelImage.GetData() : null;
                     if (image != null)
                     {
                         // Only valid 32-bit float gray data is rendered. Anything else leaves
@@ -716,7 +719,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         // The pixel data and channel image are released once the bitmap is built.
                         image.Dispose();
                     }
-                    channelImage.Dispose();
+                    if (channelImage != null)
+                        channelImage.Dispose();
                 }
 
                 // Re-fit only when there is no image or the size changed. Recolouring or
@@ -811,8 +815,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             double animationExtend = Math.Sqrt(cell.Model.Features[CellFeature.AREAPXL] / Math.PI) * mImageScale * this.mPanelTransformMatrix.M11 + 20;
             // The visible area is taken as the image size at the fitted scale, because ScaleToFit
             // sizes the panel to the viewport.
-            double imageWidth = mBackImage != null ? mBackImage.Source.Width * mImageScale : 0;
-            double imageHeight = mBackImage != null ? mBackImage.Source.Height * mImageScale : 0;
+            double imageWidth = mBackImage.Source != null ? mBackImage.Source.Width * mImageScale : 0;
+            double imageHeight = mBackImage.Source != null ? mBackImage.Source.Height * mImageScale : 0;
             Point cellCenter = new Point(cell.Model.Features[CellFeature.CENTROIDXPXL] * mImageScale, cell.Model.Features[CellFeature.CENTROIDYPXL] * mImageScale);
             // M11 stands for both axes because zooming always scales X and Y by the same factor.
             Point scaledCenter = new Point(cellCenter.X * mPanelTransformMatrix.M11, cellCenter.Y * mPanelTransformMatrix.M11);
