@@ -224,7 +224,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ImageViewer
                 result = mUIServices.MessageBoxes.Show("Export", String.Format("There might be a problem accessing the specified file path \"{0}\". Do you want to export to that path anyway?", mMovieFileName), null, MessageIcon.Warning, MessageOptions.OkCancel, MessageResult.Cancel, this);
             }
 
-            if (result == MessageResult.Yes)
+            if (result != MessageResult.Cancel)
             {
                 CloseView(false);
 
