@@ -229,7 +229,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ResultsPage {
                     newInformation = true;
                 }
 
-                foreach (var experiment in Experiments) {
+                foreach (var experiment in Experiments.ToList()) {
                     cancel.ThrowIfCancellationRequested();
                     if (!experiment.AnalysisDocuments.HasLoaded) {
                         await experiment.AnalysisDocuments.LoadAnalysesListAsync();
