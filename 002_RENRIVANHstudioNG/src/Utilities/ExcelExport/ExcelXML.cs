@@ -71,7 +71,7 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
                                     WriteCell((double)value);
                                 else WriteCell("");
                             }
-                            else if (value is string)
+                            else if (value is string || value == null)
                                 WriteCell((string)value);
                             else
                                 WriteCell(value.ToString());
