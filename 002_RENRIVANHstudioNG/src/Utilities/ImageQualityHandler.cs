@@ -233,8 +233,8 @@ namespace RENRIVAN.HstudioNG.Utilities
 
             public IPBitmapImage(BitmapImage bmp, IPImage.DataFormat format)
             {
-                Height = (int)bmp.Height;
-                Width = (int)bmp.Width;
+                Height = bmp.PixelHeight;
+                Width = bmp.PixelWidth;
                 // Bits per pixel rounded up to whole bytes: 8 bpp gives 1, 24 gives 3, 1 gives 1.
                 Bpp = (byte)((bmp.Format.BitsPerPixel + 7) / 8);
                 Format = format;
