@@ -71,7 +71,7 @@ namespace RENRIVAN.HstudioNG.Utilities
                 {
                     expNeg = true;
                     value = 10 * value / scale;
-                    expRaise = (scale).ToString().Count() - 1;
+                    expRaise = (int)Math.Round(-Math.Log10(scale)) + 1;
                 }
             }
 
@@ -324,9 +324,9 @@ namespace RENRIVAN.HstudioNG.Utilities
             double sumOfSquares = values.Sum(v => v * v);
             int n = values.Count();
             if (valuesAreSample)
-                return Math.Sqrt((sumOfSquares - sum * sum / n) / (n-1)); // Imaging laboratory
+                return Math.Sqrt(Math.Max(0.0, sumOfSquares - sum * sum / n) / (n-1)); // Imaging laboratory
             else
-                return Math.Sqrt((sumOfSquares - sum * sum / n) / (n));
+                return Math.Sqrt(Math.Max(0.0, sumOfSquares - sum * sum / n) / (n));
         }
 
         public static IEnumerable<double> RemoveNaN(this IEnumerable<double> enumerable)
