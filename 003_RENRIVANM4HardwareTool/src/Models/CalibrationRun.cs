@@ -593,7 +593,11 @@ namespace RENRIVAN.M4HardwareTool.Models
 
 				await GoToMotorStepAsync(mMotorZ, zVals.Last(), cancel);
 
-				stagePos = await Locate(stagePos, "ZSearch" + zVals.Last(), false, cancel);
+				IntPoint locatedPos = await Locate(stagePos, "ZSearch" + zVals.Last(), false, cancel);
+				if (locatedPos.x != -1000)
+				{
+					stagePos = locatedPos;
+				}
 				posList.Add(stagePos);
 
 				// This snapshot's result is discarded; only the second capture is checked and
@@ -631,7 +635,10 @@ namespace RENRIVAN.M4HardwareTool.Models
 
 				// The rolling and normalized lists are passed by ref and grow on every call, so
 				// they must persist across iterations of the sweep rather than be recreated.
-				CalcIfStop(zFocusVals, ref rollingMeanZFocusVals, ref normalizedMeanZVals);
+				if (CalcIfStop(zFocusVals, ref rollingMeanZFocusVals, ref normalizedMeanZVals))
+				{
+					break;
+				}
 
 				if (i > 5)
 				{
