@@ -267,7 +267,11 @@ namespace RENRIVAN.M4HardwareTool.Models
                 for (int i = 0; i < NumHoles; i++)
                 {
                     // The offset from the mapped points averages over all five holes, found or
-                    // not, so a hole that never had a point added would throw on First().
+                    // not; a hole that never had a point added is skipped.
+                    if (driftPoints[i].Count == 0)
+                    {
+                        continue;
+                    }
                     initialDriftVector += (driftPoints[i].First() - mStartPoints[i]) * 1000;
                     initialDriftAbs += (driftPoints[i].First() - mStartPoints[i]).Length * 1000;
                     // The drift of a lost hole still enters the average; it runs from its first to
@@ -415,6 +419,7 @@ namespace RENRIVAN.M4HardwareTool.Models
                     centerOffset = centerHandler.CalcCenterPointByLight(holeInputImage, darkInputImage);
                     if (centerOffset.x == -1000 && centerOffset.y == -1000)
                     {
+                        Marshal.FreeHGlobal(holeImageBuffer);
                         return new Point(-1000, -1000);
                     }
                     // Pixel error times pixel size gives mm. Example: a centre 100 px right of the
@@ -522,8 +527,8 @@ namespace RENRIVAN.M4HardwareTool.Models
             }
 
             //Then a fine scan around the best value
-            minFocus = Math.Max(maxZVal - stepSize, MinZ);
-            maxFocus = Math.Min(maxZVal + stepSize, MaxZ);
+            minFocus = Math.Max(maxZVal - Math.Abs(stepSize), MinZ);
+            maxFocus = Math.Min(maxZVal + Math.Abs(stepSize), MaxZ);
             stepSize = (maxFocus - minFocus) / (numTestVals - 1);
             // Reset so the fine pass picks its own best value. If every focus score is 0 or less,
             // the coarse best Z is kept.
