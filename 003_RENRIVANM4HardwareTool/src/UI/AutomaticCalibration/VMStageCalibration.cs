@@ -695,7 +695,12 @@ namespace RENRIVAN.M4HardwareTool.UI.AutomaticCalibration
                 DriftRun run = new DriftRun();
                 // The duration text must hold a whole number of minutes. For example, "240"
                 // becomes TimeSpan.FromMinutes(240), which is four hours.
-                int duration = int.Parse(LongRunDurationString);
+                int duration;
+                if (!int.TryParse(LongRunDurationString, out duration))
+                {
+                    MessageBox.Show("The duration must be a whole number of minutes.", "Drift Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 await run.Start(mInstrumentManager.Instrument.HardwareM4, TimeSpan.FromMinutes(duration), mLongRunCts.Token, driftRunProgress, false);
                 MessageBox.Show("Drift run finished.", "Drift run done", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
