@@ -177,14 +177,20 @@ namespace RENRIVAN.M4HardwareTool.UI.ManualCalibration
             if (!mInstrumentManager.IsBusy)
             {
                 mInstrumentManager.IsBusy = true;
-                // update settings for targeting correctly
-                M4Settings settings = M4Utils.GetSettings(mInstrumentManager.Instrument.HardwareM4 as M4);
-                settings.StageToBody.PlateCenterXStep = xMotorPos;
-                settings.StageToBody.PlateCenterYStep = yMotorPos;
-                await mInstrumentManager.UpdateSettingsAsync(cancel, settings);
-                // Reload from the settings so the shown stored values match what was saved.
-                UpdateCalibrationValuesFromStored();
-                mInstrumentManager.IsBusy = false;
+                try
+                {
+                    // update settings for targeting correctly
+                    M4Settings settings = M4Utils.GetSettings(mInstrumentManager.Instrument.HardwareM4 as M4);
+                    settings.StageToBody.PlateCenterXStep = xMotorPos;
+                    settings.StageToBody.PlateCenterYStep = yMotorPos;
+                    await mInstrumentManager.UpdateSettingsAsync(cancel, settings);
+                    // Reload from the settings so the shown stored values match what was saved.
+                    UpdateCalibrationValuesFromStored();
+                }
+                finally
+                {
+                    mInstrumentManager.IsBusy = false;
+                }
                 Console.WriteLine("StageCalibration: XY calibration applied. New positions X:" + xMotorPos + ", Y:" + yMotorPos);
             }
         }
@@ -194,12 +200,18 @@ namespace RENRIVAN.M4HardwareTool.UI.ManualCalibration
             if (!mInstrumentManager.IsBusy)
             {
                 mInstrumentManager.IsBusy = true;
-                // update settings for targeting correctly
-                M4Settings settings = M4Utils.GetSettings(mInstrumentManager.Instrument.HardwareM4 as M4);
-                settings.StageToBody.TableObjectiveLevelZStep = zMotorPos;
-                await mInstrumentManager.UpdateSettingsAsync(cancel, settings);
-                UpdateCalibrationValuesFromStored();
-                mInstrumentManager.IsBusy = false;
+                try
+                {
+                    // update settings for targeting correctly
+                    M4Settings settings = M4Utils.GetSettings(mInstrumentManager.Instrument.HardwareM4 as M4);
+                    settings.StageToBody.TableObjectiveLevelZStep = zMotorPos;
+                    await mInstrumentManager.UpdateSettingsAsync(cancel, settings);
+                    UpdateCalibrationValuesFromStored();
+                }
+                finally
+                {
+                    mInstrumentManager.IsBusy = false;
+                }
                 Console.WriteLine("StageCalibration: Z calibration applied. New position: " + zMotorPos);
             }
         }
@@ -269,14 +281,20 @@ namespace RENRIVAN.M4HardwareTool.UI.ManualCalibration
             if (!mInstrumentManager.IsBusy)
             {
                 mInstrumentManager.IsBusy = true;
-                // Only the XY run gets the start position and search size. The Z run keeps
-                // CalibrationRun's own values.
-                CalibrationRun cal = new CalibrationRun() { StartPosX = AutomaticStartPositionX, StartPosY = AutomaticStartPositionY, SearchAreaSize = XYCalibrationSearchSize };
-                await cal.Start(mInstrumentManager.Instrument.HardwareM4, true, false, cancel, progress);
-                // The run may have changed the stored calibration, so the shown values are
-                // reloaded.
-                UpdateCalibrationValuesFromStored();
-                mInstrumentManager.IsBusy = false;
+                try
+                {
+                    // Only the XY run gets the start position and search size. The Z run keeps
+                    // CalibrationRun's own values.
+                    CalibrationRun cal = new CalibrationRun() { StartPosX = AutomaticStartPositionX, StartPosY = AutomaticStartPositionY, SearchAreaSize = XYCalibrationSearchSize };
+                    await cal.Start(mInstrumentManager.Instrument.HardwareM4, true, false, cancel, progress);
+                    // The run may have changed the stored calibration, so the shown values are
+                    // reloaded.
+                    UpdateCalibrationValuesFromStored();
+                }
+                finally
+                {
+                    mInstrumentManager.IsBusy = false;
+                }
             }
         }
 
@@ -285,10 +303,16 @@ namespace RENRIVAN.M4HardwareTool.UI.ManualCalibration
             if (!mInstrumentManager.IsBusy)
             {
                 mInstrumentManager.IsBusy = true;
-                CalibrationRun cal = new CalibrationRun();
-                await cal.Start(mInstrumentManager.Instrument.HardwareM4, false, true, cancel, progress);
-                UpdateCalibrationValuesFromStored();
-                mInstrumentManager.IsBusy = false;
+                try
+                {
+                    CalibrationRun cal = new CalibrationRun();
+                    await cal.Start(mInstrumentManager.Instrument.HardwareM4, false, true, cancel, progress);
+                    UpdateCalibrationValuesFromStored();
+                }
+                finally
+                {
+                    mInstrumentManager.IsBusy = false;
+                }
             }
         }
 
