@@ -292,10 +292,11 @@ namespace RENRIVAN.M4HardwareTool.UI.ManualCalibration
 
         private void GoToXYString()
         {
-            // int.Parse throws on empty, non-numeric or out-of-range text. Nothing here catches
-            // it, so the move is never issued.
-            var xSteps = int.Parse(StageXValueString);
-            var ySteps = int.Parse(StageYValueString);
+            // Empty, non-numeric or out-of-range text is not accepted, so the move is never
+            // issued.
+            int xSteps, ySteps;
+            if (!int.TryParse(StageXValueString, out xSteps) || !int.TryParse(StageYValueString, out ySteps))
+                return;
             mInstrumentHelper.MoveToXY(xSteps, ySteps);
             mVisitedPoints.Add(new Point(mInstrumentHelper.XStepTarget, mInstrumentHelper.YStepTarget));
             CheckScale();
@@ -305,7 +306,9 @@ namespace RENRIVAN.M4HardwareTool.UI.ManualCalibration
         private void GoToZString()
         {
             // Focus has no place on the mini-map, so no point is recorded here.
-            var zSteps = int.Parse(StageZValueString);
+            int zSteps;
+            if (!int.TryParse(StageZValueString, out zSteps))
+                return;
             mInstrumentHelper.MoveFocusTo(zSteps);
         }
 
@@ -325,7 +328,7 @@ namespace RENRIVAN.M4HardwareTool.UI.ManualCalibration
         private void GoToNeutralPos()
         {
             mInstrumentHelper.MoveToXY(MaxXSteps / 2, MaxYSteps / 2);
-            mInstrumentHelper.MoveFocus(MinZSteps);
+            mInstrumentHelper.MoveFocusTo(MinZSteps);
             // The path restarts from the centre, so the earlier history is dropped.
             mVisitedPoints = new List<Point>();
             mVisitedPoints.Add(new Point(mInstrumentHelper.XStepTarget, mInstrumentHelper.YStepTarget));
@@ -345,6 +348,7 @@ namespace RENRIVAN.M4HardwareTool.UI.ManualCalibration
             // The text box shows the helper's target after the move, not the sum typed by the
             // user.
             StageXValueString = mInstrumentHelper.XStepTarget.ToString();
+            CoveredAreaDrawCurrent();
         }
 
 
@@ -354,6 +358,7 @@ namespace RENRIVAN.M4HardwareTool.UI.ManualCalibration
             mVisitedPoints.Add(new Point(mInstrumentHelper.XStepTarget, mInstrumentHelper.YStepTarget));
             CheckScale();
             StageYValueString = mInstrumentHelper.YStepTarget.ToString();
+            CoveredAreaDrawCurrent();
         }
 
         public void MoveZ(int step)
