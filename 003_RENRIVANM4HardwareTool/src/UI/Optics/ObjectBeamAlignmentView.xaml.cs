@@ -63,7 +63,7 @@ namespace RENRIVAN.M4HardwareTool.UI.Optics
         {
 
             DrawingContext dc = mVisual.RenderOpen();
-            Rect rect = new Rect(0, 0, mCanvas.ActualWidth, mCanvas.ActualWidth);
+            Rect rect = new Rect(0, 0, mCanvas.ActualWidth, mCanvas.ActualHeight);
 
             
             if (Image != null)
