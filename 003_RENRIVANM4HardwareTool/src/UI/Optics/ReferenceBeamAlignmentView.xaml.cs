@@ -65,7 +65,7 @@ namespace RENRIVAN.M4HardwareTool.UI.Optics
         private void Update()
         {
             DrawingContext dc = mVisual.RenderOpen();
-            Rect rect = new Rect(0, 0, mCanvas.ActualWidth, mCanvas.ActualWidth);
+            Rect rect = new Rect(0, 0, mCanvas.ActualWidth, mCanvas.ActualHeight);
            
            
             if (Image != null)
@@ -82,11 +82,11 @@ namespace RENRIVAN.M4HardwareTool.UI.Optics
                 GetCenter(imageData, out x, out y);
 
                 dc.DrawImage(si, rect);
-                // Marker coordinates are scaled by 1024, so for a 1024-pixel frame x = 512 sits
+                // Marker coordinates are scaled by the image size, so x = Width / 2 sits
                 // mid-canvas.
                 dc.DrawEllipse(Brushes.Gold,
                 new Pen(Brushes.Crimson, 2),
-                new Point(mCanvas.ActualWidth / 1024.0 * x, mCanvas.ActualHeight / 1024.0 * y), 13, 13);
+                new Point(mCanvas.ActualWidth / (double)imageData.Width * x, mCanvas.ActualHeight / (double)imageData.Height * y), 13, 13);
 
 
                 dc.DrawEllipse(
