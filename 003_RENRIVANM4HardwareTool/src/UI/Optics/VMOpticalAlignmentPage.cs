@@ -170,6 +170,8 @@ namespace RENRIVAN.M4HardwareTool.UI.Optics
         {
             
             // With neither flag set, the channel is left as it was.
+            if (InstrumentManager.ImageFeed == null)
+                return;
             if (IsObjectBeamAlignmentSelected)
             {
                 InstrumentManager.ImageFeed.Settings.SelectedImageChannel = ImageFeedSettings.FFT2AmplitudeLog;
