@@ -140,6 +140,7 @@ namespace RENRIVAN.M4HardwareTool.UI.Optics
 
         private void UpdateFeedSetup()
         {
+            if (InstrumentManager.ImageFeed == null || InstrumentManager.ImageFeed.Settings == null) return;
 
             InstrumentManager.ImageFeed.Settings.SelectedImageChannel = ImageFeedSettings.HolographicAmplitude;
             InstrumentManager.ImageFeed.Settings.SetFocalDistanceUmLimits(new Tuple<double, double>(0, 2600));
@@ -147,6 +148,7 @@ namespace RENRIVAN.M4HardwareTool.UI.Optics
 
         private void SetFocalDistanceUm(double focalDistanceUm)
         {
+            if (InstrumentManager.ImageFeed == null || InstrumentManager.ImageFeed.Settings == null) return;
             // Autofocus is turned off before the distance is written, so the fixed value is what
             // the feed uses.
             InstrumentManager.ImageFeed.Settings.UseAutoFocus = false;
