@@ -86,11 +86,13 @@ namespace MotorizedStageControlApp
                             break;
                     }
                 } else {
-                    // With no substeps and no rate, this loop spins without pausing until stopped.
+                    // Each pass briefly releases the lock, so Stop and the timer can take it even
+                    // when the substeps never sleep.
                     while (!automation.IsStopped) {
                         PerformOneRepetition(automation, true);
                         i++;
                         Console.WriteLine($"Performed one more repetition, now at {i}");
+                        automation.SleepMsLocked(1);
                     }
                 }
             }
@@ -264,7 +266,7 @@ namespace MotorizedStageControlApp
             mCTS = new CancellationTokenSource();
             // LongRunning because the task blocks for the whole run. It cannot get going until
             // this method exits the lock, since PerformByTask enters the lock first.
-            mTask = new Task(PerformByTask, mCTS.Token, TaskCreationOptions.LongRunning);
+            mTask = new Task(PerformByTask, TaskCreationOptions.LongRunning);
 
             if (MaximumDurationSeconds > 0)
             {
@@ -320,29 +322,34 @@ namespace MotorizedStageControlApp
             // Stop and the timer can act only while the task sleeps.
             Monitor.Enter(this);
 
-            Console.WriteLine("Automation: Start");
-
-            mRootStep.Perform(this);
-
-            // Runs whether the steps finished or were stopped.
-            Table.StopAllMotors();
-
-            Console.WriteLine("Automation: Finished");
-
-            // Once this is null, the timer's identity check fails for this run.
-            mTask = null;
-            mCTS = null;
-
-            if (mTimer != null)
+            try
             {
-                mTimer.Dispose();
-                mTimer = null;
+                Console.WriteLine("Automation: Start");
+
+                mRootStep.Perform(this);
+
+                // Runs whether the steps finished or were stopped.
+                Table.StopAllMotors();
+
+                Console.WriteLine("Automation: Finished");
             }
+            finally
+            {
+                // Once this is null, the timer's identity check fails for this run.
+                mTask = null;
+                mCTS = null;
 
-            // Set last, so a new Start cannot begin while this run is still tearing down.
-            IsStarted = false;
+                if (mTimer != null)
+                {
+                    mTimer.Dispose();
+                    mTimer = null;
+                }
 
-            Monitor.Exit(this);
+                // Set last, so a new Start cannot begin while this run is still tearing down.
+                IsStarted = false;
+
+                Monitor.Exit(this);
+            }
 
             if (Finished != null)
             {
