@@ -757,7 +757,10 @@ namespace MotorizedStageControlApp
 					return true;
 				
 				else if (result == DialogResult.Yes)
+				{
 					SaveSettings();
+					return HasChanges;
+				}
 			}
 
 			return false;
