@@ -161,17 +161,17 @@ namespace MotorizedStageControlApp
         private ObservableCollection<VMMotorizedStage> mStages = new ObservableCollection<VMMotorizedStage>();
         private VMMain()
         {
-            // The newest added stage always becomes the selection. An empty list clears the field
-            // directly, without raising SelectedStage.
+            // The newest added stage always becomes the selection. An empty list clears the
+            // selection.
             mStages.CollectionChanged += (s, e) =>
             {
                 if (e.Action == NotifyCollectionChangedAction.Add)
                 {
                     SelectedStage = mStages.Last();
                 }
-                if (mSelectedStage == null)
+                if (mSelectedStage == null || !mStages.Contains(mSelectedStage))
                 {
-                    SelectedStage = mStages.First();
+                    SelectedStage = mStages.FirstOrDefault();
                 }
                 if (mStages.Count == 0)
                 {
