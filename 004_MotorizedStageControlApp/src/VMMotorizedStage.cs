@@ -923,15 +923,19 @@ namespace MotorizedStageControlApp
             switch (scanCode)
             {
                 case 72:
+                case 328:
                     key = Key.Up;
                     break;
                 case 80:
+                case 336:
                     key = Key.Down;
                     break;
                 case 75:
+                case 331:
                     key = Key.Left;
                     break;
                 case 77:
+                case 333:
                     key = Key.Right;
                     break;
                 case 73:
