@@ -141,7 +141,7 @@ namespace RENRIVAN.Capture.Feed
             if(includeSwFocus)
             {
                 return new StagePosition(HolographicStagePosition.X + stageDiff.X, HolographicStagePosition.Y + stageDiff.Y,
-                     HolographicStagePosition.Z + FocusSettings.ZAxisOffsetMm - FocusSettings.ZAxisSWFocusOffsetUm);
+                     HolographicStagePosition.Z + FocusSettings.ZAxisOffsetMm - FocusSettings.ZAxisSWFocusOffsetUm / 1000.0);
             }
             else
             {
@@ -172,7 +172,7 @@ namespace RENRIVAN.Capture.Feed
 
                 // internal logic to decide if we have to move the stage
                 StagePosition flsPosition = new StagePosition(HolographicStagePosition.X + flsStageDiff.X, HolographicStagePosition.Y + flsStageDiff.Y, 
-                    HolographicStagePosition.Z + FocusSettings.ZAxisOffsetMm - FocusSettings.ZAxisSWFocusOffsetUm);
+                    HolographicStagePosition.Z + FocusSettings.ZAxisOffsetMm - FocusSettings.ZAxisSWFocusOffsetUm / 1000.0);
 
                 await SetStageFocusAsync(flsPosition);
 
@@ -220,7 +220,7 @@ namespace RENRIVAN.Capture.Feed
                         System.Windows.Point flsStageDiff = Channel.FlsStageDiff;
 
                         StagePosition flsPosition = new StagePosition(HolographicStagePosition.X + flsStageDiff.X, HolographicStagePosition.Y + flsStageDiff.Y,
-                            HolographicStagePosition.Z + FocusSettings.ZAxisOffsetMm - FocusSettings.ZAxisSWFocusOffsetUm);
+                            HolographicStagePosition.Z + FocusSettings.ZAxisOffsetMm - FocusSettings.ZAxisSWFocusOffsetUm / 1000.0);
 
                         cancel.ThrowIfCancellationRequested();
 
