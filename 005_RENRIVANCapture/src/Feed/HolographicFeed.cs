@@ -147,7 +147,7 @@ namespace RENRIVAN.Capture.Feed
         {
             IntPtr cameraBuffer = IntPtr.Zero;
             HolographicFrame frame = null;
-            if (!mStage.InPosition)
+            if (mStage != null && !mStage.InPosition)
             {
                 var nbrWaitingAttempts = 5;
                 // Waits at most 5 x 50 ms = 250 ms for the stage. If it is still moving, null is
@@ -158,7 +158,7 @@ namespace RENRIVAN.Capture.Feed
                 }
             }
 
-            if (mStage.InPosition)
+            if (mStage == null || mStage.InPosition)
             {
                 try
                 {
