@@ -42,12 +42,12 @@ namespace RENRIVAN.Capture.ImageCapture {
 
 
         // turn on the fluorescence light
-        mFlsModule.Led1On = true;
+        if (mFlsModule != null) mFlsModule.Led1On = true;
 
             // Get the image
         ImageData image = GetCameraImage();
             // Turn off fluorescence light
-            mFlsModule.Led1On = false;
+            if (mFlsModule != null) mFlsModule.Led1On = false;
 
         return image;
         }
