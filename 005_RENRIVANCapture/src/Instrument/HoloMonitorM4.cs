@@ -178,6 +178,7 @@ namespace RENRIVAN.Capture.Instrument
         public void Dispose()
         {
             // we could wait for these to complete, but that seems the wrong thing to do
+            mInitCancellation.Cancel();
             mStatus = HoloMonitorStatus.Offline;
             mAccessHandler?.Shutdown();
 
@@ -306,24 +307,36 @@ namespace RENRIVAN.Capture.Instrument
             // true without opening anything.
             if (wasOpen)
             {
-                if (!await Task.Run<bool>(() => hardware.Open(cancel, context)))
-                    return false;
-                cancel.ThrowIfCancellationRequested();
-
-                // Initialization is repeated only if it had completed before; an opened but
-                // uninitialized instrument is left that way.
-                if (wasInitialized)
+                if (m4.mHardwareEventsSubscription == null)
+                    m4.mHardwareEventsSubscription = m4.mHardware.HardwareEvents.ObserveOn(SynchronizationContext.Current ?? new SynchronizationContext()).Subscribe(m4.HandleHardwareEvent);
+                bool reopened = false;
+                try
                 {
-                    Status = HoloMonitorStatus.Initializing;
-                    await hardware.InitializeAsync(cancel);
-                    if (!hardware.IsInitialized)
+                    if (!await Task.Run<bool>(() => hardware.Open(cancel, context)))
                         return false;
                     cancel.ThrowIfCancellationRequested();
 
-                    if (!mHardware.IsOpen)
-                        return false;
-                    mHardware.Camera.AutoExposure = true;
-                    Status = HoloMonitorStatus.Ready;
+                    // Initialization is repeated only if it had completed before; an opened but
+                    // uninitialized instrument is left that way.
+                    if (wasInitialized)
+                    {
+                        Status = HoloMonitorStatus.Initializing;
+                        await hardware.InitializeAsync(cancel);
+                        if (!hardware.IsInitialized)
+                            return false;
+                        cancel.ThrowIfCancellationRequested();
+
+                        if (!mHardware.IsOpen)
+                            return false;
+                        mHardware.Camera.AutoExposure = true;
+                        Status = HoloMonitorStatus.Ready;
+                    }
+                    reopened = true;
+                }
+                finally
+                {
+                    if (!reopened)
+                        Status = HoloMonitorStatus.Error;
                 }
             }
 
@@ -412,6 +425,8 @@ namespace RENRIVAN.Capture.Instrument
             finally
             {
                 instrumentAccess.Dispose();
+                if (cancel.IsCancellationRequested && mHardware.IsOpen)
+                    mHardware.Close();
                 // Any exit that leaves the status at Opening or Initializing counts as failed: an
                 // exception, a cancellation, a failed open or an incomplete initialization. Ready,
                 // Offline and an Error already set by a hardware event are kept.
