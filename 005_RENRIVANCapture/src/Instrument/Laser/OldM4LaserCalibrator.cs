@@ -370,6 +370,7 @@ namespace RENRIVAN.Capture.Instrument.Laser
                         if (rowScanCount <= requestedNoOfRowScanCount)
                         {
                             mCalibrator.Laser.Laser.TargetTemperature = (float)(startTemperature + Y * 0.5 + (rowScanCount - (requestedNoOfRowScanCount / 2f)) * 0.03);
+                            await mCalibrator.Laser.SetCurrentAsync(startCurrent, mScanCancel);
                             waitTempStart = DateTime.Now;
                             AutoScanState = AutoScanStates.WAITTEMP;
                             break;
