@@ -71,12 +71,13 @@ namespace RENRIVAN.Common
 				// Otherwise, if we have strings, compare them alphabetically.
 				if (char.IsDigit(space1[0]) && char.IsDigit(space2[0]))
 				{
-					// int.Parse throws OverflowException once a run of digits exceeds
-					// int.MaxValue, for example 10 or more nines. char.IsDigit also accepts
-					// non-ASCII digits that int.Parse may reject.
-					int thisNumericChunk = int.Parse(str1);
-					int thatNumericChunk = int.Parse(str2);
-					result = thisNumericChunk.CompareTo(thatNumericChunk);
+					// Runs of digits of any length are compared by their length without
+					// leading zeros, then digit by digit.
+					string thisNumericChunk = new string(space1, 0, loc1).TrimStart('0');
+					string thatNumericChunk = new string(space2, 0, loc2).TrimStart('0');
+					result = thisNumericChunk.Length != thatNumericChunk.Length
+						? thisNumericChunk.Length.CompareTo(thatNumericChunk.Length)
+						: string.CompareOrdinal(thisNumericChunk, thatNumericChunk);
 				}
 				else
 				{
