@@ -236,6 +236,7 @@ namespace RENRIVAN.Common
                 // included, is always rethrown.
                 if (rollBack)
                 {
+                    bool rollbackFailed = false;
                     foreach (string name in movedEntries)
                     {
                         try
@@ -252,13 +253,13 @@ namespace RENRIVAN.Common
                                 Directory.Move(destPath, sourcePath);
                             }
                         }
-                        catch { }
+                        catch { rollbackFailed = true; }
 
                     }
 
-                    // Only a destination created by this call is removed, together with anything
-                    // still left in it.
-                    if (destCreated)
+                    // Only a destination created by this call, with every entry moved back, is
+                    // removed, together with anything still left in it.
+                    if (destCreated && !rollbackFailed)
                     {
                         try
                         {
@@ -512,7 +513,7 @@ namespace RENRIVAN.Common
             }
 
             // Get the full path and normalize it
-            path = Path.GetFullPath(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            path = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
             // Check if the path is a root directory
             string pathRoot = Path.GetPathRoot(path);
