@@ -128,9 +128,9 @@ namespace RENRIVAN.Common
 				encoder.Frames.Add(BitmapFrame.Create(bitmap));
 			}
 
-			// OpenOrCreate does not truncate, so saving over a larger existing file can leave its
-			// old trailing bytes after the new image.
-			using (var stream = File.Open(filename, FileMode.OpenOrCreate, FileAccess.Write))
+			// Create truncates an existing file, so saving over a larger existing file leaves none
+			// of its old trailing bytes after the new image.
+			using (var stream = File.Open(filename, FileMode.Create, FileAccess.Write))
 			{
 				encoder.Save(stream);
 			}
