@@ -145,7 +145,7 @@ namespace RENRIVAN.Common
                 {
                     observers.Add(observer);
                 }
-                return new Unsubscriber(observers, observer);
+                return new Unsubscriber(observers, observer) { SyncRoot = mLock };
             }
         }
 
@@ -153,6 +153,7 @@ namespace RENRIVAN.Common
         {
             private List<IObserver<TrackerEstimatedTime>> _observers;
             private IObserver<TrackerEstimatedTime> _observer;
+            public object SyncRoot = new object();
 
             public Unsubscriber(List<IObserver<TrackerEstimatedTime>> observers, IObserver<TrackerEstimatedTime> observer)
             {
@@ -162,9 +163,12 @@ namespace RENRIVAN.Common
 
             public void Dispose()
             {
-                if ((_observer != null) && (_observers.Contains(_observer)))
+                lock (SyncRoot)
                 {
-                    _observers.Remove(_observer);
+                    if ((_observer != null) && (_observers.Contains(_observer)))
+                    {
+                        _observers.Remove(_observer);
+                    }
                 }
             }
         }
@@ -318,12 +322,16 @@ namespace RENRIVAN.Common
         /* Unsubscribe is used for onComplete case */
         public virtual void Unsubscribe()
         {
+            IDisposable unsubscriber;
             lock (mLock)
             {
                 // Requires an earlier Subscribe with a provider; mUnsubscriber is null before
                 // that.
-                mUnsubscriber.Dispose();
+                unsubscriber = mUnsubscriber;
             }
+            // Disposed outside mLock: it takes the tracker's lock, which Tick holds while OnNext
+            // waits for mLock.
+            unsubscriber.Dispose();
         }
     }
 }
