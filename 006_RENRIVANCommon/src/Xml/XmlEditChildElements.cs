@@ -151,11 +151,8 @@ namespace RENRIVAN.Common.Xml
 					}
 				}
 
-				// the core xml state reader performs a Read() here,
-				// so we need to emulate it by reading again to advance the 
-				// reader past any partial xml that may have been produced above.
-				if (mReader.NodeType == XmlNodeType.EndElement)
-					mReader.Read();
+				// disposing the subtree reader leaves mReader on the edited element's
+				// end node, so the Read() in Run advances past it.
 
 				return true;
 			}
@@ -167,6 +164,12 @@ namespace RENRIVAN.Common.Xml
 
 		private void SaveXmlPartA(XmlReader reader, XmlWriter writer)
 		{
+			if (reader == null)
+			{
+				writer.WriteStartElement("PartA");
+				writer.WriteEndElement();
+				return;
+			}
 			var subEditor = new XmlEditChildElements(reader, writer);
 			// handle <PartA> inner nodes
 			subEditor.Run(false);
