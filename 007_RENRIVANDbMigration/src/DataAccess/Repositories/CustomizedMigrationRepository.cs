@@ -100,11 +100,11 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                                         dto.CoreHeight = HelperUtil.GetDbNullableValue<Double>(reader["CoreHeight"]);
                                         dto.MinCellSize = HelperUtil.GetDbNullableValue<int>(reader["MinCellSize"]);
                                         dto.MinCoreSize = HelperUtil.GetDbNullableValue<int>(reader["MinCoreSize"]);
-                                        // These lines overwrite Threshold, Offset and CoreHeight
-                                        // set above with values read as int and widened to double.
-                                        dto.Threshold = HelperUtil.GetDbNullableValue<int>(reader["Threshold"]) is var value && value != null ? (double?)value : null;
-                                        dto.Offset = HelperUtil.GetDbNullableValue<int>(reader["Offset"]) is var value1 && value1 != null ? (double?)value1 : null;
-                                        dto.CoreHeight = HelperUtil.GetDbNullableValue<int>(reader["CoreHeight"]) is var value2 && value2 != null ? (double?)value2 : null;
+                                        // These lines set Threshold, Offset and CoreHeight again
+                                        // with the same values read as double.
+                                        dto.Threshold = HelperUtil.GetDbNullableValue<double>(reader["Threshold"]) is var value && value != null ? (double?)value : null;
+                                        dto.Offset = HelperUtil.GetDbNullableValue<double>(reader["Offset"]) is var value1 && value1 != null ? (double?)value1 : null;
+                                        dto.CoreHeight = HelperUtil.GetDbNullableValue<double>(reader["CoreHeight"]) is var value2 && value2 != null ? (double?)value2 : null;
                                         dto.MinCoreSize = HelperUtil.GetDbNullableValue<int>(reader["MinCoreSize"]);
                                         dto.Description = reader["Description"].ToString();
                                         dto.BorderGaussianSize = HelperUtil.GetDbNullableValue<int>(reader["BorderGaussianSize"]);
