@@ -39,9 +39,9 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                 }
                 else
                 {
-                    // The connection string is passed as the argument, but CreateInstaceViaProcess
-                    // ignores it and always creates RenrivanLocalDB.
-                    return CreateInstaceViaProcess(instanceConnectionString) ;
+                    // The requested instance name is passed to CreateInstaceViaProcess, which
+                    // creates that instance.
+                    return CreateInstaceViaProcess(instanceName) ;
                 }
             }
             catch (Exception ex)
@@ -95,7 +95,7 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
         private bool CreateInstaceViaProcess(string instanceName)
         {
 
-            var dbInstanceName = "RenrivanLocalDB";
+            var dbInstanceName = String.IsNullOrEmpty(instanceName) ? defaultInstanceName : instanceName;
 
             var arguments = $"create \"{dbInstanceName}\"";
             var startInfo = new ProcessStartInfo
