@@ -99,8 +99,8 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
 
         /// <summary>
         /// Sets SINGLE_USER WITH ROLLBACK IMMEDIATE to disconnect other users, then drops the
-        /// database. After a successful drop, sp_detach_db has nothing to detach and throws, so
-        /// this returns false even though the drop succeeded.
+        /// database. After a successful drop, there is nothing left to detach, so sp_detach_db is
+        /// skipped.
         /// </summary>
         public bool ForceDetachDatabase(string connectionString, string databaseName)
         {
@@ -118,7 +118,7 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                     }
 
                     using (var sqlCommand2 = new System.Data.SqlClient.SqlCommand(
-                       "EXEC sp_detach_db @dbname = @databaseName",
+                       "IF DB_ID(@databaseName) IS NOT NULL EXEC sp_detach_db @dbname = @databaseName",
                 connection))
                     {
                         sqlCommand2.Parameters.AddWithValue("@databaseName", (object)databaseName ?? string.Empty);
