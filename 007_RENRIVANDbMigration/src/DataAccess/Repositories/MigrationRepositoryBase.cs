@@ -96,12 +96,12 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                                  SqlCeConnection sourceConnection,
                                  SqlConnection destinationConnection)
         {
-            sourceConnection.Open();
-            destinationConnection.Open();
             string progressMessage;
             int progressId = 4;
             try
             {
+                sourceConnection.Open();
+                destinationConnection.Open();
                 progressMessage = "Preparing and creating the database";
                 mLogger.LogProgress(progressMessage, progressId);
                 //First ensure that the database is created and we have connection to the database.
@@ -140,6 +140,7 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
 
                     // Lists only user tables from the source. Tables are processed in catalog
                     // order, so ProcessTable must not depend on load order between tables.
+                    var allTablesCopied = true;
                     using (var getAllTablesCommand = new SqlCeCommand("SELECT table_name FROM information_schema.tables WHERE table_type = 'TABLE'", sourceConnection))
                     {
                         using (var getAllTablesReader = getAllTablesCommand.ExecuteReader())
@@ -154,10 +155,12 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                                 // Past 99 tables the ids exceed 699.
                                 progressId = 600 + index;
                                 mLogger.LogProgress(progressMessage, progressId);
-                                // The return value is ignored, so a table that fails to copy does
-                                // not stop the migration. It shows up later when keys or
-                                // constraints fail.
-                                ProcessTable(tableName, sourceConnection, newCreatedCustomDbConnectionString);
+                                // A table that fails to copy does not stop the migration, but the
+                                // migration is reported as failed at the end.
+                                if (!ProcessTable(tableName, sourceConnection, newCreatedCustomDbConnectionString))
+                                {
+                                    allTablesCopied = false;
+                                }
                                 index++;
 
                             }
@@ -175,7 +178,7 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                     var constraint = SetAllTableConstraint(newCreatedCustomDbConnectionString, CustomDb);
                     var identityoff = SetAllTableIdentityInsertOff(newCreatedCustomDbConnectionString, CustomDb);
 
-                    if (primarykey && constraint && identityoff)
+                    if (allTablesCopied && primarykey && constraint && identityoff)
                     {
                         mLogger.Log("Database migration finished successfully.");
                         MigrationInfo.LastMessage = "Database migration finished successfully.";
