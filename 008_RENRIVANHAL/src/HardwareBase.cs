@@ -169,7 +169,7 @@ namespace RENRIVAN.HAL {
             // cancelled before Close waits for the mutex.
             this.Detach();
             using (mMutex.Lock()) {
-                if (!this.IsOpen) { return; }
+                if (!this.IsOpen) { this.mDetachCTS = new CancellationTokenSource(); return; }
                 if (this.mOperations.Any(t => !t.IsCompleted)) { Console.WriteLine("HardwareComponent: Warning, component has unfinished operations."); }
                 // Cleared without waiting for the operations. A still-running operation later
                 // removes its entry itself, and removing an absent task does nothing.
