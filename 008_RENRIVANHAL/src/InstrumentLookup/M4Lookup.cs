@@ -482,8 +482,8 @@ namespace RENRIVAN.HAL.InstrumentLookup
         }
 
         /// <summary>
-        /// Fields shared across all instruments: every MonitorAsync call resets them, so two
-        /// monitors running together share these counts.
+        /// Not used by MonitorAsync, which keeps its own counts for each instrument in locals
+        /// of the same names.
         /// </summary>
         int nbrTimesConnectionCheck;
         int nbrTimesFTDIStatusError;
@@ -494,9 +494,9 @@ namespace RENRIVAN.HAL.InstrumentLookup
         /// </summary>
         private async Task MonitorAsync(M4LookupInfo info, CancellationToken cancel)
         {
-            nbrTimesConnectionCheck = 0;
-            nbrTimesFTDIStatusError = 0;
-            ftdiCommunicationsLoopingIndex = 0;
+            int nbrTimesConnectionCheck = 0;
+            int nbrTimesFTDIStatusError = 0;
+            int ftdiCommunicationsLoopingIndex = 0;
             // Watch forever - until that is we discover that we lost our instrument
             while (true)
             {
@@ -549,7 +549,7 @@ namespace RENRIVAN.HAL.InstrumentLookup
                 // Peek for hub - watch for disconnects of the hub, in that case if we have a storage device, it might
                 // still be connected if the current camera was used as the application wasn't closed.                
                 if ((info.HubDevice != null && !DevicePresent(info.HubDevice)) ||
-                    (info.IsEmulation && !DevicePresent(info.StorageDevice))) // for emulation, the path to the storageDevice holds, no hub is used
+                    (info.IsEmulation && (info.StorageDevice == null || !DevicePresent(info.StorageDevice)))) // for emulation, the path to the storageDevice holds, no hub is used
                 {
                     // Needs 3 passes in a row with the hub or emulation drive missing, about 6
                     // seconds at the 3 second delay, before disconnecting.
