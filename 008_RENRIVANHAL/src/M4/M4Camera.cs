@@ -89,13 +89,13 @@ namespace RENRIVAN.HAL.M4
 
 		public float MinimumGainFactor
 		{
-			get => mHW.MinimumGainFactor;
+			get => mHW?.MinimumGainFactor ?? mGainFactor;
 			set => throw new NotSupportedException();
 		}
 
 		public float MaximumGainFactor
 		{
-			get => mHW.MaximumGainFactor;
+			get => mHW?.MaximumGainFactor ?? mGainFactor;
 			set => throw new NotSupportedException();
 		}
 
