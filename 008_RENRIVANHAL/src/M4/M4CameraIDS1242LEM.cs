@@ -1036,9 +1036,10 @@ namespace RENRIVAN.HAL.M4
 						lock (mAEDeviceLock)
 						{
 							status = mUEyeCamera.Acquisition.Freeze(DeviceParameter.DontWait);
-							// This wait has no timeout, unlike FreezeImage; it ends only when the
-							// capture finishes or a call fails.
-							while (status == Status.Success && !finished)
+							// This wait ends when the capture finishes, a call fails, AE is paused
+							// or the same 4000 ms timeout as the initial capture test passes.
+							DateTime timeStarted = DateTime.Now;
+							while (status == Status.Success && !finished && mAERunning && (DateTime.Now - timeStarted) < TimeSpan.FromMilliseconds(4000))
 							{
 								status = mUEyeCamera.Acquisition.IsFinished(out finished);
 							}
@@ -1083,6 +1084,8 @@ namespace RENRIVAN.HAL.M4
 			finally
 			{
 				Marshal.FreeHGlobal(buf);
+				// Flag AE thread as NOT running, so PauseAE cannot block after the thread ends
+				mAEIdleEvent.Set();
 			}
 
 			Console.WriteLine("IDSuEye: AE thread exiting.");
