@@ -205,10 +205,10 @@ namespace RENRIVAN.HAL.M4
         {
             // mHW is null until OpenHardware succeeds and again after close, and in the emulated
             // camera it is never created.
-            get { return mHW.MirrorRightLeft; }
+            get { return mHW?.MirrorRightLeft ?? false; }
             set
             {
-                if (mHW.MirrorRightLeft != value)
+                if (mHW != null && mHW.MirrorRightLeft != value)
                 {
                     mHW.MirrorRightLeft = value;
                     NotifyPropertyChanged("MirrorRightLeft");
