@@ -158,6 +158,8 @@ namespace RENRIVAN.HAL.M4
       {
         // Assigning the property clamps the value, starts the write loop only when the value
         // changed, and throws if not homed.
+        if (!mHasHomed)
+          throw new InvalidOperationException("Stage is not homed");
         if (SetProperty(ref mTargetPosition, CoerceStagePosition(value)))
         {
           WriteTargetPositionAsync();
@@ -528,13 +530,13 @@ namespace RENRIVAN.HAL.M4
 
     /// <summary>
     /// The destination is coerced before comparing, so a request outside the range that clamps to
-    /// the current target is treated as already there. TargetPosition is set to the final
+    /// the current target is treated as already there once InPosition holds. TargetPosition is set to the final
     /// destination before the waypoints are travelled.
     /// </summary>
     private async Task GotoInternalAsync(StagePosition destination, IEnumerable<StagePosition> via, CancellationToken cancel)
     {
       destination = CoerceStagePosition(destination);
-      if (PositionsEqualWithinTolerance(destination, mTargetPosition))
+      if (PositionsEqualWithinTolerance(destination, mTargetPosition) && InPosition)
         return;
 
       mTargetPosition = destination;
@@ -639,23 +641,28 @@ namespace RENRIVAN.HAL.M4
       // Keeps writing until the target read after a write equals the one just written. Setting
       // TargetPosition again while a write is in flight is then picked up by this loop instead of
       // a second writer. A stop ends the loop.
-      do
+      try
       {
-        if (mStopping)
-          break;
-        written = target;
-        await Task.Run(() =>
+        do
         {
-          using (mMutex.Lock())
+          if (mStopping)
+            break;
+          written = target;
+          await Task.Run(() =>
           {
-            HardwareWritePosition(target);
-          }
-        });
-        UpdateCurrentPositionAsync();
-        target = ToStepPosition(mTargetPosition);
-      } while (!written.Equals(target));
-
-      mWritingTarget = false;
+            using (mMutex.Lock())
+            {
+              HardwareWritePosition(target);
+            }
+          });
+          UpdateCurrentPositionAsync();
+          target = ToStepPosition(mTargetPosition);
+        } while (!written.Equals(target));
+      }
+      finally
+      {
+        mWritingTarget = false;
+      }
     }
 
     /// <summary>
@@ -861,6 +868,9 @@ namespace RENRIVAN.HAL.M4
         next.SetStep(axis, positions[i + 1]);
         // Each timing includes the hardware write and waiting for the in-position callback, so the
         // overhead term absorbs that latency.
+        mTargetPosition = ToStagePosition(next);
+        NotifyPropertyChanged(nameof(TargetPosition), true);
+        NotifyPropertyChanged(nameof(InPosition), true);
         var startTime = DateTime.Now;
         await TravelTo(ToStagePosition(next), cancel).ConfigureAwait(false);
         var elapsed = (DateTime.Now - startTime);
