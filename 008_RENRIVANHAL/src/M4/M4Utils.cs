@@ -89,16 +89,21 @@ namespace RENRIVAN.HAL.M4
             // never receives null.
             var context = System.Threading.SynchronizationContext.Current ?? new System.Threading.SynchronizationContext();
 
+            var wasInitialized = m4.IsInitialized;
             if (m4.IsOpen)
             {
                 await m4.CloseAsync();
             }
             cancel.ThrowIfCancellationRequested();
 
-            // Unlike ApplySettingsAsync, this always opens and initializes the M4, even if it was
-            // closed beforehand.
+            // Unlike ApplySettingsAsync, this always opens the M4, even if it was closed
+            // beforehand, and initializes it only if it was initialized before.
             if (await Task.Run(delegate { return m4.Open(cancel, context); }))
             {
+                if (!wasInitialized)
+                {
+                    return true;
+                }
                 await m4.InitializeAsync(cancel);
                 return m4.IsInitialized;
             }
