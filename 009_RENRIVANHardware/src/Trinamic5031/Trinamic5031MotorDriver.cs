@@ -629,10 +629,10 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				if(Math.Abs(overshoot) < 1000) {
 					// no big overshoot, just zero here then change to target position
 					int updatePosition = mMotor == 0 ? 0x21 : 0x41;
-					// Writing the overshoot as the current position makes the switch point become
-					// zero. For example, a stop at 5300 with the switch latched at 5000 writes
-					// -300, so the motor then drives back to 0, which is the switch point.
-					mController.Comms.WriteRegister((byte)(updatePosition),(uint)(overshoot));
+					// Writing the negated overshoot as the current position makes the switch point
+					// become zero. For example, a stop at 5300 with the switch latched at 5000
+					// writes 300, so the motor then drives back to 0, which is the switch point.
+					mController.Comms.WriteRegister((byte)(updatePosition),(uint)(-overshoot));
 					GC.KeepAlive(this);
 
 					int rampCFGAddress = (mMotor == 0) ? 0x34 : 0x54;
