@@ -271,6 +271,7 @@ namespace RENRIVAN.ImageApplications.Segmentation
         {
             // The stored integer is cast directly, with no range check.
             ThresholdMethod = (SegmentationThresholdMethod)s.ThresholdMethod;
+            mOlderRevisionSettings = null;
             ThresholdLevel = s.ThresholdLevel;
             MinObjectSize = s.MinObjectSize;
             PreSmooth = s.PreSmooth != 0;
