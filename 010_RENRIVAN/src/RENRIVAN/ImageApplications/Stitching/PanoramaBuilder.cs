@@ -53,6 +53,7 @@ namespace RENRIVAN.ImageApplications.Stitching
                 CppInterface.builderDelete(mBuilder);
                 // The byte size given here must match the size of the native Builder allocation.
                 CppInterface.my_free(mBuilder, 168UL);
+                mBuilder = null;
             }
             GC.KeepAlive(this);
         }
