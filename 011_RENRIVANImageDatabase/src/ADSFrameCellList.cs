@@ -81,7 +81,7 @@ namespace RENRIVAN.ImageDatabase
 
                     // Perimeter holds x,y pairs, so the point count is half its length; it wraps
                     // above 65535 points.
-                    ushort perimPoints = (ushort)(cell.Perimeter.Length / 2);
+                    ushort perimPoints = (ushort)(cell.Perimeter == null ? 0 : cell.Perimeter.Length / 2);
                     writer.Write(perimPoints);
 
                     // Outlines of 2 points or fewer store only the count; their coordinates are
