@@ -391,10 +391,10 @@ namespace RENRIVAN.ImageDatabase.Helper
 
             if (Directory.Exists(source))
             {
-                // The result of CopyDirectory is ignored, so an early stop is detected only if the
-                // file or directory counts differ.
-                helper.CopyDirectory(source, destination);
-                bool successfulCopy = helper.ValidateCopy(source, destination);
+                // An early stop in CopyDirectory, or differing file or directory counts, fails the
+                // copy.
+                bool copied = helper.CopyDirectory(source, destination);
+                bool successfulCopy = copied && helper.ValidateCopy(source, destination);
 
                 if (successfulCopy)
                 {
