@@ -25,14 +25,13 @@ namespace RENRIVAN.ImageDatabase.Helper
         /// <summary>
         /// Returns the first database with any file whose physical path starts with the given
         /// folder, compared case-insensitively. When several databases match, the row that comes
-        /// back is not ordered, and query errors give (false, null).
+        /// back is not ordered, and query errors are logged and rethrown.
         /// </summary>
         private async Task<(bool Exists, string DatabaseName)> DatabaseExistsInLocationAsync(string directoryPath, CancellationToken cancellationToken)
         {
             string databaseName = null;
-            // The prefix match also catches sibling folders sharing the prefix, e.g.
-            // "C:\Data\Study1" matches files under "C:\Data\Study10". An underscore or percent
-            // sign in the path also acts as a LIKE wildcard.
+            // Only the path itself or paths below it match, so "C:\Data\Study1" does not match
+            // files under "C:\Data\Study10". LIKE wildcards in the path are escaped.
             string query = @"
             SELECT 
                 d.name AS DatabaseName
@@ -41,12 +40,13 @@ namespace RENRIVAN.ImageDatabase.Helper
             JOIN 
                 sys.databases d ON d.database_id = mf.database_id
             WHERE 
-                LOWER(mf.physical_name) LIKE LOWER(@DirectoryPath + '%');";
+                LOWER(mf.physical_name) LIKE LOWER(@DirectoryPath)
+                OR LOWER(mf.physical_name) LIKE LOWER(@DirectoryPath + '\%');";
 
             using (SqlConnection connection = new SqlConnection(mConnectionString))
             {
                 SqlCommand command = new SqlCommand(query, connection);
-                command.Parameters.AddWithValue("@DirectoryPath", directoryPath);
+                command.Parameters.AddWithValue("@DirectoryPath", directoryPath.TrimEnd('\\', '/').Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]"));
                 command.CommandTimeout = 60;
 
                 try
@@ -64,6 +64,7 @@ namespace RENRIVAN.ImageDatabase.Helper
                 catch (Exception ex)
                 {
                     Console.WriteLine("An error occurred while checking the database: " + ex.Message);
+                    throw;
                 }
             }
             return (false, databaseName);
