@@ -25,8 +25,8 @@ namespace RENRIVAN.ImageDatabase.Helper
         }
 
         /// <summary>
-        /// Detaches the database and attaches it again from sourcePath\Database\phidbdata.mdf. Only
-        /// the data file is given to the attach.
+        /// Detaches the database and attaches it again from sourcePath\Database\phidbdata.mdf. The
+        /// data file and the log file are given to the attach.
         /// </summary>
         public static bool CopyBackDatabase(string databaseName, string sourcePath)
         {
@@ -153,16 +153,17 @@ namespace RENRIVAN.ImageDatabase.Helper
                             command.ExecuteNonQuery();
                         }
 
-                        // If the repair fails the method returns straight away, and the database
-                        // stays in single-user mode.
-                        if (!RepairDatabaseWithCommand(connection, databaseName, "REPAIR_REBUILD"))
-                            return false;
+                        // The database returns to multi-user mode whether or not the repair
+                        // succeeds.
+                        bool repaired = RepairDatabaseWithCommand(connection, databaseName, "REPAIR_REBUILD");
 
                         // Set the database back to multi-user mode
                         using (SqlCommand command = new SqlCommand($"ALTER DATABASE [{databaseName.Replace("]", "]]")}] SET MULTI_USER", connection))
                         {
                             command.ExecuteNonQuery();
                         }
+                        if (!repaired)
+                            return false;
                         Console.WriteLine("Database repair completed.");
                         return true;
                     }
@@ -406,7 +407,7 @@ namespace RENRIVAN.ImageDatabase.Helper
         }
 
         /// <summary>
-        /// Attaches only the primary data file, using FOR ATTACH. The logical file names here are
+        /// Attaches the primary data file and the log file, using FOR ATTACH. The logical file names here are
         /// built for the log message and are not checked against the names stored in the file.
         /// Names, file paths and the logical name are escaped for brackets and quotes.
         /// </summary>
@@ -435,6 +436,10 @@ namespace RENRIVAN.ImageDatabase.Helper
                         (
                             NAME = N'{logicalDataFileName2.Replace("'", "''")}',
                             FILENAME = N'{dbFilePath.Replace("'", "''")}'
+                        )
+                        LOG ON
+                        (
+                            FILENAME = N'{logFilePath.Replace("'", "''")}'
                         )
                         FOR ATTACH;", connection))
                     {
