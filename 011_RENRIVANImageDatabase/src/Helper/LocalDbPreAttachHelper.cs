@@ -450,6 +450,7 @@ namespace RENRIVAN.ImageDatabase.Helper
             catch (Exception ex)
             {
                 Console.WriteLine($"An error occurred while backing up the database: " + ex.Message);
+                throw;
             }
         }
 
@@ -532,6 +533,7 @@ namespace RENRIVAN.ImageDatabase.Helper
         /// </summary>
         private bool DoRenameDatabaseAndLogicalFiles(string oldDatabaseName, string newDatabaseName, string newLogicalDataFileName, string newLogicalLogFileName, string dataFilePath, string logFilePath)
         {
+            bool detached = false;
             try
             {
                 // Set the database to single user mode
@@ -555,6 +557,7 @@ namespace RENRIVAN.ImageDatabase.Helper
                         command.CommandTimeout = 60;
                         command.Parameters.AddWithValue("@DbName", oldDatabaseName);
                         command.ExecuteNonQuery();
+                        detached = true;
                     }
                 }
 
@@ -578,6 +581,7 @@ namespace RENRIVAN.ImageDatabase.Helper
                     {
                         command.CommandTimeout = 60;
                         command.ExecuteNonQuery();
+                        detached = false;
                     }
                 }
 
@@ -602,6 +606,18 @@ namespace RENRIVAN.ImageDatabase.Helper
                 using (SqlConnection connection = new SqlConnection(mConnectionString))
                 {
                     connection.Open();
+                    if (detached)
+                    {
+                        using (SqlCommand attachCommand = new SqlCommand($@"
+                            CREATE DATABASE [{EscapeIdentifier(oldDatabaseName)}]
+                            ON (FILENAME = N'{EscapeLiteral(dataFilePath)}'),
+                            (FILENAME = N'{EscapeLiteral(logFilePath)}')
+                            FOR ATTACH;", connection))
+                        {
+                            attachCommand.CommandTimeout = 60;
+                            attachCommand.ExecuteNonQuery();
+                        }
+                    }
                     using (SqlCommand command = new SqlCommand($"ALTER DATABASE [{EscapeIdentifier(oldDatabaseName)}] SET MULTI_USER;", connection))
                     {
                         command.CommandTimeout = 60;
