@@ -482,9 +482,8 @@ namespace RENRIVAN.ImageDatabase
 
             }
 
-            // mChannels is not null here because Channels was built above whenever a channel was
-            // added.
-            this.mSegmentationChannel = this.mChannels.FirstOrDefault(c => c.HologramID != -1);
+            // Channels builds the list here if it was not built yet.
+            this.mSegmentationChannel = this.Channels.FirstOrDefault(c => c.HologramID != -1);
             return ch;
         }
     }
