@@ -33,7 +33,7 @@ namespace RENRIVAN.ImageDatabase
                     // with several data files yields several rows, so detach and drop may run more
                     // than once for it.
                     using (var command =
-                        new SqlCommand("SELECT name, physical_name FROM sys.master_files WHERE type = 0", connection))
+                        new SqlCommand("SELECT DB_NAME(database_id) AS name, physical_name FROM sys.master_files WHERE type = 0", connection))
                     using (var reader = command.ExecuteReader())
                     {
                         while (reader.Read())
