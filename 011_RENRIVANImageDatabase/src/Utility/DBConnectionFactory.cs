@@ -143,7 +143,7 @@ namespace RENRIVAN.ImageDatabase.Utility
         // Call this while we're holding mLock.  Make sure there's
         // at least one other connection available.  If the limit
         // has been reached and the released pool is not empty,
-        // close/dispose all connections, released and active.
+        // close/dispose the released connections.
         //
         private void EnsureAvailableConnectionLocked()
         {
@@ -155,9 +155,10 @@ namespace RENRIVAN.ImageDatabase.Utility
             {
                 if (mReleasedConnections.Any())
                 {
-                    // Frees room by disposing every connection, active ones included, not just the
-                    // released ones. This is why ReclaimConnection can later return false.
-                    this.DisposeAll();
+                    // Frees room by disposing the released connections; active ones are left in use.
+                    // This is why ReclaimConnection can later return false.
+                    mReleasedConnections.ForEach((c) => c.Dispose());
+                    mReleasedConnections.Clear();
                 }
                 else
                 {
