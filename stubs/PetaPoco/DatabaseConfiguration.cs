@@ -1,5 +1,7 @@
-// Stand-in for PetaPoco 6 DatabaseConfiguration, IDatabaseBuildConfiguration, DatabaseProvider and
-// SqlServerDatabaseProvider: a connection string and the ADO.NET provider that opens it.
+// Stand-in for PetaPoco 6 DatabaseConfiguration, IDatabaseBuildConfiguration, DatabaseProvider,
+// SqlServerDatabaseProvider and SqlServerCEDatabaseProviders: a connection string and the ADO.NET provider
+// that opens it.
+using System;
 using System.Data.Common;
 using System.Data.SqlClient;
 
@@ -60,6 +62,18 @@ namespace PetaPoco
         public override DbProviderFactory GetFactory()
         {
             return SqlClientFactory.Instance;
+        }
+    }
+
+    /// <summary>
+    /// SQL Server Compact: its factory is taken from the System.Data.SqlServerCe assembly at run time.
+    /// </summary>
+    public class SqlServerCEDatabaseProviders : DatabaseProvider
+    {
+        public override DbProviderFactory GetFactory()
+        {
+            Type factory = Type.GetType("System.Data.SqlServerCe.SqlCeProviderFactory, System.Data.SqlServerCe", true);
+            return (DbProviderFactory)factory.GetField("Instance").GetValue(null);
         }
     }
 }

@@ -92,7 +92,7 @@ namespace RENRIVAN.ImageDatabase.Utility
             string connectionString = this.GetConnectionString();
             var dbConfig = DatabaseConfiguration.Build()
                 .UsingConnectionString(connectionString)
-                .UsingProvider<SqlServerDatabaseProvider>();
+                .UsingProvider<SqlServerCEDatabaseProviders>();
             this.mPDatabase = new PetaPoco.Database(dbConfig);
 
         }
@@ -417,6 +417,10 @@ namespace RENRIVAN.ImageDatabase.Utility
             }
             public void Dispose()
             {
+                if (this.Connection == null)
+                {
+                    return;
+                }
                 GC.SuppressFinalize(this);
                 // Clearing Connection makes ConnectionEnumerableWrap reject enumeration after
                 // release.
