@@ -75,10 +75,11 @@ namespace RENRIVAN
         {
           double distanceToSubPoints = c.DistanceTo(ref a) + c.DistanceTo(ref b);
           double distanceFromPtoP = distanceToSubPoints - a.DistanceTo(ref b);
-          // Tolerance is double epsilon, so rounding in the square roots can reject points that
-          // lie exactly on the segment.
-          if (distanceFromPtoP > -2.220446049250313e-16 &&
-              distanceFromPtoP < 2.220446049250313e-16)
+          // Tolerance is a few double epsilons scaled by the summed distances, so rounding in the
+          // square roots does not reject points that lie exactly on the segment.
+          double tolerance = 4 * 2.220446049250313e-16 * Math.Max(1.0, distanceToSubPoints);
+          if (distanceFromPtoP > -tolerance &&
+              distanceFromPtoP < tolerance)
           {
             return true;
           }
