@@ -92,9 +92,9 @@ namespace RENRIVAN.Reconstruction
 
             if (reconstructionReq.hologramImageFileName != null)
             {
-                WriteableBitmap bmp = new WriteableBitmap(new BitmapImage(new Uri(reconstructionReq.hologramImageFileName)));
-                holo1024.Height = (int)(bmp.Height + 0.5);
-                holo1024.Width = (int)(bmp.Width + 0.5);
+                WriteableBitmap bmp = new WriteableBitmap(new FormatConvertedBitmap(new BitmapImage(new Uri(reconstructionReq.hologramImageFileName)), System.Windows.Media.PixelFormats.Gray8, null, 0));
+                holo1024.Height = bmp.PixelHeight;
+                holo1024.Width = bmp.PixelWidth;
                 holo1024.pData = Reconstruct.AllocateMatrix(holo1024.Width * holo1024.Height);
 
                 bmp.Lock();
@@ -104,7 +104,7 @@ namespace RENRIVAN.Reconstruction
                 holo1024data = (byte*)holo1024.pData.ToPointer();
                 for (int j = 0; j < holo1024.Height; j++)
                     for (int i = 0; i < holo1024.Width; i++)
-                        holo1024data[i + j * holo1024.Width] = imageData[i + j * holo1024.Width];
+                        holo1024data[i + j * holo1024.Width] = imageData[i + j * bmp.BackBufferStride];
                 bmp.Unlock();
 
             }
