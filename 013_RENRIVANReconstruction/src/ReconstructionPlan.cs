@@ -159,9 +159,13 @@ namespace RENRIVAN.Reconstruction
             else if (request.reconstructionType == ReconstructionType.ASM )
             {
                 // ASM scales each side by the magnification and truncates, e.g. 1280 * 1.5 = 1920.
-                // Nothing here checks that the product stays within PREPAREDMATRIX_MAX_SIZE.
+                // The product must stay within PREPAREDMATRIX_MAX_SIZE.
                 preparedMatrix.Width = (int)( hologramMatrix.Width * request.reconstructionMagnification);
                 preparedMatrix.Height = (int)( hologramMatrix.Height * request.reconstructionMagnification);
+                if ((long)preparedMatrix.Width * preparedMatrix.Height > PREPAREDMATRIX_MAX_SIZE)
+                {
+                    return false;
+                }
             }
 
             preparedMatrix.pData = preparedMatrixBuffer;
@@ -172,6 +176,10 @@ namespace RENRIVAN.Reconstruction
             // height, e.g. 512/640 * 1000 = 800, and 801 would become 800.
             resultMatrix.Height = (int)((float)preparedMatrix.Height / preparedMatrix.Width * request.reconstructionWidth) / 2 * 2; 
             resultMatrix.pData = resultMatrixBuffer;
+            if ((long)resultMatrix.Width * resultMatrix.Height > RESULTMATRIX_MAX_SIZE)
+            {
+                return false;
+            }
             // Writes the derived height back so the caller can size its output.
             request.reconstructionHeight = resultMatrix.Height;
 
