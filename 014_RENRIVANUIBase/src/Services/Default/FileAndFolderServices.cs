@@ -195,9 +195,11 @@ namespace RENRIVAN.UIBase.Services.Default
                     // and converted with -1.
                     if (filters != null && !ValidExtension(selectedFilename, filters) && (dlg.SelectedFileTypeIndex > 0 && dlg.SelectedFileTypeIndex <= filters.Count()))
                     {
-                        // Appends the filter's extension part, e.g. "Data|*.csv" gives ".csv"
-                        // added to "report".
-                        selectedFilename = selectedFilename + GetExtensionStringFromFilterString(filters.ElementAt(dlg.SelectedFileTypeIndex - 1).ToString()); 
+                        // Appends the first extension of the selected filter, e.g. "Data|*.csv" gives ".csv"
+                        // added to "report". A wildcard extension such as ".*" is not appended.
+                        var filterExtension = GetExtensionStringFromFilterString(filters.ElementAt(dlg.SelectedFileTypeIndex - 1).ToString()).Split(';')[0].Trim();
+                        if (!filterExtension.Contains("*"))
+                            selectedFilename = selectedFilename + filterExtension;
                     }
 
                     return Path.Combine(Path.GetDirectoryName(dlg.FileName), selectedFilename);
@@ -212,8 +214,8 @@ namespace RENRIVAN.UIBase.Services.Default
         }
 
         /// <summary>
-        /// Compares the file's extension, dot included and case-sensitive, with each filter's text
-        /// after "|*". Any malformed filter throws.
+        /// Compares the file's extension, dot included and case-sensitive, with each ';'-separated
+        /// pattern in each filter's text after "|*". Any malformed filter throws.
         /// </summary>
         bool ValidExtension(string filename, string[] filters)
         {
@@ -221,8 +223,11 @@ namespace RENRIVAN.UIBase.Services.Default
 
             for (int i = 0; i < filters.Count(); i++)
             {
-                if (GetFilterExtension(filters[i]).Equals(ext))
-                    return true;
+                foreach (var pattern in GetFilterExtension(filters[i]).Split(';'))
+                {
+                    if (pattern.Trim().TrimStart('*').Equals(ext))
+                        return true;
+                }
             }
 
             return false;
