@@ -73,8 +73,9 @@ namespace RENRIVAN.UIBase.Services.Default
             // Completed once the job has a Task, either now or later through a Task property
             // change. AwaitJobAsync waits on it before awaiting the job itself.
             mGotJobTaskTCS = new TaskCompletionSource<bool>();
+            mJob.PropertyChanged += HandleJobTaskChanged;
             if (mJob.Task != null)
-                mGotJobTaskTCS.TrySetResult(true);
+                HandleJobTaskChanged(mJob, new PropertyChangedEventArgs(nameof(mJob.Task)));
 
             mJobTask = AwaitJobAsync();
         }
@@ -197,6 +198,14 @@ namespace RENRIVAN.UIBase.Services.Default
                 mDialog.IsCancelling = mJob.IsCancelling;
             else if (e.PropertyName == nameof(mJob.Task) && mJob.Task != null && mGotJobTaskTCS != null)
                 mGotJobTaskTCS.TrySetResult(true);
+        }
+
+        void HandleJobTaskChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(mJob.Task) && mJob.Task != null) {
+                mJob.PropertyChanged -= HandleJobTaskChanged;
+                mGotJobTaskTCS.TrySetResult(true);
+            }
         }
     }
 
