@@ -97,6 +97,8 @@ namespace RENRIVAN.UIBase
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                HandleWindowClosing(window, new CancelEventArgs());
+                HandleWindowClosed(window, EventArgs.Empty);
             }
         }
 
@@ -125,6 +127,8 @@ namespace RENRIVAN.UIBase
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                HandleWindowClosing(window, new CancelEventArgs());
+                HandleWindowClosed(window, EventArgs.Empty);
                 return null;
             }
         }
