@@ -34,7 +34,7 @@ namespace RENRIVAN.WPFElements
             ImageSource im = Source;
             if (im != null) {
                 // create grayscale image if necessary
-                if (!IsEnabled) {
+                if (!IsEnabled && Source is BitmapSource) {
                     if (mGrayImage == null) {
                         // Gray32Float carries no alpha; the opacity mask set in OnPropertyChanged
                         // supplies the shape instead.
