@@ -49,6 +49,8 @@ namespace RENRIVAN.WPFElements
                 generator.Emit(OpCodes.Ldloc, parameters);
                 generator.Emit(OpCodes.Ldc_I4, i);
                 generator.Emit(OpCodes.Ldarg, i);
+                if (paramTypes[i].IsValueType)
+                    generator.Emit(OpCodes.Box, paramTypes[i]);
                 generator.Emit(OpCodes.Stelem_Ref);
             }
 
@@ -107,7 +109,8 @@ namespace RENRIVAN.WPFElements
         {
             if (!disposed)
             {
-                Event.RemoveEventHandler(Owner, EventHandler);
+                if (Event != null)
+                    Event.RemoveEventHandler(Owner, EventHandler);
                 disposed = true;
             }
         }
