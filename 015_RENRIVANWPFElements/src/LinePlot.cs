@@ -819,7 +819,7 @@ namespace RENRIVAN.WPFElements {
         /// </summary>
         LinePlotSeriesPoint GetGuiderSeriesPoint() {
             if (GuiderKey != null) {
-                return CurrentSeriesRange.FirstOrDefault(p => p.Key == GuiderKey);
+                return CurrentSeriesRange.FirstOrDefault(p => object.Equals(p.Key, GuiderKey));
             }
             return null;
         }
