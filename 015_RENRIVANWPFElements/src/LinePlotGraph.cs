@@ -172,6 +172,7 @@ namespace RENRIVAN.WPFElements
         internal void Recalc()
         {
             mNeedCalc = true;
+            mNeedBuildDic = true;
             this.InvalidateVisual();
         }
 
@@ -179,9 +180,10 @@ namespace RENRIVAN.WPFElements
         {
             if (!mGraphChangedInvoked)
             {
-                // Plot is used here without a null check, unlike in the queued action, so this
-                // needs a Plot attached by the time a point or list change arrives.
-                Plot.GraphToRender(this);
+                // Plot may not be attached yet when a point or list change arrives, so it is
+                // checked here as in the queued action.
+                if (Plot != null)
+                    Plot.GraphToRender(this);
 
                 mGraphChangedInvoked = true;
                 // Background priority runs the notification after pending layout and input,
@@ -202,10 +204,11 @@ namespace RENRIVAN.WPFElements
 
             if (e.Property == DataPointsSourceProperty)
             {
-                // A new handler is attached each time the source is set, and the old source's
-                // handler is never removed.
+                // The old source's handler is removed before one is attached to the new source.
+                if (e.OldValue is INotifyCollectionChanged oldSource)
+                    oldSource.CollectionChanged -= OnDataPointsSourceCollectionChanged;
                 if (DataPointsSource is INotifyCollectionChanged)
-                    ((INotifyCollectionChanged)DataPointsSource).CollectionChanged += (s, ev) => HandleDataPointsSourceChange();
+                    ((INotifyCollectionChanged)DataPointsSource).CollectionChanged += OnDataPointsSourceCollectionChanged;
 
                 HandleDataPointsSourceChange();
             }
@@ -259,9 +262,9 @@ namespace RENRIVAN.WPFElements
             mHoverPointIndex = GetPointIndex(e.GetPosition(this));
             if (mHoverPointIndex >= 0)
             {
-                // mHoverPointIndex indexes both mDataPoints and mPoints, so this assumes both
-                // lists share one order and length.
-                HoverPoint = mDataPoints[mHoverPointIndex];
+                // mHoverPointIndex indexes mPoints, which follows the key order of mValuePoints,
+                // so the data point is looked up through the matching series point.
+                HoverPoint = GetPoint(mValuePoints.Keys.ElementAt(mHoverPointIndex));
                 Plot.GraphPointHovering(this, HoverPoint, mPoints[mHoverPointIndex]);
             }
 
@@ -292,7 +295,7 @@ namespace RENRIVAN.WPFElements
                 mHoverPointIndex = i;
                 if (mHoverPointIndex >= 0)
                 {
-                    HoverPoint = mDataPoints[i];
+                    HoverPoint = GetPoint(mValuePoints.Keys.ElementAt(i));
                     Plot.GraphPointHovering(this, HoverPoint, mPoints[i]);
                 }
                 else
@@ -363,6 +366,8 @@ namespace RENRIVAN.WPFElements
             }
         }
 
+        private void OnDataPointsSourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) => HandleDataPointsSourceChange();
+
         private void HandleDataPointsSourceChange()
         {
             // Points built from the source are thrown away and recreated, so any state set on the
@@ -389,6 +394,7 @@ namespace RENRIVAN.WPFElements
         {
             if (mNeedBuildDic)
             {
+                mDataPointsDic.Clear();
                 // Only keys in the current series range are indexed, so changing the range needs
                 // mNeedBuildDic set again or new positions find no point.
                 foreach (var sp in Plot.CurrentSeriesRange)
@@ -438,10 +444,9 @@ namespace RENRIVAN.WPFElements
                 mOriginPoint = null;
                 if (mOriginDataPoint != null)
                 {
-                    // Keys are compared with == here, which on object is reference equality,
-                    // unlike the Equals match used in BuildDic, so a boxed value key will not
-                    // match.
-                    var spOrigin = Plot.CurrentSeriesRange.FirstOrDefault(p => p.Key == mOriginDataPoint.Key);
+                    // Keys are compared with Equals here, like the match used in BuildDic, so a
+                    // boxed value key matches.
+                    var spOrigin = Plot.CurrentSeriesRange.FirstOrDefault(p => object.Equals(p.Key, mOriginDataPoint.Key));
                     if (spOrigin != null)
                     {
                         mOriginPoint = new Point(ss.GetPosition(spOrigin), vs.GetPosition(mOriginDataPoint.Value));
