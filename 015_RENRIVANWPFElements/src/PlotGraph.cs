@@ -375,14 +375,14 @@ namespace RENRIVAN.WPFElements
         /// </summary>
         protected void DrawGraph2(DrawingContext dc)
         {
+            if (mPoints == null || mPoints.Length == 0)
+                return;
+
             // A negative or unset highlight becomes mPoints.Length, so every point gets a marker.
             // For example, with 5 points and HighlightIndex 2, only points 0 and 1 get markers.
             int index = IsSet(HighlightIndexProperty)
                 ? (HighlightIndex >= 0 ? HighlightIndex : mPoints.Length)
                 : mPoints.Length;
-
-            if (mPoints == null || mPoints.Length == 0)
-                return;
 
             // Chọn thông số dựa vào trạng thái hover
             Brush brush = Brush;
@@ -495,7 +495,7 @@ namespace RENRIVAN.WPFElements
         {
             // An unset highlight becomes mPoints.Length. A set negative value stays negative here,
             // so every segment and marker takes the after-highlight branch.
-            int index = IsSet(HighlightIndexProperty) ? HighlightIndex : mPoints.Length;
+            int index = IsSet(HighlightIndexProperty) ? HighlightIndex : (mPoints == null ? 0 : mPoints.Length);
 
             if (mPoints != null && mPoints.Length > 0)
             {
