@@ -251,8 +251,8 @@ namespace RENRIVAN.WPFElements
 				guidelinesY.GuidelinesX.Add(mDrawArea.Right - AxisStrokeThickness / 2);
 				dc.PushGuidelineSet(guidelinesY);
 
-				var minX = double.MaxValue;
-				var maxX = double.MinValue;
+				var minX = mDrawArea.Left - 6;
+				var maxX = mDrawArea.Right + 6;
 
 				if (adjustForRight)
 				{
@@ -341,8 +341,8 @@ namespace RENRIVAN.WPFElements
 				guidelinesX.GuidelinesX.Add(mDrawArea.Right - AxisStrokeThickness / 2);
 				dc.PushGuidelineSet(guidelinesX);
 
-				var minY = double.MaxValue;
-				var maxY = double.MinValue;
+				var minY = mDrawArea.Top - 6;
+				var maxY = mDrawArea.Bottom + 6;
 
 				if (adjustForBottom)
 				{
