@@ -122,9 +122,11 @@ namespace RENRIVAN.WPFElements
                 AtTarget = Value == TargetValue;
                 UpdateValueHandle();
             } else if (e.Property == MaximumProperty) {
+                CoerceValue(TargetValueProperty);
                 UpdateValueHandle();
                 UpdateTargetHandle();
             } else if (e.Property == MinimumProperty) {
+                CoerceValue(TargetValueProperty);
                 UpdateValueHandle();
                 UpdateTargetHandle();
             }
