@@ -156,7 +156,7 @@ namespace RENRIVAN.WPFElements
                     Plot.GraphChanged(this);
                 }
             }
-            else if (e.Property == OriginPointStyleProperty)
+            else if (e.Property == OriginPointStyleProperty || e.Property == DataContextProperty)
             {
                 // The origin point shares this graph's DataContext, so it is evaluated against the
                 // same object as the graph.
