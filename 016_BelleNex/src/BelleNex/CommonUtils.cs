@@ -22,9 +22,14 @@ namespace BelleNex
             // A null tag with a null callback does nothing.
             if ((tag == null) && (what != null))
             {
-                // The timer is not stored anywhere, and the callback always gets null instead of a
-                // tag.
-                new Timer((o) => { context.Post((_) => what(null), null); }, null, when, TimeSpan.FromMilliseconds(-1));
+                // The timer is kept in a static set until it fires, and the callback always gets null
+                // instead of a tag.
+                lock (_oneShotTimers)
+                {
+                    Timer oneShot = null;
+                    oneShot = new Timer((o) => { lock (_oneShotTimers) { _oneShotTimers.Remove(oneShot); } oneShot.Dispose(); context.Post((_) => what(null), null); }, null, when, TimeSpan.FromMilliseconds(-1));
+                    _oneShotTimers.Add(oneShot);
+                }
             }
 
             if (tag != null)
@@ -93,6 +98,8 @@ namespace BelleNex
         }
 
         private static readonly Dictionary<object, DoInAWhileMemo> _doInAWhiles = new Dictionary<object, DoInAWhileMemo>();
+
+        private static readonly HashSet<Timer> _oneShotTimers = new HashSet<Timer>();
 
         private class DoInAWhileMemo
         {
@@ -213,12 +220,14 @@ namespace BelleNex
 
                 int result;
 
-                // int.Parse throws OverflowException on a run of more than about ten digits.
+                // Digit runs are compared by length without leading zeros, then digit by digit.
                 if (char.IsDigit(space1[0]) && char.IsDigit(space2[0]))
                 {
-                    int thisNumericChunk = int.Parse(str1);
-                    int thatNumericChunk = int.Parse(str2);
-                    result = thisNumericChunk.CompareTo(thatNumericChunk);
+                    string thisNumericChunk = new string(space1, 0, loc1).TrimStart('0');
+                    string thatNumericChunk = new string(space2, 0, loc2).TrimStart('0');
+                    result = thisNumericChunk.Length != thatNumericChunk.Length
+                        ? thisNumericChunk.Length.CompareTo(thatNumericChunk.Length)
+                        : string.CompareOrdinal(thisNumericChunk, thatNumericChunk);
                 }
                 else
                 {
