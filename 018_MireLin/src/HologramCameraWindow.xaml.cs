@@ -423,6 +423,7 @@ namespace MireLin
 
 		private void buttonCancelScanCurveBig_Click(object sender, RoutedEventArgs e)
 		{
+			LogSessionTimer.Stop();
 			buttonCancelScanCurve_Click(null, null);
 			buttonCancelLogCurve_Click(null, null);
 		}
