@@ -58,9 +58,11 @@ namespace MireLin {
 				if(maxContrast < model.Contrast) {
 					maxContrast = model.Contrast;
 				}
+			} else if(contrastSampleCount == 0) {
+				lasttimeStamp = DateTime.Now;
 			} else {
 				// The tick that closes a window is not added to the sums. A window with no samples
-				// gives 0 / 0 = NaN, and min and max keep their sentinels 1000 and 0.
+				// only restarts the window and publishes nothing.
 				lasttimeStamp = DateTime.Now;
 				contrast = contrastSum / contrastSampleCount;
 				sample = new Sample();
