@@ -404,6 +404,7 @@ namespace MireLin
                             // nudged by 0.03 per pass around the row temperature. With 2 and a row
                             // at 24, the targets are 23.97, 24.00 and 24.03.
                             model.LaserTargetTemperature = (float)(startTemperature + Y * 0.5 + (rowScanCount - requestedNoOfRowScanCount / 2f) * 0.03);
+                            model.RequestedLaserCurrent = startCurrent;
                             waitTempStart = DateTime.Now;
                             AutoScanState = AutoScanStates.WAITTEMP;
                         }
