@@ -59,9 +59,9 @@ namespace MireLin
                 int r = 0;
                 // Tries each matching device in turn and keeps the first one that opens with a
                 // positive result.
-                if (items.Count > 1)
+                if (items.Count > 0)
                 {
-                    // we have duplicates
+                    // one or more matches
                     foreach (var item in items)
                     {
                         r = p.Open(item.DevicePath, 0xFFAC, 512) ? 1 : 0;
@@ -151,10 +151,13 @@ namespace MireLin
                         {
                             value = sign * value;
                             values.Add((float)value);
-                            ParseSerialCommand(serialBuffer[1], values);
                             value = 0;
                             sign = 1;
-                            if (serialBuffer[i] == 13) return;
+                            if (serialBuffer[i] == 13)
+                            {
+                                ParseSerialCommand(serialBuffer[1], values);
+                                return;
+                            }
 
                         }
                         else if (serialBuffer[i] == '-')
