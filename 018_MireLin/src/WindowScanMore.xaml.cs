@@ -29,9 +29,12 @@ namespace MireLin
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            // Parsing follows the current culture. Text that is not a number throws here, before
+            // Parsing follows the current culture. Text that is not a number returns here, before
             // Close runs, and leaves the window open.
-            AcceptanceLevel = float.Parse(textBoxAcceptanceLevel.Text) / 100;
+            float level;
+            if (!float.TryParse(textBoxAcceptanceLevel.Text, out level))
+                return;
+            AcceptanceLevel = level / 100;
             this.Close();
         }
     }
