@@ -316,9 +316,9 @@ namespace MireLin
 
             //Vertical grid lines + labels
             horizontalGridOffset = (int)(((int)(HorizontalOffset / HorizontalIntervall) * HorizontalIntervall-HorizontalOffset) * horizontalInc);
-            // The step is truncated to whole pixels. If it falls below 1, the loop below never
-            // advances.
-            horizontalIncr = (int)(HorizontalIntervall * horizontalInc);
+            // The step is truncated to whole pixels, but is never less than 1, so the loop
+            // below always advances.
+            horizontalIncr = Math.Max(1, (int)(HorizontalIntervall * horizontalInc));
             for (int x = horizontalGridOffset; x < (int)(drawingCanvas.ActualWidth - horizontalIncr); x += (int)horizontalIncr)
             {
                 dcGrid.DrawLine(new Pen(Brushes.DarkGray, 1), new Point(x, 0), new Point(x, drawingCanvas.ActualHeight));
