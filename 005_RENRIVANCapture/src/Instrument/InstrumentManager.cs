@@ -96,7 +96,7 @@ namespace RENRIVAN.Capture.Instrument
 			}
 			catch (Exception ex)
 			{
-				if (ex is AggregateException && (ex as AggregateException).Flatten().InnerException is OperationCanceledException)
+				if (ex is OperationCanceledException)
                     Console.WriteLine("RunAsync cancelled");
                 else
                     throw;
@@ -162,7 +162,7 @@ namespace RENRIVAN.Capture.Instrument
                         }
                     }
                     else
-						throw new NotSupportedException("Instrument hardware not handled");
+						Console.WriteLine("Instrument hardware not handled");
 				}
 			}
 		}
