@@ -109,6 +109,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument
 
         public void Dispose()
         {
+            mInitCancellation.Cancel();
             // Field set directly, so no PropertyChanged or Dbg output; every later
             // ThrowOnErrorOrOffline call throws.
             mStatus = HoloMonitorStatus.Offline;
@@ -193,6 +194,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument
                     m4.mHardwareEventsSubscription = m4.mHardware.HardwareEvents.ObserveOn(m4.mEventsContext).Subscribe(m4.HandleHardwareEvent);
                 }
                 if (!await Task.Run(() => hardware.Open(cancel, context))) { return false; }
+                if (cancel.IsCancellationRequested) { Status = HoloMonitorStatus.Error; }
                 cancel.ThrowIfCancellationRequested();
 
                 // Reinitialized only if it was initialized before; an open but uninitialized
@@ -291,6 +293,7 @@ namespace RENRIVAN.HstudioNG.Models.Instrument
             finally
             {
                 instrumentAccess.Dispose();
+                if (cancel.IsCancellationRequested && mHardware.IsOpen) { mHardware.Close(); }
                 // Any exit that leaves Opening or Initializing (open failed, init failed,
                 // cancelled, exception) ends as Error. Ready and Offline are left unchanged.
                 if ( Status == HoloMonitorStatus.Opening || Status == HoloMonitorStatus.Initializing) { Status = HoloMonitorStatus.Error; }
