@@ -91,6 +91,34 @@ namespace RENRIVAN.Tests.Hardware
         }
 
         [Fact]
+        public async Task Table_HomingPutsZeroOnTheSwitch()
+        {
+            var board = PlugBoard("PHTAB004");
+            var table = OpenTable("PHTAB004");
+            try
+            {
+                Assert.True(table.Open());
+                var homed = Next(h => table.XMotor.HomingCompletedEvent += h);
+                table.XMotor.DoHoming();
+                await Task.WhenAny(homed, Task.Delay(10000));
+                Assert.True(table.XMotor.HasHomed);
+
+                // A few steps out from zero the motor has left the home switch.
+                var reached = Next(h => table.XMotor.TargetPosReachedEvent += h);
+                table.XMotor.SetTargetPosAndSpeed(60, 50000);
+                await Task.WhenAny(reached, Task.Delay(10000));
+                Assert.True(reached.IsCompleted);
+                Assert.Equal(60, table.XMotor.Position);
+                Assert.False(table.XMotor.HomingSwitchActive);
+            }
+            finally
+            {
+                table.Close();
+                board.Unplug();
+            }
+        }
+
+        [Fact]
         public void Table_TargetBeforeHomingIsIgnored_AndStopAllHoldsAFreerun()
         {
             var board = PlugBoard("PHTAB002");
