@@ -75,6 +75,31 @@ namespace RENRIVAN.Tests.HAL
         }
 
         [Fact]
+        public async Task Stage_ClosedAfterAFailedOpen_OpensAndInitializesOnceItsBoardIsThere()
+        {
+            var info = new M4.M4DeviceInfo() { StageDevicePath = @"\\?\USB#VID_0403&PID_6010#phstg002#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", Settings = SmallStageSettings() };
+            var stage = new M4Stage(new M4(info), info);
+            Assert.False(stage.Open(CancellationToken.None));
+            stage.Close();
+
+            var board = new FT2232Board("PHSTG002", "M4 Motorized Table");
+            board.Plug();
+            try
+            {
+                Assert.True(stage.Open(CancellationToken.None));
+                await stage.InitializeAsync(CancellationToken.None);
+                Assert.True(stage.IsInitialized);
+                // The travel tests of the initialization leave the stage at its target.
+                Assert.True(stage.InPosition);
+            }
+            finally
+            {
+                stage.Close();
+                board.Unplug();
+            }
+        }
+
+        [Fact]
         public async Task Laser_OpensReadsItsValuesAndSetsTheCurrent()
         {
             var board = new LaserBoard("LAS042");
