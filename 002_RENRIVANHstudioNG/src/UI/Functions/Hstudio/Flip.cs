@@ -142,7 +142,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 CellTrack trackA1 = null;
 
                 // Only the first track ID of each target is used.
-                if (cellTracks.TryGetValue(trackIdsA.First(), out trackA1))
+                if (trackIdsA.Any() && cellTracks.TryGetValue(trackIdsA.First(), out trackA1))
                 {
                     CellTrack trackB1 = null;
 
