@@ -353,9 +353,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 return new RelayCommand(
                     p =>
                     {
-                        // This reloads the settings stored on the frame. It is enabled only when
-                        // they differ from the current user settings.
-                        this.IdentifyCells.Settings.Load(this.IdentifyCells.Frame.Model.SegmentationSettings);
+                        // This reloads the settings stored on the frame, or the defaults when none
+                        // are stored. It is enabled only when they differ from the current ones.
+                        this.IdentifyCells.Settings.Load(this.IdentifyCells.Frame.Model.SegmentationSettings ?? SegmentationUserSettings.Defaults());
                     },
                     p =>
                     {
