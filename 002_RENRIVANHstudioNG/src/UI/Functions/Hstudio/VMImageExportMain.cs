@@ -352,6 +352,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
                             if (mSelectedFrames.Count > 1)
                             {
+                                if (mSelectedFrames.Contains(mSelectedFrame))
+                                    SelectedFrame = null;
                                 VMFrames.DisposeAll(mSelectedFrames);
                                 // With several frames highlighted, the collection is rebuilt
                                 // through the setter instead of removing the frames one by one.
