@@ -184,5 +184,33 @@ namespace RENRIVAN.Tests.StageControl
                 board.Unplug();
             }
         }
+
+        [Fact]
+        public async Task BurnIn_WhoseLapsFindTheAxisAlreadyThere_StillEndsAtItsMaximumDuration()
+        {
+            var board = new FT2232Board("PHAUT003", "M4 Motorized Table");
+            board.Plug();
+            var table = await OpenStage("PHAUT003");
+            try
+            {
+                // After the first lap X stands at both limits, so no step waits and there is no delay.
+                var burnIn = new SimpleTableBurnInXAutomation()
+                {
+                    Table = table, MinX = 1000, MaxX = 1000, SpeedMin = 8000000, SpeedMax = 8000000, MaximumDurationSeconds = 2
+                };
+                var finished = Finished(burnIn);
+                burnIn.Start();
+                await Task.WhenAny(finished, Task.Delay(15000));
+
+                Assert.True(finished.IsCompleted);
+                Assert.False(burnIn.IsStarted);
+                Assert.Equal(1000, table.XMotor.Position);
+            }
+            finally
+            {
+                table.Close();
+                board.Unplug();
+            }
+        }
     }
 }
