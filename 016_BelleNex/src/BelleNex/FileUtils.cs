@@ -193,6 +193,7 @@ namespace BelleNex
                 // rollback are swallowed so the original exception is what is rethrown.
                 if (rollBack)
                 {
+                    bool rollbackFailed = false;
                     foreach (string name in processed)
                     {
                         try
@@ -208,9 +209,9 @@ namespace BelleNex
                                 Directory.Move(processingToPath, processingPath);
                             }
                         }
-                        catch { }
+                        catch { rollbackFailed = true; }
                     }
-                    if (destIsNew)
+                    if (destIsNew && !rollbackFailed)
                     {
                         try
                         {
