@@ -478,6 +478,10 @@ namespace RENRIVAN.ImageDatabase.Utility
 
             public void Dispose()
             {
+                if (Connection == null)
+                {
+                    return;
+                }
                 GC.SuppressFinalize(this);
                 Connection = null;
                 mShared.Release();
