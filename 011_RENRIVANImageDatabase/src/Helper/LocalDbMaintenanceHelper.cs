@@ -64,9 +64,9 @@ namespace RENRIVAN.ImageDatabase.Helper
         }
 
         /// <summary>
-        /// Static counterpart of the async lookup. The prefix with its trailing "%" is built in C#
-        /// rather than in SQL, and the case-insensitive prefix match returns the first matching
-        /// database.
+        /// Static counterpart of the async lookup. The pattern, the folder with LIKE wildcards
+        /// escaped and a trailing "\%", is built in C# rather than in SQL, so only files below the
+        /// folder match, and the case-insensitive match returns the first matching database.
         /// </summary>
         public static (bool DatabaseExists, string DatabaseName) DatabaseExistsInLocation(string directoryPath)
         {
@@ -85,7 +85,7 @@ namespace RENRIVAN.ImageDatabase.Helper
             using (SqlConnection connection = new SqlConnection(mConnectionString))
             {
                 SqlCommand command = new SqlCommand(query, connection);
-                command.Parameters.AddWithValue("@DirectoryPath", $"{directoryPath}%");
+                command.Parameters.AddWithValue("@DirectoryPath", directoryPath.TrimEnd('\\', '/').Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "\\%");
                 command.CommandTimeout = 60;
 
                 try
