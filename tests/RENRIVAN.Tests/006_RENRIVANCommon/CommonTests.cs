@@ -164,6 +164,13 @@ namespace RENRIVAN.Tests.Common
         }
 
         [Fact]
+        public void AlphanumCompare_OrdersDigitRunsLongerThanAnIntByValue()
+        {
+            Assert.True(CommonUtils.AlphanumCompare("frame 20240101123000", "frame 9") > 0);
+            Assert.True(CommonUtils.AlphanumCompare("frame 20240101123000", "frame 20240101123001") < 0);
+        }
+
+        [Fact]
         public void HSLColor_ConvertsRgbToTheScaleOf240()
         {
             var red = new HSLColor(255, 0, 0);

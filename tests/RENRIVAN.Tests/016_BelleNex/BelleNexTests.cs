@@ -88,6 +88,13 @@ namespace RENRIVAN.Tests.BelleNex
         }
 
         [Fact]
+        public void AlphanumCompare_OrdersDigitRunsLongerThanAnIntByValue()
+        {
+            Assert.True(global::BelleNex.CommonUtils.AlphanumCompare("frame 20240101123000", "frame 9") > 0);
+            Assert.True(global::BelleNex.CommonUtils.AlphanumCompare("frame 20240101123000", "frame 20240101123001") < 0);
+        }
+
+        [Fact]
         public void SynchronizeWithAndOrderAs_MakeAListFollowItsSource()
         {
             var items = new ObservableCollection<string> { "old", "a" };
