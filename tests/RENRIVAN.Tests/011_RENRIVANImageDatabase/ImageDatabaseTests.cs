@@ -217,6 +217,20 @@ namespace RENRIVAN.Tests.ImageDatabase
         }
 
         [Fact]
+        public void FrameCellList_SavesAgainALoadedCellWhoseOutlineWasNotStored()
+        {
+            var list = new ADSFrameCellList { Cells = new[] { new ADSCell { Perimeter = new[] { 1, 2, 3, 4 } } } };
+            list.SaveCells();
+            list.LoadCells();
+
+            list.SaveCells();
+            list.LoadCells();
+
+            Assert.Single(list.Cells);
+            Assert.Null(list.Cells[0].Perimeter);
+        }
+
+        [Fact]
         public void LocalDbNames_FollowTheStoreFileAndFolder()
         {
             GlobalSetting.SelectedDatabase = DatabaseEdition.LocalDb;
