@@ -106,7 +106,7 @@ namespace RENRIVAN.Reconstruction
             if (request.hologramImageFileName != null && File.Exists(request.hologramImageFileName))
             {
                 BitmapImage hologramImage = new BitmapImage(new Uri(request.hologramImageFileName));
-                WriteableBitmap hologramWriteableBitmap = new WriteableBitmap(hologramImage);
+                WriteableBitmap hologramWriteableBitmap = new WriteableBitmap(new FormatConvertedBitmap(hologramImage, PixelFormats.Gray8, null, 0));
 
                 // Rejects images whose pixel count would overrun the fixed hologram buffer before
                 // any copy.
@@ -122,9 +122,9 @@ namespace RENRIVAN.Reconstruction
 
                 hologramWriteableBitmap.Lock();
 
-                // Copies Width*Height bytes straight from the back buffer, which assumes rows are
-                // packed with no stride padding.
-                ImageReconstruct.Reconstruct.CopyMatrix(hologramMatrix.pData, hologramWriteableBitmap.BackBuffer, hologramMatrix.Width * hologramMatrix.Height);
+                // Copies Width bytes of each row, skipping the back buffer's stride padding.
+                for (int row = 0; row < hologramMatrix.Height; row++)
+                    ImageReconstruct.Reconstruct.CopyMatrix(hologramMatrix.pData + row * hologramMatrix.Width, hologramWriteableBitmap.BackBuffer + row * hologramWriteableBitmap.BackBufferStride, hologramMatrix.Width);
 
                 hologramWriteableBitmap.Unlock();
             }
@@ -361,7 +361,7 @@ namespace RENRIVAN.Reconstruction
                     if ( lastHologramBackgroundImageFileName != request.hologramBackgroundImageFileName )
                     {
                         BitmapImage hologramBackgroundImage = new BitmapImage(new Uri(request.hologramBackgroundImageFileName));
-                        WriteableBitmap hologramBackgroundWriteableBitmap = new WriteableBitmap(hologramBackgroundImage);
+                        WriteableBitmap hologramBackgroundWriteableBitmap = new WriteableBitmap(new FormatConvertedBitmap(hologramBackgroundImage, PixelFormats.Gray8, null, 0));
 
                         if (!FitsHologramBuffer(hologramBackgroundWriteableBitmap))
                         {
@@ -375,7 +375,8 @@ namespace RENRIVAN.Reconstruction
 
                         hologramBackgroundWriteableBitmap.Lock();
 
-                        ImageReconstruct.Reconstruct.CopyMatrix(backgroundHologramMatrix.pData, hologramBackgroundWriteableBitmap.BackBuffer, backgroundHologramMatrix.Width * backgroundHologramMatrix.Height);
+                        for (int row = 0; row < backgroundHologramMatrix.Height; row++)
+                            ImageReconstruct.Reconstruct.CopyMatrix(backgroundHologramMatrix.pData + row * backgroundHologramMatrix.Width, hologramBackgroundWriteableBitmap.BackBuffer + row * hologramBackgroundWriteableBitmap.BackBufferStride, backgroundHologramMatrix.Width);
 
                         hologramBackgroundWriteableBitmap.Unlock();
 
