@@ -109,6 +109,9 @@ namespace RENRIVAN.WPFElements
         {
             if (range != null)
             {
+                // The plot's series range may have changed since the last build, so the
+                // dictionary is built again for it.
+                mNeedBuildDic = true;
                 BuildDic();
 
                 var max = double.MinValue;
@@ -142,6 +145,9 @@ namespace RENRIVAN.WPFElements
         {
             if (range != null)
             {
+                // The plot's series range may have changed since the last build, so the
+                // dictionary is built again for it.
+                mNeedBuildDic = true;
                 BuildDic();
 
                 var min = double.MaxValue;
