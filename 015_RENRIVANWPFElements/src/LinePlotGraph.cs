@@ -239,7 +239,7 @@ namespace RENRIVAN.WPFElements
                 if (Plot != null)
                     Plot.UpdateBalloons(this);
             }
-            else if (e.Property == OriginPointStyleProperty)
+            else if (e.Property == OriginPointStyleProperty || e.Property == DataContextProperty)
             {
                 if (OriginPointStyle != null)
                 {
