@@ -395,11 +395,12 @@ namespace RENRIVAN.WPFElements {
             }
             else if (e.Property == SeriesPointsSourceProperty) {
                 // The source's own change notifications trigger the same rebuild, so points added
-                // later are picked up.
+                // later are picked up. The old source's handler is removed first.
+                if (e.OldValue is INotifyCollectionChanged oldSource) {
+                    oldSource.CollectionChanged -= HandleSeriesPointsSourceCollectionChanged;
+                }
                 if (this.SeriesPointsSource is INotifyCollectionChanged) {
-                    (this.SeriesPointsSource as INotifyCollectionChanged).CollectionChanged += (s, ev) => {
-                        this.HandleSeriesPointsSourceChange();
-                    };
+                    (this.SeriesPointsSource as INotifyCollectionChanged).CollectionChanged += HandleSeriesPointsSourceCollectionChanged;
                 }
                 this.HandleSeriesPointsSourceChange();
             }
@@ -481,6 +482,10 @@ namespace RENRIVAN.WPFElements {
                 }
                 InvokeSeriesChanged();
             }
+        }
+
+        private void HandleSeriesPointsSourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
+            this.HandleSeriesPointsSourceChange();
         }
 
         /// <summary>

@@ -131,9 +131,13 @@ namespace RENRIVAN.WPFElements
 
             if (e.Property == GraphsSourceProperty)
             {
+                if (e.OldValue is INotifyCollectionChanged oldSource)
+                {
+                    oldSource.CollectionChanged -= OnGraphsSourceCollectionChanged;
+                }
                 if (GraphsSource is INotifyCollectionChanged)
                 {
-                    (GraphsSource as INotifyCollectionChanged).CollectionChanged += (s, ev) => RebuildGraphsFromSource();
+                    (GraphsSource as INotifyCollectionChanged).CollectionChanged += OnGraphsSourceCollectionChanged;
                 }
                 RebuildGraphsFromSource();
             }
@@ -165,6 +169,8 @@ namespace RENRIVAN.WPFElements
             BindingOperations.SetBinding(mGrid, Panel.BackgroundProperty, new Binding("Background") { Source = this });
             Content = mGrid;
         }
+
+        private void OnGraphsSourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) => RebuildGraphsFromSource();
 
         /// <summary>
         /// Keeps one graph per item of GraphsSource, each with the item as DataContext. Nothing is

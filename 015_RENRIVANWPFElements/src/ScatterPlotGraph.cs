@@ -130,9 +130,13 @@ namespace RENRIVAN.WPFElements
             // whole point list.
             if (e.Property == DataPointsSourceProperty)
             {
+                if (e.OldValue is INotifyCollectionChanged oldSource)
+                {
+                    oldSource.CollectionChanged -= OnDataPointsSourceCollectionChanged;
+                }
                 if (DataPointsSource is INotifyCollectionChanged)
                 {
-                    (DataPointsSource as INotifyCollectionChanged).CollectionChanged += (s, ev) => HandleDataPointsSourceChange();
+                    (DataPointsSource as INotifyCollectionChanged).CollectionChanged += OnDataPointsSourceCollectionChanged;
                 }
                 HandleDataPointsSourceChange();
             }
@@ -290,6 +294,8 @@ namespace RENRIVAN.WPFElements
                 InvokeGraphChanged();
             }
         }
+
+        private void OnDataPointsSourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) => HandleDataPointsSourceChange();
 
         private void HandleDataPointsSourceChange()
         {
