@@ -89,6 +89,18 @@ namespace RENRIVAN.Tests.ImageApplications
         }
 
         [Fact]
+        public void Dispose_InsideItsUsingBlockFreesTheBuilderOnce()
+        {
+            using (var a = new Tile(Texture(64, 64, 2), 64, 64))
+            using (var builder = new PanoramaBuilder())
+            {
+                builder.AddInputImage(a);
+                // The block's own Dispose then finds nothing left to free.
+                builder.Dispose();
+            }
+        }
+
+        [Fact]
         public void Tracking_LinksCellsAndFindsMitosisAndApoptosis()
         {
             // Frame 1: cells 1 and 2. Frame 2: cell 1 went on from 1, cell 2 from 2, and cell 3
