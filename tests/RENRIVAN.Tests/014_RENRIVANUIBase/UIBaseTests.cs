@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using RENRIVAN.Common;
 using RENRIVAN.UIBase;
+using RENRIVAN.UIBase.Services.Default;
 using Xunit;
 
 namespace RENRIVAN.Tests.UIBase
@@ -19,6 +20,24 @@ namespace RENRIVAN.Tests.UIBase
             public bool KeepOpen;
 
             protected override bool OnViewClosingInternal() => KeepOpen;
+        }
+
+        // A window service whose window stays open until it is closed.
+        private class Windows : IWindowService
+        {
+            private readonly TaskCompletionSource<bool> mOpen = new TaskCompletionSource<bool>();
+            public object Closed;
+
+            public void RegisterWindow(Type vmType, Type windowType, WindowSettings defaultSettings = null) { }
+            public Task Show(object vm, object ownerVM = null, WindowSettings settings = null, Action onLoaded = null) => mOpen.Task;
+            public bool? ShowDialog(object vm, object ownerVM = null, WindowSettings settings = null, Action onLoaded = null) => null;
+            public void Close(object vm) { Closed = vm; mOpen.TrySetResult(true); }
+            public void Close(Type vmType) { }
+            public void Close(Predicate<object> vm) { }
+            public bool HasWindow(object vm, bool activate) => false;
+            public bool HasWindow(Type vmType, bool activate) => false;
+            public bool HasWindow(Predicate<object> vm, bool activate) => false;
+            public void HideAndCloseChildren(object vm) { }
         }
 
         [Fact]
@@ -65,6 +84,22 @@ namespace RENRIVAN.Tests.UIBase
             var forced = new Job("Copying", cancellable: true);
             forced.ForceCancel();
             Assert.True(forced.IsForcedCancelling && forced.Cancellation.IsCancellationRequested);
+        }
+
+        [Fact]
+        public void JobDialog_ClosesWhenTheJobEndsThoughItGotItsTaskBeforeShow()
+        {
+            var windows = new Windows();
+            var job = new Job("Export");
+            var dialog = new JobDialogService(windows).DialogFor(job);
+            var work = new TaskCompletionSource<bool>();
+            job.Task = work.Task;
+
+            Task closed = dialog.Show().WhenClosed();
+            work.SetResult(true);
+
+            Assert.True(closed.Wait(5000));
+            Assert.IsType<VMJobDialog>(windows.Closed);
         }
 
         [Fact]
