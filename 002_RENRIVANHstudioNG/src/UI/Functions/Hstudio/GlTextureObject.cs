@@ -38,12 +38,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             // still leaves a texture of the new size.
             CreateTexture(width, height);
 
-            // Row length in pixels lets GL skip row padding in the source. It is reset to 0 at the
-            // end so later uploads read tightly packed rows.
-            GL.PixelStore(PixelStoreParameter.UnpackRowLength, rowStridePixels);
-
-            GL.BindTexture(TextureTarget.Texture2D, mTextureID);
-
             PixelFormat pixelFormat = PixelFormat.Rgb;
             // Bgr32 shares the Bgra path because both use four bytes per pixel. The fourth byte of
             // Bgr32 is then read as alpha.
@@ -68,6 +62,12 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 throw new NotSupportedException("Pixel format not supported");
             }
 
+            // Row length in pixels lets GL skip row padding in the source. It is reset to 0 at the
+            // end so later uploads read tightly packed rows.
+            GL.PixelStore(PixelStoreParameter.UnpackRowLength, rowStridePixels);
+
+            GL.BindTexture(TextureTarget.Texture2D, mTextureID);
+
             GL.TexSubImage2D(TextureTarget.Texture2D, 0, 0, 0, width, height, pixelFormat, PixelType.UnsignedByte, ptr);
 
             GL.BindTexture(TextureTarget.Texture2D, 0);
@@ -88,12 +88,17 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
             writeableBitmap.Lock();
 
-            // The stride is converted from bytes to pixels for UnpackRowLength. For example, a
-            // 400-byte Bgra32 row gives 100 pixels.
-            LoadFromPtr(writeableBitmap.BackBuffer, writeableBitmap.BackBufferStride / (writeableBitmap.Format.BitsPerPixel / 8),
-                        writeableBitmap.PixelWidth, writeableBitmap.PixelHeight, bitmap.Format);
-
-            writeableBitmap.Unlock();
+            try
+            {
+                // The stride is converted from bytes to pixels for UnpackRowLength. For example, a
+                // 400-byte Bgra32 row gives 100 pixels.
+                LoadFromPtr(writeableBitmap.BackBuffer, writeableBitmap.BackBufferStride / (writeableBitmap.Format.BitsPerPixel / 8),
+                            writeableBitmap.PixelWidth, writeableBitmap.PixelHeight, bitmap.Format);
+            }
+            finally
+            {
+                writeableBitmap.Unlock();
+            }
         }
 
         public void LoadFromGray8Float(IntPtr data, int width, int height)
