@@ -313,7 +313,7 @@ namespace RENRIVAN.HstudioNG.Models.Analysis
 		{			
 			if (!mLocalCachesOpened) OpenLocalCaches();
 
-			ADSCache.ADSCacheEntry incompleElement = null;
+			ADSCache.ADSCacheEntry foundEntry = null;
 			ADSCache.ADSCacheEntry entry = null;
 			int i = 0;
 			while (i < mCaches.Count && entry == null)
@@ -338,8 +338,8 @@ namespace RENRIVAN.HstudioNG.Models.Analysis
 						}
 
 						// This runs only after the freshness and completeness checks, so
-						// incompleElement only ever holds a usable entry or null.
-						incompleElement = entry;
+						// foundEntry only ever holds a usable entry or null.
+						foundEntry = entry;
 					}
 
 					++i;
@@ -363,14 +363,14 @@ namespace RENRIVAN.HstudioNG.Models.Analysis
 			}
 			
 			//Move the cache holding the entry that was found to the beginning of the lookup queue.
-			if(incompleElement != null && i-1 > 0)
+			if(foundEntry != null && i-1 > 0)
 			{
-				ADSCache temp = mCaches[i-1];
+				ADSCache foundCache = mCaches[i-1];
 				mCaches.RemoveAt(i-1);
-				mCaches.Insert(0, temp);
+				mCaches.Insert(0, foundCache);
 			}
 
-			return incompleElement;
+			return foundEntry;
 
 		}
 
