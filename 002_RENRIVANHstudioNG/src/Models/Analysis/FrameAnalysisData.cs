@@ -210,12 +210,12 @@ namespace RENRIVAN.HstudioNG.Models.Analysis
             {
                 // Example: objects covering 250,000 of 1,000,000 px give 25%. Only a NaN result,
                 // such as 0/0, is mapped to 0.
-                double area = 100.0 * objects.Sum(o => o.area) / mFrameAnalyzer.ImageData.Area;
-                if (double.IsNaN(area))
+                double confluency = 100.0 * objects.Sum(o => o.area) / mFrameAnalyzer.ImageData.Area;
+                if (double.IsNaN(confluency))
                 {
                     return 0.0;
                 }
-                return area;
+                return confluency;
             }
             return 0.0;
         }
