@@ -308,9 +308,9 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
                 // The control column header gets this small positive dose. The chart's x values
                 // are read from this header row, so the control point sits just left of the lowest
                 // dose. The same value is passed to the chart builder.
-                var dstemp = GetDoseZeroApproximation(dosesList);
+                var doseZeroApproximation = GetDoseZeroApproximation(dosesList);
 
-                sheet.Cells[row - 1, colFirstData].Value = dstemp;
+                sheet.Cells[row - 1, colFirstData].Value = doseZeroApproximation;
                 // With format "0", a value below 1 such as 0.005 displays as 0, while the cell
                 // keeps the positive value the chart uses.
                 sheet.Cells[row - 1, colFirstData].Style.Numberformat.Format = "0";
@@ -366,7 +366,7 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
                 var polynomXTitle = "Cell count [#]";
                 var polynomYTitle = "Dose" + (!string.IsNullOrEmpty(dsCondition.Unit) ? " [" + dsCondition.Unit + "]" : "");
 
-                var polynomChart = ExcelExport.GetDoseResponseLineChart(sheet, polynomTitle, polynomXTitle, polynomYTitle, 340,340,dstemp);
+                var polynomChart = ExcelExport.GetDoseResponseLineChart(sheet, polynomTitle, polynomXTitle, polynomYTitle, 340,340,doseZeroApproximation);
 
                 // Add the series
                 var polynomSeries = (ExcelLineChartSerie)polynomChart.Series.Add(ExcelCellBase.GetAddress(tempRow, colFirstData, tempRow, colLastData), ExcelCellBase.GetAddress(row - 1, colFirstData, row - 1, colLastData));
