@@ -363,10 +363,10 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
                 var yOffset = 10;
 
                 var polynomTitle = "Dose-Response for " + dsCondition.Title;
-                var polynomXTitle = "Cell count [#]";
-                var polynomYTitle = "Dose" + (!string.IsNullOrEmpty(dsCondition.Unit) ? " [" + dsCondition.Unit + "]" : "");
+                var polynomYTitle = "Cell count [#]";
+                var polynomXTitle = "Dose" + (!string.IsNullOrEmpty(dsCondition.Unit) ? " [" + dsCondition.Unit + "]" : "");
 
-                var polynomChart = ExcelExport.GetDoseResponseLineChart(sheet, polynomTitle, polynomXTitle, polynomYTitle, 340,340,doseZeroApproximation);
+                var polynomChart = ExcelExport.GetDoseResponseLineChart(sheet, polynomTitle, polynomYTitle, polynomXTitle, 340,340,doseZeroApproximation);
 
                 // Add the series
                 var polynomSeries = (ExcelLineChartSerie)polynomChart.Series.Add(ExcelCellBase.GetAddress(tempRow, colFirstData, tempRow, colLastData), ExcelCellBase.GetAddress(row - 1, colFirstData, row - 1, colLastData));
