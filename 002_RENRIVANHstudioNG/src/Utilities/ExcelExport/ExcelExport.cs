@@ -456,17 +456,17 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
 
         public static string GetCellIndicesAsExcelText(int rowIdx, List<int> columns)
         {
-            string tmp = "";
+            string addresses = "";
             foreach (int colIdx in columns)
             {
-                tmp += ExcelCellBase.GetAddress(rowIdx, colIdx, rowIdx, colIdx);
+                addresses += ExcelCellBase.GetAddress(rowIdx, colIdx, rowIdx, colIdx);
                 // A comma goes after every index except one equal to the last, so the list should
                 // hold distinct indices. Row 2 with columns 1 and 3 gives "A2,C2", and an empty
                 // list gives "".
                 if (colIdx != columns.Last())
-                    tmp += ",";
+                    addresses += ",";
             }
-            return tmp;
+            return addresses;
         }
 
         public static void FormatHeader1(OfficeOpenXml.ExcelWorksheet ws, int rowStart, int colStart, int rowEnd, int colEnd, System.Drawing.Color color, bool mergeCells)
