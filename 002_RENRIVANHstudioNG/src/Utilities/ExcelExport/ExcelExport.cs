@@ -622,7 +622,7 @@ namespace RENRIVAN.HstudioNG.Utilities.ExcelExport
             ws.Cells[range].Style.Fill.BackgroundColor.SetColor(color);
 
             // change font color to white if background is too dark
-            if ((double)(0.299 * color.R + 0.587 * color.G + 0.114 * color.B) < 128)
+            if (0.299 * color.R + 0.587 * color.G + 0.114 * color.B < 128)
                 ws.Cells[range].Style.Font.Color.SetColor(System.Drawing.Color.White);
         }
 
