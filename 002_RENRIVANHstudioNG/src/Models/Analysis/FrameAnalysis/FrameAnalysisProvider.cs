@@ -81,7 +81,7 @@ namespace RENRIVAN.HstudioNG.Models.Analysis.FrameAnalysis
             {
                 // Wraps the channel data with its value range and rounds the returned setting to
                 // an integer.
-                objectSizeValue = (int)Math.Round(ImageProcessing.Utils.ImageProcessingUtils.GetObjectSizeSetting(new ImageProcessing.IPImage(imageData.Width, imageData.Height, default(ImageProcessing.IPImage.DataFormat), imageData.Data, imageData.DataRowStridePixels)
+                objectSizeValue = (int)Math.Round(ImageProcessing.Utils.ImageProcessingUtils.GetObjectSizeSetting(new ImageProcessing.IPImage(imageData.Width, imageData.Height, ImageProcessing.IPImage.DataFormat.Float32, imageData.Data, imageData.DataRowStridePixels)
                 {
                     Min = ch.MinValue,
                     Max = ch.MaxValue
