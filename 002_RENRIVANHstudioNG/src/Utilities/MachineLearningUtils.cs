@@ -7,10 +7,9 @@ namespace RENRIVAN.HstudioNG.Utilities
     {
         public static void TrainFromCSV(string csvFile, string outputFile, int nSamples, int nFeatures)
         {
-            float success = 0;
             // Trains a random forest from the CSV and shows the returned success rate in a message
             // box.
-            success = MachineLearningHelper.TrainRandomForestModelFromCSV(csvFile, nSamples, nFeatures, nFeatures, outputFile);
+            float success = MachineLearningHelper.TrainRandomForestModelFromCSV(csvFile, nSamples, nFeatures, nFeatures, outputFile);
             MessageBox.Show("Successrate: " + success.ToString());
         }
 

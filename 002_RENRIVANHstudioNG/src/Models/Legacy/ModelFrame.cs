@@ -716,7 +716,7 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
 
         private void UpdateDBPhaseMatrix(int hologramID, HolographicFrameResult result)
         {
-            PIPhaseMatrix phaseMatrix = SaveDBPhaseMatrix(hologramID, result);
+            SaveDBPhaseMatrix(hologramID, result);
         }
 
         private ImageDBNewImageObject CreateCompactPhaseMatrixImageObject(ImageData image, float min, float max, uint[] histogram)

@@ -74,21 +74,17 @@ namespace RENRIVAN.HstudioNG.Models.Analysis.FrameAnalysis
 
         private static int CalculateObjectSizeSetting(ModelFrame frame)
         {
-            int objectSizeValue = 0;
-
             var ch = frame.Holographic.GetChannelImage();
             using (var imageData = ch.GetData())
             {
                 // Wraps the channel data with its value range and rounds the returned setting to
                 // an integer.
-                objectSizeValue = (int)Math.Round(ImageProcessing.Utils.ImageProcessingUtils.GetObjectSizeSetting(new ImageProcessing.IPImage(imageData.Width, imageData.Height, ImageProcessing.IPImage.DataFormat.Float32, imageData.Data, imageData.DataRowStridePixels)
+                return (int)Math.Round(ImageProcessing.Utils.ImageProcessingUtils.GetObjectSizeSetting(new ImageProcessing.IPImage(imageData.Width, imageData.Height, ImageProcessing.IPImage.DataFormat.Float32, imageData.Data, imageData.DataRowStridePixels)
                 {
                     Min = ch.MinValue,
                     Max = ch.MaxValue
                 }));
             }
-
-            return objectSizeValue;
         }
     }
 }
