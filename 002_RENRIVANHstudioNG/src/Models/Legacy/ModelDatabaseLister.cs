@@ -729,7 +729,7 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
             Experiment destination = new Experiment(Guid.NewGuid(), Context);
             destination.Storage.SetDatabase(target.Database);
 
-            int srcHandle = -1, desinationHandle = -1;
+            int srcHandle = -1, destinationHandle = -1;
             IDictionary<Guid, Guid> frameMapping = null;
 
             try
@@ -740,8 +740,8 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
                 // and closes both handles.
                 if (srcHandle < 0) return null;
 
-                desinationHandle = destination.Storage.Open();
-                if (desinationHandle < 0) return null;
+                destinationHandle = destination.Storage.Open();
+                if (destinationHandle < 0) return null;
                 pg.Report(string.Empty);
 
 
@@ -809,9 +809,9 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
                         targetAnaStorage.Description.LastSaveTime = srcAnaStorage.Description.LastSaveTime;
                         targetAnaStorage.Description.CreateTime = srcAnaStorage.Description.CreateTime;
 
-                        foreach (Guid guid1 in srcAnaStorage.Description.Experiments)
+                        foreach (Guid analysedExperimentGuid in srcAnaStorage.Description.Experiments)
                         {
-                            Guid exp = guid1;
+                            Guid exp = analysedExperimentGuid;
                             // Only the source experiment's GUID is swapped for the copy's GUID.
                             // Other experiments named by the analysis keep their GUIDs.
                             if (exp == experiment.GUID) exp = destination.GUID;
@@ -877,7 +877,7 @@ namespace RENRIVAN.HstudioNG.Models.Legacy
                 pg.Report(100);
 
                 experiment.Storage.Close(srcHandle);
-                destination.Storage.Close(desinationHandle);
+                destination.Storage.Close(destinationHandle);
             }
 
             return destination;
