@@ -75,7 +75,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ImageViewer
                 break;
             }
 
-            // need to add/remove explicitly due to multi-selection, see LM issue 26184
+            // need to add/remove explicitly due to multi-selection
             if (DataContext is VMImageView viewModel)
             {
                 // The ListBox selection is not bound to SelectedFrames, so each change is applied
