@@ -133,12 +133,12 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
 		{
 			List<ExperimentStorage.FrameEntry> missingImageList = new List<ExperimentStorage.FrameEntry>();
 			// Add throws on a second entry whose frame equals an earlier key.
-			Dictionary<ImageDBFrame, ExperimentStorage.FrameEntry> list = new Dictionary<ImageDBFrame, ExperimentStorage.FrameEntry>();
+			Dictionary<ImageDBFrame, ExperimentStorage.FrameEntry> entriesByFrame = new Dictionary<ImageDBFrame, ExperimentStorage.FrameEntry>();
 			foreach (ExperimentStorage.FrameEntry frame in mExperimentStorage.FrameList)
 			{
 				ImageDBFrame imageFrame = Database.GetFrame(frame.GUID);
 				if(imageFrame != null)
-					list.Add(imageFrame, frame);
+					entriesByFrame.Add(imageFrame, frame);
 				else
 				{
 					// One frame absent from the database aborts the whole validation.
@@ -146,7 +146,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
 				}
 			}
 
-			foreach (KeyValuePair<ImageDBFrame, ExperimentStorage.FrameEntry> pair in list)
+			foreach (KeyValuePair<ImageDBFrame, ExperimentStorage.FrameEntry> pair in entriesByFrame)
 			{
 				ImageDBFrameChannel holographicChannel = pair.Key.SegmentationChannel;
 				if (holographicChannel != null)
