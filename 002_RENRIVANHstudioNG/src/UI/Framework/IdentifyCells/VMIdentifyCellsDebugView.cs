@@ -110,17 +110,17 @@ namespace RENRIVAN.HstudioNG.UI.Framework.IdentifyCells
             {
                 // Collections show their element count and null shows an empty string; neither is
                 // editable, since CanEdit covers only float, double, int and byte.
-                string str = string.Empty;
+                string valueString = string.Empty;
                 var value = Field.GetValue(Setting);
                 if (value is System.Collections.ICollection)
                 {
-                    str = ((System.Collections.ICollection)value).Count.ToString();
+                    valueString = ((System.Collections.ICollection)value).Count.ToString();
                 }
                 else if (value != null)
                 {
-                    str = value.ToString();
+                    valueString = value.ToString();
                 }
-                mValueString = str;
+                mValueString = valueString;
                 NotifyPropertyChanged("ValueString");
             }
 

@@ -544,7 +544,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Legacy
 			}
 		}
 
-		private void HandleImageDB_Deleted( ImageDB obj )
+		private void HandleImageDB_Deleted( ImageDB imageDB )
 		{
 		}
 
