@@ -721,8 +721,7 @@ namespace RENRIVAN.HstudioNG.UI.Framework.Controls
         private double PalettePosToRangePos(byte palettePos)
         {
             // Inverse of RangePosToPalettePos. Example: range -0.1..0.9 and byte 255 give 0.9.
-            double position = palettePos / 255.0 * (mColorRangeMax - mColorRangeMin) + mColorRangeMin;
-            return position;
+            return palettePos / 255.0 * (mColorRangeMax - mColorRangeMin) + mColorRangeMin;
         }
 
         /// <summary>

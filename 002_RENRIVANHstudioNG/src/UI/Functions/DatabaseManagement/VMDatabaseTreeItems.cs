@@ -240,8 +240,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.DatabaseManagement
 		private VMDatabaseTreeItemExperiment CreateChild(VMExperiment experiment)
 		{
 			experiment.Operations = new VMExperimentOperations(experiment, mUIServices, mOwnerVM);
-			var item = new VMDatabaseTreeItemExperiment(Browser, this, experiment, mUIServices, mOwnerVM);
-			return item;
+			return new VMDatabaseTreeItemExperiment(Browser, this, experiment, mUIServices, mOwnerVM);
 		}
 
 		private void HandleExperimentCreated(Guid guid)
