@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using StringComparer = RENRIVAN.Common.CommonUtils.AlphanumComparer;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.ManageImages
 {
@@ -30,11 +29,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ManageImages
 
         public int CompareTo(VMExperimentContentTreeItem other)
         {
-            // Orders siblings by Name using the custom StringComparer. A null other compares as
+            // Orders siblings by Name using the alphanumeric comparer. A null other compares as
             // equal.
             if (other != null)
             {
-                return new StringComparer().Compare(Name, other.Name);
+                return new CommonUtils.AlphanumComparer().Compare(Name, other.Name);
             }
             else
             {
