@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows.Media;
 using RENRIVAN.HstudioNG.UI.Framework.Legacy;
 using OpenTK.Graphics.OpenGL;
-using A = OpenTK.Graphics.OpenGL.GL;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {
@@ -85,7 +84,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             GL.AlphaFunc(AlphaFunction.Greater, 0.1f);          // tweak alpha value cutoff.
 
             // Quads are drawn first so that lines and outlines land on top of them.
-            A.Begin(BeginMode.Quads);
+            GL.Begin(BeginMode.Quads);
             //Draw quads for color
             foreach (GlUtils.Quad quad in mQuads)
             {
@@ -102,14 +101,14 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // Line width cannot change between Begin and End, so each line gets its own
                 // Begin/End pair.
                 GL.LineWidth(line.lineThickness);
-                A.Begin(BeginMode.Lines);
+                GL.Begin(BeginMode.Lines);
                 // Color3 sets alpha to 1, so lines and outlines are always drawn opaque.
                 GL.Color3(line.color.R, line.color.G, line.color.B);
                 GL.Normal3(0, 1, 0);
                 GL.Vertex3(line.start.X, line.start.Y, line.start.Z);
                 GL.Normal3(0, 1, 0);
                 GL.Vertex3(line.end.X, line.end.Y, line.end.Z);
-                A.End();
+                GL.End();
             }
 
             foreach (GlUtils.Polygon polygon in mPolygons)
@@ -117,20 +116,20 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 if (polygon.points != null)
                 {
                     GL.LineWidth(polygon.lineThickness);
-                    A.Begin(BeginMode.LineLoop);
+                    GL.Begin(BeginMode.LineLoop);
                     GL.Color3(polygon.color.R, polygon.color.G, polygon.color.B);
                     foreach (GlUtils.Vertice vert in polygon.points)
                     {
                         GL.Vertex3(vert.X, vert.Y, vert.Z);
                     }
-                    A.End();
+                    GL.End();
                 }
             }
 
             // Both states are turned off so that later objects draw without blending or alpha
             // cutoff.
-            A.Disable(EnableCap.AlphaTest);
-            A.Disable(EnableCap.Blend);
+            GL.Disable(EnableCap.AlphaTest);
+            GL.Disable(EnableCap.Blend);
         }
 
         #endregion
