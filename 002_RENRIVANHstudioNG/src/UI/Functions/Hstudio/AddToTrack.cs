@@ -197,27 +197,27 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         }
 
         /// <summary>
-        /// Returns true only when mTrack appears as a contiguous run in the existing track,
+        /// Returns true only when path appears as a contiguous run in the existing track,
         /// starting at the first point's position. For example, with an existing track A,B,C,D,
-        /// mTrack B,C gives true, B,D gives false, and an empty mTrack gives false.
+        /// path B,C gives true, B,D gives false, and an empty path gives false.
         /// </summary>
-        private bool TrackIsSubsetOf(CellTrack existingCellTrack, List<TrackPoint> mTrack)
+        private bool TrackIsSubsetOf(CellTrack existingCellTrack, List<TrackPoint> path)
         {
-            if (mTrack.Count() > 0)
+            if (path.Count() > 0)
             {
-                var firstTrackPoint = mTrack.First();
+                var firstTrackPoint = path.First();
                 var foundTrackPoint = existingCellTrack.Track.SingleOrDefault(t => t.Cell.Label == firstTrackPoint.Cell.Label && t.Frame.GUID == firstTrackPoint.Frame.GUID);
                 if (foundTrackPoint != null)
                 {
                     int index = existingCellTrack.Track.IndexOf(foundTrackPoint);
                     // This keeps GetRange inside the existing track.
-                    if (existingCellTrack.Track.Count() >= index + mTrack.Count())
+                    if (existingCellTrack.Track.Count() >= index + path.Count())
                     {
-                        int mIndex = 0;
+                        int pathIndex = 0;
                         bool isSubsetOf = true;
-                        foreach (TrackPoint t in existingCellTrack.Track.GetRange(index, mTrack.Count()))
+                        foreach (TrackPoint t in existingCellTrack.Track.GetRange(index, path.Count()))
                         {
-                            var checkTrackPoint = mTrack[mIndex++];
+                            var checkTrackPoint = path[pathIndex++];
                             if (checkTrackPoint.Frame.GUID != t.Frame.GUID || checkTrackPoint.Cell.Label != t.Cell.Label)
                             {
                                 isSubsetOf = false;
@@ -242,10 +242,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         public override bool Update(SortedDictionary<ModelFrame, IntFrameData> frameData)
         {
             bool isValid = true;
-            ModelFrame mSourceFrame = Frame;
-            ModelCell mBaseCell = Cell;
-            var cells = frameData[mSourceFrame].Segmentation.Cells;
-            var existingCell = ModelCell.FindMatchingModelCell(mBaseCell, cells);
+            ModelFrame sourceFrame = Frame;
+            ModelCell baseCell = Cell;
+            var cells = frameData[sourceFrame].Segmentation.Cells;
+            var existingCell = ModelCell.FindMatchingModelCell(baseCell, cells);
 
             if (existingCell != null)
             {

@@ -39,10 +39,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
             if(theFirst.Frame.GUID != TrackingScores.FramesData.Keys.OrderBy(f => f.CreateDateTime).First().GUID) {
 
                 // the frame that has preceeded the frame in which we add the cell
-                var precedingFrame = TrackingScores.FramesData.Keys.OrderBy(f => f.CreateDateTime).ToList().IndexOf(theFirst.Frame);
+                var firstFrameIndex = TrackingScores.FramesData.Keys.OrderBy(f => f.CreateDateTime).ToList().IndexOf(theFirst.Frame);
                 // The index is at least 1 because the earliest frame was excluded above, so the
                 // preceding frame exists; theFirst.Frame must be a key of FramesData.
-                var adjustFrame = TrackingScores.FramesData.Keys.OrderBy(f => f.CreateDateTime).ToList()[precedingFrame - 1];
+                var adjustFrame = TrackingScores.FramesData.Keys.OrderBy(f => f.CreateDateTime).ToList()[firstFrameIndex - 1];
 
                 // set the appear scores on the first frame
                 EnforceAppear(adjustFrame, theFirst.Frame, theFirst.Cell);
@@ -199,14 +199,14 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
         /// </summary>
         /// <param name="modelCellTrackIds"></param>
         /// <param name="cellTracks"></param>
-        /// <param name="mTrack"></param>
+        /// <param name="path"></param>
         /// <returns></returns>
-        private bool TrackIsSubsetOf(Dictionary<ModelCell, List<int>> modelCellTrackIds, Dictionary<int, CellTrack> cellTracks, List<TrackPoint> mTrack) {
+        private bool TrackIsSubsetOf(Dictionary<ModelCell, List<int>> modelCellTrackIds, Dictionary<int, CellTrack> cellTracks, List<TrackPoint> path) {
 
             // Only a run starting at the first listed point is compared, in list order; an empty
             // path never counts as existing.
-            if (mTrack.Count() > 0) {
-                TrackPoint firstTrackPoint = mTrack.First();
+            if (path.Count() > 0) {
+                TrackPoint firstTrackPoint = path.First();
                 ModelCell modelCell = modelCellTrackIds.Keys.SingleOrDefault(c => c.Label == firstTrackPoint.Cell.Label && c.Frame.GUID == firstTrackPoint.Cell.Frame.GUID);
 
                 if (modelCell != null) {
@@ -224,15 +224,15 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
 
                                 // The run must fit inside the track; e.g. a 5-point track matching
                                 // at index 3 cannot hold a 3-point path.
-                                if (cellTrack.Track.Count() >= objectIndex + mTrack.Count()) {
+                                if (cellTrack.Track.Count() >= objectIndex + path.Count()) {
                                     var count = 0;
                                     var matches = true;
 
-                                    foreach (var track in cellTrack.Track.GetRange(objectIndex, mTrack.Count())) {
+                                    foreach (var trackPoint in cellTrack.Track.GetRange(objectIndex, path.Count())) {
 
-                                        var traackPoint = mTrack[count++];
+                                        var pathPoint = path[count++];
 
-                                        if (traackPoint.Frame.GUID != track.Frame.GUID || traackPoint.Cell.Label != track.Cell.Label) {
+                                        if (pathPoint.Frame.GUID != trackPoint.Frame.GUID || pathPoint.Cell.Label != trackPoint.Cell.Label) {
                                             matches = false;
                                             break;
                                         }
@@ -289,32 +289,32 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
 
                 if (mTrack.Select(t => t.Cell).SingleOrDefault(c => c.Frame.GUID == cell.Frame.GUID && c.Label == cell.Label) != null) {
 
-                    var ranges = new List<ModelCell>();
+                    var dependentCells = new List<ModelCell>();
 
                     // At the first point, the base Cell and the next point are checked as well.
                     if (cell.Frame.GUID == mTrack.First().Frame.GUID && cell.Label == mTrack.First().Cell.Label) {
-                        ranges.Add(Cell);
-                        ranges.Add(mTrack[0].Cell);
+                        dependentCells.Add(Cell);
+                        dependentCells.Add(mTrack[0].Cell);
                         if (mTrack.Count() > 1) {
-                            ranges.Add(mTrack[1].Cell);
+                            dependentCells.Add(mTrack[1].Cell);
                         }
                     } else if (cell.Frame.GUID == mTrack.Last().Frame.GUID && cell.Label == mTrack.Last().Cell.Label) {
                         // A single-point path always takes the first branch, so at least two
                         // points exist here.
-                        ranges.Add(mTrack[mTrack.Count() - 2].Cell);
-                        ranges.Add(mTrack.Last().Cell);
+                        dependentCells.Add(mTrack[mTrack.Count() - 2].Cell);
+                        dependentCells.Add(mTrack.Last().Cell);
                     } else {
                         // A middle point always has neighbours on both sides, so index - 1 and
                         // index + 1 are in range.
                         var index = mTrack.IndexOf(mTrack.Single(t => t.Frame.GUID == cell.Frame.GUID && t.Cell.Label == cell.Label));
-                        ranges.Add(mTrack[index - 1].Cell);
-                        ranges.Add(mTrack[index].Cell);
-                        ranges.Add(mTrack[index + 1].Cell);
+                        dependentCells.Add(mTrack[index - 1].Cell);
+                        dependentCells.Add(mTrack[index].Cell);
+                        dependentCells.Add(mTrack[index + 1].Cell);
                     }
 
-                    var firstCell = ranges.First();
+                    var firstCell = dependentCells.First();
 
-                    if (ranges.Where(p => track.Track.SingleOrDefault(t => t.Frame.GUID == p.Frame.GUID && t.Cell.Label == p.Label) != null).Count() == ranges.Count()) {
+                    if (dependentCells.Where(p => track.Track.SingleOrDefault(t => t.Frame.GUID == p.Frame.GUID && t.Cell.Label == p.Label) != null).Count() == dependentCells.Count()) {
                         return TrackDependence.TrackToExist;
                     }
                 }
@@ -330,10 +330,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
             writer.WriteStartElement(nameof(AddTrack));
 
             writer.WriteAttributeString("DateTime", DateTime.ToString());
-            foreach(var track in mTrack) {
+            foreach(var trackPoint in mTrack) {
                 writer.WriteStartElement("TrackPoint");
-                var frame = track.Frame;
-                var cell = track.Cell;
+                var frame = trackPoint.Frame;
+                var cell = trackPoint.Cell;
         
                 // Each point is saved by frame GUID and cell label, plus its pixel position.
                 writer.WriteAttributeString("Frame", frame.GUID.ToString());

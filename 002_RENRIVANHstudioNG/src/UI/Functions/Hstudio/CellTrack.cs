@@ -157,9 +157,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             // its flags on either track affects both.
             ChildrenTrackIds = new List<int>( cellTrack.ChildrenTrackIds );
             Track = new List<TrackPoint>();
-            foreach( var track in cellTrack.Track )
+            foreach( var trackPoint in cellTrack.Track )
             { 
-                Track.Add( new TrackPoint(track) );
+                Track.Add( new TrackPoint(trackPoint) );
             }
             Adjustment = cellTrack.Adjustment;
         }

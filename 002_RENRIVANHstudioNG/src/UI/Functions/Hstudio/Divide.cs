@@ -486,13 +486,13 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         public void HandleOtherParentsToNewChildren(Dictionary<ModelCell, List<int>> modelCellTrackIds, Dictionary<int, CellTrack> cellTracks, int parentTrackId, List<int> childTrackIds)
         {
             // Find params
-            List<int> childTrackIdsWithoutZerosOrParent = childTrackIds.Where(i => (i != -1) && (i != parentTrackId)).ToList();
+            List<int> childTrackIdsWithoutMissingOrParent = childTrackIds.Where(i => (i != -1) && (i != parentTrackId)).ToList();
 
             // Check children of tracks for the present parent.
             Dictionary<int, CellTrack> otherParents = new Dictionary<int, CellTrack>();
             // Gathers every other track (not this parent) that lists one of the new children as a
             // child. Each track is kept once, keyed by TrackId.
-            foreach (int childTrackId in childTrackIdsWithoutZerosOrParent)
+            foreach (int childTrackId in childTrackIdsWithoutMissingOrParent)
             {
                 foreach (CellTrack t in cellTracks.Where(c => (c.Key != parentTrackId) && (c.Value.ChildrenTrackIds.Contains(childTrackId))).Select(c => c.Value).ToList())
                 {
@@ -510,7 +510,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 List<int> newOtherParentTrackChildrenIds = new List<int>();
                 foreach (int oldOtherParentTrackChildId in otherParentTrack.ChildrenTrackIds)
                 {
-                    if (!childTrackIdsWithoutZerosOrParent.Contains(oldOtherParentTrackChildId))
+                    if (!childTrackIdsWithoutMissingOrParent.Contains(oldOtherParentTrackChildId))
                     {
                         // If one of the children of other parents is not a child for present parent
                         newOtherParentTrackChildrenIds.Add(oldOtherParentTrackChildId);

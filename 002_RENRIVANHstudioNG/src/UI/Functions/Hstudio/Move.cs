@@ -264,13 +264,13 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         CellTrack cellTrack = null;
                         if (cellTracks.TryGetValue(cellTrackId, out cellTrack))
                         {
-                            int p = cellTrack.Track.FindIndex(t => t.Cell == PreviousCell && t.Frame == PreviousFrame);
-                            if (p != -1)
+                            int cellIndex = cellTrack.Track.FindIndex(t => t.Cell == PreviousCell && t.Frame == PreviousFrame);
+                            if (cellIndex != -1)
                             {
                                 // Remove all track points after PreviousCell (seeing as PreviousCell is about to be moved to a new cell location)
-                                RemoveModelCellTrackIdRange(modelCellTrackIds, cellTrack, p + 1, cellTrack.Track.Count - p - 1);
+                                RemoveModelCellTrackIdRange(modelCellTrackIds, cellTrack, cellIndex + 1, cellTrack.Track.Count - cellIndex - 1);
                                 // Remove all trackpoints pertaining to the Cell BEFORE it moves to CellToMoveTo
-                                cellTrack.Track.RemoveRange(p + 1, cellTrack.Track.Count - p - 1);
+                                cellTrack.Track.RemoveRange(cellIndex + 1, cellTrack.Track.Count - cellIndex - 1);
 
                                 TrackPoint newTrackPoint = new TrackPoint(FrameToMoveIn, CellToMoveTo);
                                 cellTrack.Track.Add(newTrackPoint);
@@ -384,16 +384,16 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 if (Frame.GUID == cell.Frame.GUID && Cell.Label == cell.Label)
                 {
                     // find the index of cell in cellTrack. there should be a cell in this case because our corrections run before tracking, and there should be a lineage currently being tracked in this cell track
-                    TrackPoint t_point = track.Track.SingleOrDefault(t => t.Frame.GUID == cell.Frame.GUID && t.Cell.Label == cell.Label);
-                    if (t_point != null)
+                    TrackPoint trackPoint = track.Track.SingleOrDefault(t => t.Frame.GUID == cell.Frame.GUID && t.Cell.Label == cell.Label);
+                    if (trackPoint != null)
                     {
                         // check if its the last element
-                        if (t_point != track.Track.Last())
+                        if (trackPoint != track.Track.Last())
                         {
                             // if not, check if the next cell is the one to move after this one
-                            int frameKey = track.Track.IndexOf(t_point);
-                            TrackPoint after_t_point = track.Track[frameKey + 1];
-                            if (FrameToMoveIn.GUID == after_t_point.Frame.GUID && CellToMoveTo.Label == after_t_point.Cell.Label)
+                            int pointIndex = track.Track.IndexOf(trackPoint);
+                            TrackPoint nextTrackPoint = track.Track[pointIndex + 1];
+                            if (FrameToMoveIn.GUID == nextTrackPoint.Frame.GUID && CellToMoveTo.Label == nextTrackPoint.Cell.Label)
                             {
                                 return TrackDependence.TrackToExist;
                             }
@@ -407,16 +407,16 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 else if (FrameToMoveIn.GUID == cell.Frame.GUID && CellToMoveTo.Label == cell.Label)
                 {
                     // find the index of cell in cellTrack. there should be a cell in this case because our corrections run before tracking, and there should be a lineage currently being tracked in this cell track
-                    TrackPoint t_point = track.Track.SingleOrDefault(t => t.Frame.GUID == cell.Frame.GUID && t.Cell.Label == cell.Label);
-                    if (t_point != null)
+                    TrackPoint trackPoint = track.Track.SingleOrDefault(t => t.Frame.GUID == cell.Frame.GUID && t.Cell.Label == cell.Label);
+                    if (trackPoint != null)
                     {
                         // check if its the first element
-                        if (t_point != track.Track.First())
+                        if (trackPoint != track.Track.First())
                         {
                             // if not, check if the previous cell is the one moved from
-                            int frameKey = track.Track.IndexOf(t_point);
-                            TrackPoint before_t_point = track.Track[frameKey - 1];
-                            if (Frame.GUID == before_t_point.Frame.GUID && Cell.Label == before_t_point.Cell.Label)
+                            int pointIndex = track.Track.IndexOf(trackPoint);
+                            TrackPoint previousTrackPoint = track.Track[pointIndex - 1];
+                            if (Frame.GUID == previousTrackPoint.Frame.GUID && Cell.Label == previousTrackPoint.Cell.Label)
                             {
                                 return TrackDependence.TrackToExist;
                             }
