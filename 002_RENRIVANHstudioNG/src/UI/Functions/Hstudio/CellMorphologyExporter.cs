@@ -663,17 +663,17 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
             ExcelExport.WriteWorksheetHeader(featureByFrameGraphWS, "Graphs - Features by frame", 1, 1, 1);
 
-            int charHeight = 400;
-            int charWidth = 1000;
+            int chartHeight = 400;
+            int chartWidth = 1000;
             int chartCount = 0;
             foreach (CellFeature cellFeature in mCellFeatures)
             {
                 ExcelBoxWhiskerChart chart = featureByFrameGraphWS.Drawings.AddBoxWhiskerChart(cellFeature.NameAndUnit());
                 chart.Title.Text = cellFeature.NameAndUnit();
-                chart.SetSize(Math.Max(charWidth, 300), charHeight);
+                chart.SetSize(Math.Max(chartWidth, 300), chartHeight);
                 // Each chart sits 410 pixels below the previous one, starting at 50. The third
                 // chart (chartCount 2) starts at 50 + 2 * 410 = 870.
-                chart.SetPosition(50 + chartCount * (charHeight + 10), 10);
+                chart.SetPosition(50 + chartCount * (chartHeight + 10), 10);
                 ExcelRange xRange = boxPlotFeaturesRanges[cellFeature].Item1;
                 ExcelRange yRange = boxPlotFeaturesRanges[cellFeature].Item2;
                 // Ranges are re-resolved by address on dataWorksheet, so their addresses must
@@ -689,19 +689,19 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         /// </summary>
         private void WriteFeaturesByGroup(ExcelWorksheet dataWorksheet, Dictionary<CellFeature, Tuple<ExcelRange, ExcelRange>> boxPlotFeaturesRanges)
         {
-            ExcelWorksheet featureByFrameGraphWS = mPackage.Workbook.Worksheets.Add("Group feature graphs");
+            ExcelWorksheet featureByGroupGraphWS = mPackage.Workbook.Worksheets.Add("Group feature graphs");
 
-            ExcelExport.WriteWorksheetHeader(featureByFrameGraphWS, "Graphs - Features by group", 1, 1, 1);
+            ExcelExport.WriteWorksheetHeader(featureByGroupGraphWS, "Graphs - Features by group", 1, 1, 1);
 
-            int charHeight = 400;
-            int charWidth = 1000;
+            int chartHeight = 400;
+            int chartWidth = 1000;
             int chartCount = 0;
             foreach (CellFeature cellFeature in mCellFeatures)
             {
-                ExcelBoxWhiskerChart chart = featureByFrameGraphWS.Drawings.AddBoxWhiskerChart(cellFeature.NameAndUnit());
+                ExcelBoxWhiskerChart chart = featureByGroupGraphWS.Drawings.AddBoxWhiskerChart(cellFeature.NameAndUnit());
                 chart.Title.Text = cellFeature.NameAndUnit();
-                chart.SetSize(Math.Max(charWidth, 300), charHeight);
-                chart.SetPosition(50 + chartCount * (charHeight + 10), 10);
+                chart.SetSize(Math.Max(chartWidth, 300), chartHeight);
+                chart.SetPosition(50 + chartCount * (chartHeight + 10), 10);
                 ExcelRange xRange = boxPlotFeaturesRanges[cellFeature].Item1;
                 ExcelRange yRange = boxPlotFeaturesRanges[cellFeature].Item2;
                 chart.Series.Add(dataWorksheet.Cells[xRange.Address], dataWorksheet.Cells[yRange.Address]).ShowOutliers = false;

@@ -133,23 +133,23 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 for (int i = 0; i < featureCount; i++)
                 {
                     // iterate to fill temporary list with values from each data vector in turn
-                    List<double> temp = new List<double>();
+                    List<double> featureValues = new List<double>();
                     foreach (var feature in features.Values)
                     {
-                        temp.Add(feature[i]);
+                        featureValues.Add(feature[i]);
                     }
 
-                    // calculate mean, std from temp vector
+                    // calculate mean, std from featureValues vector
                     double avg = 0;
                     double std = 0;
-                    if (temp.Count() > 0)
+                    if (featureValues.Count() > 0)
                     {
-                        avg = temp.Average();
-                        double sum = temp.Sum(d => Math.Pow(d - avg, 2));
+                        avg = featureValues.Average();
+                        double sum = featureValues.Sum(d => Math.Pow(d - avg, 2));
                         // This is the sample standard deviation (n - 1). Example: values 2, 4, 6
                         // give avg 4, sum 8, std sqrt(8 / 2) = 2, normalized to -1, 0, 1. A single
                         // frame gets std 1, so its value becomes 0.
-                        std = (temp.Count() - 1) > 0 ? Math.Sqrt(sum / (temp.Count() - 1)) : 1;
+                        std = (featureValues.Count() - 1) > 0 ? Math.Sqrt(sum / (featureValues.Count() - 1)) : 1;
                     }
                     mAverages.Add(avg);
                     mStds.Add(std);

@@ -247,16 +247,16 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 				}
 				// The database is opened only to confirm it is reachable while constructing the
 				// analysis; the returned value must be passed back to Close.
-				int tal = database.Open(true);
+				int databaseHandle = database.Open(true);
 				if (!database.IsOnline)
 				{
-					database.Close(tal);
+					database.Close(databaseHandle);
 					throw new Exception("The database could not be opened");
 				}
 
 				pop = new PopulationAnalysis(database, segmentationStore, context);
 
-				database.Close(tal);
+				database.Close(databaseHandle);
 				reader.Close();
 			}
 

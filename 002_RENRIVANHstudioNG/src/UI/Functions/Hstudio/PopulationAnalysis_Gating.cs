@@ -84,11 +84,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             var cells = new ConcurrentBag<ModelCell>();
             if (IsValid())
             {
-                var oo = new ParallelOptions()
+                var parallelOptions = new ParallelOptions()
                 {
                     MaxDegreeOfParallelism = 4
                 };
-                Parallel.ForEach(population, oo, (cell) =>
+                Parallel.ForEach(population, parallelOptions, (cell) =>
                 {
                     // Cell values get the same scale factors as the polygon so both stay in one
                     // coordinate space.

@@ -48,7 +48,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Chemotaxis {
                     double sumDist = 0;
 
                     Point sumVector = new Point(0, 0);
-                    Point noMotilityPoint = new Point(0, 0);
+                    Point centerOfMass = new Point(0, 0);
 
 
                     int count = 0;
@@ -84,14 +84,14 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Chemotaxis {
                     totalCellDistSum += sumDist;
 
                     if (cData.Count > 0) {
-                        noMotilityPoint.X = sumVector.X + cData.Last().CenterOfMass.X;
-                        noMotilityPoint.Y = -sumVector.Y + cData.Last().CenterOfMass.Y;
+                        centerOfMass.X = sumVector.X + cData.Last().CenterOfMass.X;
+                        centerOfMass.Y = -sumVector.Y + cData.Last().CenterOfMass.Y;
                         accCellDist +=
                         Math.Sqrt(Math.Pow(sumVector.X, 2) + Math.Pow(sumVector.Y, 2));
                     }
                     // timePrev still holds the previous usable frame's time here, because it is
                     // updated only after the entry is added.
-                    cData.Add(new ChemotaxisData(frame, sumVector, noMotilityPoint, timePrev, accCellDist, totalCellDistSum));
+                    cData.Add(new ChemotaxisData(frame, sumVector, centerOfMass, timePrev, accCellDist, totalCellDistSum));
                     cellsPrev = cellsNow;
                 }
                 timePrev = frame.CreateDateTime;

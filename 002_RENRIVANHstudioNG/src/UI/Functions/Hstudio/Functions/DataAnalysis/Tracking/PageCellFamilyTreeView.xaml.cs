@@ -400,7 +400,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.DataAnalysis.Trackin
             // True when the sibling count is even. One extra step is then added once past the
             // middle sibling, so the parent at startPosition falls in the gap: two leaf children
             // of a parent at P land at P - 2 and P + 2.
-            bool odd = cells.Count % 2 == 0;
+            bool evenCount = cells.Count % 2 == 0;
             int totalWidth = 0;
             int pos;
             foreach (CellFamilyTreeCell cell in cells)
@@ -409,7 +409,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.DataAnalysis.Trackin
             }
             if (topLevel)
             {
-                odd = false;
+                evenCount = false;
                 pos = 0;
             }
             else
@@ -427,10 +427,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.DataAnalysis.Trackin
                 int ajustVal = cell.Children.Count > 0 ? cell.Children[0].Width + 2 : 1;
 
                 pos += ajustVal;
-                if (odd && (index + 1) > cells.Count / 2)
+                if (evenCount && (index + 1) > cells.Count / 2)
                 {
                     pos++;
-                    odd = false;
+                    evenCount = false;
                 }
                 cell.Position = pos;
                 if (cell.Children.Count > 0)
