@@ -119,7 +119,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             {
                 byte* imageData = (byte*)bitmap.BackBuffer.ToPointer();
                 float* data32 = (float*)data.ToPointer();
-                int dstOffset = 0;
+                int srcOffset = 0;
 
                 for (int y = 0; y < height; y++)
                 {
@@ -127,7 +127,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     {
                         // The cast truncates the fraction, so 12.9 becomes 12. Values are expected
                         // to lie within 0..255.
-                        imageData[y * bitmap.BackBufferStride + x] = (byte)data32[dstOffset++];
+                        imageData[y * bitmap.BackBufferStride + x] = (byte)data32[srcOffset++];
                     }
                 }
             }

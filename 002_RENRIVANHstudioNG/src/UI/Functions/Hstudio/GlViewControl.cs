@@ -262,11 +262,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 			// the cursor. In that case the method returns false with p left at the origin.
 			if (zPosBuffer[0] <= 0 || zPosBuffer[0] >= 1) return false;
 
-			Vector4 modelView = UnProject(new Vector3((float)mouseX, (float)(viewport[3] - mouseY), zPosBuffer[0]),
+			Vector4 scenePoint = UnProject(new Vector3((float)mouseX, (float)(viewport[3] - mouseY), zPosBuffer[0]),
 				mSceneModelviewMatrix, mSceneProjectionMatrix, viewport);
-            p.X = modelView.X;
-			p.Y = modelView.Y;
-			p.Z = modelView.Z;
+            p.X = scenePoint.X;
+			p.Y = scenePoint.Y;
+			p.Z = scenePoint.Z;
 
 			return true;
 		}
@@ -298,11 +298,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 				return false;
 			}
 
-			Vector4 modelView = UnProject(new Vector3((float)mouseX, (float)(mViewPort[3] - mouseY), zPosBuffer[0]),
+			Vector4 scenePoint = UnProject(new Vector3((float)mouseX, (float)(mViewPort[3] - mouseY), zPosBuffer[0]),
 				mSceneModelviewMatrix, mSceneProjectionMatrix, mViewPort);
-			p.X = modelView.X;
-			p.Y = modelView.Y;
-			p.Z = modelView.Z;
+			p.X = scenePoint.X;
+			p.Y = scenePoint.Y;
+			p.Z = scenePoint.Z;
 
 			return true;
 		}
@@ -537,10 +537,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 GL.ColorMaterial(MaterialFace.FrontAndBack, ColorMaterialParameter.AmbientAndDiffuse);
                 GL.Enable(EnableCap.ColorMaterial);
 
-                float[] materialAmbient = new float[4];
+                float[] materialEmission = new float[4];
                 float[] materialSpecular = new float[] { 1, 1, 1, 1 };
                 float[] materialShines = new float[] { 20 };
-                GL.Material(MaterialFace.FrontAndBack, MaterialParameter.Emission, materialAmbient);
+                GL.Material(MaterialFace.FrontAndBack, MaterialParameter.Emission, materialEmission);
                 GL.Material(MaterialFace.FrontAndBack, MaterialParameter.Specular, materialSpecular);
                 GL.Material(MaterialFace.FrontAndBack, MaterialParameter.Shininess, materialShines);
             }

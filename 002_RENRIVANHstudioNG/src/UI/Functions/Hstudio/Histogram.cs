@@ -145,8 +145,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                                     // Bars inside the bounds are coloured by their position
                                     // between the bounds. Example: bounds 0..2 and displaypos 1
                                     // give index 128.
-                                    int tempindex = (int)(256 * ((temp - lowerbound) / (upperbound - lowerbound)));
-                                    p[j + index] = (byte)tempindex;
+                                    int paletteIndex = (int)(256 * ((temp - lowerbound) / (upperbound - lowerbound)));
+                                    p[j + index] = (byte)paletteIndex;
                                     previousBarWasWhite = true;
                                 }
                             }

@@ -883,8 +883,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
                         // When opened from the toolbar button, newColorPosX still holds the last
                         // right-click placement, or 0 before any.
-                        var vec = (int) newColorPosX;
-                        double phase = PlacementToPhaseValue(vec);
+                        var placement = (int) newColorPosX;
+                        double phase = PlacementToPhaseValue(placement);
                         byte colPos;
                         // A click at or beyond a range end puts the stop at color position 1 or
                         // 254, so a new stop never lands on 0 or 255 where the end thumbs sit.
@@ -954,7 +954,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             if (mPaletteItems != null)
             {
                 // The stops to save, taken before the dialogs open.
-                var us = mPaletteItems;
+                var itemsToSave = mPaletteItems;
                 int paletteID = 0;
                 var window = new EnterStringWindow();
                 var result = window.ShowDialog();
@@ -978,7 +978,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                                 result = messageBoxWindow.ShowDialog();
                                 if (result == true)
                                 {
-                                    RENRIVAN.HstudioNG.UI.Functions.Hstudio.Palette.SavePaletteItems(Database.Model, us, palette.PaletteID);
+                                    RENRIVAN.HstudioNG.UI.Functions.Hstudio.Palette.SavePaletteItems(Database.Model, itemsToSave, palette.PaletteID);
                                 }
                                 exists = true;
                                 paletteID = palette.PaletteID;
@@ -987,12 +987,12 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     }
                     if (!exists)
                     {
-                        var tempPaletteItem = new PIPalette();
+                        var newPalette = new PIPalette();
                         // Common = 1 marks the new palette as shared; deletion sets it to -1.
-                        tempPaletteItem.Common = 1;
-                        tempPaletteItem.Name = paletteName;
-                        paletteID = Database.Model.DB.PIPalettes.Add(tempPaletteItem);
-                        RENRIVAN.HstudioNG.UI.Functions.Hstudio.Palette.SavePaletteItems(Database.Model, us, paletteID);
+                        newPalette.Common = 1;
+                        newPalette.Name = paletteName;
+                        paletteID = Database.Model.DB.PIPalettes.Add(newPalette);
+                        RENRIVAN.HstudioNG.UI.Functions.Hstudio.Palette.SavePaletteItems(Database.Model, itemsToSave, paletteID);
 
                     }
 

@@ -57,7 +57,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         /// Feature used for cell values and the axis name. It is AREAUM2 until Feature is first
         /// set.
         /// </summary>
-        private CellFeature mUnit = CellFeature.AREAUM2;
+        private CellFeature mFeature = CellFeature.AREAUM2;
 
         /// <summary>
         /// Plot area inside the margins. It stays empty until the panel is larger than the margins.
@@ -211,8 +211,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             }
             else if (e.Property == FeatureProperty)
             {
-                // mUnit must be set before Update, which reads it for every cell value.
-                mUnit = Feature;
+                // mFeature must be set before Update, which reads it for every cell value.
+                mFeature = Feature;
                 Update();
 
                 MaxNbrOfBins = mMaxNbrOfBins;
@@ -311,7 +311,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             // count and its limit then follow the filtered count.
             if (!AutoInterval)
             {
-                mCells.RemoveAll(c => c.Model.Features[mUnit] > mMaxValue || c.Model.Features[mUnit] < mMinValue);
+                mCells.RemoveAll(c => c.Model.Features[mFeature] > mMaxValue || c.Model.Features[mFeature] < mMinValue);
             }
 
             CalculateNbrOfBins();
@@ -344,7 +344,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             {
                 if (AutoInterval || mMinValue > mMaxValue)      // default intervals for empty data or invalid ranges
                 {
-                    PlotOperations.GetMaxMin(mCells, mUnit, out mMinValue, out mMaxValue);
+                    PlotOperations.GetMaxMin(mCells, mFeature, out mMinValue, out mMaxValue);
                     if (double.IsNaN(mMinValue) || double.IsInfinity(mMinValue) || double.IsNaN(mMaxValue) || double.IsInfinity(mMaxValue))
                     {
                         mMinValue = 0;
@@ -407,7 +407,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
                 // Bins are half-open. The last one has no upper bound, so a cell at exactly the
                 // maximum is counted.
-                foreach (VMCell cell in mCells.Where(c => PlotOperations.GetCellUnitValue(c, mUnit) >= bin.Low && PlotOperations.GetCellUnitValue(c, mUnit) < ((i == mNbrOfBins - 1) ? double.MaxValue : bin.High)))
+                foreach (VMCell cell in mCells.Where(c => PlotOperations.GetCellUnitValue(c, mFeature) >= bin.Low && PlotOperations.GetCellUnitValue(c, mFeature) < ((i == mNbrOfBins - 1) ? double.MaxValue : bin.High)))
                 {
                     int count;
                     // Counts per cell colour. Keys are ordered by ColorComparer, which fixes the
@@ -591,7 +591,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // name
                 if (ShowLabels)
                 {
-                    formattedText = new FormattedText(CellFeatures.NameAndUnit(mUnit), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial"), 12, Brushes.Black);
+                    formattedText = new FormattedText(CellFeatures.NameAndUnit(mFeature), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial"), 12, Brushes.Black);
                     // The name is dropped when it is wider than the plot area.
                     if (mVisualArea.Width >= formattedText.Width)
                     {

@@ -70,9 +70,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 int numberColors = colors.Count;
                 Color[] paletteColor = new Color[256];
                 int[] nSkipped = new int[numberColors - 1];
-                float[] s = new float[numberColors - 1];
-                float[] t = new float[numberColors - 1];
-                float[] u = new float[numberColors - 1];
+                float[] redStep = new float[numberColors - 1];
+                float[] greenStep = new float[numberColors - 1];
+                float[] blueStep = new float[numberColors - 1];
                 int nset = 0;
                 // Stops must be ascending by Position. A segment with an equal or lower next
                 // Position fills nothing. Entries no segment reaches keep default(Color), which is
@@ -80,20 +80,20 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 for (int i = 0; i < numberColors - 1; i++)
                 {
                     nSkipped[i] = colors.ElementAt(i + 1).Position - colors.ElementAt(i).Position;
-                    s[i] = (colors.ElementAt(i + 1).R - colors.ElementAt(i).R) / (float)nSkipped[i];
-                    t[i] = (colors.ElementAt(i + 1).G - colors.ElementAt(i).G) / (float)nSkipped[i];
-                    u[i] = (colors.ElementAt(i + 1).B - colors.ElementAt(i).B) / (float)nSkipped[i];
+                    redStep[i] = (colors.ElementAt(i + 1).R - colors.ElementAt(i).R) / (float)nSkipped[i];
+                    greenStep[i] = (colors.ElementAt(i + 1).G - colors.ElementAt(i).G) / (float)nSkipped[i];
+                    blueStep[i] = (colors.ElementAt(i + 1).B - colors.ElementAt(i).B) / (float)nSkipped[i];
                     // Segment i fills entries from its own Position up to one before the next
                     // stop. That next stop's colour is written as the start of the following
-                    // segment. Example: stop R=0 at 0 and R=200 at 100 gives s=2, so entry 50 gets
+                    // segment. Example: stop R=0 at 0 and R=200 at 100 gives redStep=2, so entry 50 gets
                     // R=100.
                     for (int j = 0; j < nSkipped[i]; j++)
                     {
                         // The byte cast truncates toward zero. With the default black at 0 and
                         // white at 255, entry j gets j.
-                        byte rplus = (byte)(colors.ElementAt(i).R + s[i] * j);
-                        byte gplus = (byte)(colors.ElementAt(i).G + t[i] * j);
-                        byte bplus = (byte)(colors.ElementAt(i).B + u[i] * j);
+                        byte rplus = (byte)(colors.ElementAt(i).R + redStep[i] * j);
+                        byte gplus = (byte)(colors.ElementAt(i).G + greenStep[i] * j);
+                        byte bplus = (byte)(colors.ElementAt(i).B + blueStep[i] * j);
 
                         if (colors.ElementAt(i).Position + j < 256)
                         {
@@ -131,21 +131,21 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     int numberColors = fixColors.Count;
                     Color[] paletteColor = new Color[256];
                     int[] nSkipped = new int[numberColors - 1];
-                    float[] s = new float[numberColors - 1];
-                    float[] t = new float[numberColors - 1];
-                    float[] u = new float[numberColors - 1];
+                    float[] redStep = new float[numberColors - 1];
+                    float[] greenStep = new float[numberColors - 1];
+                    float[] blueStep = new float[numberColors - 1];
                     int nset = 0;
                     for (int i = 0; i < numberColors - 1; i++)
                     {
                         nSkipped[i] = fixColors.ElementAt(i + 1).Position - fixColors.ElementAt(i).Position;
-                        s[i] = (fixColors.ElementAt(i + 1).R - fixColors.ElementAt(i).R) / (float)nSkipped[i];
-                        t[i] = (fixColors.ElementAt(i + 1).G - fixColors.ElementAt(i).G) / (float)nSkipped[i];
-                        u[i] = (fixColors.ElementAt(i + 1).B - fixColors.ElementAt(i).B) / (float)nSkipped[i];
+                        redStep[i] = (fixColors.ElementAt(i + 1).R - fixColors.ElementAt(i).R) / (float)nSkipped[i];
+                        greenStep[i] = (fixColors.ElementAt(i + 1).G - fixColors.ElementAt(i).G) / (float)nSkipped[i];
+                        blueStep[i] = (fixColors.ElementAt(i + 1).B - fixColors.ElementAt(i).B) / (float)nSkipped[i];
                         for (int j = 0; j < nSkipped[i]; j++)
                         {
-                            byte rplus = (byte)(fixColors.ElementAt(i).R + s[i] * j);
-                            byte gplus = (byte)(fixColors.ElementAt(i).G + t[i] * j);
-                            byte bplus = (byte)(fixColors.ElementAt(i).B + u[i] * j);
+                            byte rplus = (byte)(fixColors.ElementAt(i).R + redStep[i] * j);
+                            byte gplus = (byte)(fixColors.ElementAt(i).G + greenStep[i] * j);
+                            byte bplus = (byte)(fixColors.ElementAt(i).B + blueStep[i] * j);
 
                             if (fixColors.ElementAt(i).Position + j < 256)
                             {
