@@ -315,7 +315,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         dependentCells.Add(mTrack[index].Cell);
                         dependentCells.Add(mTrack[index + 1].Cell);
                     }
-                    var baseCell = dependentCells.First();
                     if (dependentCells.Where(p => track.Track.SingleOrDefault(t => t.Frame.GUID == p.Frame.GUID && t.Cell.Label == p.Label) != null).Count() == dependentCells.Count())
                     {
                         return TrackDependence.TrackToExist;

@@ -231,7 +231,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             dataTextBlock.SetBinding(TextBlock.TextProperty, colDataBinding);
             dataTextBlock.SetValue(FrameworkElement.MarginProperty, margin);
 
-            string logBinding = colDataBinding.ToString();
 
 
 

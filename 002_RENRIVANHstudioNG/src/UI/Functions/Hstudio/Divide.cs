@@ -529,7 +529,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                                 var otherChildTrackPoint = otherChildTrack.Track.Single(p => p.Frame.GUID == this.ChildFrame.GUID);
                                 if (otherChildTrackPoint != null)
                                 {
-                                    int index = otherChildTrack.Track.IndexOf(otherChildTrackPoint);
                                     newOtherParentTrackChildrenIds.Add(otherChildTrack.TrackId);
                                 }
                                 else

@@ -9,7 +9,6 @@ using RENRIVAN.ImageProcessing.OpenGL;
 using RENRIVAN.HstudioNG.Models.Legacy;
 using Point2i = RENRIVAN.ImageProcessing.OpenGL.Point2i;
 using static RENRIVAN.HstudioNG.UI.Functions.Hstudio.GlUtils;
-using System.Diagnostics;
 
 namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 {
@@ -478,8 +477,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         /// </summary>
         public override void Render()
         {
-            Stopwatch sw = Stopwatch.StartNew();
-
             GL.EnableClientState(ArrayCap.VertexArray);
             GL.EnableClientState(ArrayCap.ColorArray);
 
@@ -499,7 +496,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     ImageData data = mImage.GetData(new Int32Rect(srect.X - mGrid[0, 0].SourceX, srect.Y - mGrid[0, 0].SourceY, srect.Width, srect.Height));
 
                     int stridePixel = data.DataRowStridePixels;
-                    int sizeTexel = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Vertice));
 
                     int stepSize = part.sampling;
                     // Indices, vertices and colours live in shared buffers that each tile refills.

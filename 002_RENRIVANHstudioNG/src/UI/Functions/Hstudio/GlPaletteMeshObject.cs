@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Windows.Media.Imaging;
 using OpenTK.Graphics.OpenGL;
 using RENRIVAN.ImageProcessing.OpenGL;
@@ -124,8 +123,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     return;
                 }
             }
-
-            Stopwatch stopwatch = Stopwatch.StartNew();
 
             // Plane coordinates, heights and normals all go through mVertices. Normals are
             // computed from mVertices, so they must run after positions and heights are written.

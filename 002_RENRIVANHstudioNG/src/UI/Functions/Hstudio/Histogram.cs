@@ -141,11 +141,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                                 }
                                 else
                                 {
-                                    double temp = displaypos;
                                     // Bars inside the bounds are coloured by their position
                                     // between the bounds. Example: bounds 0..2 and displaypos 1
                                     // give index 128.
-                                    int paletteIndex = (int)(256 * ((temp - lowerbound) / (upperbound - lowerbound)));
+                                    int paletteIndex = (int)(256 * ((displaypos - lowerbound) / (upperbound - lowerbound)));
                                     p[j + index] = (byte)paletteIndex;
                                     previousBarWasWhite = true;
                                 }

@@ -34,7 +34,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     List<VMImageExportFrame> frames = vm.SelectedFrames;
                     if (frames.Count > 0)
                     {
-                        VMImageExportFrame dragFrame = (VMImageExportFrame)dragItem.Content;
                         DataObject dragData = new DataObject();
                         // This format name must match the checks in DragListBegin and
                         // DragListComplete.

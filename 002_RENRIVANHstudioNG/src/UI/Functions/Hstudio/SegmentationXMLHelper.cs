@@ -68,8 +68,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 		/// <returns>True on success</returns>
 		public static bool ReadSegmentationUserSettingsAsXml(XmlNode node, SegmentationUserSettings settings)
 		{
-			bool ret = true;
-
 			// Let's make sure if something fails, we do not overwrite existing settings
 			try
 			{
@@ -140,7 +138,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 				return false;
 			}
 
-				return ret;
+				return true;
 		}
 	}
 }

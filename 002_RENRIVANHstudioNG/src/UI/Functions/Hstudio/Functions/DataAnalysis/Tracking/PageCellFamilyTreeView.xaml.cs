@@ -297,7 +297,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.DataAnalysis.Trackin
             List<CellFamilyTreeCell> cellFamilyTreeCells = CreateTreeCells(trackedCells, frames, trackingResult, false, -1);
             CreateTreeHierarchy(cellFamilyTreeCells, trackedCells);
             var parentCells = cellFamilyTreeCells.Where(c => c.Parent == null).OrderBy(c => c.TrackedCell.FamilyNumber).ToList();
-            var xAxisMax = CalculateCellIndices(parentCells, true, 0);
+            CalculateCellIndices(parentCells, true, 0);
             return cellFamilyTreeCells;
         }
         /// <summary>
