@@ -175,7 +175,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 numberOfCell = mCellPrFrame.ElementAt(index).NumberOfCell;
                 if (numberOfCell > 0 && totalNrOfCells > 0)
                 {
-                    percentage = ((Double)numberOfCell / (double)totalNrOfCells) * 100;
+                    percentage = ((Double)numberOfCell / totalNrOfCells) * 100;
                     cellValue = numberOfCell.ToString() + " (" + percentage.ToString("F2") + "%)";
                 }
             }

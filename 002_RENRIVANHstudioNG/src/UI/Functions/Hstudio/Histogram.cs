@@ -51,7 +51,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                             // Scales bars to 0..250, leaving room for the outline. Example: max
                             // 1000 and value 333 give 83.25, which becomes 83. Value 334 gives
                             // 83.5, which rounds up to 84.
-                            double normalize = ((double)value) / max * 250.0;
+                            double normalize = value / max * 250.0;
                             int normal = (int)normalize;
 
                             if ((normalize - normal) >= 0.5) normal++;

@@ -1036,7 +1036,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 while (paletteItems.Count > 0)
                 {
                     var pItem = paletteItems.ElementAt(0);
-                    var color = Color.FromArgb(255, (byte) pItem.R, pItem.G, pItem.B);
+                    var color = Color.FromArgb(255, pItem.R, pItem.G, pItem.B);
                     paletteItems = RENRIVAN.HstudioNG.UI.Functions.Hstudio.Palette.RemovePaletteItem((byte) pItem.Position, color, paletteItems);
                 }
             }

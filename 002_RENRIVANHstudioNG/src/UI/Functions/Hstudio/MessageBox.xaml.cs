@@ -66,8 +66,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
       int top = System.Windows.Forms.Screen.AllScreens.ElementAt(0).Bounds.Top;
       int height = System.Windows.Forms.Screen.AllScreens.ElementAt(0).Bounds.Height;
       int width = System.Windows.Forms.Screen.AllScreens.ElementAt(0).Bounds.Width;
-      this.Left = (double)left + (double)width * 0.3;
-      this.Top = (double)top + (double)height * 0.3;
+      this.Left = left + width * 0.3;
+      this.Top = top + height * 0.3;
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 					{
 						var image = ((DataObject)args.Data).GetImage();
 						var frames = args.Data.GetData("VMFrameListFrames") as List<VMFrameListFrame>;
-						adorner = DragAdorner.CreateImagesDragAdorner((UIElement)lvFrames, image, frames.Count > 1);
+						adorner = DragAdorner.CreateImagesDragAdorner(lvFrames, image, frames.Count > 1);
 					}
 					return adorner;
 				};
