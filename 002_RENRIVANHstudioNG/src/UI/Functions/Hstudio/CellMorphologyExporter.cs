@@ -268,8 +268,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             // Rows 1–4 and the six frame-info columns stay in view while scrolling.
             dataWorksheet.View.FreezePanes(5, 7);
 
-            // 9 + count - 1 is the last feature column.
-            ExcelExport.FormatTableHeader(dataWorksheet, 4, 1, 4, 9 + mCellFeatures.Count() - 1);
+            // firstFeatureCol + count - 1 is the last feature column.
+            ExcelExport.FormatTableHeader(dataWorksheet, 4, 1, 4, firstFeatureCol + mCellFeatures.Count() - 1);
 
             ExcelExport.FillCell(dataWorksheet, 3, 1, 4, 6, Color.LightSteelBlue);
             ExcelExport.FillCell(dataWorksheet, 3, 7, 4, 8, Color.PaleGreen);

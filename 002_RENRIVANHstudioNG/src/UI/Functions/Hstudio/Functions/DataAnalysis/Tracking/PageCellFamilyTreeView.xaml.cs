@@ -147,11 +147,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Functions.DataAnalysis.Trackin
                     // 59.4 s gains 6,000,000 ticks (0.6 s).
                     if (maxAgeTS.Seconds == 59 && maxAgeTS.Milliseconds > 0)
                     {
-                        maxAgeTicks += 10000000 - maxAgeTS.Milliseconds * 10000;
+                        maxAgeTicks += TimeSpan.TicksPerSecond - maxAgeTS.Milliseconds * TimeSpan.TicksPerMillisecond;
                     }
                     else if (maxAgeTS.Seconds == 0 && maxAgeTS.Milliseconds > 0)
                     {
-                        maxAgeTicks -= maxAgeTS.Milliseconds * 10000;
+                        maxAgeTicks -= maxAgeTS.Milliseconds * TimeSpan.TicksPerMillisecond;
                     }
                 }
                 return maxAgeTicks;
