@@ -192,9 +192,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 : 0.0;
         }
 
-        private void UpdateLabelPerFrame(out List<CellInFrameRegion> ls, int index, string regionName)
+        private void UpdateLabelPerFrame(out List<CellInFrameRegion> cellsPerFrame, int index, string regionName)
         {
-            ls = new List<CellInFrameRegion>();
+            cellsPerFrame = new List<CellInFrameRegion>();
 
             if (PopulationInLabel?.Count > 0)
             {
@@ -214,16 +214,16 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         };
                         // Entries count as equal when frame and region numbers match; see
                         // CellInFrameRegion.Equals.
-                        if (ls?.Count > 0)
-                            if (ls.Contains(cfr))
+                        if (cellsPerFrame?.Count > 0)
+                            if (cellsPerFrame.Contains(cfr))
                             {
                                 int indexReplace = mCellPerRegion.FindIndex(c => ((c.FrameNr == key) && (c.RegionNr == index)));
-                                ls[indexReplace] = cfr;
+                                cellsPerFrame[indexReplace] = cfr;
                             }
                             else
-                                ls.Add(cfr);
+                                cellsPerFrame.Add(cfr);
                         else
-                            ls.Add(cfr);
+                            cellsPerFrame.Add(cfr);
                     }
                 }
             }

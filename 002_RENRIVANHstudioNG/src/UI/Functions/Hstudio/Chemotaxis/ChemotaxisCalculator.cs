@@ -28,7 +28,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Chemotaxis {
             List<ModelCell> cellsPrev = new List<ModelCell>();
             List<ModelCell> cellsNow;
             DateTime timePrev = new DateTime();
-            double accCellDist = 0;
+            double accPopulationDist = 0;
             double totalCellDistSum = 0;
             // Frames are taken in capture order. A frame without a segmentation is skipped
             // entirely and does not advance timePrev.
@@ -86,12 +86,12 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Chemotaxis {
                     if (cData.Count > 0) {
                         centerOfMass.X = sumVector.X + cData.Last().CenterOfMass.X;
                         centerOfMass.Y = -sumVector.Y + cData.Last().CenterOfMass.Y;
-                        accCellDist +=
+                        accPopulationDist +=
                         Math.Sqrt(Math.Pow(sumVector.X, 2) + Math.Pow(sumVector.Y, 2));
                     }
                     // timePrev still holds the previous usable frame's time here, because it is
                     // updated only after the entry is added.
-                    cData.Add(new ChemotaxisData(frame, sumVector, centerOfMass, timePrev, accCellDist, totalCellDistSum));
+                    cData.Add(new ChemotaxisData(frame, sumVector, centerOfMass, timePrev, accPopulationDist, totalCellDistSum));
                     cellsPrev = cellsNow;
                 }
                 timePrev = frame.CreateDateTime;
