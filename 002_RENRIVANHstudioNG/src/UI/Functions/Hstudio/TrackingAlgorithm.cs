@@ -1114,12 +1114,12 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                     }
                 }
 
-                bool dividesIntoT = mTrackResult.Mitoses.Keys.Contains(i);
-                int dividesIntoA = -1;
-                int dividesIntoB = -1;
-                if (dividesIntoT) {
-                    dividesIntoA = mTrackResult.Mitoses[track.Key].Item1;
-                    dividesIntoB = mTrackResult.Mitoses[track.Key].Item2;
+                bool divides = mTrackResult.Mitoses.Keys.Contains(i);
+                int firstDaughterTrackId = -1;
+                int secondDaughterTrackId = -1;
+                if (divides) {
+                    firstDaughterTrackId = mTrackResult.Mitoses[track.Key].Item1;
+                    secondDaughterTrackId = mTrackResult.Mitoses[track.Key].Item2;
                 }
 
                 bool disappears = mTrackResult.Apoptoses.Contains(track.Key);
@@ -1133,9 +1133,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                 };
 
                 // Children are recorded only when the mitosis result names both daughters.
-                if (dividesIntoA != -1 && dividesIntoB != -1) {
-                    ct.ChildrenTrackIds.Add(dividesIntoA);
-                    ct.ChildrenTrackIds.Add(dividesIntoB);
+                if (firstDaughterTrackId != -1 && secondDaughterTrackId != -1) {
+                    ct.ChildrenTrackIds.Add(firstDaughterTrackId);
+                    ct.ChildrenTrackIds.Add(secondDaughterTrackId);
                 }
                 mCellTracks.Add(track.Key, ct);
                 pg.Tick(1);
@@ -1233,9 +1233,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
             } else {
                 var tpIndex = track.Track.IndexOf(tp);
                 ModelFrame splitFrame = track.Track[tpIndex + 1].Frame;
-                var Track2 = TrackCorrection.SplitTrack(mModelCellTrackIds, mCellTracks, track, splitFrame);
+                var splitOffTrack = TrackCorrection.SplitTrack(mModelCellTrackIds, mCellTracks, track, splitFrame);
                 track.Track.Remove(tp);
-                Track2.Adjustment.IsBeginningCut = true;
+                splitOffTrack.Adjustment.IsBeginningCut = true;
                 track.Adjustment.IsEndCut = true;
             }
             mModelCellTrackIds[cell].RemoveAll(i => i == id);
@@ -1259,18 +1259,18 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                 if (candidateTrack.Track.Count() > 1) {
                     var tp = candidateTrack.Track.Single(t => t.Frame.GUID == cell.Frame.GUID && t.Cell.Label == cell.Label);
                     int tpIndex = candidateTrack.Track.IndexOf(tp);
-                    var l = new List<double>();
+                    var neighbourDistances = new List<double>();
                     if (tpIndex > 0) {
                         var prevTp = candidateTrack.Track[tpIndex - 1];
-                        l.Add(prevTp.Cell.PositionPxlRelativeTo(tp.Cell).Length);
+                        neighbourDistances.Add(prevTp.Cell.PositionPxlRelativeTo(tp.Cell).Length);
                     }
                     if (tpIndex < candidateTrack.Track.Count() - 1) {
                         var nextTp = candidateTrack.Track[tpIndex + 1];
-                        l.Add(nextTp.Cell.PositionPxlRelativeTo(tp.Cell).Length);
+                        neighbourDistances.Add(nextTp.Cell.PositionPxlRelativeTo(tp.Cell).Length);
                     }
                     // The score is the mean pixel distance to the neighbouring points; the
                     // smallest mean wins, and ties keep the earlier candidate.
-                    var avg = l.Average();
+                    var avg = neighbourDistances.Average();
                     if (avg < minDistance) {
                         minDistance = avg;
                         best = candidateTrack;
@@ -1528,8 +1528,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
             FrameCellIdMappings.Clear();
             foreach (var frameData in FramesData.Values) {
                 // Es muss ein Mapping-Container erzeugt werden, da das Tracking baasierend auf IDs > 0 beginnen muss.
-                Dictionary<int, int> moc = new Dictionary<int, int>();
-                Dictionary<int, int> oom = new Dictionary<int, int>();
+                Dictionary<int, int> modelToTrackCellId = new Dictionary<int, int>();
+                Dictionary<int, int> trackToModelCellId = new Dictionary<int, int>();
                 // Tracking IDs start at 1 because the tracker output uses 0 for "no cell" (see
                 // CreateCellTrackList). Worked example: labels 4, 7 and 9 with 7 on the edge and
                 // edge cells excluded give ModelToTrack {4:1, 9:2}.
@@ -1538,8 +1538,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                     // This filter must match the one in GetNbrObjectsPerFrame, or the object
                     // counts and the ID ranges handed to the tracker disagree.
                     foreach (var modelCell in frameData.Segmentation.Cells.Where(c => Analysis.IncludeEdgeCells || !c.OnEdge)) {
-                        moc.Add(modelCell.Label, idCounter);
-                        oom.Add(idCounter, modelCell.Label);
+                        modelToTrackCellId.Add(modelCell.Label, idCounter);
+                        trackToModelCellId.Add(idCounter, modelCell.Label);
                         ++idCounter;
                     }
                 }
@@ -1548,8 +1548,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                 FrameCellIdMapping mapping = new FrameCellIdMapping();
                 mapping.ModelFrameId = frameData.Frame.ID;
                 mapping.TrackFrameId = mappedFrameId;
-                mapping.ModelToTrackCellId = moc;
-                mapping.TrackToModelCellId = oom;
+                mapping.ModelToTrackCellId = modelToTrackCellId;
+                mapping.TrackToModelCellId = trackToModelCellId;
                 FrameCellIdMappings.Add(frameData.Frame.ID, mapping);
 
                 ++mappedFrameId;
