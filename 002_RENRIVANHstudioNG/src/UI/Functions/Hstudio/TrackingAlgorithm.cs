@@ -1093,7 +1093,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
 
 
             foreach (var track in mTrackResult.Tracks) {
-                int i = track.Key;
                 List<TrackPoint> tps = new List<TrackPoint>();
                 foreach (Tuple<int, int> entry in track.Value) {
                     int trackFrameId = entry.Item1;
@@ -1114,7 +1113,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                     }
                 }
 
-                bool divides = mTrackResult.Mitoses.Keys.Contains(i);
+                bool divides = mTrackResult.Mitoses.Keys.Contains(track.Key);
                 int firstDaughterTrackId = -1;
                 int secondDaughterTrackId = -1;
                 if (divides) {
