@@ -617,7 +617,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                 }
             }
 
-            CellsData[trackedCell].CellBeginning = (TrackedCellBeginning)(cellTrack.Adjustment.IsBeginningCut ? 1 : 0);
+            CellsData[trackedCell].CellBeginning = cellTrack.Adjustment.IsBeginningCut ? TrackedCellBeginning.CUT_BEGINNING : TrackedCellBeginning.NORMAL;
             var lastTrackPoint = track.Last();
             // The ending is decided in priority order: reaching the last frame wins over a cut
             // end, a cut end over vanishing, and vanishing over a division.
