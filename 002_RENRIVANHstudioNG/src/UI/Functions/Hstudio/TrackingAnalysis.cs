@@ -1031,14 +1031,14 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     {
                         ModelFrame sourceFrame = TrackingAnalysisHelper.GetModelFrame(sourceFrameGuid, mTrackingAlgorithm);
                         ModelFrame targetFrame = TrackingAnalysisHelper.GetModelFrame(targetFrameGuid, mTrackingAlgorithm);
-                        Point sourcecell1Pos = new Point(sourceCell1PosX, sourceCell1PosY);
-                        Point sourcell2Pos = new Point(sourceCell2PosX, sourceCell2PosY);
-                        Point targetcell1Pos = new Point(targetCell1PosX, targetCell1PosY);
-                        Point targetcell2Pos = new Point(targetCell2PosX, targetCell2PosY);
-                        ModelCell sourceCell1 = (sourceCell1PosX != double.NaN && sourceCell1PosY != double.NaN) ? TrackingAnalysisHelper.GetModelCell(sourcecell1Pos, sourceFrame, mTrackingAlgorithm) : null; 
-                        ModelCell sourceCell2 = (sourceCell2PosX != double.NaN && sourceCell2PosY != double.NaN) ? TrackingAnalysisHelper.GetModelCell(sourcell2Pos, sourceFrame, mTrackingAlgorithm) : null;
-                        ModelCell targetCell1 = TrackingAnalysisHelper.GetModelCell(targetcell1Pos, targetFrame, mTrackingAlgorithm);
-                        ModelCell targetCell2 = TrackingAnalysisHelper.GetModelCell(targetcell2Pos, targetFrame, mTrackingAlgorithm);
+                        Point sourceCell1Pos = new Point(sourceCell1PosX, sourceCell1PosY);
+                        Point sourceCell2Pos = new Point(sourceCell2PosX, sourceCell2PosY);
+                        Point targetCell1Pos = new Point(targetCell1PosX, targetCell1PosY);
+                        Point targetCell2Pos = new Point(targetCell2PosX, targetCell2PosY);
+                        ModelCell sourceCell1 = (sourceCell1PosX != double.NaN && sourceCell1PosY != double.NaN) ? TrackingAnalysisHelper.GetModelCell(sourceCell1Pos, sourceFrame, mTrackingAlgorithm) : null; 
+                        ModelCell sourceCell2 = (sourceCell2PosX != double.NaN && sourceCell2PosY != double.NaN) ? TrackingAnalysisHelper.GetModelCell(sourceCell2Pos, sourceFrame, mTrackingAlgorithm) : null;
+                        ModelCell targetCell1 = TrackingAnalysisHelper.GetModelCell(targetCell1Pos, targetFrame, mTrackingAlgorithm);
+                        ModelCell targetCell2 = TrackingAnalysisHelper.GetModelCell(targetCell2Pos, targetFrame, mTrackingAlgorithm);
                         // Source cells are deliberately absent from this check.
                         if (sourceFrame != null && targetFrame != null && targetCell1 != null && targetCell2 != null)
                         {
@@ -1070,8 +1070,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             XmlNodeList moveNodes = correctionsNode.SelectNodes("Move");
             foreach (XmlNode moveNode in moveNodes)
             {
-                Guid previousFrame = Guid.Empty;
-                Guid frametToMoveIn = Guid.Empty;
+                Guid previousFrameGuid = Guid.Empty;
+                Guid frameToMoveInGuid = Guid.Empty;
                 double previousCellX = double.NaN;
                 double previousCellY = double.NaN;
                 double cellToMoveToPosX = double.NaN;
@@ -1079,8 +1079,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 bool firstMove = false;
                 DateTime dateTime = DateTime.MinValue;
 
-                if ((moveNode.Attributes.GetNamedItem("PreviousFrame") == null || Guid.TryParse(moveNode.Attributes.GetNamedItem("PreviousFrame").Value, out previousFrame)) &&
-                    (moveNode.Attributes.GetNamedItem("FrameToMoveIn") == null || Guid.TryParse(moveNode.Attributes.GetNamedItem("FrameToMoveIn").Value, out frametToMoveIn)) &&
+                if ((moveNode.Attributes.GetNamedItem("PreviousFrame") == null || Guid.TryParse(moveNode.Attributes.GetNamedItem("PreviousFrame").Value, out previousFrameGuid)) &&
+                    (moveNode.Attributes.GetNamedItem("FrameToMoveIn") == null || Guid.TryParse(moveNode.Attributes.GetNamedItem("FrameToMoveIn").Value, out frameToMoveInGuid)) &&
                     (moveNode.Attributes.GetNamedItem("PreviousCellPosX") == null || double.TryParse(moveNode.Attributes.GetNamedItem("PreviousCellPosX").Value, out previousCellX)) &&
                     (moveNode.Attributes.GetNamedItem("PreviousCellPosY") == null || double.TryParse(moveNode.Attributes.GetNamedItem("PreviousCellPosY").Value, out previousCellY)) &&
                     (moveNode.Attributes.GetNamedItem("CellToMoveToPosX") == null || double.TryParse(moveNode.Attributes.GetNamedItem("CellToMoveToPosX").Value, out cellToMoveToPosX)) &&
@@ -1088,19 +1088,19 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     (moveNode.Attributes.GetNamedItem("FirstCellMove") == null || bool.TryParse(moveNode.Attributes.GetNamedItem("FirstCellMove").Value, out firstMove)) &&
                     (moveNode.Attributes.GetNamedItem("DateTime") == null || DateTime.TryParse(moveNode.Attributes.GetNamedItem("DateTime").Value, out dateTime)))
                 {
-                    if (previousFrame != Guid.Empty && frametToMoveIn != Guid.Empty &&
+                    if (previousFrameGuid != Guid.Empty && frameToMoveInGuid != Guid.Empty &&
                         previousCellX != double.NaN && previousCellY != double.NaN &&
                            cellToMoveToPosX != double.NaN && cellToMoveToPosY != double.NaN &&
                            dateTime != DateTime.MinValue)
                     {
-                        ModelFrame frame1 = TrackingAnalysisHelper.GetModelFrame(previousFrame, mTrackingAlgorithm);
-                        ModelFrame frame2 = TrackingAnalysisHelper.GetModelFrame(frametToMoveIn, mTrackingAlgorithm);
-                        ModelCell cellToMove = TrackingAnalysisHelper.GetModelCell(new Point(previousCellX, previousCellY), frame1, mTrackingAlgorithm);
-                        ModelCell cellToPositionOn = TrackingAnalysisHelper.GetModelCell(new Point(cellToMoveToPosX, cellToMoveToPosY), frame2, mTrackingAlgorithm);
-                        if (frame1 != null && frame2 != null && cellToMove != null && cellToPositionOn != null)
+                        ModelFrame previousFrame = TrackingAnalysisHelper.GetModelFrame(previousFrameGuid, mTrackingAlgorithm);
+                        ModelFrame frameToMoveIn = TrackingAnalysisHelper.GetModelFrame(frameToMoveInGuid, mTrackingAlgorithm);
+                        ModelCell cellToMove = TrackingAnalysisHelper.GetModelCell(new Point(previousCellX, previousCellY), previousFrame, mTrackingAlgorithm);
+                        ModelCell cellToPositionOn = TrackingAnalysisHelper.GetModelCell(new Point(cellToMoveToPosX, cellToMoveToPosY), frameToMoveIn, mTrackingAlgorithm);
+                        if (previousFrame != null && frameToMoveIn != null && cellToMove != null && cellToPositionOn != null)
                         {
-                            mTrackingAlgorithm.TrackCorrections.AddTrackCorrection(new Move( frame1,
-                                                                                  frame2,
+                            mTrackingAlgorithm.TrackCorrections.AddTrackCorrection(new Move( previousFrame,
+                                                                                  frameToMoveIn,
                                                                                   cellToMove,
                                                                                   cellToPositionOn,
                                                                                   dateTime,
