@@ -1677,20 +1677,20 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         }
 
         // Delete track
-        public void DeleteTrack(TrackedCell firstTrackedCell, ModelFrame frame)
+        public void DeleteTrack(TrackedCell tracked, ModelFrame frame)
         {
             UndoManager.Commit(this);
-            mTrackingAlgorithm.DeleteTrack(firstTrackedCell, frame);
+            mTrackingAlgorithm.DeleteTrack(tracked, frame);
             CorrectionAdded = true;
             CanRetrack = true;
             UpdateRequired = true;
         }
 
         // Delete track family
-        public void DeleteTrackFamily(TrackedCell firstTrackedCell, ModelFrame frame)
+        public void DeleteTrackFamily(TrackedCell tracked, ModelFrame frame)
         {
             UndoManager.Commit(this);
-            mTrackingAlgorithm.DeleteTrackFamily(firstTrackedCell, frame);
+            mTrackingAlgorithm.DeleteTrackFamily(tracked, frame);
             CorrectionAdded = true;
             CanRetrack = true;
             UpdateRequired = true;
