@@ -380,14 +380,14 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         /// </summary>
         protected int GetTrackCellId(ModelFrame frame, ModelCell cell)
         {
-            var dict = this.TrackingScores.FrameCellIdMappings[frame.ID];
-            if(!dict.ModelToTrackCellId.ContainsKey(cell.Label))
+            var mapping = this.TrackingScores.FrameCellIdMappings[frame.ID];
+            if(!mapping.ModelToTrackCellId.ContainsKey(cell.Label))
             {
                 return -1;
             }
             else 
             {
-                return dict.ModelToTrackCellId[cell.Label];
+                return mapping.ModelToTrackCellId[cell.Label];
             }
 
             
@@ -608,9 +608,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             {
                 if (modelCellTrackIds.ContainsKey(trackPoint.Cell))
                 {
-                    var trackCellIds = modelCellTrackIds[trackPoint.Cell];
-                    trackCellIds.Remove(cellTrack.TrackId);
-                    if (!trackCellIds.Any())
+                    var trackIds = modelCellTrackIds[trackPoint.Cell];
+                    trackIds.Remove(cellTrack.TrackId);
+                    if (!trackIds.Any())
                     {
                         modelCellTrackIds.Remove(trackPoint.Cell);
                     }
