@@ -686,7 +686,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 ws.Cells[r - 1, 6 + this.mCellFeatures.Count()].Value = GetEndStatus(this.mResults.Data[cell].CellEnding);
 
                 // Write series for each graph for each model in this effector cell family
-                int r2 = 1;
+                int chartedFeatureNumber = 1;
                 Tuple<int, int> cellFlock;
                 if(!cellCousinNumber.TryGetValue(cell, out cellFlock))
                 {
@@ -695,15 +695,15 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
                 System.Drawing.Color lineColor = GetLineColor(cell, cellFlock);
 
-                int localChartsIndex = 0;
-                int locachChartsIndex2 = 0;
+                int centroidXColumn = 0;
+                int centroidYColumn = 0;
 
                 if (this.mExportSettings.ExportCellData && this.mExportSettings.ExportCellMovement)
                 {
                     // These are 1-based sheet columns: the feature index + 3, because features
                     // start at column 3.
-                    localChartsIndex = this.mCellFeatures.IndexOf(CellFeature.CENTROIDXUM) + 3;
-                    locachChartsIndex2 = this.mCellFeatures.IndexOf(CellFeature.CENTROIDYUM) + 3;
+                    centroidXColumn = this.mCellFeatures.IndexOf(CellFeature.CENTROIDXUM) + 3;
+                    centroidYColumn = this.mCellFeatures.IndexOf(CellFeature.CENTROIDYUM) + 3;
                 }
 
                 foreach (var feature in this.mCellFeatures)
@@ -719,9 +719,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                             }
                             // Y is the feature column and X is the time column 2. Centroid
                             // features added only for the movement charts are always appended last
-                            // by the constructor, so the r2-th charted feature sits in column r2 +
-                            // 2.
-                            var s = (ExcelScatterChartSerie)chart.Series.Add(ws.Cells[currentRow, r2 + 2, r - 1, r2 + 2], ws.Cells[currentRow, 2, r - 1, 2]);
+                            // by the constructor, so charted feature number n sits in column n + 2.
+                            var s = (ExcelScatterChartSerie)chart.Series.Add(ws.Cells[currentRow, chartedFeatureNumber + 2, r - 1, chartedFeatureNumber + 2], ws.Cells[currentRow, 2, r - 1, 2]);
                             s.HeaderAddress = ws.Cells[currentRow, 1];
                             s.Border.Fill.Color = lineColor;
                             s.Border.Fill.Style = eFillStyle.SolidFill;
@@ -730,7 +729,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                             s.MarkerLineColor = lineColor;
                             s.MarkerSize = 3;
 
-                            r2++;
+                            chartedFeatureNumber++;
                         }
                     }
                 }
@@ -740,7 +739,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 {
                     // Y is the centroid Y column and X is the centroid X column, over this cell's
                     // rows only.
-                    var s = (ExcelScatterChartSerie)cellMovementChart.Series.Add(ws.Cells[currentRow, locachChartsIndex2, r - 1, locachChartsIndex2], ws.Cells[currentRow, localChartsIndex, r - 1, localChartsIndex]);
+                    var s = (ExcelScatterChartSerie)cellMovementChart.Series.Add(ws.Cells[currentRow, centroidYColumn, r - 1, centroidYColumn], ws.Cells[currentRow, centroidXColumn, r - 1, centroidXColumn]);
                     s.HeaderAddress = ws.Cells[currentRow, 1];
                     s.Border.Fill.Color = lineColor;
                     s.Marker = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
@@ -748,7 +747,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     s.MarkerLineColor = lineColor;
                     s.MarkerSize = 3;
 
-                    var s2 = (ExcelScatterChartSerie)cellMovementChart2.Series.Add(ws.Cells[currentRow, locachChartsIndex2, r - 1, locachChartsIndex2], ws.Cells[currentRow, localChartsIndex, r - 1, localChartsIndex]);
+                    var s2 = (ExcelScatterChartSerie)cellMovementChart2.Series.Add(ws.Cells[currentRow, centroidYColumn, r - 1, centroidYColumn], ws.Cells[currentRow, centroidXColumn, r - 1, centroidXColumn]);
                     s2.HeaderAddress = ws.Cells[currentRow, 1];
                     s2.Border.Fill.Color = lineColor;
                     s2.Marker = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
@@ -756,7 +755,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     s2.MarkerLineColor = lineColor;
                     s2.MarkerSize = 3;
 
-                    r2++;
+                    chartedFeatureNumber++;
                 }
 
                 // The name cell is merged over all rows of this cell. currentRow then marks the
