@@ -628,7 +628,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             }
 
             ExcelScatterChart cellMovementChart = null;
-            ExcelScatterChart cellMovementChart2 = null;
+            ExcelScatterChart autoScaledMovementChart = null;
             if (this.mExportSettings.ExportCellData && this.mExportSettings.ExportCellMovement)
             {
                 cellMovementTab.Cells[3, 1].Value = "The left graphs are scaled to fit the image frame and the right graphs are automatically scaled.";
@@ -638,8 +638,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // The fixed-scale chart is on the left and the auto-scaled one is on the right
                 // (left = width + 40), one pair per family row.
                 cellMovementChart.SetPosition(80 + (currentGraphsTabRow) * (15+height), 20);
-                cellMovementChart2 = GetCellMovementChart(cellMovementTab, this.mFrames, trackedCells.First().Name + " family - Movement", width, height, false);
-                cellMovementChart2.SetPosition(80 + (currentGraphsTabRow) * (15+height), width + 40);
+                autoScaledMovementChart = GetCellMovementChart(cellMovementTab, this.mFrames, trackedCells.First().Name + " family - Movement", width, height, false);
+                autoScaledMovementChart.SetPosition(80 + (currentGraphsTabRow) * (15+height), width + 40);
                 i++;
             }
 
@@ -747,7 +747,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     s.MarkerLineColor = lineColor;
                     s.MarkerSize = 3;
 
-                    var s2 = (ExcelScatterChartSerie)cellMovementChart2.Series.Add(ws.Cells[currentRow, centroidYColumn, r - 1, centroidYColumn], ws.Cells[currentRow, centroidXColumn, r - 1, centroidXColumn]);
+                    var s2 = (ExcelScatterChartSerie)autoScaledMovementChart.Series.Add(ws.Cells[currentRow, centroidYColumn, r - 1, centroidYColumn], ws.Cells[currentRow, centroidXColumn, r - 1, centroidXColumn]);
                     s2.HeaderAddress = ws.Cells[currentRow, 1];
                     s2.Border.Fill.Color = lineColor;
                     s2.Marker = OfficeOpenXml.Drawing.Chart.eMarkerStyle.Circle;
@@ -971,19 +971,19 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             const double maxSaturation = 255; // values are times 255, not documented in Excel
 
             // Cousins at one tree level share the cell's hue. Luminosity falls linearly from 190
-            // for the first cousin to 60 for the last. For example, with 3 cousins, j = 1 gives
+            // for the first cousin to 60 for the last. For example, with 3 cousins, cousinIndex 1 gives
             // 190 - 130 / 2 = 125.
             HSLColor color = new HSLColor(trackedCell.Color);
 
             int totalFlock = cellCousinNumber.Item1;
-            int j = cellCousinNumber.Item2;
+            int cousinIndex = cellCousinNumber.Item2;
 
             // A lone cell at its level keeps its own colour unchanged, which also avoids dividing
             // by totalFlock - 1 = 0.
             if (totalFlock > 1)
             {
-                color.Saturation = minSaturation + j * (maxSaturation - minSaturation) / (totalFlock - 1);
-                color.Luminosity = maxLuminosity - j * (maxLuminosity - minLuminosity) / (totalFlock - 1);
+                color.Saturation = minSaturation + cousinIndex * (maxSaturation - minSaturation) / (totalFlock - 1);
+                color.Luminosity = maxLuminosity - cousinIndex * (maxLuminosity - minLuminosity) / (totalFlock - 1);
             }
 
             System.Windows.Media.Color mediaColor = color.ToColor();
