@@ -253,9 +253,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         void Log()
         {
             var msg = "Tracking - Correction: Join track in frame " + BaseFrame.Number + "("; 
-            var b = SelectedBaseCell.TrackedCell == null ? ("Label " + SelectedBaseCell.Model.Label) : SelectedBaseCell.TrackedCell.Name;
-            var a = SelectedAppendCell.TrackedCell == null ? ("Label " + SelectedAppendCell.Model.Label) : SelectedAppendCell.TrackedCell.Name;
-            msg += b + "->" + a + ")";
+            var baseName = SelectedBaseCell.TrackedCell == null ? ("Label " + SelectedBaseCell.Model.Label) : SelectedBaseCell.TrackedCell.Name;
+            var appendName = SelectedAppendCell.TrackedCell == null ? ("Label " + SelectedAppendCell.Model.Label) : SelectedAppendCell.TrackedCell.Name;
+            msg += baseName + "->" + appendName + ")";
             Console.WriteLine(msg);
         }
     }
