@@ -55,10 +55,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             undoObject.Corrections = new List<TrackCorrection>();
             // Each correction is cloned, so later edits to the live corrections do not reach the
             // stored copy.
-            trackingAnalysis.TrackingAlgorithm.TrackCorrections.Corrections.ForEach(new Action<TrackCorrection>((TrackCorrection c) => { undoObject.Corrections.Add((TrackCorrection)c.Clone()); }));
+            trackingAnalysis.TrackingAlgorithm.TrackCorrections.Corrections.ForEach(c => undoObject.Corrections.Add((TrackCorrection)c.Clone()));
 
             undoObject.IgnoredIssues = new List<IgnoredIssue>();
-            trackingAnalysis.TrackingAlgorithm.IgnoredIssues.ForEach(new Action<IgnoredIssue>((IgnoredIssue i) => { undoObject.IgnoredIssues.Add((IgnoredIssue)i.Clone()); }));
+            trackingAnalysis.TrackingAlgorithm.IgnoredIssues.ForEach(i => undoObject.IgnoredIssues.Add((IgnoredIssue)i.Clone()));
 
             undoObject.HasUnsavedChanges = trackingAnalysis.HasUnsavedChanges;
             mUndoObjects.Add(undoObject);
@@ -116,10 +116,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // Replaced with clones, so the live corrections never share objects with the
                 // snapshot.
                 trackingAnalysis.TrackingAlgorithm.TrackCorrections.Corrections.Clear();
-                undoObject.Corrections.ForEach(new Action<TrackCorrection>((TrackCorrection c) => { trackingAnalysis.TrackingAlgorithm.TrackCorrections.Corrections.Add((TrackCorrection)c.Clone()); }));
+                undoObject.Corrections.ForEach(c => trackingAnalysis.TrackingAlgorithm.TrackCorrections.Corrections.Add((TrackCorrection)c.Clone()));
 
                 trackingAnalysis.TrackingAlgorithm.IgnoredIssues.Clear();
-                undoObject.IgnoredIssues.ForEach(new Action<IgnoredIssue>((IgnoredIssue i) => { trackingAnalysis.TrackingAlgorithm.IgnoredIssues.Add((IgnoredIssue)i.Clone()); }));
+                undoObject.IgnoredIssues.ForEach(i => trackingAnalysis.TrackingAlgorithm.IgnoredIssues.Add((IgnoredIssue)i.Clone()));
 
 
                 trackingAnalysis.TrackingAlgorithm.PostSegmentation();
