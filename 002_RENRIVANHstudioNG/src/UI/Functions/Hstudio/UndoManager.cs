@@ -167,7 +167,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         /// </summary>
         private void LoadTracks(UndoObject undoObject, TrackingAlgorithm algorithm)
         {
-            TrackResult result = new TrackResult();
             var tracksCopy = new Dictionary<int, List<Tuple<int, int>>>(undoObject.TrackingResult.Tracks);
             var mitosesCopy = new Dictionary<int, Tuple<int, int>>(undoObject.TrackingResult.Mitoses);
             var apoptosesCopy = new List<int>(undoObject.TrackingResult.Apoptoses);
