@@ -142,7 +142,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
         private void ShowPaletteItems()
         {
-            var pen = new System.Windows.Media.Pen(System.Windows.Media.Brushes.Red, 1);
             // Old markers are removed so a new list does not stack markers on top of the previous
             // ones.
             foreach (var pI in this.paletteItemVisuals)
@@ -317,7 +316,6 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
         private void drawingCanvasItems_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            Point pt = e.GetPosition(drawingCanvasItems);
             // Ends the drag; Handled stops the release from bubbling further.
             drawingCanvasItemsMouseInfo.clickedVisual = null;
             e.Handled = true;
