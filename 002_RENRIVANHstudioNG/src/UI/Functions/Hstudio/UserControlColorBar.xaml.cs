@@ -255,7 +255,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                         byte b = (byte)(from.Color.B + deltaBlue * z);
                         if (from.Position + z < 256)
                         {
-                            colors[from.Position + z] = System.Windows.Media.Color.FromArgb((byte)255, r, g, b);
+                            colors[from.Position + z] = System.Windows.Media.Color.FromArgb(255, r, g, b);
                             colorsCount++;
                         }
                     }
