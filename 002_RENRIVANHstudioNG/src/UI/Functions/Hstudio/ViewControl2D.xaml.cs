@@ -1044,13 +1044,13 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
         private void mGrid_MouseMove(object sender, MouseEventArgs e)
         {
-            var moveVector = mPanelTransformMatrix.Transform(e.GetPosition(this.mInnerGrid));
+            var mousePoint = mPanelTransformMatrix.Transform(e.GetPosition(this.mInnerGrid));
 
             if (PanZoomAllowed && mDragPoint.HasValue && e.LeftButton == MouseButtonState.Pressed && !mDragging)
             {
                 // Movement of up to 5 units still counts as a click. Beyond that the press becomes
                 // a drag and the click is not reported on release.
-                if ((moveVector - mDragPoint.Value).Length > 5)
+                if ((mousePoint - mDragPoint.Value).Length > 5)
                 {
                     this.Cursor = ((TextBlock)Resources["CursorGrabbing"]).Cursor;
                     mDragging = true;
@@ -1061,9 +1061,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             {
                 // Translates only by the step since the last move, then makes the current point
                 // the new reference.
-                this.mPanelTransformMatrix.Translate(moveVector.X - mDragPoint.Value.X, moveVector.Y - mDragPoint.Value.Y);
+                this.mPanelTransformMatrix.Translate(mousePoint.X - mDragPoint.Value.X, mousePoint.Y - mDragPoint.Value.Y);
                 ApplyPanelTransform();
-                mDragPoint = moveVector;
+                mDragPoint = mousePoint;
             }
             else
             {
