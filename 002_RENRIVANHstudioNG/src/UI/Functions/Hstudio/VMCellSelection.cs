@@ -114,13 +114,13 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         {
             get
             {
-                var includeList = new Dictionary<VMTrackedCell, bool>();
+                var includeByCell = new Dictionary<VMTrackedCell, bool>();
                 Tree.AllChildren().ToList().ForEach(c =>
                 {
-                    includeList.Add(c.Cell, c.IsIncluded);
+                    includeByCell.Add(c.Cell, c.IsIncluded);
                 });
 
-                return includeList;
+                return includeByCell;
             }
         }
         #endregion
@@ -247,8 +247,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             if (existingNode != null)
             {
                 node.IsIncluded = existingNode.IsIncluded;
-                var checkCarry = existingNode.Children.Any() && !existingNode.Children.Select(c => c.Cell).All(c => node.Children.Select(ch => ch.Cell).Contains(c));
-                if ((!existingNode.Children.Any() && existingNode.IsIncluded) || checkCarry)
+                var oldChildMissing = existingNode.Children.Any() && !existingNode.Children.Select(c => c.Cell).All(c => node.Children.Select(ch => ch.Cell).Contains(c));
+                if ((!existingNode.Children.Any() && existingNode.IsIncluded) || oldChildMissing)
                 {
                     node.Children.ForEach(c => c.IsIncluded = node.IsIncluded);
                 }
