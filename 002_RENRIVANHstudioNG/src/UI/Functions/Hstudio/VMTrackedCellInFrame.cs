@@ -234,10 +234,10 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
             // If there is no issue, nothing happens.
             if (this.mIssue != null)
             {
-                var analaysis = this.TrackedCell.Analysis.Model as TrackingAnalysis;
+                var analysis = this.TrackedCell.Analysis.Model as TrackingAnalysis;
                 // The ignore flag is stored on the analysis model, keyed by tracked cell, frame
                 // and issue. mIssue is readonly, so HasIssue stays true after ignoring.
-                analaysis.SetIssueIgnoreStatus(this.TrackedCell.Model, this.Frame.Model, this.mIssue.Model, ignore);
+                analysis.SetIssueIgnoreStatus(this.TrackedCell.Model, this.Frame.Model, this.mIssue.Model, ignore);
             }
         }
     }
