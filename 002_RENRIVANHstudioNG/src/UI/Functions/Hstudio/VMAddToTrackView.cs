@@ -345,9 +345,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     // The earliest chosen frame must also sit at the index right after the
                     // original track's last frame. Example: the original track ends at index 4, so
                     // the new cells must start at index 5.
-                    int orginalTrackIndex = TrackFrames.Select(f => f.Model).ToList().IndexOf(OriginalFramePoints.Last().Frame.Model);
+                    int originalTrackEndIndex = TrackFrames.Select(f => f.Model).ToList().IndexOf(OriginalFramePoints.Last().Frame.Model);
                     int firstFrameIndex = TrackFrames.Select(f => f.Model).ToList().IndexOf(TrackToAdd.OrderBy(t => t.Key.CreateDateTime).First().Key);
-                    if (orginalTrackIndex + 1 != firstFrameIndex)
+                    if (originalTrackEndIndex + 1 != firstFrameIndex)
                     {
                         hasTrack = false;
                     }
