@@ -880,8 +880,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     }
                     else if (analysis.LoadWarningMessages.Any())
                     {
-                        string message2 = String.Join(Environment.NewLine, analysis.LoadWarningMessages);
-                        mUIServices.MessageBoxes.Show("Warning", message2, null, MessageIcon.Question);
+                        string warnings = String.Join(Environment.NewLine, analysis.LoadWarningMessages);
+                        mUIServices.MessageBoxes.Show("Warning", warnings, null, MessageIcon.Question);
                     }
                 }
             }
