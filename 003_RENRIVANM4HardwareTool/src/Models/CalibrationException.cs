@@ -4,9 +4,10 @@ using System;
 namespace RENRIVAN.M4HardwareTool.Models
 {
     /// <summary>
-    /// Carries only a message; there is no inner-exception constructor.
+    /// Error raised by calibration routines, carrying only a message.
+    /// There is no inner-exception constructor.
     /// </summary>
-    class CalibrationException : Exception
+    internal class CalibrationException : Exception
     {
         public CalibrationException(string errorMessage) : base(errorMessage)
         {
