@@ -93,12 +93,12 @@ namespace RENRIVAN.M4HardwareTool.Models
 				progress.Report(DataForProgress);
 
 				mInstrument = instrument;
-				M4MotorizedTable mStage = (instrument.Stage as M4Stage).GetStageHardware();
-				mMotorX = mStage.XMotor;
-				mMotorY = mStage.YMotor;
-				mMotorZ = mStage.ZMotor;
+				M4MotorizedTable stage = (instrument.Stage as M4Stage).GetStageHardware();
+				mMotorX = stage.XMotor;
+				mMotorY = stage.YMotor;
+				mMotorZ = stage.ZMotor;
 
-				CenterDetectionHandler mCenterHandler = new CenterDetectionHandler();
+				CenterDetectionHandler centerHandler = new CenterDetectionHandler();
 				// Positioning settings are reset to fixed defaults first, so an axis not
 				// calibrated in this run is saved with the default value, not the previous
 				// calibration.
@@ -150,7 +150,7 @@ namespace RENRIVAN.M4HardwareTool.Models
 				SaveImageToLog(mLightImage, "lightImage");
 
 				//Check laser power
-				mLightMeanValue = mCenterHandler.CalcLightPerPixel(lightInputImage, darkInputImage);
+				mLightMeanValue = centerHandler.CalcLightPerPixel(lightInputImage, darkInputImage);
 				// A mean light per pixel below 10 (on a 0–255 scale after dark subtraction) is
 				// treated as no laser light.
 				if (mLightMeanValue < 10)
@@ -428,9 +428,9 @@ namespace RENRIVAN.M4HardwareTool.Models
 			Int32 pixelMotorStepsX = 56;
 			Int32 pixelMotorStepsY = 50;
 			IntPoint foundPoint;
-			ImageData mCurrentImage = null;
+			ImageData currentImage = null;
 
-			CenterDetectionHandler mCenterHandler = new CenterDetectionHandler();
+			CenterDetectionHandler centerHandler = new CenterDetectionHandler();
 			IPInputImage darkInputImage = new IPInputImage(mDarkImage.Width, mDarkImage.Height, IPImage.DataFormat.Uint8, mDarkImage.Data, mDarkImage.DataRowStridePixels);
 			darkInputImage.Min = 0;
 			darkInputImage.Max = 255;
@@ -449,21 +449,21 @@ namespace RENRIVAN.M4HardwareTool.Models
 				throw new CameraException("Camera error when taking an image searching for a hole");
 			}
 
-			mCurrentImage = new ImageData(
+			currentImage = new ImageData(
 				mInstrument.Camera.ImageWidth,
 				mInstrument.Camera.ImageHeight,
 				holeImageBuffer,
 				mInstrument.Camera.ImageWidth,
 				mInstrument.Camera.PixelFormat);
 
-			IPInputImage holeInputImage = new IPInputImage(mCurrentImage.Width, mCurrentImage.Height, IPImage.DataFormat.Uint8, mCurrentImage.Data, mCurrentImage.DataRowStridePixels);
+			IPInputImage holeInputImage = new IPInputImage(currentImage.Width, currentImage.Height, IPImage.DataFormat.Uint8, currentImage.Data, currentImage.DataRowStridePixels);
 			holeInputImage.Min = 0;
 			holeInputImage.Max = 255;
 
 
-			foundPoint = mCenterHandler.CalcCenterPointByLight(holeInputImage, darkInputImage, mTargetLightValue);
+			foundPoint = centerHandler.CalcCenterPointByLight(holeInputImage, darkInputImage, mTargetLightValue);
 
-			SaveImageToLog(mCurrentImage, logImageString);
+			SaveImageToLog(currentImage, logImageString);
 			if (foundPoint.x == -1000 && foundPoint.y == -1000)
 			{
 				Marshal.FreeHGlobal(holeImageBuffer);
@@ -499,20 +499,20 @@ namespace RENRIVAN.M4HardwareTool.Models
 					{
 						throw new CameraException("Camera error when taking an image searching for a hole");
 					}
-					mCurrentImage = new ImageData(
+					currentImage = new ImageData(
 						mInstrument.Camera.ImageWidth,
 						mInstrument.Camera.ImageHeight,
 						holeImageBuffer,
 						mInstrument.Camera.ImageWidth,
 						mInstrument.Camera.PixelFormat);
 
-					holeInputImage = new IPInputImage(mCurrentImage.Width, mCurrentImage.Height, IPImage.DataFormat.Uint8, mCurrentImage.Data, mCurrentImage.DataRowStridePixels);
+					holeInputImage = new IPInputImage(currentImage.Width, currentImage.Height, IPImage.DataFormat.Uint8, currentImage.Data, currentImage.DataRowStridePixels);
 					holeInputImage.Min = 0;
 					holeInputImage.Max = 255;
 
-					SaveImageToLog(mCurrentImage, logImageString + "-" + j);
+					SaveImageToLog(currentImage, logImageString + "-" + j);
 
-					foundPoint = mCenterHandler.CalcCenterPointByLight(holeInputImage, darkInputImage, mTargetLightValue);
+					foundPoint = centerHandler.CalcCenterPointByLight(holeInputImage, darkInputImage, mTargetLightValue);
 
 					// If the hole disappears mid-correction, the loop stops and the last corrected
 					// stage position is still returned as found.
@@ -540,7 +540,7 @@ namespace RENRIVAN.M4HardwareTool.Models
 
 			// Only this last ImageData is given the FreeHGlobal callback, so the shared buffer is
 			// released once through it; the early-return path frees it directly.
-			mCurrentImage = new ImageData(
+			currentImage = new ImageData(
 					mInstrument.Camera.ImageWidth,
 					mInstrument.Camera.ImageHeight,
 					holeImageBuffer,
@@ -548,7 +548,7 @@ namespace RENRIVAN.M4HardwareTool.Models
 					mInstrument.Camera.PixelFormat,
 					() => Marshal.FreeHGlobal(holeImageBuffer));
 
-			SaveImageToLog(mCurrentImage, logImageString + "findpoint");
+			SaveImageToLog(currentImage, logImageString + "findpoint");
 
 			return finalPoint;
 		}
@@ -561,8 +561,8 @@ namespace RENRIVAN.M4HardwareTool.Models
 		/// <returns>The calibrated integer Z value.</returns>
 		private async Task<int> GetZValue(IntPoint xyStagePos, CancellationToken cancel = default)
 		{
-			ImageData mCurrentImage = null;
-			CenterDetectionHandler mCenterHandler = new CenterDetectionHandler();
+			ImageData currentImage = null;
+			CenterDetectionHandler centerHandler = new CenterDetectionHandler();
 			IPInputImage darkInputImage = new IPInputImage(mDarkImage.Width, mDarkImage.Height, IPImage.DataFormat.Uint8, mDarkImage.Data, mDarkImage.DataRowStridePixels);
 			darkInputImage.Min = 0;
 			darkInputImage.Max = 255;
@@ -608,20 +608,20 @@ namespace RENRIVAN.M4HardwareTool.Models
 					throw new CameraException("Camera error when taking an image searching for Z focus");
 				}
 
-				mCurrentImage = new ImageData(
+				currentImage = new ImageData(
 					mInstrument.Camera.ImageWidth,
 					mInstrument.Camera.ImageHeight,
 					holeImageBuffer,
 					mInstrument.Camera.ImageWidth,
 					mInstrument.Camera.PixelFormat);
 
-				IPInputImage zInputImage = new IPInputImage(mCurrentImage.Width, mCurrentImage.Height, IPImage.DataFormat.Uint8, mCurrentImage.Data, mCurrentImage.DataRowStridePixels);
+				IPInputImage zInputImage = new IPInputImage(currentImage.Width, currentImage.Height, IPImage.DataFormat.Uint8, currentImage.Data, currentImage.DataRowStridePixels);
 				zInputImage.Min = 0;
 				zInputImage.Max = 255;
 
-				SaveImageToLog(mCurrentImage, "zCalImage_" + zVals.Last());
+				SaveImageToLog(currentImage, "zCalImage_" + zVals.Last());
 
-				zFocusVals.Add(mCenterHandler.CalcZVal(zInputImage, darkInputImage));
+				zFocusVals.Add(centerHandler.CalcZVal(zInputImage, darkInputImage));
 
 				// if there is a new focus peak, then update the found Z search value
 				int range = Math.Min(zFocusVals.Count - 1, 20);
@@ -674,18 +674,18 @@ namespace RENRIVAN.M4HardwareTool.Models
 					throw new CameraException("Camera error when taking an image searching for Z focus");
 				}
 
-				mCurrentImage = new ImageData(
+				currentImage = new ImageData(
 					mInstrument.Camera.ImageWidth,
 					mInstrument.Camera.ImageHeight,
 					holeImageBuffer,
 					mInstrument.Camera.ImageWidth,
 					mInstrument.Camera.PixelFormat);
 
-				IPInputImage zInputImage = new IPInputImage(mCurrentImage.Width, mCurrentImage.Height, IPImage.DataFormat.Uint8, mCurrentImage.Data, mCurrentImage.DataRowStridePixels);
+				IPInputImage zInputImage = new IPInputImage(currentImage.Width, currentImage.Height, IPImage.DataFormat.Uint8, currentImage.Data, currentImage.DataRowStridePixels);
 				zInputImage.Min = 0;
 				zInputImage.Max = 255;
 
-				zFocusVals.Add(mCenterHandler.CalcZVal(zInputImage, darkInputImage));
+				zFocusVals.Add(centerHandler.CalcZVal(zInputImage, darkInputImage));
 
 				if (zFocusVals.Last() > maxZFocusVal)
 				{
@@ -718,17 +718,17 @@ namespace RENRIVAN.M4HardwareTool.Models
 					throw new CameraException("Camera error when taking an image searching for Z focus");
 				}
 
-				mCurrentImage = new ImageData(
+				currentImage = new ImageData(
 					mInstrument.Camera.ImageWidth,
 					mInstrument.Camera.ImageHeight,
 					holeImageBuffer,
 					mInstrument.Camera.ImageWidth, mInstrument.Camera.PixelFormat);
 
-				IPInputImage zInputImage = new IPInputImage(mCurrentImage.Width, mCurrentImage.Height, IPImage.DataFormat.Uint8, mCurrentImage.Data, mCurrentImage.DataRowStridePixels);
+				IPInputImage zInputImage = new IPInputImage(currentImage.Width, currentImage.Height, IPImage.DataFormat.Uint8, currentImage.Data, currentImage.DataRowStridePixels);
 				zInputImage.Min = 0;
 				zInputImage.Max = 255;
 
-				zFocusVals.Add(mCenterHandler.CalcZVal(zInputImage, darkInputImage));
+				zFocusVals.Add(centerHandler.CalcZVal(zInputImage, darkInputImage));
 
 				if (zFocusVals.Last() > maxZFocusVal)
 				{
