@@ -418,7 +418,7 @@ namespace RENRIVAN.M4HardwareTool.Models
 		{
 			if (mMotorX == null || mMotorY == null || mMotorZ == null)
 			{
-				return new IntPoint(-1000, -1000);
+				return CenterDetectionHandler.NotFound;
 			}
 			// This buffer is reused for every snapshot in this call, so each ImageData built from
 			// it sees the latest frame.
@@ -467,7 +467,7 @@ namespace RENRIVAN.M4HardwareTool.Models
 			if (foundPoint.x == -1000 && foundPoint.y == -1000)
 			{
 				Marshal.FreeHGlobal(holeImageBuffer);
-				return new IntPoint(-1000, -1000);
+				return CenterDetectionHandler.NotFound;
 			}
 
 			Console.WriteLine("Found a hole!");
