@@ -412,7 +412,7 @@ namespace RENRIVAN.M4HardwareTool.UI.AutomaticCalibration
             XYCalibrationStatusColor = Brushes.Black;
 
             // Long run
-            LongRunDurationString = ((int)(SugestedLongrunLength)).ToString();
+            LongRunDurationString = SugestedLongrunLength.ToString();
 
             // Drift status texts
             CenterHoleStatusString = CenterHoleDriftDefaultString;
