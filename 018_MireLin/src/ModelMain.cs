@@ -332,10 +332,10 @@ namespace MireLin {
 		private void HandleSerialReceivedCommandEvent(byte Command, List<float> values) {
 			switch((char)Command) {
 				case 'a':
-					BoardTemperature = (float)values[0] / 100;
+					BoardTemperature = values[0] / 100;
 					break;
 				case 'b':
-					LaserTemperature = (float)values[0] / 100;
+					LaserTemperature = values[0] / 100;
 					break;
 				case 'c':
 					// Written to the field and then notified, so SerialNumber is announced on
@@ -344,22 +344,22 @@ namespace MireLin {
 					NotifyPropertyChanged("SerialNumber");
 					break;
 				case 'd':
-					Kd = (float)values[0] / 100;
+					Kd = values[0] / 100;
 					break;
 				case 'e':
 					FirmwareRevision = (int)values[0];
 					break;
 				case 'f':
-					LaserTargetTempComp = (float)values[0] / 100;
+					LaserTargetTempComp = values[0] / 100;
 					break;
 				case 'g':
-					LaserTempCompK = (float)values[0];
+					LaserTempCompK = values[0];
 					break;
 				case 'h':
-					MaxLaserCurrent = (float)values[0] / 100;
+					MaxLaserCurrent = values[0] / 100;
 					break;
 				case 'i':
-					Ki = (float)values[0] / 100;
+					Ki = values[0] / 100;
 					break;
 				case 'j':
 					// Field written directly so the reply does not send "$j" back through the
@@ -368,7 +368,7 @@ namespace MireLin {
 					NotifyPropertyChanged("IsLaserOn");
 					break;
 				case 'l':
-					LaserCurrent = (float)values[0] / 100;
+					LaserCurrent = values[0] / 100;
 					// The first reported current seeds the requested value, so the setter's change
 					// check starts from the device's value instead of zero.
 					if(requestedLaserCurrent == 0) {
@@ -382,25 +382,25 @@ namespace MireLin {
 					SavedParameterlist = values;
 					break;
 				case 'p':
-					Kp = (float)values[0] / 100;
+					Kp = values[0] / 100;
 					break;
 				case 'r':
-					Im = (float)values[0];
+					Im = values[0];
 					break;
 				case 's':
-					Ik = (float)values[0] / 1000;
+					Ik = values[0] / 1000;
 					break;
 				case 't':
 					// Bypasses the setter, which would clamp to 40 and echo "$t" back to the
 					// device.
-					laserTargetTemperature = (float)values[0] / 100;
+					laserTargetTemperature = values[0] / 100;
 					NotifyPropertyChanged("LaserTargetTemperature");
 					break;
 				case 'y':
-					LaserTemperatureMax = (float)values[0] / 100;
+					LaserTemperatureMax = values[0] / 100;
 					break;
 				case 'z':
-					LaserTemperatureMin = (float)values[0] / 100;
+					LaserTemperatureMin = values[0] / 100;
 					break;
 				case 'A':
 					HoursOfChipON = (int)values[0];

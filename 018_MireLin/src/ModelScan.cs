@@ -391,7 +391,7 @@ namespace MireLin
 
                     if (X < colCnt)
                     {
-                        model.RequestedLaserCurrent = (float)(X * currentStepSize + startCurrent);
+                        model.RequestedLaserCurrent = X * currentStepSize + startCurrent;
                         ResetContrastValues();
                     }
                     else // Go to the next line
@@ -524,7 +524,7 @@ namespace MireLin
                 // The buffer is pinned so the camera can write into it through a raw pointer.
                 fixed (byte* image = mImageBuffer)
                 {
-                    snapshotResult = ((object)CR.Camera as IDSuEye).TakeSnapshot(new IntPtr(image), true);
+                    snapshotResult = (CR.Camera as IDSuEye).TakeSnapshot(new IntPtr(image), true);
                 }
 
 

@@ -150,7 +150,7 @@ namespace MireLin
                         if (serialBuffer[i] == 13 || serialBuffer[i] == 58) // : end or return end
                         {
                             value = sign * value;
-                            values.Add((float)value);
+                            values.Add(value);
                             value = 0;
                             sign = 1;
                             if (serialBuffer[i] == 13)
