@@ -83,7 +83,7 @@ namespace RENRIVAN.M4HardwareTool.UI.Optics
                 dc.DrawImage(si, rect);
                 dc.DrawEllipse(Brushes.Gold,
                 new Pen(Brushes.Crimson, 2),
-                new Point(mCanvas.ActualWidth / (double)imageData.Width * x, mCanvas.ActualHeight / (double)imageData.Height * y), 13, 13);
+                new Point(mCanvas.ActualWidth / imageData.Width * x, mCanvas.ActualHeight / imageData.Height * y), 13, 13);
 
 
                 // Drawn last and larger than the 13-pixel marker, so a centred beam hides the gold

@@ -86,7 +86,7 @@ namespace RENRIVAN.M4HardwareTool.UI.Optics
                 // mid-canvas.
                 dc.DrawEllipse(Brushes.Gold,
                 new Pen(Brushes.Crimson, 2),
-                new Point(mCanvas.ActualWidth / (double)imageData.Width * x, mCanvas.ActualHeight / (double)imageData.Height * y), 13, 13);
+                new Point(mCanvas.ActualWidth / imageData.Width * x, mCanvas.ActualHeight / imageData.Height * y), 13, 13);
 
 
                 dc.DrawEllipse(
