@@ -14,7 +14,7 @@ namespace MotorizedStageControlApp
         /// True only while ShowPressed caused the press. Clearing ShowPressed then releases that
         /// press without cancelling a real user press.
         /// </summary>
-        private bool ctrl;
+        private bool pressedByShowPressed;
 
         public static readonly DependencyProperty ShowPressedProperty = DependencyProperty.Register("ShowPressed", typeof(bool),
             typeof(RepeatButtonEx), new PropertyMetadata(false));
@@ -46,13 +46,13 @@ namespace MotorizedStageControlApp
             {
                 if (ShowPressed && !IsPressed)
                 {
-                    ctrl = true;
+                    pressedByShowPressed = true;
                     // This raises IsPressed again, and the branch above copies it to IsPressedEx.
                     IsPressed = true;
                 }
-                if (!ShowPressed && ctrl)
+                if (!ShowPressed && pressedByShowPressed)
                 {
-                    ctrl = false;
+                    pressedByShowPressed = false;
                     IsPressed = false;
                 }
             }
