@@ -13,7 +13,7 @@ namespace MireLin
     /// </summary>
     class RawHid
     {
-        USBRawHID p;
+        USBRawHID hidDevice;
         DispatcherTimer PollTimer = new DispatcherTimer(DispatcherPriority.Send);
         DispatcherTimer ConnectTimer = new DispatcherTimer(DispatcherPriority.Send);
         Queue<string> SendQueue;
@@ -35,7 +35,7 @@ namespace MireLin
         public bool Initialize(string _productString)
         {
             productString = _productString;
-            p = new USBRawHID();
+            hidDevice = new USBRawHID();
             // The 20 is only an initial capacity, so the queue can still grow past it.
             SendQueue = new Queue<string>(20);
 
@@ -64,7 +64,7 @@ namespace MireLin
                     // one or more matches
                     foreach (var item in items)
                     {
-                        r = p.Open(item.DevicePath, 0xFFAC, 512) ? 1 : 0;
+                        r = hidDevice.Open(item.DevicePath, 0xFFAC, 512) ? 1 : 0;
                         if (r > 0)
                         {
                             break;
@@ -94,7 +94,7 @@ namespace MireLin
             // The buffer is pinned only for the duration of the native read.
             fixed (byte* p1 = &serialBuffer[0])
             {
-                r = p.ReadPacket(serialBuffer, 0);
+                r = hidDevice.ReadPacket(serialBuffer, 0);
             }
             if (r == -1) // disconnected
             {
@@ -112,7 +112,7 @@ namespace MireLin
                     // sent after a reconnect.
                     SendQueue.Clear();
                 }
-                p.Close();
+                hidDevice.Close();
 
             }
             else
@@ -130,7 +130,7 @@ namespace MireLin
                         fixed (byte* p1 = &report[0])
                         {
 
-                            p.SendPacket(report, 100);
+                            hidDevice.SendPacket(report, 100);
                         }
                     }
                 }
