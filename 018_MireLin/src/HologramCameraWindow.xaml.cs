@@ -113,12 +113,12 @@ namespace MireLin
 			{
 				case "LastSample":
 					UserControlCurve.Sample s = new UserControlCurve.Sample();
-					s.contrast = model.Log.LastSample.value1;
+					s.contrast = model.Log.LastSample.contrast;
 					s.min1 = model.Log.LastSample.min;
 					s.max1 = model.Log.LastSample.max;
-					s.laserTemp = model.Log.LastSample.value2;
-					s.boardTemp = model.Log.LastSample.value3;
-					s.TEC = model.Log.LastSample.value4;
+					s.laserTemp = model.Log.LastSample.laserTemp;
+					s.boardTemp = model.Log.LastSample.boardTemp;
+					s.TEC = model.Log.LastSample.TEC;
 					controlLogCurve.AddSample(s);
 					controlLogCurve.Update();
 					break;

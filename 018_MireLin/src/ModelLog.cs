@@ -66,14 +66,14 @@ namespace MireLin {
 				lasttimeStamp = DateTime.Now;
 				contrast = contrastSum / contrastSampleCount;
 				sample = new Sample();
-				sample.value1 = contrast;
+				sample.contrast = contrast;
 				sample.min = minContrast;
 				sample.max = maxContrast;
 				// Offset by 23 and scaled by 10, so 25.5 °C becomes 25. A TEC output of 1000
 				// becomes 20.
-				sample.value2 = (model.LaserTemperature - 23) * 10;
-				sample.value3 = (model.BoardTemperature - 23) * 10;
-				sample.value4 = model.TECOutput / 50;
+				sample.laserTemp = (model.LaserTemperature - 23) * 10;
+				sample.boardTemp = (model.BoardTemperature - 23) * 10;
+				sample.TEC = model.TECOutput / 50;
 				LastSample = sample;
 				LastTECOutput = model.TECOutput;
 				contrastSum = 0;
@@ -92,12 +92,12 @@ namespace MireLin {
 
 		// subclassen
 		public class Sample {
-			public float value1;
+			public float contrast;
 			public float max;
 			public float min;
-			public float value2;
-			public float value3;
-			public float value4;
+			public float laserTemp;
+			public float boardTemp;
+			public float TEC;
 		}
 
 		public enum LogStates {
