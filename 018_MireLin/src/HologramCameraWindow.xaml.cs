@@ -236,36 +236,36 @@ namespace MireLin
 						// Each term is min minus three times the spread (max - min), averaged over
 						// five samples. For example, with min 100 and max 105 every term is 85,
 						// the mean is 85, and with divider 4 the point becomes 21.25.
-						float maxContrast2 = (prev2.min - (prev2.max - prev2.min) * 3 +
+						float windowContrast = (prev2.min - (prev2.max - prev2.min) * 3 +
 							prev1.min - (prev1.max - prev1.min) * 3 +
 							current.min - (current.max - current.min) * 3 +
 							next1.min - (next1.max - next1.min) * 3 +
 							next2.min - (next2.max - next2.min) * 3) / 5;
-						maxContrast2 = maxContrast2 / divider;
+						windowContrast = windowContrast / divider;
 
 
-						if (maxContrast2 < 0)
-							maxContrast2 = 0;
+						if (windowContrast < 0)
+							windowContrast = 0;
 
 						// Windows whose oldest and newest samples differ in temperature are
 						// skipped, so no point mixes two temperature rows.
 						if (next2.temperature == s.temperature)
 						{
-							UserControlHeatChart.Sample s2 = new UserControlHeatChart.Sample();
-							s2.value = maxContrast2;
-							s2.valueExt = maxContrast2;
-							s2.x = current.current;
-							s2.y = current.temperature;
-							s2.valid = true;
-							s2.mark = false;
-							samples.Add(s2);
+							UserControlHeatChart.Sample chartSample = new UserControlHeatChart.Sample();
+							chartSample.value = windowContrast;
+							chartSample.valueExt = windowContrast;
+							chartSample.x = current.current;
+							chartSample.y = current.temperature;
+							chartSample.valid = true;
+							chartSample.mark = false;
+							samples.Add(chartSample);
 							// The strict comparison keeps the first of several equal maxima as the
 							// marked sample.
-							if (maxContrast2 > maxContrastExt)
+							if (windowContrast > maxContrastExt)
 							{
-								maxContrastExt = maxContrast2;
-								maxSample = s2;
-								maxContrast = maxContrast2;
+								maxContrastExt = windowContrast;
+								maxSample = chartSample;
+								maxContrast = windowContrast;
 							}
 						}
 					}
