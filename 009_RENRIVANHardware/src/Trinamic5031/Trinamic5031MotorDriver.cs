@@ -186,7 +186,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 		public void SetSpeed(int speed) {
 			lock(mLock) {
 				if(speed < Trinamic5031MotorDriver.MinSpeed)
-					speed = (int)Trinamic5031MotorDriver.MinSpeed;
+					speed = Trinamic5031MotorDriver.MinSpeed;
 				else if(speed > Trinamic5031MotorDriver.MaxSpeed)
 					speed = Trinamic5031MotorDriver.MaxSpeed;
 
@@ -203,7 +203,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 		public void SetTargetPosAndSpeed(int pos,int speed) {
 			lock(mLock) {
 				if(speed < Trinamic5031MotorDriver.MinSpeed)
-					speed = (int)Trinamic5031MotorDriver.MinSpeed;
+					speed = Trinamic5031MotorDriver.MinSpeed;
 				else if(speed > Trinamic5031MotorDriver.MaxSpeed)
 					speed = Trinamic5031MotorDriver.MaxSpeed;
 
@@ -258,15 +258,15 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 		public void ConfigureCurrents(int hold, int run) {
 			lock(mLock) {
 				if(hold < Trinamic5031MotorDriver.MinCurrent)
-					hold = (int)Trinamic5031MotorDriver.MinCurrent;
+					hold = Trinamic5031MotorDriver.MinCurrent;
 				else if(hold > Trinamic5031MotorDriver.MaxCurrent)
-					hold = (int)Trinamic5031MotorDriver.MaxCurrent;
+					hold = Trinamic5031MotorDriver.MaxCurrent;
 
 				if(run < Trinamic5031MotorDriver.MinCurrent)
-					run = (int)Trinamic5031MotorDriver.MinCurrent;
+					run = Trinamic5031MotorDriver.MinCurrent;
 				else if(run > Trinamic5031MotorDriver.MaxCurrent)
-					run = (int)Trinamic5031MotorDriver.MaxCurrent;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)name + "]: " + "Configure currents: hold = " + (object)hold + ", run = " + (object)run);
+					run = Trinamic5031MotorDriver.MaxCurrent;
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Configure currents: hold = " + (object)hold + ", run = " + (object)run);
 
 				// `<<` binds tighter than `|`, so 7 << 8 is taken first. With run = 16 and hold =
 				// 3 this is ((16 | 1792) << 8) | 3 = 462851 (0x71003). Both currents are masked to
@@ -296,7 +296,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 
 			mTargetPos = 0;
 			mLastPosition = 0;
-			mSpeed = (int)Trinamic5031MotorDriver.DefaultSpeed;
+			mSpeed = Trinamic5031MotorDriver.DefaultSpeed;
 			mLastVelocity = 0;
 			mLastSwitchActive = false;
 
@@ -316,7 +316,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 		/// </summary>
 		internal bool Open() {
 			var motorName = name;
-			System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName + "]: " + "Init of " + (string)motorName);
+			System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Init of " + motorName);
 			lock(mLock) {
 				ToStopHold();
 
@@ -377,7 +377,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				ConfigureCurrents(Trinamic5031MotorDriver.DefaultHoldCurrent,Trinamic5031MotorDriver.DefaultRunCurrent);
 
 				mState = InternalState.Idle;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName + "]: " + "Init of " + (string)motorName+" completed");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Init of " + motorName+" completed");
 				GC.KeepAlive(this);
 			}
 			return true;
@@ -410,7 +410,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					if(mState != InternalState.PositioningMove && mLastPosition == mTargetPos) {
 						mState = InternalState.PositioningComplete;
 					} else {
-						System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)name + "]: " + "Writing target " + (object)mTargetPos + " (is now at " + (object)mLastPosition + ")");
+						System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Writing target " + (object)mTargetPos + " (is now at " + (object)mLastPosition + ")");
 						int xtargetAddress = (mMotor == 0) ? 0x2D : 0x4D;
 						uint tmp = unchecked((uint)mTargetPos);
 						mController.Comms.WriteRegister((byte)(xtargetAddress),tmp);
@@ -427,7 +427,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 
 		private void SetSpeedInternal(int speed) {
 			if(mSpeed != speed) {
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)name + "]: " + "Setting new speed: " + (object)speed);
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Setting new speed: " + (object)speed);
 				mSpeed = speed;
 				if(mState == InternalState.PositioningMove || mState == InternalState.Freerun) {
 					int vmaxAddress = (mMotor == 0) ? 0x27 : 0x47;
@@ -546,7 +546,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 
 			if((ReadRampStat() & 0x1) != 0) {
 				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName + "]: " + "Already at home, moving away.");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Already at home, moving away.");
 				int rampCFGAddress = (mMotor == 0) ? 0x34 : 0x54;
 				uint rampCFG = mSWModeBase;
 				mController.Comms.WriteRegister((byte)(rampCFGAddress),rampCFG);
@@ -563,12 +563,12 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				
 				if((ReadRampStat() & 0xC) == 0) {
 					var motorName = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName + "]: " + "Moving towards home.");
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Moving towards home.");
 					ToVelocityMode(5000,(uint)mSpeed,false);
 					mState = InternalState.HomingMoveHome;
 				} else {
 					var motorName = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName + "]: " + "Already at home (latch flicker), moving away.");
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Already at home (latch flicker), moving away.");
 					int rampCFGAddress2 = (mMotor == 0) ? 0x34 : 0x54;
 					uint rampCFG_2 = mSWModeBase;
 					mController.Comms.WriteRegister((byte)(rampCFGAddress2),rampCFG_2);
@@ -589,7 +589,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				ToStopHold();
 				mState = InternalState.HomingSetup;
 				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName + "]: " + "No longer at home.");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "No longer at home.");
 			}
 			GC.KeepAlive(this);
 		}
@@ -624,7 +624,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				long overshoot = position - refSwitchPosition;
 
 				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName + "]: " + "Homing switch was hit (current pos: " + (object)refSwitchPosition + ", switch pos: " + (object)position + " => overshoot: " + (object)overshoot + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Homing switch was hit (current pos: " + (object)refSwitchPosition + ", switch pos: " + (object)position + " => overshoot: " + (object)overshoot + ")");
 
 				if(Math.Abs(overshoot) < 1000) {
 					// no big overshoot, just zero here then change to target position
@@ -662,7 +662,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					int readAfterCorrectionPosition = mMotor == 0 ? 0x21 : 0x41;
 					mLastPosition = (int)(ReadRegister((byte)readAfterCorrectionPosition));
 					var motorName2 = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName2 + "]: " + "Homing done, overshoot was: " + (object)overshoot + ", pos is now: " + (object)mLastPosition);
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName2 + "]: " + "Homing done, overshoot was: " + (object)overshoot + ", pos is now: " + (object)mLastPosition);
 
 					mHasHomed = true;
 					mState = InternalState.HomingComplete;
@@ -679,7 +679,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					mHomingSecondAttempt = true;
 					mState = InternalState.HomingSetup;
 					var motorName2 = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName2 + "]: " + "Homing fail, trying one more time.");
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName2 + "]: " + "Homing fail, trying one more time.");
 				} else {
 					int readMotorPosition = mMotor == 0 ? 0x21 : 0x41;
 					mController.Comms.WriteRegister((byte)(readMotorPosition),0);
@@ -690,7 +690,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					mController.Comms.WriteRegister((byte)(rampCFGAddress),tmp);
 					GC.KeepAlive(this);
 					var motorName2 = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName2 + "]: " + "Homing failed.");
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName2 + "]: " + "Homing failed.");
 					mState = InternalState.HomingComplete;
 				}
 			}
@@ -716,7 +716,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				GC.KeepAlive(this);
 
 				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName + "]: " + "Setting up positioning mode (pos is now " + (object)pos + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Setting up positioning mode (pos is now " + (object)pos + ")");
 				// Acceleration and deceleration are a fortieth of the speed. At the default 200000
 				// that is 5000; at MinSpeed 30000 it is 750. Values above 65535 are clamped.
 				ToPositioningMode((uint)(mSpeed / 40)
@@ -735,7 +735,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			if((mRampStat & 0x200) != 0) {
 				mState = InternalState.PositioningComplete;
 				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)motorName + "]: " + "Position reached (target: " + (object)mTargetPos + ", actual: " + (object)mLastPosition + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Position reached (target: " + (object)mTargetPos + ", actual: " + (object)mLastPosition + ")");
 			}
 			GC.KeepAlive(this);
 		}
@@ -806,7 +806,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			vmax = Math.Min(vmax
 						   ,8388096u);
 
-			System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)name + "]: " + "Velocity mode: amax = " + (object)amax + ", vmax = " + (object)vmax);
+			System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Velocity mode: amax = " + (object)amax + ", vmax = " + (object)vmax);
 
 			int vStart = mMotor == 0 ? 0x23 : 0x43;
 			mController.Comms.WriteRegister((byte)vStart,0);
@@ -867,7 +867,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			dmax = Math.Min(dmax
 						   ,65535u);
 
-			System.Console.WriteLine("TMC5031["+mController.Name+"][" + (string)name + "]: " + "Positioning mode: amax = " + (object)amax + ", vmax = " + (object)vmax + ", dmax = " + (object)dmax);
+			System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Positioning mode: amax = " + (object)amax + ", vmax = " + (object)vmax + ", dmax = " + (object)dmax);
 
 			int vStart = mMotor == 0 ? 0x23 : 0x43;
 			mController.Comms.WriteRegister((byte)vStart,20000);
