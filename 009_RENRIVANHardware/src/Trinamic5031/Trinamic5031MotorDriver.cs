@@ -266,7 +266,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					run = Trinamic5031MotorDriver.MinCurrent;
 				else if(run > Trinamic5031MotorDriver.MaxCurrent)
 					run = Trinamic5031MotorDriver.MaxCurrent;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Configure currents: hold = " + (object)hold + ", run = " + (object)run);
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Configure currents: hold = " + hold + ", run = " + run);
 
 				// `<<` binds tighter than `|`, so 7 << 8 is taken first. With run = 16 and hold =
 				// 3 this is ((16 | 1792) << 8) | 3 = 462851 (0x71003). Both currents are masked to
@@ -410,7 +410,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					if(mState != InternalState.PositioningMove && mLastPosition == mTargetPos) {
 						mState = InternalState.PositioningComplete;
 					} else {
-						System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Writing target " + (object)mTargetPos + " (is now at " + (object)mLastPosition + ")");
+						System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Writing target " + mTargetPos + " (is now at " + mLastPosition + ")");
 						int xtargetAddress = (mMotor == 0) ? 0x2D : 0x4D;
 						uint tmp = unchecked((uint)mTargetPos);
 						mController.Comms.WriteRegister((byte)(xtargetAddress),tmp);
@@ -427,7 +427,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 
 		private void SetSpeedInternal(int speed) {
 			if(mSpeed != speed) {
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Setting new speed: " + (object)speed);
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Setting new speed: " + speed);
 				mSpeed = speed;
 				if(mState == InternalState.PositioningMove || mState == InternalState.Freerun) {
 					int vmaxAddress = (mMotor == 0) ? 0x27 : 0x47;
@@ -624,7 +624,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				long overshoot = position - refSwitchPosition;
 
 				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Homing switch was hit (current pos: " + (object)refSwitchPosition + ", switch pos: " + (object)position + " => overshoot: " + (object)overshoot + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Homing switch was hit (current pos: " + refSwitchPosition + ", switch pos: " + position + " => overshoot: " + overshoot + ")");
 
 				if(Math.Abs(overshoot) < 1000) {
 					// no big overshoot, just zero here then change to target position
@@ -662,7 +662,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					int readAfterCorrectionPosition = mMotor == 0 ? 0x21 : 0x41;
 					mLastPosition = (int)(ReadRegister((byte)readAfterCorrectionPosition));
 					var motorName2 = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName2 + "]: " + "Homing done, overshoot was: " + (object)overshoot + ", pos is now: " + (object)mLastPosition);
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName2 + "]: " + "Homing done, overshoot was: " + overshoot + ", pos is now: " + mLastPosition);
 
 					mHasHomed = true;
 					mState = InternalState.HomingComplete;
@@ -716,7 +716,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				GC.KeepAlive(this);
 
 				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Setting up positioning mode (pos is now " + (object)pos + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Setting up positioning mode (pos is now " + pos + ")");
 				// Acceleration and deceleration are a fortieth of the speed. At the default 200000
 				// that is 5000; at MinSpeed 30000 it is 750. Values above 65535 are clamped.
 				ToPositioningMode((uint)(mSpeed / 40)
@@ -735,7 +735,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			if((mRampStat & 0x200) != 0) {
 				mState = InternalState.PositioningComplete;
 				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Position reached (target: " + (object)mTargetPos + ", actual: " + (object)mLastPosition + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Position reached (target: " + mTargetPos + ", actual: " + mLastPosition + ")");
 			}
 			GC.KeepAlive(this);
 		}
@@ -806,7 +806,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			vmax = Math.Min(vmax
 						   ,8388096u);
 
-			System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Velocity mode: amax = " + (object)amax + ", vmax = " + (object)vmax);
+			System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Velocity mode: amax = " + amax + ", vmax = " + vmax);
 
 			int vStart = mMotor == 0 ? 0x23 : 0x43;
 			mController.Comms.WriteRegister((byte)vStart,0);
@@ -867,7 +867,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			dmax = Math.Min(dmax
 						   ,65535u);
 
-			System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Positioning mode: amax = " + (object)amax + ", vmax = " + (object)vmax + ", dmax = " + (object)dmax);
+			System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Positioning mode: amax = " + amax + ", vmax = " + vmax + ", dmax = " + dmax);
 
 			int vStart = mMotor == 0 ? 0x23 : 0x43;
 			mController.Comms.WriteRegister((byte)vStart,20000);
