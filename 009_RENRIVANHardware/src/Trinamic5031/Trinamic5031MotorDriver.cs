@@ -239,8 +239,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 		/// SetPositionInternal.
 		/// </summary>
 		public void DoHoming() {
-			var motorName = name;
-			System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Homing start");
+			System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Homing start");
 			lock(mLock) {
 				mHasHomed = false;
 				mPositioningReady = false;
@@ -545,8 +544,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			ToStopHold();
 
 			if((ReadRampStat() & 0x1) != 0) {
-				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Already at home, moving away.");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Already at home, moving away.");
 				int rampCFGAddress = (mMotor == 0) ? 0x34 : 0x54;
 				uint rampCFG = mSWModeBase;
 				mController.Comms.WriteRegister((byte)(rampCFGAddress),rampCFG);
@@ -562,13 +560,11 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				GC.KeepAlive(this);
 				
 				if((ReadRampStat() & 0xC) == 0) {
-					var motorName = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Moving towards home.");
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Moving towards home.");
 					ToVelocityMode(5000,(uint)mSpeed,false);
 					mState = InternalState.HomingMoveHome;
 				} else {
-					var motorName = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Already at home (latch flicker), moving away.");
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Already at home (latch flicker), moving away.");
 					int rampCFGAddress2 = (mMotor == 0) ? 0x34 : 0x54;
 					uint rampCFG_2 = mSWModeBase;
 					mController.Comms.WriteRegister((byte)(rampCFGAddress2),rampCFG_2);
@@ -588,8 +584,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			if((mRampStat & 0x1) == 0) {
 				ToStopHold();
 				mState = InternalState.HomingSetup;
-				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "No longer at home.");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "No longer at home.");
 			}
 			GC.KeepAlive(this);
 		}
@@ -623,8 +618,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				// gives up.
 				long overshoot = position - refSwitchPosition;
 
-				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Homing switch was hit (current pos: " + refSwitchPosition + ", switch pos: " + position + " => overshoot: " + overshoot + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Homing switch was hit (current pos: " + refSwitchPosition + ", switch pos: " + position + " => overshoot: " + overshoot + ")");
 
 				if(Math.Abs(overshoot) < 1000) {
 					// no big overshoot, just zero here then change to target position
@@ -661,8 +655,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 
 					int readAfterCorrectionPosition = mMotor == 0 ? 0x21 : 0x41;
 					mLastPosition = (int)(ReadRegister((byte)readAfterCorrectionPosition));
-					var motorName2 = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName2 + "]: " + "Homing done, overshoot was: " + overshoot + ", pos is now: " + mLastPosition);
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Homing done, overshoot was: " + overshoot + ", pos is now: " + mLastPosition);
 
 					mHasHomed = true;
 					mState = InternalState.HomingComplete;
@@ -678,8 +671,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 
 					mHomingSecondAttempt = true;
 					mState = InternalState.HomingSetup;
-					var motorName2 = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName2 + "]: " + "Homing fail, trying one more time.");
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Homing fail, trying one more time.");
 				} else {
 					int readMotorPosition = mMotor == 0 ? 0x21 : 0x41;
 					mController.Comms.WriteRegister((byte)(readMotorPosition),0);
@@ -689,8 +681,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					uint tmp = mSWModeBase;
 					mController.Comms.WriteRegister((byte)(rampCFGAddress),tmp);
 					GC.KeepAlive(this);
-					var motorName2 = name;
-					System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName2 + "]: " + "Homing failed.");
+					System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Homing failed.");
 					mState = InternalState.HomingComplete;
 				}
 			}
@@ -715,8 +706,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				mController.Comms.WriteRegister((byte)(targetPosition),(uint)(pos));
 				GC.KeepAlive(this);
 
-				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Setting up positioning mode (pos is now " + pos + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Setting up positioning mode (pos is now " + pos + ")");
 				// Acceleration and deceleration are a fortieth of the speed. At the default 200000
 				// that is 5000; at MinSpeed 30000 it is 750. Values above 65535 are clamped.
 				ToPositioningMode((uint)(mSpeed / 40)
@@ -734,8 +724,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 		private void HandlePositioningMove() {
 			if((mRampStat & 0x200) != 0) {
 				mState = InternalState.PositioningComplete;
-				var motorName = name;
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + motorName + "]: " + "Position reached (target: " + mTargetPos + ", actual: " + mLastPosition + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Position reached (target: " + mTargetPos + ", actual: " + mLastPosition + ")");
 			}
 			GC.KeepAlive(this);
 		}
