@@ -546,8 +546,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 			if((ReadRampStat() & 0x1) != 0) {
 				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Already at home, moving away.");
 				int rampCFGAddress = (mMotor == 0) ? 0x34 : 0x54;
-				uint rampCFG = mSWModeBase;
-				mController.Comms.WriteRegister((byte)(rampCFGAddress),rampCFG);
+				mController.Comms.WriteRegister((byte)(rampCFGAddress),mSWModeBase);
 				GC.KeepAlive(this);
 				ToVelocityMode(10000,80000,true);
 				mState = InternalState.HomingMoveAway;
@@ -566,8 +565,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				} else {
 					System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Already at home (latch flicker), moving away.");
 					int rampCFGAddress2 = (mMotor == 0) ? 0x34 : 0x54;
-					uint rampCFG_2 = mSWModeBase;
-					mController.Comms.WriteRegister((byte)(rampCFGAddress2),rampCFG_2);
+					mController.Comms.WriteRegister((byte)(rampCFGAddress2),mSWModeBase);
 					GC.KeepAlive(this);
 					ToVelocityMode(10000,80000,true);
 					// Lets the back-off get under way before the next Update reads the switch
@@ -630,8 +628,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					GC.KeepAlive(this);
 
 					int rampCFGAddress = (mMotor == 0) ? 0x34 : 0x54;
-					uint tmp = mSWModeBase;
-					mController.Comms.WriteRegister((byte)(rampCFGAddress),tmp);
+					mController.Comms.WriteRegister((byte)(rampCFGAddress),mSWModeBase);
 					GC.KeepAlive(this);
 
 					int readMotorPosition = mMotor == 0 ? 0x21 : 0x41;
@@ -665,8 +662,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					GC.KeepAlive(this);
 
 					int rampCFGAddress = (mMotor == 0) ? 0x34 : 0x54;
-					uint tmp = mSWModeBase;
-					mController.Comms.WriteRegister((byte)(rampCFGAddress),tmp);
+					mController.Comms.WriteRegister((byte)(rampCFGAddress),mSWModeBase);
 					GC.KeepAlive(this);
 
 					mHomingSecondAttempt = true;
@@ -678,8 +674,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					GC.KeepAlive(this);
 
 					int rampCFGAddress = (mMotor == 0) ? 0x34 : 0x54;
-					uint tmp = mSWModeBase;
-					mController.Comms.WriteRegister((byte)(rampCFGAddress),tmp);
+					mController.Comms.WriteRegister((byte)(rampCFGAddress),mSWModeBase);
 					GC.KeepAlive(this);
 					System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Homing failed.");
 					mState = InternalState.HomingComplete;
@@ -692,8 +687,7 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				ToStopHold();
 
 				int rampCFGAddress = (mMotor == 0) ? 0x34 : 0x54;
-				uint sw = mSWModeBase;
-				mController.Comms.WriteRegister((byte)(rampCFGAddress),sw);
+				mController.Comms.WriteRegister((byte)(rampCFGAddress),mSWModeBase);
 				GC.KeepAlive(this);
 
 				int readMotorPosition = mMotor == 0 ? 0x21 : 0x41;
