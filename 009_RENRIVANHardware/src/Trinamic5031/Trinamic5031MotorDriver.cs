@@ -607,16 +607,16 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				GC.KeepAlive(this);
 
 				int readRampPositionRegister = mMotor == 0 ? 0x21 : 0x41;
-				int refSwitchPosition = (int)ReadRegister((byte)readRampPositionRegister);
+				int currentPosition = (int)ReadRegister((byte)readRampPositionRegister);
 				int readRefSwitchPosition = mMotor == 0 ? 0x36 : 0x56;
-				int position = (int)(ReadRegister((byte)(readRefSwitchPosition)));
+				int switchPosition = (int)(ReadRegister((byte)(readRefSwitchPosition)));
 
 				// Overshoot is the latched switch position minus where the motor stopped. Under
 				// 1000 steps either way counts as success; anything larger retries once and then
 				// gives up.
-				long overshoot = position - refSwitchPosition;
+				long overshoot = switchPosition - currentPosition;
 
-				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Homing switch was hit (current pos: " + refSwitchPosition + ", switch pos: " + position + " => overshoot: " + overshoot + ")");
+				System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Homing switch was hit (current pos: " + currentPosition + ", switch pos: " + switchPosition + " => overshoot: " + overshoot + ")");
 
 				if(Math.Abs(overshoot) < 1000) {
 					// no big overshoot, just zero here then change to target position
