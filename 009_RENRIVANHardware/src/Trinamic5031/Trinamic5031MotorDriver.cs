@@ -141,20 +141,20 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 		}
 		public event Action<Trinamic5031MotorDriver> TargetPosReachedEvent;
 
-		protected void raise_TargetPosReachedEvent(Trinamic5031MotorDriver value0)
+		protected void raise_TargetPosReachedEvent(Trinamic5031MotorDriver motor)
 		{
 			Action<Trinamic5031MotorDriver> handler = this.TargetPosReachedEvent;
 			if (handler != null) {
-				handler(value0);
+				handler(motor);
 			}
 		}
 		public event Action<Trinamic5031MotorDriver> HomingCompletedEvent;
 
-		protected void raise_HomingCompletedEvent(Trinamic5031MotorDriver value0)
+		protected void raise_HomingCompletedEvent(Trinamic5031MotorDriver motor)
 		{
 			Action<Trinamic5031MotorDriver> handler = this.HomingCompletedEvent;
 			if (handler != null) {
-				handler(value0);
+				handler(motor);
 			}
 		}
 
@@ -270,10 +270,10 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				// `<<` binds tighter than `|`, so 7 << 8 is taken first. With run = 16 and hold =
 				// 3 this is ((16 | 1792) << 8) | 3 = 462851 (0x71003). Both currents are masked to
 				// 5 bits, so only 0..31 can reach the register, which matches the clamp above.
-				uint tmp = (uint)((((run & 0x1F) | 7 << 8) << 8) | (hold & 0x1F));
+				uint holdRunCurrents = (uint)((((run & 0x1F) | 7 << 8) << 8) | (hold & 0x1F));
 
 				int regconf = (mMotor == 0) ? 0x30 : 0x50;
-				mController.Comms.WriteRegister((byte)regconf,tmp);
+				mController.Comms.WriteRegister((byte)regconf,holdRunCurrents);
 				GC.KeepAlive(this);
 			}
 		}
@@ -411,8 +411,8 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 					} else {
 						System.Console.WriteLine("TMC5031["+mController.Name+"][" + name + "]: " + "Writing target " + mTargetPos + " (is now at " + mLastPosition + ")");
 						int xtargetAddress = (mMotor == 0) ? 0x2D : 0x4D;
-						uint tmp = unchecked((uint)mTargetPos);
-						mController.Comms.WriteRegister((byte)(xtargetAddress),tmp);
+						uint target = unchecked((uint)mTargetPos);
+						mController.Comms.WriteRegister((byte)(xtargetAddress),target);
 						GC.KeepAlive(this);
 						mState = InternalState.PositioningMove;
 					}					
@@ -430,8 +430,8 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 				mSpeed = speed;
 				if(mState == InternalState.PositioningMove || mState == InternalState.Freerun) {
 					int vmaxAddress = (mMotor == 0) ? 0x27 : 0x47;
-					uint tmp = unchecked((uint)mSpeed);
-					mController.Comms.WriteRegister((byte)(vmaxAddress),tmp);
+					uint vmax = unchecked((uint)mSpeed);
+					mController.Comms.WriteRegister((byte)(vmaxAddress),vmax);
 					GC.KeepAlive(this);
 				}
 				// Any real speed change marks positioning as not ready. The next SetTargetPos then
@@ -741,14 +741,14 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 
 		private int ReadVelocity() {
 			int velocityAddress = (mMotor == 0) ? 0x22 : 0x42;
-			uint tmp = ReadRegister((byte)(velocityAddress));
-			if((tmp & 0x00800000) != 0) {
+			uint rawVelocity = ReadRegister((byte)(velocityAddress));
+			if((rawVelocity & 0x00800000) != 0) {
 				// Sign-extends a 24-bit value: bit 23 marks a negative reading. For example
 				// 0xFFFFFF gives -1 - 0 = -1, and 0x800000 gives -1 - 0x7FFFFF = -8388608. Bits
 				// above 23 are ignored either way.
-				return -1 - (~(int)tmp & 0x007FFFFF);
+				return -1 - (~(int)rawVelocity & 0x007FFFFF);
 			} else {
-				return (int)tmp;
+				return (int)rawVelocity;
 			}
 		}
 
@@ -948,12 +948,12 @@ namespace RENRIVAN.Hardware.Trinamic5031 {
 
 		private string DebugDRVSTATUS(uint status) {
 			string result = "";
-			uint temp;
+			uint standstill;
 			// STALLGUARD is reported only when STANDSTILL is not set.
-			if((temp = (status & 0x80000000)) != 0) {
+			if((standstill = (status & 0x80000000)) != 0) {
 				result = (result + " STANDSTILL");
 			}
-			if(temp == 0 && ((status & 0x01000000) != 0)) {
+			if(standstill == 0 && ((status & 0x01000000) != 0)) {
 				result = (result + " STALLGUARD");
 			}
 			GC.KeepAlive(this);
