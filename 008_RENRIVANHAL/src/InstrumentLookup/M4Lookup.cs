@@ -180,7 +180,7 @@ namespace RENRIVAN.HAL.InstrumentLookup
                         var monitors = mHardwares.Select(d => d.Monitor);
 
                         // Wait for one to complete, but at least 8 seconds - this makes sure we trigger to discover new hardware changes
-                        await Task.WhenAny(Task.WhenAny(monitors), Task.Delay((int)8000, cancel));
+                        await Task.WhenAny(Task.WhenAny(monitors), Task.Delay(8000, cancel));
 
                         // Fetch any monitors that completed
                         var m = mHardwares.Where(d => d.Monitor.IsCompleted);
@@ -203,7 +203,7 @@ namespace RENRIVAN.HAL.InstrumentLookup
                     else
                     {
                         // Disover devices each 5 sec
-                        await Task.Delay((int)5000, cancel);
+                        await Task.Delay(5000, cancel);
                     }
                 }
             }
