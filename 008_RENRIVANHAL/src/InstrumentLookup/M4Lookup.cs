@@ -183,18 +183,18 @@ namespace RENRIVAN.HAL.InstrumentLookup
                         await Task.WhenAny(Task.WhenAny(monitors), Task.Delay(8000, cancel));
 
                         // Fetch any monitors that completed
-                        var m = mHardwares.Where(d => d.Monitor.IsCompleted);
+                        var completed = mHardwares.Where(d => d.Monitor.IsCompleted);
 
                         // Make sure references to these objects are not delivered any more.
-                        foreach (var mm in m)
+                        foreach (var info in completed)
                         {
                             // Cleared before the await so later log lines show the entry as no
                             // longer delivered; the disconnect notification already went out
                             // inside the monitor task.
-                            mm.Hardware = null;
+                            info.Hardware = null;
 
                             // Wait for them, but instantly, to make sure that monitors have finished.
-                            await mm.Monitor;
+                            await info.Monitor;
                         }
 
                         // Remove any instrument that have completed
@@ -930,11 +930,11 @@ namespace RENRIVAN.HAL.InstrumentLookup
         private static Dictionary<string, string> GetMountedDriveIDToDrives()
         {
             // This is where windows stores it's mapping between drivenames to drives
-            var hklm = Registry.LocalMachine.OpenSubKey(@"SYSTEM\MountedDevices", RegistryKeyPermissionCheck.ReadSubTree, System.Security.AccessControl.RegistryRights.QueryValues);
+            var mountedDevices = Registry.LocalMachine.OpenSubKey(@"SYSTEM\MountedDevices", RegistryKeyPermissionCheck.ReadSubTree, System.Security.AccessControl.RegistryRights.QueryValues);
 
             // OpenSubKey returns null when the key cannot be opened, and this call would then
             // throw; the caller's catch turns that into false.
-            var names = hklm.GetValueNames();
+            var names = mountedDevices.GetValueNames();
 
             // We may have multiple devices connected with the same serial numbers (we have experienced this with unique serial numbers in QA)
             // Until a solution is in place to stop this, we simply need to capture the mapping of the first occurence
@@ -953,7 +953,7 @@ namespace RENRIVAN.HAL.InstrumentLookup
                         if (name.StartsWith("\\DosDevices\\"))
                         {
                             // Fetch the value, as a unicode string - containing the mapping to one of our USB devices.
-                            var value = Encoding.Unicode.GetString(hklm.GetValue(name) as byte[]);
+                            var value = Encoding.Unicode.GetString(mountedDevices.GetValue(name) as byte[]);
 
                             // Check for a hard drive device with a valid format of driveID and drive
                             // We want to match the drive ID with our device ID, while the drive tells us the physical drive in the PC
@@ -985,7 +985,7 @@ namespace RENRIVAN.HAL.InstrumentLookup
 
             // Not reached if a throw happens before this line; the catch inside the loop only
             // covers single values.
-            hklm.Close();
+            mountedDevices.Close();
 
             return deviceToDriveLookup;
         }
