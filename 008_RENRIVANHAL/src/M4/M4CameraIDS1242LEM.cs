@@ -858,12 +858,12 @@ namespace RENRIVAN.HAL.M4
 		// Returns a new auto exposure based on the over- and underexposure pixel counts
 		private unsafe float CalculateAutoExposure(float exp, IntPtr image)
 		{
-			int num = ImageWidth * ImageHeight;
+			int pixelCount = ImageWidth * ImageHeight;
 			int overExp = 0, nearOverExp = 0;
 			int underExp = 0, maxUnderExp = 0;
 
 			byte* buffer = (byte*)image.ToPointer();
-			for (int i = 0; i < num; i++, buffer++)
+			for (int i = 0; i < pixelCount; i++, buffer++)
 			{
 				if (*buffer > 225)
 				{
@@ -880,17 +880,17 @@ namespace RENRIVAN.HAL.M4
 			}
 
 			// Increase exposure if hardly any pixels are saturated, reduce it if too many are
-			if (overExp < ((num * 0.00001) + 1))
+			if (overExp < ((pixelCount * 0.00001) + 1))
 			{
 				// Takes the fast step up only when no pixel is above 225.
 				exp = AdjustExposure(exp, true, (nearOverExp == 0));
 				if (exp > MaximumExposureTimeMs)
 					exp = MaximumExposureTimeMs;
 			}
-			else if (overExp > ((num * 0.00002) + 1))
+			else if (overExp > ((pixelCount * 0.00002) + 1))
 			{
 				// Takes the fast step down when more than 0.1% of pixels (1048 here) are over 245.
-				exp = AdjustExposure(exp, false, (overExp > (num * 0.001)));
+				exp = AdjustExposure(exp, false, (overExp > (pixelCount * 0.001)));
 				if (exp < MinimumExposureTimeMs)
 					exp = MinimumExposureTimeMs;
 			}
