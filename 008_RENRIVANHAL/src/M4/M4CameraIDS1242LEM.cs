@@ -572,7 +572,7 @@ namespace RENRIVAN.HAL.M4
 			mUEyeCamera.AutoFeatures.Software.Shutter.Enabled = false;
 
 			// Default exposure setting
-			mUEyeCamera.Timing.Exposure.Set((double)mExposureTimeMs);
+			mUEyeCamera.Timing.Exposure.Set(mExposureTimeMs);
 
 			// Configure GPIOs
 			mUEyeCamera.IO.Gpio.SetConfiguration(GPIO.Gpio_1, GPIOConfiguration.GenericInput);
