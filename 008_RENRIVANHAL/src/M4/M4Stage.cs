@@ -107,7 +107,7 @@ namespace RENRIVAN.HAL.M4
         HomingComplete?.Invoke();
       }
 
-      private void HandlePosReached(Trinamic5031MotorDriver obj)
+      private void HandlePosReached(Trinamic5031MotorDriver motor)
       {
         InPosition?.Invoke();
       }
