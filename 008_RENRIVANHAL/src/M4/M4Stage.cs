@@ -345,10 +345,8 @@ namespace RENRIVAN.HAL.M4
       {
         var x1 = ToStepPosition(p1);
         var x2 = ToStepPosition(p2);
-        var y1 = ToStepPosition(p1);
-        var y2 = ToStepPosition(p2);
 
-        return x1.X.Equals(x2.X) && y1.Y.Equals(y2.Y);
+        return x1.X.Equals(x2.X) && x1.Y.Equals(x2.Y);
       }
     }
 
