@@ -259,32 +259,32 @@ namespace RENRIVAN.HAL.M4
         if (mHW != null)
 
         {
-          FTDI_Read_Write_Status mHWFTDIstatus = mHW.GetFtdiReadWriteStatus();
+          FTDI_Read_Write_Status ftdiStatus = mHW.GetFtdiReadWriteStatus();
 
-          if (mHWFTDIstatus.ftdi_Read_SpiRead_Status != 0 ||
-              mHWFTDIstatus.ftdi_Write_SpiRead_Status != 0 ||
-              mHWFTDIstatus.ftdi_Write_SpiWrite_Status != 0 ||
-              mHWFTDIstatus.ftdi_Read_SpiWrite_Status != 0)
+          if (ftdiStatus.ftdi_Read_SpiRead_Status != 0 ||
+              ftdiStatus.ftdi_Write_SpiRead_Status != 0 ||
+              ftdiStatus.ftdi_Write_SpiWrite_Status != 0 ||
+              ftdiStatus.ftdi_Read_SpiWrite_Status != 0)
           {
             Console.WriteLine("Received following M4MotorizedTable FTDICommunications status:");
             Console.WriteLine("Ftdi_Read_SpiRead_Status:   " +
-                                GetStringifiedStatus(mHWFTDIstatus.ftdi_Read_SpiRead_Status) +
+                                GetStringifiedStatus(ftdiStatus.ftdi_Read_SpiRead_Status) +
                               ", Ftdi_Read_SpiWrite_Status:  " +
-                                GetStringifiedStatus(mHWFTDIstatus.ftdi_Read_SpiWrite_Status) + ", ");
+                                GetStringifiedStatus(ftdiStatus.ftdi_Read_SpiWrite_Status) + ", ");
             Console.WriteLine("Ftdi_Write_SpiRead_Status:  " +
-                                GetStringifiedStatus(mHWFTDIstatus.ftdi_Write_SpiRead_Status) +
+                                GetStringifiedStatus(ftdiStatus.ftdi_Write_SpiRead_Status) +
                               ", Ftdi_Write_SpiWrite_Status: " +
-                                GetStringifiedStatus(mHWFTDIstatus.ftdi_Write_SpiWrite_Status) + ", ");
+                                GetStringifiedStatus(ftdiStatus.ftdi_Write_SpiWrite_Status) + ", ");
             
             // The first non-zero status is reported, in the order ReadSpiRead, ReadSpiWrite,
             // WriteSpiRead, WriteSpiWrite.
-            buffSerialDisconnectionState = (mHWFTDIstatus.ftdi_Read_SpiRead_Status != 0)
-                  ? mHWFTDIstatus.ftdi_Read_SpiRead_Status
-                  : mHWFTDIstatus.ftdi_Read_SpiWrite_Status != 0
-                    ? mHWFTDIstatus.ftdi_Read_SpiWrite_Status
-                    :mHWFTDIstatus.ftdi_Write_SpiRead_Status != 0
-                      ? mHWFTDIstatus.ftdi_Write_SpiRead_Status
-                      : mHWFTDIstatus.ftdi_Write_SpiWrite_Status;
+            buffSerialDisconnectionState = (ftdiStatus.ftdi_Read_SpiRead_Status != 0)
+                  ? ftdiStatus.ftdi_Read_SpiRead_Status
+                  : ftdiStatus.ftdi_Read_SpiWrite_Status != 0
+                    ? ftdiStatus.ftdi_Read_SpiWrite_Status
+                    :ftdiStatus.ftdi_Write_SpiRead_Status != 0
+                      ? ftdiStatus.ftdi_Write_SpiRead_Status
+                      : ftdiStatus.ftdi_Write_SpiWrite_Status;
             
             Console.WriteLine($"M4MotorizedTable FTDICommunications status error, Lost connectiontatus {buffSerialDisconnectionState} = > {GetStringifiedStatus(buffSerialDisconnectionState)}");
           }
@@ -336,17 +336,17 @@ namespace RENRIVAN.HAL.M4
     {
       if (compareZ)
       {
-        var mp1 = ToStepPosition(p1);
-        var mp2 = ToStepPosition(p2);
+        var steps1 = ToStepPosition(p1);
+        var steps2 = ToStepPosition(p2);
 
-        return mp1.Equals(mp2);
+        return steps1.Equals(steps2);
       }
       else
       {
-        var x1 = ToStepPosition(p1);
-        var x2 = ToStepPosition(p2);
+        var steps1 = ToStepPosition(p1);
+        var steps2 = ToStepPosition(p2);
 
-        return x1.X.Equals(x2.X) && x1.Y.Equals(x2.Y);
+        return steps1.X.Equals(steps2.X) && steps1.Y.Equals(steps2.Y);
       }
     }
 
@@ -358,11 +358,11 @@ namespace RENRIVAN.HAL.M4
       // Each axis time is the fitted overhead plus the distance in steps times the fitted time per
       // step. Axes move together, so the slowest axis sets the estimate. Example: 10 ms + 2000
       // steps × 0.05 ms gives 110 ms.
-      double mX = mXTravelTime.OverheadTimeMs + Math.Abs(f.X - s.X) * mXTravelTime.TimePerStepMs;
-      double mY = mYTravelTime.OverheadTimeMs + Math.Abs(f.Y - s.Y) * mYTravelTime.TimePerStepMs;
-      double mZ = mZTravelTime.OverheadTimeMs + Math.Abs(f.Z - s.Z) * mZTravelTime.TimePerStepMs;
+      double timeXMs = mXTravelTime.OverheadTimeMs + Math.Abs(f.X - s.X) * mXTravelTime.TimePerStepMs;
+      double timeYMs = mYTravelTime.OverheadTimeMs + Math.Abs(f.Y - s.Y) * mYTravelTime.TimePerStepMs;
+      double timeZMs = mZTravelTime.OverheadTimeMs + Math.Abs(f.Z - s.Z) * mZTravelTime.TimePerStepMs;
 
-      return TimeSpan.FromMilliseconds(new[] { mX, mY, mZ }.Max());
+      return TimeSpan.FromMilliseconds(new[] { timeXMs, timeYMs, timeZMs }.Max());
     }
 
     public unsafe byte[] ReadEEPROMUserArea()
@@ -379,12 +379,12 @@ namespace RENRIVAN.HAL.M4
         IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(buffer.Length);
         System.Runtime.InteropServices.Marshal.Copy(buffer, 0, ptr, buffer.Length);
 
-        FTDIUtils.FT2232DeviceInfo mDevice = GetDevice();
-        bool wasOpen = mDevice.IsOpen;
+        FTDIUtils.FT2232DeviceInfo device = GetDevice();
+        bool wasOpen = device.IsOpen;
         if (wasOpen)
           CloseMotorizedTable();
 
-        FTDIUtils.EEPROMReadUserAreaFT2232(mDevice.ChannelADevice, (byte*)ptr.ToPointer());
+        FTDIUtils.EEPROMReadUserAreaFT2232(device.ChannelADevice, (byte*)ptr.ToPointer());
 
         System.Runtime.InteropServices.Marshal.Copy(ptr, buffer, 0, 28);
         System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
