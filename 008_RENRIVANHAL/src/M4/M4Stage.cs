@@ -375,7 +375,7 @@ namespace RENRIVAN.HAL.M4
 
         // The user area is handled as a 28-byte buffer. The device is closed around the EEPROM
         // access and reopened only if it was open before.
-        byte[] buffer = new byte[28];
+        byte[] buffer = new byte[FTDIUtils.UserAreaSize];
         IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(buffer.Length);
         System.Runtime.InteropServices.Marshal.Copy(buffer, 0, ptr, buffer.Length);
 
@@ -386,7 +386,7 @@ namespace RENRIVAN.HAL.M4
 
         FTDIUtils.EEPROMReadUserAreaFT2232(device.ChannelADevice, (byte*)ptr.ToPointer());
 
-        System.Runtime.InteropServices.Marshal.Copy(ptr, buffer, 0, 28);
+        System.Runtime.InteropServices.Marshal.Copy(ptr, buffer, 0, FTDIUtils.UserAreaSize);
         System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
 
         if (wasOpen)
