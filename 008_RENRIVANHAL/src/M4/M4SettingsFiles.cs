@@ -462,14 +462,14 @@ namespace RENRIVAN.HAL.M4
                 // out to PlateCenterXStep - MaxStep/2. Example: centre 21000 and MaxStep 40000
                 // give MinPosX 1000, which the legacy load turns back into centre 21000.
                 var LengthXmm = stage.X.MaxStep / stage.X.StepsPerMm;
-                var PlateXCenterStep = (int)Math.Round(stageToBody.PlateCenterXStep - stage.X.StepsPerMm*LengthXmm/2);
+                var minPosX = (int)Math.Round(stageToBody.PlateCenterXStep - stage.X.StepsPerMm*LengthXmm/2);
                 // BaseSpeed is an int, so halving it truncates. Example: 801 becomes 400.
                 writer.WriteAttribute("SpeedX", stage.X.BaseSpeed / 2);
                 writer.WriteAttribute("SpeedXFast", stage.X.BaseSpeed);
                 writer.WriteAttribute("ReferenceSearchSpeedX", stage.X.BaseSpeed);
                 writer.WriteAttribute("CurrentX", stage.X.RunCurrent);
                 writer.WriteAttribute("StandbyCurrentX", stage.X.HoldCurrent);
-                writer.WriteAttribute("MinPosX", PlateXCenterStep);
+                writer.WriteAttribute("MinPosX", minPosX);
                 writer.WriteAttribute("MaxPosX", stage.X.MaxStep);
                 writer.WriteAttribute("StepsPerMmX", stage.X.StepsPerMm);
                 // The length is truncated to whole millimetres, and the legacy load rebuilds
@@ -481,13 +481,13 @@ namespace RENRIVAN.HAL.M4
                 // Y uses the opposite sign to X because StepsPerMmY is written negated below.
                 // Example: centre 30000 and MaxStep 40000 give MinPosY 50000, which reloads to
                 // centre 30000.
-                var PlateYCenterStep = (int)Math.Round(stageToBody.PlateCenterYStep + stage.Y.StepsPerMm*LengthYmm/2);
+                var minPosY = (int)Math.Round(stageToBody.PlateCenterYStep + stage.Y.StepsPerMm*LengthYmm/2);
                 writer.WriteAttribute("SpeedY", stage.Y.BaseSpeed / 2);
                 writer.WriteAttribute("SpeedYFast", stage.Y.BaseSpeed);
                 writer.WriteAttribute("ReferenceSearchSpeedY", stage.Y.BaseSpeed);
                 writer.WriteAttribute("CurrentY", stage.Y.RunCurrent);
                 writer.WriteAttribute("StandbyCurrentY", stage.Y.HoldCurrent);
-                writer.WriteAttribute("MinPosY", PlateYCenterStep);
+                writer.WriteAttribute("MinPosY", minPosY);
                 // MaxPosY is written as a fixed 0. The legacy load only checks that it exists and
                 // does not use its value.
                 writer.WriteAttribute("MaxPosY", 0);
