@@ -198,16 +198,16 @@ namespace RENRIVAN.HAL.M4
             // object.
             M4Settings.StageSettings.AxisSetting LoadAxisSetting(XmlNode n)
             {
-                var tmp = new M4Settings.StageSettings.AxisSetting();
+                var axis = new M4Settings.StageSettings.AxisSetting();
                 n = n.SelectSingleNode("AxisSetting");
-                tmp.MinStep = n.GetAttributeInt("MinStep") ?? tmp.MinStep;
-                tmp.MaxStep = n.GetAttributeInt("MaxStep") ?? tmp.MaxStep;
-                tmp.StepsPerMm = n.GetAttributeDouble("StepsPerMm") ?? tmp.StepsPerMm;
-                tmp.Reversed = n.GetAttributeBool("Reversed") ?? tmp.Reversed;
-                tmp.HoldCurrent = n.GetAttributeInt("HoldCurrent") ?? tmp.HoldCurrent;
-                tmp.RunCurrent = n.GetAttributeInt("RunCurrent") ?? tmp.RunCurrent;
-                tmp.BaseSpeed = n.GetAttributeInt("BaseSpeed") ?? tmp.BaseSpeed;
-                return tmp;
+                axis.MinStep = n.GetAttributeInt("MinStep") ?? axis.MinStep;
+                axis.MaxStep = n.GetAttributeInt("MaxStep") ?? axis.MaxStep;
+                axis.StepsPerMm = n.GetAttributeDouble("StepsPerMm") ?? axis.StepsPerMm;
+                axis.Reversed = n.GetAttributeBool("Reversed") ?? axis.Reversed;
+                axis.HoldCurrent = n.GetAttributeInt("HoldCurrent") ?? axis.HoldCurrent;
+                axis.RunCurrent = n.GetAttributeInt("RunCurrent") ?? axis.RunCurrent;
+                axis.BaseSpeed = n.GetAttributeInt("BaseSpeed") ?? axis.BaseSpeed;
+                return axis;
             }
 
             using (var reader = XmlReader.Create(Path.Combine(mSettingsDir, StageFileName)))
