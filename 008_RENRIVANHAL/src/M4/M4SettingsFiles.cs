@@ -187,7 +187,7 @@ namespace RENRIVAN.HAL.M4
             }
             finally
             {
-                ((IDisposable)writer)?.Dispose();
+                writer?.Dispose();
             }
         }
 
