@@ -9,9 +9,7 @@ using RENRIVAN.HAL.M4;
 using RENRIVAN.HAL;
 using RENRIVAN.Common.InstanceAccess;
 using M4 = RENRIVAN.HAL.M4.M4;
-using Logging = RENRIVAN.Common;
 using RENRIVAN.Common.Log;
-using Logging2 = RENRIVAN.Common.Log;
 
 namespace RENRIVAN.Capture.Instrument
 {
@@ -139,7 +137,7 @@ namespace RENRIVAN.Capture.Instrument
         private FluorescenceImagingChannelInternal mFLSChannel;
         private IInstrumentLogs mLogging;
         private Reconstruction.IReconstructionFactory mReconstructionFactory;
-        private Logging2.ILogWriter mDiagnosticsLog;
+        private ILogWriter mDiagnosticsLog;
 
         private SingleUserAccessHandler mAccessHandler;
         private HoloMonitorStatus mStatus;
