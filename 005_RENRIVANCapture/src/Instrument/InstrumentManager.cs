@@ -152,7 +152,6 @@ namespace RENRIVAN.Capture.Instrument
 					if (hardware is IHardwareM4 m4Hardware)
 					{
 						var newHD = new HoloMonitorM4(m4Hardware, mInstrumentLogs, mReconstructionFactory);
-                        string serNum = newHD.SerialNumber;
                         // At most one instrument per IsEmulation value and per serial number is
                         // kept; a rejected instrument is not added.
                         if (!mInstruments.Any(h => h.IsEmulation == newHD.IsEmulation ) &&
