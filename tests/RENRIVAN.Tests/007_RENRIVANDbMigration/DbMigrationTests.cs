@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using MyDbMigrate2.DataAccess.Queries;
+using RENRIVAN.DbMigration.DataAccess.Queries;
 using RENRIVAN.DbMigration.Application;
 using RENRIVAN.DbMigration.Common;
 using RENRIVAN.DbMigration.DataAccess.Models;

@@ -1,4 +1,4 @@
-using MyDbMigrate2.DataAccess.Queries;
+using RENRIVAN.DbMigration.DataAccess.Queries;
 using RENRIVAN.DbMigration.DataAccess.Models;
 using System;
 using System.Data.SqlClient;

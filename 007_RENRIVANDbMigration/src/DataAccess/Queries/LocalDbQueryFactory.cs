@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 
-namespace MyDbMigrate2.DataAccess.Queries
+namespace RENRIVAN.DbMigration.DataAccess.Queries
 {
     internal class LocalDbQueryFactory
     {
