@@ -79,12 +79,9 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                int? hologramID = this._HologramID;
-                int? num = value;
-                // Both parts of the test are needed. Comparing only GetValueOrDefault would treat
-                // null and 0 as equal: going from null to 0 gives 0 == 0, and only the HasValue
-                // check sees the change.
-                if ((hologramID.GetValueOrDefault() != num.GetValueOrDefault()) || (hologramID.HasValue != num.HasValue))
+                // Lifted comparison: null and 0 are not equal, so going from null to 0 counts as
+                // a change.
+                if (this._HologramID != value)
                 {
                     // Once the hologram reference is loaded or assigned, the key can only change
                     // through the PIHologram property. This keeps the key and the object from
@@ -111,9 +108,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                double? magnification = this._Magnification;
-                double? num3 = value;
-                if ((magnification.GetValueOrDefault() != num3.GetValueOrDefault()) || (magnification.HasValue != num3.HasValue))
+                if (this._Magnification != value)
                 {
                     this.SendPropertyChanging();
                     this._Magnification = value;
@@ -133,9 +128,7 @@ namespace RENRIVAN.ImageDatabase
             {
                 // The short values are widened to int only for the comparison. Every short fits,
                 // so no value is lost.
-                int? autoFocus = this._AutoFocus;
-                int? num3 = value;
-                if ((autoFocus.GetValueOrDefault() != num3.GetValueOrDefault()) || (autoFocus.HasValue != num3.HasValue))
+                if (this._AutoFocus != value)
                 {
                     this.SendPropertyChanging();
                     this._AutoFocus = value;
@@ -153,9 +146,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                double? focalDistance = this._FocalDistance;
-                double? num3 = value;
-                if ((focalDistance.GetValueOrDefault() != num3.GetValueOrDefault()) || (focalDistance.HasValue != num3.HasValue))
+                if (this._FocalDistance != value)
                 {
                     this.SendPropertyChanging();
                     this._FocalDistance = value;
@@ -173,9 +164,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                int? autoCutting = this._AutoCutting;
-                int? num3 = value;
-                if ((autoCutting.GetValueOrDefault() != num3.GetValueOrDefault()) || (autoCutting.HasValue != num3.HasValue))
+                if (this._AutoCutting != value)
                 {
                     this.SendPropertyChanging();
                     this._AutoCutting = value;
@@ -193,9 +182,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                int? cutX = this._CutX;
-                int? num = value;
-                if ((cutX.GetValueOrDefault() != num.GetValueOrDefault()) || (cutX.HasValue != num.HasValue))
+                if (this._CutX != value)
                 {
                     this.SendPropertyChanging();
                     this._CutX = value;
@@ -213,9 +200,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                int? cutY = this._CutY;
-                int? num = value;
-                if ((cutY.GetValueOrDefault() != num.GetValueOrDefault()) || (cutY.HasValue != num.HasValue))
+                if (this._CutY != value)
                 {
                     this.SendPropertyChanging();
                     this._CutY = value;
@@ -233,9 +218,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                double? relativeCutSize = this._RelativeCutSize;
-                double? num3 = value;
-                if ((relativeCutSize.GetValueOrDefault() != num3.GetValueOrDefault()) || (relativeCutSize.HasValue != num3.HasValue))
+                if (this._RelativeCutSize != value)
                 {
                     this.SendPropertyChanging();
                     this._RelativeCutSize = value;

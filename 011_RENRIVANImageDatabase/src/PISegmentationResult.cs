@@ -72,9 +72,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                int? numberOfCells = this._NumberOfCells;
-                int? num = value;
-                if ((numberOfCells.GetValueOrDefault() != num.GetValueOrDefault()) || (numberOfCells.HasValue != num.HasValue))
+                if (this._NumberOfCells != value)
                 {
                     this.SendPropertyChanging();
                     this._NumberOfCells = value;
@@ -92,9 +90,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                double? confluency = this._Confluency;
-                double? num3 = value;
-                if ((confluency.GetValueOrDefault() != num3.GetValueOrDefault()) || (confluency.HasValue != num3.HasValue))
+                if (this._Confluency != value)
                 {
                     this.SendPropertyChanging();
                     this._Confluency = value;
@@ -112,9 +108,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                double? totPhaseShift = this._TotPhaseShift;
-                double? num3 = value;
-                if ((totPhaseShift.GetValueOrDefault() != num3.GetValueOrDefault()) || (totPhaseShift.HasValue != num3.HasValue))
+                if (this._TotPhaseShift != value)
                 {
                     this.SendPropertyChanging();
                     this._TotPhaseShift = value;
@@ -132,9 +126,7 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                int? nbrOfEdgeCells = this._NbrOfEdgeCells;
-                int? num = value;
-                if ((nbrOfEdgeCells.GetValueOrDefault() != num.GetValueOrDefault()) || (nbrOfEdgeCells.HasValue != num.HasValue))
+                if (this._NbrOfEdgeCells != value)
                 {
                     this.SendPropertyChanging();
                     this._NbrOfEdgeCells = value;
