@@ -251,20 +251,20 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                PIHologram entity = this._PIHologram.Entity;
+                PIHologram previousValue = this._PIHologram.Entity;
                 // This also runs when the new value equals the current one but nothing was loaded
                 // yet. Setting null on an untouched reference still marks it assigned and clears
                 // the key.
-                if (entity != value || !this._PIHologram.HasLoadedOrAssignedValue)
+                if (previousValue != value || !this._PIHologram.HasLoadedOrAssignedValue)
                 {
                     this.SendPropertyChanging();
-                    if (entity != null)
+                    if (previousValue != null)
                     {
                         // The reference is cleared before leaving the old parent's collection. If
                         // that removal calls back into this setter, it finds no old entity and
                         // does nothing.
                         this._PIHologram.Entity = null;
-                        entity.PIReconstructs.Remove(this);
+                        previousValue.PIReconstructs.Remove(this);
                     }
                     this._PIHologram.Entity = value;
                     if (value != null)

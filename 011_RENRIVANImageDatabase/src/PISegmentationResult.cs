@@ -149,17 +149,17 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                PISegmentationResult entity = this._Segmentation.Entity;
-                if (entity != value || !this._Segmentation.HasLoadedOrAssignedValue)
+                PISegmentationResult previousValue = this._Segmentation.Entity;
+                if (previousValue != value || !this._Segmentation.HasLoadedOrAssignedValue)
                 {
                     this.SendPropertyChanging();
-                    if (entity != null)
+                    if (previousValue != null)
                     {
                         // The own reference is cleared first. The reverse setter then calls back
                         // in here with null, finds nothing linked, and returns instead of
                         // recursing.
                         this._Segmentation.Entity = null;
-                        entity.PISegmentationResults_PISegmentationResult = null;
+                        previousValue.PISegmentationResults_PISegmentationResult = null;
                     }
                     this._Segmentation.Entity = value;
                     if (value != null)
@@ -193,16 +193,16 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                PISegmentationResult entity = this._PISegmentationResults_PISegmentationResult.Entity;
-                if (entity != value || !this._PISegmentationResults_PISegmentationResult.HasLoadedOrAssignedValue)
+                PISegmentationResult previousValue = this._PISegmentationResults_PISegmentationResult.Entity;
+                if (previousValue != value || !this._PISegmentationResults_PISegmentationResult.HasLoadedOrAssignedValue)
                 {
                     this.SendPropertyChanging();
-                    if (entity != null)
+                    if (previousValue != null)
                     {
                         // Cleared before unlinking the old entity, so its Segmentation setter
                         // calling back here sees no old value and stops.
                         this._PISegmentationResults_PISegmentationResult.Entity = null;
-                        entity.Segmentation = null;
+                        previousValue.Segmentation = null;
                     }
                     this._PISegmentationResults_PISegmentationResult.Entity = value;
                     if (value != null)
@@ -223,14 +223,14 @@ namespace RENRIVAN.ImageDatabase
             }
             set
             {
-                PISegmentation entity = this._PISegmentation.Entity;
-                if ((entity != value) || !this._PISegmentation.HasLoadedOrAssignedValue)
+                PISegmentation previousValue = this._PISegmentation.Entity;
+                if ((previousValue != value) || !this._PISegmentation.HasLoadedOrAssignedValue)
                 {
                     this.SendPropertyChanging();
-                    if (entity != null)
+                    if (previousValue != null)
                     {
                         this._PISegmentation.Entity = null;
-                        entity.PISegmentationResult = null;
+                        previousValue.PISegmentationResult = null;
                     }
                     this._PISegmentation.Entity = value;
                     if (value != null)
