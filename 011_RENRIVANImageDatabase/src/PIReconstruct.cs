@@ -272,7 +272,7 @@ namespace RENRIVAN.ImageDatabase
                         value.PIReconstructs.Add(this);
                         // The field is written directly because the HologramID setter would throw
                         // now that the reference holds a value.
-                        this._HologramID = new int?(value.HologramID);
+                        this._HologramID = value.HologramID;
                     }
                     else
                     {
