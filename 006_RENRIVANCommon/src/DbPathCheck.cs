@@ -14,31 +14,31 @@ namespace RENRIVAN.Common
         private static bool HasDatabaseFile(string path)
         {
             string databaseFilePath = Path.Combine(path, "phidbdata.sdf");
-            bool flag = false;
+            bool exists = false;
             if (File.Exists(databaseFilePath))
             {
-                flag = true;
+                exists = true;
             }
             else
             {
-                flag = false;
+                exists = false;
             }
-            return flag;
+            return exists;
         }
         private static bool HasDatabaseDir(string path)
         {
             string databaseDir = Path.Combine(path, "Database");
-            bool flag = false;
+            bool exists = false;
             if (Directory.Exists(databaseDir))
             {
-                flag = true;
+                exists = true;
             }
             else
             {
-                flag = false;
+                exists = false;
             }
 
-            return flag;
+            return exists;
         }
         #endregion
 
