@@ -140,12 +140,12 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                     connection.Open();
 
 
-                    var myScript = LocalDbQueryFactory.CreateTableListQuery();
+                    var tableScripts = LocalDbQueryFactory.CreateTableListQuery();
 
-                    foreach (var script in myScript)
+                    foreach (var script in tableScripts)
                     {
-                        var comman1 = new SqlCommand(script, connection);
-                        comman1.ExecuteNonQuery();
+                        var command = new SqlCommand(script, connection);
+                        command.ExecuteNonQuery();
 
                     }
                     return true;

@@ -117,12 +117,12 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                         sqlCommand.ExecuteNonQuery();
                     }
 
-                    using (var sqlCommand2 = new System.Data.SqlClient.SqlCommand(
+                    using (var detachCommand = new System.Data.SqlClient.SqlCommand(
                        "IF DB_ID(@databaseName) IS NOT NULL EXEC sp_detach_db @dbname = @databaseName",
                 connection))
                     {
-                        sqlCommand2.Parameters.AddWithValue("@databaseName", (object)databaseName ?? string.Empty);
-                        sqlCommand2.ExecuteNonQuery();
+                        detachCommand.Parameters.AddWithValue("@databaseName", (object)databaseName ?? string.Empty);
+                        detachCommand.ExecuteNonQuery();
                     }
 
                     mLogger.Log($"Detached database {databaseName}.");
