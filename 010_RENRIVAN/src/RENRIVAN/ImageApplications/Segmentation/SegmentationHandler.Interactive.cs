@@ -187,8 +187,8 @@ namespace RENRIVAN.ImageApplications.Segmentation
                 this.mOriginalHighestLabel = h.mHighestLabel;
                 this.mOriginalThresh = h.NewImage(Cv.IPL_DEPTH_8U);
                 this.mFloodMask = h.NewImage(Cv.IPL_DEPTH_8U);
-                Module1.cvCopy(h.mThreshMask, this.mOriginalThresh, null);
-                Module1.cvCopy(h.mMarkerMask, this.mFloodMask, null);
+                NativeModule.cvCopy(h.mThreshMask, this.mOriginalThresh, null);
+                NativeModule.cvCopy(h.mMarkerMask, this.mFloodMask, null);
 
                 this.mFloodX = x;
                 this.mFloodY = y;
@@ -215,8 +215,8 @@ namespace RENRIVAN.ImageApplications.Segmentation
             private unsafe void Restore()
             {
                 SegmentationHandler h = this.mHandler;
-                Module1.cvCopy(this.mOriginalThresh, h.mThreshMask, null);
-                Module1.cvCopy(this.mFloodMask, h.mMarkerMask, null);
+                NativeModule.cvCopy(this.mOriginalThresh, h.mThreshMask, null);
+                NativeModule.cvCopy(this.mFloodMask, h.mMarkerMask, null);
                 h.mHighestLabel = this.mOriginalHighestLabel;
                 for (int py = 0; py < h.mHeight; py++)
                     for (int px = 0; px < h.mWidth; px++)

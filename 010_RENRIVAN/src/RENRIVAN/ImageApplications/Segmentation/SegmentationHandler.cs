@@ -176,7 +176,7 @@ namespace RENRIVAN.ImageApplications.Segmentation
         /// </summary>
         public void UpdateCellRegion(CancellationToken cancel)
         {
-            Module1.azn();
+            NativeModule.azn();
             // The mask is computed before the gap count, in this order.
             this.CalcCellRegion();
             this.CalcGapPixelCount();
@@ -281,10 +281,10 @@ namespace RENRIVAN.ImageApplications.Segmentation
                 // Gaussian smoothing needs an odd kernel size, so an even size is raised to the
                 // next odd one: 4 gives 5, 5 stays 5, 6 gives 7.
                 size = size - size % 2 + 1;
-                Module1.cvSmooth(this.mImage, this.mSmoothedImage, CV_GAUSSIAN, size, size, 0, 0);
+                NativeModule.cvSmooth(this.mImage, this.mSmoothedImage, CV_GAUSSIAN, size, size, 0, 0);
             }
             else
-                Module1.cvCopy(this.mImage, this.mSmoothedImage, null);
+                NativeModule.cvCopy(this.mImage, this.mSmoothedImage, null);
             this.Dbg(this.mSmoothedImage, "Smoothed");
 
             // The cached automatic thresholds were computed from the old smoothed image, so they
@@ -303,7 +303,7 @@ namespace RENRIVAN.ImageApplications.Segmentation
                 threshold = 0;
             else if (threshold > 255)
                 threshold = 255;
-            Module1.cvThreshold(img, this.mThreshMask, threshold, 255, CV_THRESH_BINARY);
+            NativeModule.cvThreshold(img, this.mThreshMask, threshold, 255, CV_THRESH_BINARY);
             GC.KeepAlive(this);
         }
 
@@ -322,7 +322,7 @@ namespace RENRIVAN.ImageApplications.Segmentation
                 blockSize = blockSize - blockSize % 2 + 1;
                 blockSize = blockSize < 5 ? 5 : blockSize;
                 int correction = settings.threshAdaptiveGaussianCorrection + autoDiff;
-                Module1.cvAdaptiveThreshold(
+                NativeModule.cvAdaptiveThreshold(
                     (void*)          img, // src
                     (void*)this.mThreshMask, // dst
                                     255d   , // max value
@@ -338,7 +338,7 @@ namespace RENRIVAN.ImageApplications.Segmentation
                 blockSize = blockSize - blockSize % 2 + 1;
                 blockSize = blockSize < 5 ? 5 : blockSize;
                 int correction = settings.threshAdaptiveMeanCorrection + autoDiff;
-                Module1.cvAdaptiveThreshold(
+                NativeModule.cvAdaptiveThreshold(
                     (void*)          img, // src
                     (void*)this.mThreshMask, // dst
                                     255d   , // max value
@@ -531,13 +531,13 @@ namespace RENRIVAN.ImageApplications.Segmentation
                 PointVector* points = this.mPoints;
                 if (points != null)
                 {
-                    Module1.aly(points);
-                    Module1.delete(points, 24ul);
+                    NativeModule.aly(points);
+                    NativeModule.delete(points, 24ul);
                 }
 
                 cv.Mat* labelsMask = this.mLabelsMask;
                 if (labelsMask != null)
-                    Module1.ais(labelsMask, 1);
+                    NativeModule.ais(labelsMask, 1);
 
                 GC.KeepAlive(this);
             }

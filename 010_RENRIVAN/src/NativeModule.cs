@@ -8,7 +8,7 @@ using RENRIVAN.ImageProcessing;
 /// library), written in C#: the C++ operators and destructors of the native types, a tick-count
 /// read, and the OpenCV C functions, which the OpenCV stand-in performs.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class NativeModule
 {
     /// <summary>
     /// Reads the tick counter (cvGetTickCount); callers that only mark a point in time drop it.
