@@ -21,7 +21,7 @@ namespace RENRIVAN
       {
         if (mVals != null)
         {
-          Module1.delete(mVals, 4);
+          NativeModule.delete(mVals, 4);
           // Clearing the pointer makes a second Dispose skip the delete instead of freeing the
           // buffer twice.
           mVals = null;

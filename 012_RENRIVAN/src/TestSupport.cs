@@ -15,7 +15,7 @@ namespace RENRIVAN
 
         public static void DebugWaitKey()
         {
-          Module1.aov(0);
+          NativeModule.aov(0);
         }
 
         // Prints text to the debugger output.

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 /// library), written in C#: the C++ delete operator, and the HighGUI key wait used by
 /// TestSupport.DebugWaitKey.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class NativeModule
 {
   /// <summary>
   /// Frees a buffer that was allocated with Marshal.AllocHGlobal (the C++ sized delete).
