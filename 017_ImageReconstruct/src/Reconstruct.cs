@@ -34,7 +34,7 @@ namespace RENRIVAN.ImageReconstruct
         public Reconstruct()
         {
             // Native setup runs before any other member is used.
-            Module1.Reconstruct_Constructor();
+            NativeModule.Reconstruct_Constructor();
 
             // ------- Create Autofocus -----------
 
@@ -162,7 +162,7 @@ namespace RENRIVAN.ImageReconstruct
             IntPtr _pRetVal;
             unsafe
             {
-                _pRetVal = new IntPtr(Module1.@new((ulong)Size));
+                _pRetVal = new IntPtr(NativeModule.@new((ulong)Size));
             }
             DebugPrint("##### AllocateMatrix:"+_pRetVal.ToString()+ " "+ Size);
             return _pRetVal;
@@ -177,7 +177,7 @@ namespace RENRIVAN.ImageReconstruct
             DebugPrint("##### FreeMatrix:" + intPtr.ToString());
             unsafe
             {
-                Module1.delete(intPtr.ToPointer(), 0ul);
+                NativeModule.delete(intPtr.ToPointer(), 0ul);
             }
         }
 

@@ -7,7 +7,7 @@ namespace RENRIVAN.ImageReconstruct
     /// The native side of the reconstruction module, written in C#: set-up and the memory the
     /// matrices live in.
     /// </summary>
-    internal static unsafe class Module1
+    internal static unsafe class NativeModule
     {
         /// <summary>
         /// The transforms run on Math.NET's managed Fourier provider.
