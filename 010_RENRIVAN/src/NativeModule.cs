@@ -13,7 +13,7 @@ internal static unsafe class NativeModule
     /// <summary>
     /// Reads the tick counter (cvGetTickCount); callers that only mark a point in time drop it.
     /// </summary>
-    internal static long azn()
+    internal static long cvGetTickCount()
     {
         return Stopwatch.GetTimestamp();
     }
@@ -21,7 +21,7 @@ internal static unsafe class NativeModule
     /// <summary>
     /// The PointVector destructor: frees the points it holds.
     /// </summary>
-    internal static void aly(PointVector* points)
+    internal static void DestroyPointVector(PointVector* points)
     {
         Marshal.FreeHGlobal((IntPtr)points->data);
         points->data = null;
@@ -32,7 +32,7 @@ internal static unsafe class NativeModule
     /// <summary>
     /// The cv::Mat scalar deleting destructor; flags bit 1 frees the header too.
     /// </summary>
-    internal static void ais(cv.Mat* mat, int flags)
+    internal static void DestroyMat(cv.Mat* mat, int flags)
     {
         Cv.cvDestroyMat(mat, flags);
     }

@@ -176,7 +176,7 @@ namespace RENRIVAN.ImageApplications.Segmentation
         /// </summary>
         public void UpdateCellRegion(CancellationToken cancel)
         {
-            NativeModule.azn();
+            NativeModule.cvGetTickCount();
             // The mask is computed before the gap count, in this order.
             this.CalcCellRegion();
             this.CalcGapPixelCount();
@@ -531,13 +531,13 @@ namespace RENRIVAN.ImageApplications.Segmentation
                 PointVector* points = this.mPoints;
                 if (points != null)
                 {
-                    NativeModule.aly(points);
+                    NativeModule.DestroyPointVector(points);
                     NativeModule.delete(points, 24ul);
                 }
 
                 cv.Mat* labelsMask = this.mLabelsMask;
                 if (labelsMask != null)
-                    NativeModule.ais(labelsMask, 1);
+                    NativeModule.DestroyMat(labelsMask, 1);
 
                 GC.KeepAlive(this);
             }
