@@ -20,7 +20,7 @@ internal static unsafe class NativeModule
   /// Waits for a key (cvWaitKey): up to delayMs milliseconds, or without limit for 0 or less.
   /// Returns the key's character, or -1 when no key came or there is no console to read from.
   /// </summary>
-  internal static int aov(int delayMs)
+  internal static int cvWaitKey(int delayMs)
   {
     try
     {

@@ -15,7 +15,7 @@ namespace RENRIVAN
 
         public static void DebugWaitKey()
         {
-          NativeModule.aov(0);
+          NativeModule.cvWaitKey(0);
         }
 
         // Prints text to the debugger output.
