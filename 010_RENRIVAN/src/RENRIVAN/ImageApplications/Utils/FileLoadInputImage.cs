@@ -40,12 +40,12 @@ namespace RENRIVAN.ImageApplications.Utils
         // NOLINTNEXTLINE
         private unsafe void Unload()
         {
-            var obj = mImage;
-            if (obj != null)
+            var image = mImage;
+            if (image != null)
             {
                 // The pixel buffer is freed natively before the reference is dropped. Data is
                 // zeroed so that any other holder of the IPImage does not keep a dangling pointer.
-                CppInterface.my_free(obj.Data.ToPointer());
+                CppInterface.my_free(image.Data.ToPointer());
                 IntPtr ptr = IntPtr.Zero;
                 mImage.Data = ptr;
                 mImage = null;
