@@ -46,8 +46,7 @@ namespace RENRIVAN.ImageApplications.Utils
                 // The pixel buffer is freed natively before the reference is dropped. Data is
                 // zeroed so that any other holder of the IPImage does not keep a dangling pointer.
                 CppInterface.my_free(image.Data.ToPointer());
-                IntPtr ptr = IntPtr.Zero;
-                mImage.Data = ptr;
+                mImage.Data = IntPtr.Zero;
                 mImage = null;
             }
         }
