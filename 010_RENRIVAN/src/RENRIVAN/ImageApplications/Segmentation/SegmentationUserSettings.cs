@@ -110,11 +110,11 @@ namespace RENRIVAN.ImageApplications.Segmentation
         // NOLINTNEXTLINE
         public SegmentationSettings GetOldRevisionHandlerSettings()
         {
-            var obj = mOlderRevisionSettings;
-            if (obj != null)
+            var olderSettings = mOlderRevisionSettings;
+            if (olderSettings != null)
             {
                 // Returns a copy so that callers cannot change the stored older-revision settings.
-                var res = obj.Copy();
+                var res = olderSettings.Copy();
                 GC.KeepAlive(this);
                 return res;
             }
@@ -170,9 +170,9 @@ namespace RENRIVAN.ImageApplications.Segmentation
             for (int i = 0; i < s.ManualSteps.Count; i++)
                 ManualSteps.Add(new SegmentationManualStep(s.ManualSteps[i]));
             mOlderRevisionSettings = null;
-            var obj = s.mOlderRevisionSettings;
-            if (obj != null)
-                mOlderRevisionSettings = obj.Copy();
+            var olderSettings = s.mOlderRevisionSettings;
+            if (olderSettings != null)
+                mOlderRevisionSettings = olderSettings.Copy();
             GC.KeepAlive(this);
         }
 
@@ -196,12 +196,12 @@ namespace RENRIVAN.ImageApplications.Segmentation
             MinObjectSize = s.MinObjectSize;
             PreSmooth = s.PreSmooth != 0;
             ManualSteps.Clear();
-            var arr = s.ManualSteps;
-            if (arr != null && arr.Length > 0)
+            var stepBytes = s.ManualSteps;
+            if (stepBytes != null && stepBytes.Length > 0)
             {
                 try
                 {
-                    var memStream = new MemoryStream(arr, false);
+                    var memStream = new MemoryStream(stepBytes, false);
                     var binReader = new BinaryReader(memStream);
                     // The R1 step record is a fixed 7 bytes: one type byte and three UInt16
                     // parameters. A truncated trailing record throws, and the catch then keeps the
@@ -276,12 +276,12 @@ namespace RENRIVAN.ImageApplications.Segmentation
             MinObjectSize = s.MinObjectSize;
             PreSmooth = s.PreSmooth != 0;
             ManualSteps.Clear();
-            byte[] arr = s.ManualSteps;
-            if (arr != null && arr.Length > 0)
+            byte[] stepBytes = s.ManualSteps;
+            if (stepBytes != null && stepBytes.Length > 0)
             {
                 try
                 {
-                    var memStream = new MemoryStream(arr, false);
+                    var memStream = new MemoryStream(stepBytes, false);
                     var binReader = new BinaryReader(memStream);
                     // An R2 step record is a type byte, an Int32 count, then count UInt16
                     // parameters. This matches SaveToStoredR2. A corrupt count makes a read fail,
@@ -341,20 +341,20 @@ namespace RENRIVAN.ImageApplications.Segmentation
 
             if (!ReferenceEquals(p1, null) && !ReferenceEquals(p2, null))
             {
-                var def = (p1.ThresholdMethod == p2.ThresholdMethod &&
+                var equal = (p1.ThresholdMethod == p2.ThresholdMethod &&
                       p1.ThresholdLevel == p2.ThresholdLevel &&
                       p1.MinObjectSize == p2.MinObjectSize &&
                       p1.PreSmooth == p2.PreSmooth &&
                       p1.ManualSteps.Count == p2.ManualSteps.Count);
-                if (def)
+                if (equal)
                 {
                     int i = 0;
                     for (;i < p1.ManualSteps.Count; i++)
                         if (p1.ManualSteps[i] != p2.ManualSteps[i])
                             break;
-                    def &= (i == p1.ManualSteps.Count);
+                    equal &= (i == p1.ManualSteps.Count);
                 }
-                return def;
+                return equal;
             }
             return false;
         }
