@@ -12,15 +12,15 @@ namespace RENRIVAN.ImageApplications.Stitching
     /// </summary>
     public partial class PanoramaBuilder : IDisposable
     {
-        bool big = false;
+        bool mDoPrepareWorkOnAdd = false;
         public bool DoPrepareWorkOnAdd
         {
             // NOLINTNEXTLINE
-            get { return big; }
+            get { return mDoPrepareWorkOnAdd; }
             // NOLINTNEXTLINE
             set
             {
-                big = value;
+                mDoPrepareWorkOnAdd = value;
             }
         }
 
@@ -69,7 +69,7 @@ namespace RENRIVAN.ImageApplications.Stitching
 
             mImages[handle] = image;
             // When DoPrepareWorkOnAdd is set, the job is prepared again after every add.
-            if(big)
+            if(mDoPrepareWorkOnAdd)
                 CppInterface.builderPrepareJob(mBuilder);
 
             GC.KeepAlive(this);
