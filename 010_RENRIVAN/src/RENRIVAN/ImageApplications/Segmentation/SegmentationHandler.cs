@@ -17,7 +17,7 @@ namespace RENRIVAN.ImageApplications.Segmentation
         /// <summary>
         /// All step bits are set, so the first update runs every step.
         /// </summary>
-        private int mRequiredSteps = 255;
+        private int mRequiredSteps = StepAll;
 
         // Segmentation result
         private int mManualStepIndex = 0;
