@@ -617,8 +617,7 @@ namespace RENRIVAN.ImageApplications.Segmentation
                         decrease = flood;
                     else
                         decrease = amount;
-                    byte subtrahend = decrease;
-                    newLevel = this.mFloodLevel - subtrahend;
+                    newLevel = this.mFloodLevel - decrease;
                     this.mFloodLevel = (byte)newLevel;
                     this.Fill((byte)newLevel);
                     this.HasAdjusted = this.mFloodLevel != this.mInitialFloodLevel;
