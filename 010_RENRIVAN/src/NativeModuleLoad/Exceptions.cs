@@ -75,34 +75,34 @@ namespace NativeModuleLoad
             else
                 nested = string.Empty;
 
-            object[] array = new object[4];
+            object[] formatArgs = new object[4];
             
             Type type = GetType();
-            array[0] = type;
-            string s2;
+            formatArgs[0] = type;
+            string message;
             if (Message != null)
-                s2 = Message;
+                message = Message;
             else
-                s2 = string.Empty;
+                message = string.Empty;
 
-            array[1] = s2;
-            string s3;
+            formatArgs[1] = message;
+            string innerText;
             if (inner != null)
-                s3 = inner;
+                innerText = inner;
             else
-                s3 = string.Empty;
+                innerText = string.Empty;
 
-            array[2] = s3;
-            string s4;
+            formatArgs[2] = innerText;
+            string nestedText;
             if (nested != null)
-                s4 = nested;
+                nestedText = nested;
             else
-                s4 = string.Empty;
+                nestedText = string.Empty;
 
-            array[3] = s4;
-            string s5 = string.Format(formatString, array);
+            formatArgs[3] = nestedText;
+            string text = string.Format(formatString, formatArgs);
             GC.KeepAlive(this);
-            return s5;
+            return text;
         }
 
         [SecurityCritical]
