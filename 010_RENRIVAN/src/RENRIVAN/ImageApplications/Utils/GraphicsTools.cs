@@ -29,12 +29,12 @@ namespace RENRIVAN.ImageApplications.Utils
                     if (w > 0)
                     {
                         byte start_r = item0.R, start_g = item0.G, start_b = item0.B;
-                        float iw = 1.0f / (float)(w);
+                        float iw = 1.0f / w;
                         // Per-index colour step; e.g. R going from 0 to 255 over w = 5 gives dr =
                         // 51, so indices get 0, 51, 102, 153, 204.
-                        float dr = (float)((int)(item1.R) - (int)(start_r)) * iw;
-                        float dg = (float)((int)(item1.G) - (int)(start_g)) * iw;
-                        float db = (float)((int)(item1.B) - (int)(start_b)) * iw;
+                        float dr = (item1.R - start_r) * iw;
+                        float dg = (item1.G - start_g) * iw;
+                        float db = (item1.B - start_b) * iw;
                         for (int i = 0; i < w; i++)
                         {
                             // Each segment fills i0 up to i1 - 1; the end stop's colour is written
@@ -43,7 +43,7 @@ namespace RENRIVAN.ImageApplications.Utils
                             // Indices past 255 are dropped, and a negative position would throw
                             // here.
                             if (p < 256)
-                                colors[p] = Color.FromArgb(0xff, (byte)(((int)((float)((int)((float)i * dr)) + start_r)) & 0xff), (byte)(((int)((float)((int)((float)i * dg)) + start_g)) & 0xff), (byte)(((int)((float)((int)((float)i * db)) + start_b)) & 0xff));
+                                colors[p] = Color.FromArgb(0xff, (byte)(((int)((float)((int)(i * dr)) + start_r)) & 0xff), (byte)(((int)((float)((int)(i * dg)) + start_g)) & 0xff), (byte)(((int)((float)((int)(i * db)) + start_b)) & 0xff));
                         }
                     }
                 }
