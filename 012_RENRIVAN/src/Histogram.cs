@@ -38,11 +38,11 @@ namespace RENRIVAN
         // alone.
         if (disposing)
         {
-          (this).FreeUnmanagedResources();
+          this.FreeUnmanagedResources();
         }
         else
         {
-          (this).FreeUnmanagedResources();
+          this.FreeUnmanagedResources();
         }
       }
 
