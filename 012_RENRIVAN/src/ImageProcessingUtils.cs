@@ -34,17 +34,17 @@ namespace RENRIVAN
           IntPoint b, 
           IntPoint c)
         {
-          int tmp = 0;
-          int rx = a.x;
-          int qx = c.x - rx;
-          int py = a.y;
-          int qy = b.y - py;
-          int qprx = b.x - rx;
-          int pqy = c.y - py;
+          int dot = 0;
+          int ax = a.x;
+          int acx = c.x - ax;
+          int ay = a.y;
+          int aby = b.y - ay;
+          int abx = b.x - ax;
+          int acy = c.y - ay;
           // Twice the triangle area of a, b, c; zero means the three points are collinear.
           // Products can overflow int for large coordinates.
-          int areaAmongPQR = Math.Abs(pqy * qprx - qy * qx);
-          if (areaAmongPQR != 0)
+          int areaABC = Math.Abs(acy * abx - aby * acx);
+          if (areaABC != 0)
           {
             return false;
           }
@@ -52,12 +52,12 @@ namespace RENRIVAN
           {
             // Dot product of (c-a) and (b-a); a negative value puts c before a, and a value above
             // |b-a|² puts c past b.
-            tmp = pqy * qy + qprx * qx;
-            if (tmp < 0)
+            dot = acy * aby + abx * acx;
+            if (dot < 0)
             {
               return false;
             }
-            else if (tmp <= qprx * qprx + qy * qy)
+            else if (dot <= abx * abx + aby * aby)
             {
               return true;
             }
