@@ -85,44 +85,44 @@ namespace RENRIVAN.Reconstruction
         /// </summary>
         public unsafe void CalibrateCut(ReconstructionReq reconstructionReq)
         {
-            Matrix hologramMatix = new Matrix();
+            Matrix preparedMatrix = new Matrix();
             FFTFilterParams filter = new FFTFilterParams();
-            Matrix holo1024 = new Matrix();
+            Matrix hologramMatrix = new Matrix();
             ReconstructionBuildParams param;
 
             if (reconstructionReq.hologramImageFileName != null)
             {
                 WriteableBitmap bmp = new WriteableBitmap(new FormatConvertedBitmap(new BitmapImage(new Uri(reconstructionReq.hologramImageFileName)), System.Windows.Media.PixelFormats.Gray8, null, 0));
-                holo1024.Height = bmp.PixelHeight;
-                holo1024.Width = bmp.PixelWidth;
-                holo1024.pData = Reconstruct.AllocateMatrix(holo1024.Width * holo1024.Height);
+                hologramMatrix.Height = bmp.PixelHeight;
+                hologramMatrix.Width = bmp.PixelWidth;
+                hologramMatrix.pData = Reconstruct.AllocateMatrix(hologramMatrix.Width * hologramMatrix.Height);
 
                 bmp.Lock();
                 byte* imageData;
-                byte* holo1024data;
+                byte* hologramData;
                 imageData = (byte*)bmp.BackBuffer.ToPointer();
-                holo1024data = (byte*)holo1024.pData.ToPointer();
-                for (int j = 0; j < holo1024.Height; j++)
-                    for (int i = 0; i < holo1024.Width; i++)
-                        holo1024data[i + j * holo1024.Width] = imageData[i + j * bmp.BackBufferStride];
+                hologramData = (byte*)hologramMatrix.pData.ToPointer();
+                for (int j = 0; j < hologramMatrix.Height; j++)
+                    for (int i = 0; i < hologramMatrix.Width; i++)
+                        hologramData[i + j * hologramMatrix.Width] = imageData[i + j * bmp.BackBufferStride];
                 bmp.Unlock();
 
             }
             else if (reconstructionReq.hologramMatrixBuffer != IntPtr.Zero)
             {
-                holo1024.Width = reconstructionReq.hologramMatrixWidth;
-                holo1024.Height = reconstructionReq.hologramMatrixHeight;
-                holo1024.pData = reconstructionReq.hologramMatrixBuffer;
+                hologramMatrix.Width = reconstructionReq.hologramMatrixWidth;
+                hologramMatrix.Height = reconstructionReq.hologramMatrixHeight;
+                hologramMatrix.pData = reconstructionReq.hologramMatrixBuffer;
             }
             else
                 return;
 
             // The prepared matrix is half size in each direction; the allocation adds one row and
             // one column and eight bytes per element.
-            hologramMatix.Width = (holo1024.Width / 2);
-            hologramMatix.Height = (holo1024.Height / 2);
+            preparedMatrix.Width = (hologramMatrix.Width / 2);
+            preparedMatrix.Height = (hologramMatrix.Height / 2);
 
-            hologramMatix.pData = Reconstruct.AllocateMatrix((hologramMatix.Width + 1) * (hologramMatix.Height + 1) * 8);
+            preparedMatrix.pData = Reconstruct.AllocateMatrix((preparedMatrix.Width + 1) * (preparedMatrix.Height + 1) * 8);
 
             switch (reconstructionReq.productCode)
             {
@@ -154,11 +154,11 @@ namespace RENRIVAN.Reconstruction
             }
 
             // The detected quadrant replaces the fixed quadrant chosen above.
-            reconstructionReq.hologramQuadrant = AlgorithmObject.GetImageQuadrant(holo1024);
+            reconstructionReq.hologramQuadrant = AlgorithmObject.GetImageQuadrant(hologramMatrix);
             filter.useDebug = reconstructionReq.useDebug;
             filter.debugParameters = reconstructionReq.debugParameters;
             filter.quadrant = reconstructionReq.hologramQuadrant;
-            AlgorithmObject.Prepare(holo1024, hologramMatix, filter);
+            AlgorithmObject.Prepare(hologramMatrix, preparedMatrix, filter);
 
             param = new ReconstructionBuildParams();
             switch (reconstructionReq.productCode)
@@ -184,8 +184,8 @@ namespace RENRIVAN.Reconstruction
             }
 
             param.lensMagnification = reconstructionReq.hologramLensMagnification;
-            param.sensorSizeXUm = reconstructionReq.cameraUmPerPixel * holo1024.Width;
-            param.sensorSizeYUm = reconstructionReq.cameraUmPerPixel * holo1024.Height;
+            param.sensorSizeXUm = reconstructionReq.cameraUmPerPixel * hologramMatrix.Width;
+            param.sensorSizeYUm = reconstructionReq.cameraUmPerPixel * hologramMatrix.Height;
             param.hologramLaserWaveLength = reconstructionReq.hologramLaserWaveLength;
             param.useDebug = reconstructionReq.useDebug;
             param.debugParameters = reconstructionReq.debugParameters;
@@ -193,29 +193,29 @@ namespace RENRIVAN.Reconstruction
             // Min-size distance search range: 1200 to 7000 for SpectroLive, 2000 to 5000 for every
             // other product.
             if (reconstructionReq.productCode == ProductCodes.SpectroLive)
-                param.hologramImageMinSizeFocalDistance = AlgorithmObject.FindImageMinSizeFocalDistance(hologramMatix, param, 1200, 7000);
+                param.hologramImageMinSizeFocalDistance = AlgorithmObject.FindImageMinSizeFocalDistance(preparedMatrix, param, 1200, 7000);
             else
-                param.hologramImageMinSizeFocalDistance = AlgorithmObject.FindImageMinSizeFocalDistance(hologramMatix, param, 2000, 5000);
+                param.hologramImageMinSizeFocalDistance = AlgorithmObject.FindImageMinSizeFocalDistance(preparedMatrix, param, 2000, 5000);
 
             float centerX = 0;
             float centerY = 0;
             // The first prepare used the default 0.25 center; the matrix is prepared again with
             // the found center so the max-size search works on the recentred cut.
-            AlgorithmObject.GetImageCenter(hologramMatix, param, ref centerX, ref centerY, null);
+            AlgorithmObject.GetImageCenter(preparedMatrix, param, ref centerX, ref centerY, null);
             filter.relativeImageCenterX = centerX;
             filter.relativeImageCenterY = centerY;
-            AlgorithmObject.Prepare(holo1024, hologramMatix, filter);
+            AlgorithmObject.Prepare(hologramMatrix, preparedMatrix, filter);
 
             // Only a matrix allocated from a file is freed; a caller's buffer is left alone.
             if (reconstructionReq.hologramImageFileName != null)
-                Reconstruct.FreeMatrix(holo1024.pData);
+                Reconstruct.FreeMatrix(hologramMatrix.pData);
 
             if (reconstructionReq.productCode == ProductCodes.SpectroLive)
-                param.hologramImageMaxSizeFocalDistance = AlgorithmObject.FindImageMaxSizeFocalDistance(hologramMatix, param, 500, 1500);
+                param.hologramImageMaxSizeFocalDistance = AlgorithmObject.FindImageMaxSizeFocalDistance(preparedMatrix, param, 500, 1500);
             else if (reconstructionReq.productCode == ProductCodes.SpectroGo)
-                param.hologramImageMaxSizeFocalDistance = AlgorithmObject.FindImageMaxSizeFocalDistance(hologramMatix, param, 900, 1400);
+                param.hologramImageMaxSizeFocalDistance = AlgorithmObject.FindImageMaxSizeFocalDistance(preparedMatrix, param, 900, 1400);
             else
-                param.hologramImageMaxSizeFocalDistance = AlgorithmObject.FindImageMaxSizeFocalDistance(hologramMatix, param, 500, 1500);
+                param.hologramImageMaxSizeFocalDistance = AlgorithmObject.FindImageMaxSizeFocalDistance(preparedMatrix, param, 500, 1500);
 
             reconstructionReq.hologramImageMinSizeFocalDistance = param.hologramImageMinSizeFocalDistance;
             reconstructionReq.hologramImageMaxSizeFocalDistance = param.hologramImageMaxSizeFocalDistance;
@@ -223,7 +223,7 @@ namespace RENRIVAN.Reconstruction
             reconstructionReq.hologramRelativeCenterX = centerX;
             reconstructionReq.hologramRelativeCenterY = centerY;
 
-            Reconstruct.FreeMatrix(hologramMatix.pData);
+            Reconstruct.FreeMatrix(preparedMatrix.pData);
         }
 
         public float CalculateContrast(IntPtr floatBuffer, int width, int height, int objectiveMagnification)
