@@ -192,7 +192,7 @@ namespace RENRIVAN.Reconstruction
             lock( _reconstruction)
             {
                 _reconstruction.Value.ImmediateReconstruction(req);
-                ret = (double)(_reconstruction.Value.CalculateContrast(buffer, req.reconstructionWidth, req.reconstructionHeight, Settings.LensMagnification));
+                ret = _reconstruction.Value.CalculateContrast(buffer, req.reconstructionWidth, req.reconstructionHeight, Settings.LensMagnification);
             }
             // Infinity, NaN and any value that rounds to 0.00 are all reported as 0 contrast, so
             // callers get one value for a failed measure.

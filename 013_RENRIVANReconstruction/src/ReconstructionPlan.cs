@@ -231,8 +231,8 @@ namespace RENRIVAN.Reconstruction
             reconstructionBuildParams.focalDistance = request.reconstructionFocalDistance;
             reconstructionBuildParams.reconstructionMagnification = request.reconstructionMagnification;
             // Sensor size in microns is pixel pitch times pixel count, e.g. 5.2 * 1280 = 6656.
-            reconstructionBuildParams.sensorSizeXUm = request.cameraUmPerPixel * (double)hologramMatrix.Width;
-            reconstructionBuildParams.sensorSizeYUm = request.cameraUmPerPixel * (double)hologramMatrix.Height;
+            reconstructionBuildParams.sensorSizeXUm = request.cameraUmPerPixel * hologramMatrix.Width;
+            reconstructionBuildParams.sensorSizeYUm = request.cameraUmPerPixel * hologramMatrix.Height;
             reconstructionBuildParams.hologramUmPerPixel = request.hologramUmPerPixel;
             reconstructionBuildParams.lensMagnification = request.hologramLensMagnification;
             reconstructionBuildParams.hologramImageMinSizeFocalDistance = request.hologramImageMinSizeFocalDistance;
