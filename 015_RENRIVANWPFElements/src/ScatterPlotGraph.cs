@@ -83,9 +83,7 @@ namespace RENRIVAN.WPFElements
         {
             if (mDataPoints.Count > 0)
             {
-                // Here maxY collects the smallest Y and minY the largest, so each starts at the
-                // opposite extreme.
-                double minX = double.MaxValue, maxY = double.MaxValue, minY = double.MinValue, maxX = double.MinValue;
+                double minX = double.MaxValue, minY = double.MaxValue, maxY = double.MinValue, maxX = double.MinValue;
                 // Without an origin point the first data point is appended again, which leaves the
                 // extent unchanged.
                 foreach (ScatterPlotDataPoint dp in mDataPoints.Concat(new[] { mOriginDataPoint ?? mDataPoints.First() }))
@@ -94,11 +92,11 @@ namespace RENRIVAN.WPFElements
                     if (val < minX) minX = val;
                     if (val > maxX) maxX = val;
                     val = dp.YValue;
-                    if (val < maxY) maxY = val;
-                    if (val > minY) minY = val;
+                    if (val < minY) minY = val;
+                    if (val > maxY) maxY = val;
                 }
 
-                return new Rect(minX, maxY, maxX - minX, minY - maxY);
+                return new Rect(minX, minY, maxX - minX, maxY - minY);
             }
             else
             {
