@@ -159,13 +159,13 @@ namespace RENRIVAN.ImageReconstruct
         /// </summary>
         public static IntPtr AllocateMatrix(int Size)
         {
-            IntPtr _pRetVal;
+            IntPtr matrix;
             unsafe
             {
-                _pRetVal = new IntPtr(NativeModule.@new((ulong)Size));
+                matrix = new IntPtr(NativeModule.@new((ulong)Size));
             }
-            DebugPrint("##### AllocateMatrix:"+_pRetVal.ToString()+ " "+ Size);
-            return _pRetVal;
+            DebugPrint("##### AllocateMatrix:"+matrix.ToString()+ " "+ Size);
+            return matrix;
 
         }
 
