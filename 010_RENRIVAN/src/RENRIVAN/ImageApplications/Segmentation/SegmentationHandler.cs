@@ -323,8 +323,8 @@ namespace RENRIVAN.ImageApplications.Segmentation
                 blockSize = blockSize < 5 ? 5 : blockSize;
                 int correction = settings.threshAdaptiveGaussianCorrection + autoDiff;
                 NativeModule.cvAdaptiveThreshold(
-                    (void*)          img, // src
-                    (void*)this.mThreshMask, // dst
+                    img, // src
+                    this.mThreshMask, // dst
                                     255d   , // max value
                     CV_ADAPTIVE_THRESH_GAUSSIAN_C        , // adaptive method
                     CV_THRESH_BINARY                     , // threshold type
@@ -339,8 +339,8 @@ namespace RENRIVAN.ImageApplications.Segmentation
                 blockSize = blockSize < 5 ? 5 : blockSize;
                 int correction = settings.threshAdaptiveMeanCorrection + autoDiff;
                 NativeModule.cvAdaptiveThreshold(
-                    (void*)          img, // src
-                    (void*)this.mThreshMask, // dst
+                    img, // src
+                    this.mThreshMask, // dst
                                     255d   , // max value
                     CV_ADAPTIVE_THRESH_MEAN_C         , // adaptive method
                     CV_THRESH_BINARY                  , // threshold type
