@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using RENRIVAN.HstudioNG.Models.Legacy;
 using RENRIVAN.HstudioNG.UI.Functions.Hstudio;
-using RENRIVAN.ImageDatabase;
+using static RENRIVAN.Tests.HstudioNG.HstudioAnalyses.TrackingTests;
 using Xunit;
 
 namespace RENRIVAN.Tests.HstudioNG.Hstudio
@@ -16,24 +15,6 @@ namespace RENRIVAN.Tests.HstudioNG.Hstudio
     /// </summary>
     public class TrackCorrectionTests
     {
-        private static readonly DateTime Start = new DateTime(2021, 3, 4, 10, 0, 0);
-
-        private static ModelFrame NewFrame(int id)
-        {
-            var row = new PIFrame { FrameID = id, FrameNumber = id, GUID = Guid.NewGuid(), CreateDateTime = Start.AddMinutes(10 * id) };
-            var dbFrame = (ImageDBFrame)Activator.CreateInstance(typeof(ImageDBFrame), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { null, row }, null);
-            return new ModelFrame(dbFrame);
-        }
-
-        private static ModelCell NewCell(ModelFrame frame, int label, double x = 100, double y = 100)
-        {
-            var cell = new ModelCell { Label = label, Frame = frame };
-            cell.Features[CellFeature.CENTROIDXPXL] = (float)x;
-            cell.Features[CellFeature.CENTROIDYPXL] = (float)y;
-            cell.Features[CellFeature.VOLUMEUM3] = 1000f;
-            return cell;
-        }
-
         /// <summary>
         /// The scores of the given frames and cells, the cells numbered from 1 per frame as
         /// TrackingAlgorithm.UpdateFrameCellIdMappings does.

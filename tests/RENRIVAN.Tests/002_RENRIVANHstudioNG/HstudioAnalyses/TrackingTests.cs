@@ -86,14 +86,14 @@ namespace RENRIVAN.Tests.HstudioNG.HstudioAnalyses
             }
         }
 
-        private static ModelFrame NewFrame(int id)
+        internal static ModelFrame NewFrame(int id)
         {
             var row = new PIFrame { FrameID = id, FrameNumber = id, GUID = Guid.NewGuid(), CreateDateTime = Start.AddMinutes(10 * id) };
             var dbFrame = (ImageDBFrame)Activator.CreateInstance(typeof(ImageDBFrame), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { null, row }, null);
             return new ModelFrame(dbFrame);
         }
 
-        private static ModelCell NewCell(ModelFrame frame, int label, double x, double y, float volume)
+        internal static ModelCell NewCell(ModelFrame frame, int label, double x = 100, double y = 100, float volume = 1000f)
         {
             var cell = new ModelCell { Label = label, Frame = frame };
             cell.Features[CellFeature.CENTROIDXPXL] = (float)x;
