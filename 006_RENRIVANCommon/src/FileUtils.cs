@@ -1035,7 +1035,7 @@ namespace RENRIVAN.Common
             {
                 using (var s = File.OpenRead(filepath))
                 {
-                    return Encoding.Default.GetString(md5.ComputeHash(s));
+                    return BitConverter.ToString(md5.ComputeHash(s)).Replace("-", "");
                 }
             }
         }

@@ -132,6 +132,15 @@ namespace RENRIVAN.Tests.Common
         }
 
         [Fact]
+        public void ComputeMD5_GivesTheDigestAsHex()
+        {
+            var path = Path.Combine(mRoot, "abc.txt");
+            File.WriteAllText(path, "abc");
+
+            Assert.Equal("900150983CD24FB0D6963F7D28E17F72", FileUtils.ComputeMD5(path));
+        }
+
+        [Fact]
         public void XmlAttributes_ReadBackWhatWasWritten()
         {
             var sb = new StringBuilder();
