@@ -169,6 +169,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // Pixels per palette entry. A 512-px-wide control gives 2, so entry k is drawn as
                 // a 1-px line at x = 2k.
                 this.scale = this.ActualWidth / 256.0;
+                // A palette that CreatePalette could not build leaves the bar empty.
+                if (palette == null)
+                    return;
                 double x = 0.0;
                 foreach (var color in palette.Colors)
                 {
