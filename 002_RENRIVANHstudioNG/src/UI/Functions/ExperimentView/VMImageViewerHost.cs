@@ -104,8 +104,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.ExperimentView
                 AddChildView(imageViewer);
                 ImageViewer = imageViewer;
             }
-            catch
+            catch (Exception ex)
             {
+                mUIServices.MessageBoxes.Show("Image viewer", "The images of the experiment could not be shown.", ex.Message, MessageIcon.Error, this);
             }
             finally
             {
