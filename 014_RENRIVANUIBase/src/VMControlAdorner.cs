@@ -110,12 +110,9 @@ namespace RENRIVAN.UIBase
             }
             else
             {
-                // The new translation is stacked on the existing one and flattened into a single
-                // matrix, so offsets add up across arrange passes.
-                var group = new TransformGroup();
-                group.Children.Add(placeholderTransform);
-                group.Children.Add(translation);
-                RenderTransform = new MatrixTransform(group.Value);
+                // The translation does not depend on the current RenderTransform, so it replaces
+                // it instead of adding to it on every arrange pass.
+                RenderTransform = translation;
             }
 
             var transform = RenderTransform.Value;
