@@ -142,7 +142,7 @@ namespace MireLin
 						PlotTimer.Stop();
 						buttonStartScanCurve.IsEnabled = true;
 						buttonCancelScanCurve.IsEnabled = false;
-						SaveImage();
+						SaveImage("");
 						buttonStartLogCurve_Click(null, null);
 						// This timer ends the log session after ten minutes.
 						LogSessionTimer.Start();
@@ -325,7 +325,8 @@ namespace MireLin
 		/// <summary>
 		/// Store current GUI picture of this process as jpg
 		/// </summary>
-		void SaveImage()
+		/// <param name="nameEnd">Added to the file name, so the log-end picture does not overwrite the scan-end picture.</param>
+		void SaveImage(string nameEnd)
 		{
 			try
 			{
@@ -343,13 +344,13 @@ namespace MireLin
 				{
 					DateTime dt = DateTime.Now;
 					// Fields are appended without padding or separators, so 9:07 is written as 97.
-					string filename = "\\LaserCal " + model.SerialNumber.ToString() + " " + dt.Year.ToString() + dt.Month.ToString() + dt.Day.ToString() + " " + dt.Hour.ToString() + dt.Minute.ToString() + ".jpg";  // year, month, day, hours, minutes.
+					string filename = "\\LaserCal " + model.SerialNumber.ToString() + " " + dt.Year.ToString() + dt.Month.ToString() + dt.Day.ToString() + " " + dt.Hour.ToString() + dt.Minute.ToString() + nameEnd + ".jpg";  // year, month, day, hours, minutes.
 					// FileMode.Create overwrites an existing file with the same name.
 					handle = new System.IO.FileStream(model.ImageStorageFolder + filename, System.IO.FileMode.Create);
 				}
 				else
 				{
-					handle = new System.IO.FileStream(model.ImageStorageFolder + "\\" + textBoxScanID.Text + ".jpg", System.IO.FileMode.Create);
+					handle = new System.IO.FileStream(model.ImageStorageFolder + "\\" + textBoxScanID.Text + nameEnd + ".jpg", System.IO.FileMode.Create);
 				}
 
 				JpegBitmapEncoder enc = new JpegBitmapEncoder();
@@ -450,7 +451,7 @@ namespace MireLin
 			model.Log.StopLog();
 			// The screenshot at log end captures the finished log curve, including when the
 			// session timer ends the log.
-			SaveImage();
+			SaveImage(" log");
 		}
 
 		public int ScanSampleTime
