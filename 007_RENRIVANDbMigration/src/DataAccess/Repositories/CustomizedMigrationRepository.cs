@@ -110,6 +110,7 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                                         dto.BorderGaussianSize = HelperUtil.GetDbNullableValue<int>(reader["BorderGaussianSize"]);
                                         dto.BorderGaussianSigma= HelperUtil.GetDbNullableValue<double>(reader["BorderGaussianSigma"]);
                                         dto.BorderOpenSize= HelperUtil.GetDbNullableValue<int>(reader["BorderOpenSize"]);
+                                        dto.BorderRecOpenSize= HelperUtil.GetDbNullableValue<int>(reader["BorderRecOpenSize"]);
                                         dto.BorderLowerThreshold= HelperUtil.GetDbNullableValue<Double>(reader["BorderLowerThreshold"]);
                                         dto.CoreGaussianSize= HelperUtil.GetDbNullableValue<int>(reader["CoreGaussianSize"]);
                                         dto.CoreGaussianSigma= HelperUtil.GetDbNullableValue<Double>(reader["CoreGaussianSigma"]);
@@ -129,14 +130,18 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                                                 // and the setting never stays on.
                                                 insertQuery.Append($"SET IDENTITY_INSERT {tableName} ON; ");
                                             }
-                                             // Only SegmentationID, PhaseMatrixID, Revision and
-                                             // ManualSteps are written; the other fields read into
-                                             // the DTO are not inserted.
-                                             insertQuery.Append($"INSERT INTO {tableName} (SegmentationID,PhaseMatrixID,Revision,ManualSteps) " +
+                                             // Every field read into the DTO is written.
+                                             insertQuery.Append($"INSERT INTO {tableName} (SegmentationID,PhaseMatrixID,Revision,ManualSteps," +
+                                                $"ThresholdMethod,ThresholdMethodAdaptiveGaussian,ThresholdLevel,MinObjectSize,MaxObjectSize,CloseMarkers,PreSmooth," +
+                                                $"Threshold,Offset,CoreHeight,MinCellSize,MinCoreSize,Description,BorderGaussianSize,BorderGaussianSigma," +
+                                                $"BorderOpenSize,BorderRecOpenSize,BorderLowerThreshold,CoreGaussianSize,CoreGaussianSigma,MergeBigCore,MergeNoCore,MergeSmall,MaxCoreRatio) " +
                                                 $"VALUES (@SegmentationID, " +
                                                 $"@PhaseMatrixID, " +
                                                 $"@Revision, " +
-                                              $"CONVERT(VARBINARY(MAX), @ManualSteps));");
+                                              $"CONVERT(VARBINARY(MAX), @ManualSteps), " +
+                                                $"@ThresholdMethod, @ThresholdMethodAdaptiveGaussian, @ThresholdLevel, @MinObjectSize, @MaxObjectSize, @CloseMarkers, @PreSmooth, " +
+                                                $"@Threshold, @Offset, @CoreHeight, @MinCellSize, @MinCoreSize, @Description, @BorderGaussianSize, @BorderGaussianSigma, " +
+                                                $"@BorderOpenSize, @BorderRecOpenSize, @BorderLowerThreshold, @CoreGaussianSize, @CoreGaussianSigma, @MergeBigCore, @MergeNoCore, @MergeSmall, @MaxCoreRatio);");
                                             if (hasIdentityColumn)
                                             {
                                                 insertQuery.Append($"SET IDENTITY_INSERT {tableName} OFF;");
@@ -152,6 +157,30 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
                                             // A null image must be sent as DBNull.Value; a plain
                                             // null parameter value would not be sent as SQL NULL.
                                             insertCommand.Parameters.AddWithValue("@ManualSteps", dto.ManualSteps ?? (object)DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@ThresholdMethod", (object)dto.ThresholdMethod ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@ThresholdMethodAdaptiveGaussian", (object)dto.ThresholdMethodAdaptiveGaussian ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@ThresholdLevel", (object)dto.ThresholdLevel ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@MinObjectSize", (object)dto.MinObjectSize ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@MaxObjectSize", (object)dto.MaxObjectSize ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@CloseMarkers", (object)dto.CloseMarkers ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@PreSmooth", (object)dto.PreSmooth ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@Threshold", (object)dto.Threshold ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@Offset", (object)dto.Offset ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@CoreHeight", (object)dto.CoreHeight ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@MinCellSize", (object)dto.MinCellSize ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@MinCoreSize", (object)dto.MinCoreSize ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@Description", (object)dto.Description ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@BorderGaussianSize", (object)dto.BorderGaussianSize ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@BorderGaussianSigma", (object)dto.BorderGaussianSigma ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@BorderOpenSize", (object)dto.BorderOpenSize ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@BorderRecOpenSize", (object)dto.BorderRecOpenSize ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@BorderLowerThreshold", (object)dto.BorderLowerThreshold ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@CoreGaussianSize", (object)dto.CoreGaussianSize ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@CoreGaussianSigma", (object)dto.CoreGaussianSigma ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@MergeBigCore", (object)dto.MergeBigCore ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@MergeNoCore", (object)dto.MergeNoCore ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@MergeSmall", (object)dto.MergeSmall ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@MaxCoreRatio", (object)dto.MaxCoreRatio ?? DBNull.Value);
                                             // Execute the insert command
                                             insertCommand.ExecuteNonQuery();
                                         }
