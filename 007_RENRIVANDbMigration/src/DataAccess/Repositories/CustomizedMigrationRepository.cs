@@ -152,8 +152,8 @@ namespace RENRIVAN.DbMigration.DataAccess.Repositories
 
                                             // Add parameters
                                             insertCommand.Parameters.AddWithValue("@SegmentationID", dto.SegmentationID);
-                                            insertCommand.Parameters.AddWithValue("@PhaseMatrixID", dto.PhaseMatrixID);
-                                            insertCommand.Parameters.AddWithValue("@Revision", dto.Revision);
+                                            insertCommand.Parameters.AddWithValue("@PhaseMatrixID", (object)dto.PhaseMatrixID ?? DBNull.Value);
+                                            insertCommand.Parameters.AddWithValue("@Revision", (object)dto.Revision ?? DBNull.Value);
                                             // A null image must be sent as DBNull.Value; a plain
                                             // null parameter value would not be sent as SQL NULL.
                                             insertCommand.Parameters.AddWithValue("@ManualSteps", dto.ManualSteps ?? (object)DBNull.Value);
