@@ -84,6 +84,30 @@ namespace RENRIVAN.Tests.HstudioNG.Hstudio
         }
 
         [Fact]
+        public void AddTrackAndAddToTrack_ChainTheChosenCellsInFrameOrder()
+        {
+            var frame1 = NewFrame(1);
+            var frame2 = NewFrame(2);
+            var frame3 = NewFrame(3);
+            var s = NewCell(frame1, 1);
+            var c = NewCell(frame2, 1);
+            var x = NewCell(frame2, 2);
+            var y = NewCell(frame3, 1);
+            // The cell in frame 3 is chosen first.
+            var chosen = new List<TrackPoint> { new TrackPoint(frame3, y), new TrackPoint(frame2, x) };
+
+            var addTrackTracks = new Dictionary<int, CellTrack>();
+            Assert.True(new AddTrack(chosen, DateTime.UtcNow).ExecutePostTracking(TrackIds(addTrackTracks), addTrackTracks, true, null));
+            Assert.Equal(new[] { x, y }, addTrackTracks[0].Track.Select(p => p.Cell));
+
+            // s's track goes on with c, which must not stay before the chosen cells.
+            var cellTracks = new Dictionary<int, CellTrack> { { 0, Track(0, s, c) }, { 1, Track(1, x, y) } };
+            Assert.True(new AddToTrack(frame1, s, chosen, DateTime.UtcNow).ExecutePostTracking(TrackIds(cellTracks), cellTracks, false, null));
+            Assert.Equal(new[] { s, x, y }, cellTracks[0].Track.Select(p => p.Cell));
+            Assert.Equal(new[] { c }, cellTracks.Values.Single(t => t.TrackId != 0).Track.Select(p => p.Cell));
+        }
+
+        [Fact]
         public void AddTrack_ThroughAOnePointTrackAndTheMiddleOfAnother_SplitsOffTheTail()
         {
             var frame1 = NewFrame(1);

@@ -15,7 +15,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
 
         public AddToTrack(ModelFrame frame, ModelCell cell, List<TrackPoint> track, DateTime dateTime) :base(frame, cell, dateTime)
         {
-            mTrack = track;
+            mTrack = track.OrderBy(t => t.Frame.CreateDateTime).ToList();
         }
 
         public override object Clone()
@@ -72,6 +72,13 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                     // order.
                     if (!TrackIsSubsetOf(existingCellTrack, mTrack))
                     {
+                        // Points after the source cell become a track of their own, so the
+                        // chosen cells follow the source cell directly.
+                        var tailTrackPoint = existingCellTrack.Track.FirstOrDefault(t => t.Frame.CreateDateTime > Frame.CreateDateTime);
+                        if (tailTrackPoint != null)
+                        {
+                            SplitTrack(modelCellTrackIds, cellTracks, existingCellTrack, tailTrackPoint.Frame);
+                        }
                         foreach (var trackPoint in mTrack)
                         {
                             var inTrackCell = modelCellTrackIds.Keys.SingleOrDefault(c => c.Label == trackPoint.Cell.Label && c.Frame.GUID == trackPoint.Frame.GUID);

@@ -14,7 +14,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
         /// need not be the earliest frame.
         /// </summary>
         public AddTrack(List<TrackPoint> track, DateTime dateTime) : base(track.First().Frame, track.First().Cell, dateTime) {
-            mTrack = track;
+            mTrack = track.OrderBy(t => t.Frame.CreateDateTime).ToList();
         }
 
         public override object Clone() {
