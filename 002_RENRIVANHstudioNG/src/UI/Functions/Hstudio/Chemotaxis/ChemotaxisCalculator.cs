@@ -75,9 +75,11 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio.Chemotaxis {
                     }
                     // The sums are averaged over matched cells only, then converted from pixels to
                     // um with this frame's scale.
-                    sumVector.X /= count;
-                    sumVector.Y /= count;
-                    sumDist /= count;
+                    if (count > 0) {
+                        sumVector.X /= count;
+                        sumVector.Y /= count;
+                        sumDist /= count;
+                    }
                     sumVector.X *= frame.Holographic.UmPerPixel;
                     sumVector.Y *= frame.Holographic.UmPerPixel;
                     sumDist *= frame.Holographic.UmPerPixel;
