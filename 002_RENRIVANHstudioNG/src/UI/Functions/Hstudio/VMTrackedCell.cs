@@ -353,9 +353,9 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // Counts set points up to and including the selected frame; the decrement below
                 // turns the count into an index. Example with set flags [no, yes, no, yes, no]:
                 // frame 3 gives count 2, so index 1. Frame 0 gives -1, which means before the set
-                // points. Frames 2 and 4 give count 1 and 2 but are not set, so both get index 2,
-                // which is mSetFramePoints.Count, and are flagged after. For a frame not found,
-                // the loop runs to the end and isSetFramePoint reflects the last framepoint.
+                // points. Frame 2 keeps index 0, the set point before it; frame 4, past the last
+                // set point, gets index 2 (mSetFramePoints.Count) and is flagged after. For a frame
+                // not found, the loop runs to the end and isSetFramePoint reflects the last one.
                 int newIndexInSetFramePoints = 0;
                 bool isSetFramePoint = false;
                 for (int i = 0; i < mFramePoints.Count; i++)
@@ -377,7 +377,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                 // Both flags are reset first, so at most one is true afterwards.
                 SelectedFrameIsBeforeSetPoints = false;
                 SelectedFrameIsAfterSetPoints = false;
-                if (!isSetFramePoint && newIndexInSetFramePoints >= 0)
+                if (!isSetFramePoint && newIndexInSetFramePoints >= 0 && newIndexInSetFramePoints == mSetFramePoints.Count - 1)
                 {
                     newIndexInSetFramePoints = mSetFramePoints.Count;
                     SelectedFrameIsAfterSetPoints = true;
