@@ -108,6 +108,31 @@ namespace RENRIVAN.Tests.HstudioNG.Hstudio
         }
 
         [Fact]
+        public void AddTrackAndAddToTrack_TakeTheChosenCellsOutOfTheEndAndMiddleOfOtherTracks()
+        {
+            var frames = Enumerable.Range(1, 4).Select(NewFrame).ToArray();
+            var s = NewCell(frames[0], 1);
+            var w = NewCell(frames[0], 2);
+            var x = NewCell(frames[1], 1);
+            var a = NewCell(frames[1], 2);
+            var y = NewCell(frames[2], 1);
+            var z = NewCell(frames[3], 1);
+            var chosen = new List<TrackPoint> { new TrackPoint(frames[1], x), new TrackPoint(frames[2], y) };
+
+            foreach (var correction in new TrackCorrection[] { new AddTrack(chosen, DateTime.UtcNow), new AddToTrack(frames[0], s, chosen, DateTime.UtcNow) })
+            {
+                // x ends track 1; y sits in the middle of track 2, which runs to the last frame.
+                var cellTracks = new Dictionary<int, CellTrack> { { 0, Track(0, s) }, { 1, Track(1, w, x) }, { 2, Track(2, a, y, z) } };
+                cellTracks[2].Adjustment.IsEndCut = true;
+
+                Assert.True(correction.ExecutePostTracking(TrackIds(cellTracks), cellTracks, false, null));
+                Assert.Equal(new[] { w }, cellTracks[1].Track.Select(p => p.Cell));
+                Assert.False(cellTracks[2].Adjustment.IsEndCut);
+                Assert.True(cellTracks.Values.Single(t => t.Track.Select(p => p.Cell).SequenceEqual(new[] { z })).Adjustment.IsEndCut);
+            }
+        }
+
+        [Fact]
         public void AddTrack_ThroughAOnePointTrackAndTheMiddleOfAnother_SplitsOffTheTail()
         {
             var frame1 = NewFrame(1);

@@ -117,7 +117,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                                             // and now ends by disappearing, without division.
                                             if (modifyCellTrack.Track.Last().Frame.GUID == trackPoint.Frame.GUID)
                                             {
-                                                modifyCellTrack.Track.Remove(trackPoint);
+                                                modifyCellTrack.Track.RemoveAt(index);
                                                 modifyCellTrack.SetNoDivision();
                                                 modifyCellTrack.Disappears = true;
                                             }
@@ -138,7 +138,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
                                                 modifyCellTrack.Disappears = true;
                                                 // The end-cut flag moves to the copy, which now
                                                 // holds the original end.
-                                                splitCellTrack.Adjustment.IsEndCut = modifyCellTrack.Adjustment.IsEndCut;
+                                                splitCellTrack.Adjustment = new CellTrackAdjustment { IsEndCut = modifyCellTrack.Adjustment.IsEndCut };
                                                 modifyCellTrack.Adjustment.IsEndCut = false;
                                                 //the entire new track must be removed as it gets split into two for the add to track
                                                 //this is ok and does not cause data loss as the full track is readded after

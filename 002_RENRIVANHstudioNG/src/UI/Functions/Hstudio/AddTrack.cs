@@ -136,7 +136,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
                                 }
                             } else if (existingCellTrack.Track.Last().Frame.GUID == point.Frame.GUID) {
 
-                                existingCellTrack.Track.Remove(point);
+                                existingCellTrack.Track.RemoveAt(index);
                                 existingCellTrack.SetNoDivision();
                                 existingCellTrack.Disappears = true;
 
@@ -167,7 +167,7 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio {
 
                                 // The end-cut flag moves to the tail, which now holds the original
                                 // end.
-                                newExistingCellTrack.Adjustment.IsEndCut = existingCellTrack.Adjustment.IsEndCut;
+                                newExistingCellTrack.Adjustment = new CellTrackAdjustment { IsEndCut = existingCellTrack.Adjustment.IsEndCut };
                                 existingCellTrack.Adjustment.IsEndCut = false;
 
 
