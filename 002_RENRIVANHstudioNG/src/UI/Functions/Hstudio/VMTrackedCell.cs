@@ -204,7 +204,8 @@ namespace RENRIVAN.HstudioNG.UI.Functions.Hstudio
         public VMTrackedCellInFrame SelectedFramePoint => mSelectedFramePoint;
 
         /// <summary>
-        /// Flags if the selected frame point is the first framepoint with a cell
+        /// Flags if the selected frame point is the first framepoint with a cell, or a missed one
+        /// before the second
         /// </summary>
         public bool SelectedFramePointIsFirstSet => mSelectedIndexInSetFramePoints == 0;
         
